@@ -1,0 +1,33 @@
+using HarmonyLib;
+using LazyBearTechnology;
+
+namespace GK2Coop
+{
+    [HarmonyPatch(typeof(PlayerInventoryUIItemOpHandler), "FillContextPressData")]
+    internal static class GiveInItemMenu
+    {
+        private static void Postfix(Item item, UIContextMenuWindowData contextMenuWindowData)
+        {
+            try
+            {
+                if (contextMenuWindowData?.Options == null || !GiveItems.Givable(item))
+                    return;
+
+                foreach (var (id, name, near) in GiveItems.Others())
+                {
+                    var to = id;
+                    var who = name;
+                    contextMenuWindowData.Options.Add(new UIContextMenuWindowWidgetData(Lang.T("Give to " + who), delegate
+                    {
+                        LazyUI.GetWindow<UIContextMenuWindow>().Close();
+                        GiveItems.Pick(to, who, item);
+                    }, near));
+                }
+            }
+            catch (System.Exception ex)
+            {
+                CoopLog.Warn("Adding Give to the item menu failed: " + ex.Message);
+            }
+        }
+    }
+}

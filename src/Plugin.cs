@@ -1,0 +1,6 @@
+using BepInEx;
+using BepInEx.Configuration;
+using Unity.Netcode;
+using UnityEngine;
+
+namespace GK2Coop;

@@ -1,0 +1,2 @@
+namespace GK2Coop {
+}
