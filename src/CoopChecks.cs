@@ -232,7 +232,7 @@ namespace GK2Coop
         {
             if (__exception == null) return null;      // nothing failed
             // Singleplayer sees the exception exactly as if the method had not been patched.
-            if (CoopSession.Role == Role.Singleplayer) return __exception;
+            if (CoopSession.Role == CoopRole.None) return __exception;
 
             CalledField(__instance) = true;            // stop the per-second re-run
 
@@ -281,6 +281,24 @@ namespace GK2Coop
             }
             catch (Exception error) { CoopLog.Error("Skipping the body roll failed", error); }
             return false;
+        }
+    }
+
+    [HarmonyPatch]
+    internal static class ZonesAreForOurOwnCharacter
+    {
+        private static IEnumerable<MethodBase> TargetMethods()
+        {
+            foreach (var type in new[] { typeof(SoundZoneCollider), typeof(TownSoundZone), typeof(VerticalFogDisableZone) })
+            {
+                yield return AccessTools.Method(type, "OnTriggerEnter");
+                yield return AccessTools.Method(type, "OnTriggerExit");
+            }
+        }
+
+        private static bool Prefix(Collider other)
+        {
+            return !PlayerSync.IsAvatarTransform(other != null ? other.transform : null);
         }
     }
 }

@@ -23,7 +23,7 @@ namespace GK2Coop
             __result = craftElement; // the screen checks this; the host's answer arrives with the call
             // The result of ClientQueue decides whether the game's own AddToQueue also runs on
             // this side.
-            return CraftSync.ClientQueue(__instance, craftElement, addToQueueTop, continueAutoCraft: false);
+            return CraftSync.ClientQueue(__instance, craftElement, addToQueueTop, start: false);
         }
     }
 
@@ -37,7 +37,7 @@ namespace GK2Coop
             // Success is reported at once so the screen goes on; the real start happens on the
             // host.
             __result = true;
-            return CraftSync.ClientQueue(__instance, craftElement, true, continueAutoCraft: true);
+            return CraftSync.ClientQueue(__instance, craftElement, true, start: true);
         }
     }
 
@@ -50,7 +50,7 @@ namespace GK2Coop
             // events carry the finished craft.
             if (CraftSync.ClientSuppresses || CraftSync.ClientMirroring) return false;
             if (!CraftSync.ClientForwards) return true;
-            return CraftSync.ClientFinishNow(__instance, asking: false);
+            return CraftSync.ClientFinishNow(__instance, prepareOutput: false);
         }
     }
 
@@ -96,7 +96,7 @@ namespace GK2Coop
                 // The host is asked to finish the study at once only if the queue request was
                 // accepted.
                 if (wgo.CraftComponent.TryStartCraft(element))
-                    CraftSync.ClientFinishNow(wgo.CraftComponent, asking: true);
+                    CraftSync.ClientFinishNow(wgo.CraftComponent, prepareOutput: true);
                 // The original method is skipped, so the window's data and drawing are refreshed
                 // here instead.
                 UpdatedField(__instance)?.Invoke();
@@ -522,7 +522,7 @@ namespace GK2Coop
                 if (CoopSession.Role == CoopRole.None || interactor == null || interactor != MainGame.PlayerController) return true;
                 var wgo = AssignedWgoField(__instance)?.Data;
                 if (wgo == null) return true;
-                if (!CraftSync.MayUse(wgo, craftOpening: true))
+                if (!CraftSync.MayUse(wgo, claim: true))
                 {
                     // Reporting the interaction as handled while skipping the game keeps the
                     // station's window closed.
@@ -550,7 +550,7 @@ namespace GK2Coop
             try
             {
                 // Only ever turns an allowed use into a refused one, never the reverse.
-                if (__result && CoopSession.Role != CoopRole.None && !CraftSync.MayUse(__instance.WgoData, craftOpening: false))
+                if (__result && CoopSession.Role != CoopRole.None && !CraftSync.MayUse(__instance.WgoData, claim: false))
                     __result = false;
             }
             catch (Exception ex) { CoopLog.Debug("Checking who's working a station failed: " + ex.Message); }

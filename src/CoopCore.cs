@@ -69,7 +69,7 @@ namespace GK2Coop
         {
             PlayerController local = MainGame.PlayerController;
             // Only another player's view is handled; the local player's tool event runs as normal.
-            if (CoopSession.Role == CoopRole.Alone || local == null || __instance == local.View) return true;
+            if (CoopSession.Role == CoopRole.None || local == null || __instance == local.View) return true;
             try
             {
                 PlayerAnimation animation = __instance.PlayerAnimation;
@@ -99,7 +99,7 @@ namespace GK2Coop
         /// A copy's interaction component must not react to the local player's control changes.
         /// </summary>
         private static bool Prefix(PlayerInteractionComponent __instance)
-            => CoopSession.Role == CoopRole.Alone || MainGame.PlayerController == null
+            => CoopSession.Role == CoopRole.None || MainGame.PlayerController == null
                || __instance == MainGame.PlayerController.PlayerInteractionComponent;
     }
 
@@ -107,7 +107,7 @@ namespace GK2Coop
     internal static class CopiesPlantWithoutOurControls
     {
         private static bool Prefix(Animator animator)
-            => CoopSession.Role == CoopRole.Alone || animator == null || !PlayerSync.IsAvatarTransform(animator.transform);
+            => CoopSession.Role == CoopRole.None || animator == null || !PlayerSync.IsAvatarTransform(animator.transform);
     }
 
     [HarmonyPatch(typeof(CharacterSelfStateMachineBehaviour), "OnStateExit")]
@@ -117,7 +117,7 @@ namespace GK2Coop
         /// The original is also skipped when its animation component is null.
         /// </summary>
         private static bool Prefix(Animator animator, AnimationComponentBase ___animationComponent)
-            => (CoopSession.Role == CoopRole.Alone || animator == null || !PlayerSync.IsAvatarTransform(animator.transform))
+            => (CoopSession.Role == CoopRole.None || animator == null || !PlayerSync.IsAvatarTransform(animator.transform))
                && ___animationComponent != null;
     }
 
@@ -128,14 +128,14 @@ namespace GK2Coop
         /// A copy's death animation must not trigger the local player's death handling.
         /// </summary>
         private static bool Prefix(PlayerAnimation __instance)
-            => CoopSession.Role == CoopRole.Alone || !PlayerSync.IsAvatarTransform(__instance.transform);
+            => CoopSession.Role == CoopRole.None || !PlayerSync.IsAvatarTransform(__instance.transform);
     }
 
     [HarmonyPatch(typeof(PlayerView), "SetSermonContainerActive")]
     internal static class CopiesShowNoSermonIcon
     {
         private static bool Prefix(PlayerView __instance)
-            => CoopSession.Role == CoopRole.Alone || MainGame.PlayerController == null
+            => CoopSession.Role == CoopRole.None || MainGame.PlayerController == null
                || __instance == MainGame.PlayerController.View;
     }
 
@@ -143,7 +143,7 @@ namespace GK2Coop
     internal static class CopiesFadeNoTrees
     {
         private static bool Prefix(PlayerView __instance)
-            => CoopSession.Role == CoopRole.Alone || MainGame.PlayerController == null
+            => CoopSession.Role == CoopRole.None || MainGame.PlayerController == null
                || __instance == MainGame.PlayerController.View;
     }
 }

@@ -617,15 +617,15 @@ namespace GK2Coop
             GUILayout.BeginHorizontal();
             GUILayout.Label("Connect", GUILayout.Width(75f));
             // Any setting other than SteamFriend shows and acts as the IP tab.
-            var pick = GUILayout.Toolbar(Plugin.Connection.Value != ConnectVia.SteamFriend ? 1 : 0, new[] { "Steam friends", "IP address" });
-            var via = pick == 0 ? ConnectVia.SteamFriend : ConnectVia.IpAddress;
+            var pick = GUILayout.Toolbar(Plugin.Connection.Value != ConnectVia.Steam ? 1 : 0, new[] { "Steam friends", "IP address" });
+            var via = pick == 0 ? ConnectVia.Steam : ConnectVia.IP;
             if (via != Plugin.Connection.Value)
             {
                 Plugin.Connection.Value = via;
             }
             GUILayout.EndHorizontal();
 
-            if (via == ConnectVia.SteamFriend)
+            if (via == ConnectVia.Steam)
             {
                 if (SteamLobby.Available)
                 {

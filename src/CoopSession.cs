@@ -314,7 +314,7 @@ namespace GK2Coop
             Status = $"Hosting. {who} is in your world.";
             CoopLog.Info(Status);
             // Everyone else gets the join notice; the joiner already sees its own status.
-            SessionTools.Notice(who + " joined.", exceptClientId: clientId);
+            SessionTools.Notice(who + " joined.", except: clientId);
         }
 
         // ---- client side ----

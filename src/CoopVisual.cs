@@ -53,7 +53,7 @@ namespace GK2Coop
         {
             // Sounds replayed from others return early, so they are never echoed back over the
             // network.
-            if (CoopSession.Role == CoopRole.Alone || string.IsNullOrEmpty(id) || CoopSounds.PlayingFromOthers)
+            if (CoopSession.Role == CoopRole.None || string.IsNullOrEmpty(id) || CoopSounds.PlayingFromOthers)
                 return true;
             if (Flags.Contains(id))
             {

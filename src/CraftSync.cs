@@ -1093,7 +1093,7 @@ namespace GK2Coop
             return true;
         }
 
-        private static void GiveMade(List<Item> items)
+        public static void GiveMade(List<Item> items)
         {
             var controller = MainGame.PlayerController;
             var data = controller?.PlayerData;

@@ -492,7 +492,7 @@ namespace GK2Coop
 				}
 				// For example, a normal scale of (1,1,1) with the setting at 0.6 gives
 				// (0.6,0.6,0.6); settings outside 0.3–1 are clamped first.
-				var target = CoopSession.Role == CoopRole.Off ? normal : normal * MarkerScale;
+				var target = CoopSession.Role == CoopRole.None ? normal : normal * MarkerScale;
 				if (ownIcon.localScale != target)
 				{
 					ownIcon.localScale = target;
@@ -514,7 +514,7 @@ namespace GK2Coop
 				return;
 			}
 			ScaleOwnIcon(page);
-			if (CoopSession.Role == CoopRole.Off)
+			if (CoopSession.Role == CoopRole.None)
 			{
 				return;
 			}

@@ -213,7 +213,7 @@ namespace GK2Coop
             if (hostOnly != null && hostOnly.Count > 0) return $"turn off {List(hostOnly)}: the host's game runs that for everyone in its world";
 
             var rule = Plugin.OtherMods.Value;
-            if (rule == OtherModsRule.Off) return null;
+            if (rule == OtherModsRule.Any) return null;
             // A null list comes from an older client that sends none. With any rule in force, that
             // player can't be checked.
             if (theirs == null) return "this world checks players' mods: update GK2 Co-op to join it";

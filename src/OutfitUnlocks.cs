@@ -44,7 +44,7 @@ namespace GK2Coop
         {
             // No pass outside a session or a game, nor for a client that hasn't entered the world
             // yet.
-            if (CoopSession.Role == CoopRole.Off || !CoopSession.IsInGame
+            if (CoopSession.Role == CoopRole.None || !CoopSession.IsInGame
                 || (CoopSession.Role == CoopRole.Client && !CoopSession.ClientInWorld)) return;
             if (Time.unscaledTime < nextCheck) return;
             // Set before any work, so even a pass that returns early waits a full Interval: a Tick

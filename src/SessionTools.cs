@@ -51,7 +51,7 @@ internal static class SessionTools
             var by = removedBy;
             removedBy = null;
             CoopLog.Info($"{by} removed us from their world: leaving.");
-            CoopSession.Leave(disconnect: true);
+            CoopSession.Leave(returnToMenu: true);
             CoopRunner.Toast($"{by} removed you from their world.", 8f);
             return;
         }

@@ -568,10 +568,10 @@ namespace GK2Coop
             SetData(KeyMods, ModCheck.LobbyValue());
             SetData(KeyGame, Application.version ?? "");
             var ask = Plugin.AskBeforeJoining.Value;
-            // Auto asks first only in a public game; Everyone always asks; any other setting
+            // NotFriends asks first only in a public game; Everyone always asks; any other setting
             // writes "0".
             SetData(KeyAsk, ask == AskFirst.Everyone ||
-                            (ask == AskFirst.Auto && visibility == GameVisibility.Public) ? "1" : "0");
+                            (ask == AskFirst.NotFriends && visibility == GameVisibility.Public) ? "1" : "0");
             // The lobby's id goes to friends through rich presence, except for an invite-only game.
             var richLobby = visibility == GameVisibility.InviteOnly ? "" : lobby.m_SteamID.ToString();
             // Rich presence is cached in shown too, under the same key, so it is set only when it

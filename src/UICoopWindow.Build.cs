@@ -188,8 +188,8 @@ internal partial class UICoopWindow
 
         AddSwitch("Connect through", ConnectTip,
             new[] { "Steam friends", "IP address" },
-            Plugin.Connection.Value == ConnectVia.Ip ? 1 : 0,
-            i => Plugin.Connection.Value = i == 0 ? ConnectVia.Steam : ConnectVia.Ip);
+            Plugin.Connection.Value == ConnectVia.IP ? 1 : 0,
+            i => Plugin.Connection.Value = i == 0 ? ConnectVia.Steam : ConnectVia.IP);
 
         if (Plugin.Connection.Value == ConnectVia.Steam)
             BuildSteamOffline();
@@ -256,7 +256,7 @@ internal partial class UICoopWindow
         }
         AddButtons(("Browse public games", () => ShowPage(Page.Browse)));
         AddSection("Host");
-        AddButtons(("Host from here", () => CoopSession.Host(port, native: true, steam: true)),
+        AddButtons(("Host from here", () => CoopSession.Host(port, fromMenu: true, steam: true)),
                 ("Hosting options", () => ShowPage(Page.Settings)));
         AddText(HostingSummary() + " Host from the menu and let others join, then start a new game or " +
                 "load a save: they come in with you. Or load your save first and host from inside it.");
@@ -621,7 +621,7 @@ internal partial class UICoopWindow
             parts.Add("a password");
         if (Plugin.AskBeforeJoining.Value == AskFirst.Everyone)
             parts.Add("you're asked about everyone");
-        else if (Plugin.AskBeforeJoining.Value == AskFirst.NonFriends)
+        else if (Plugin.AskBeforeJoining.Value == AskFirst.NotFriends)
             parts.Add("you're asked about non-friends");
         if (Plugin.GuestsMay.Value == GuestRights.BuildNotTake)
             parts.Add("non-friends build but don't take");
@@ -747,7 +747,7 @@ internal partial class UICoopWindow
             AddButtons(("Host this world", () =>
             {
                 if (TryGetPort(out var p))
-                    CoopSession.Host(p, native: false);
+                    CoopSession.Host(p, fromMenu: false);
             }));
             AddText($"Your friend joins with one of these addresses: {string.Join(", ", localAddresses)}. " +
                     "Windows Firewall may ask to allow the game the first time you host.");
@@ -781,7 +781,7 @@ internal partial class UICoopWindow
         AddButtons(("Host from here", () =>
         {
             if (TryGetPort(out var p))
-                CoopSession.Host(p, native: true);
+                CoopSession.Host(p, fromMenu: true);
         }));
         AddText("Host from the menu and let your partners join, then start a new game or " +
                 "load a save: they come in with you. Or load your save first and host from inside it.");
@@ -850,7 +850,7 @@ internal partial class UICoopWindow
             if (asHost)
             {
                 // Trusting only matters for non-friends while their rights are limited.
-                if (Plugin.GuestsMay.Value != GuestRights.DoAnything && !HostGuard.IsFriend(target.ClientId))
+                if (Plugin.GuestsMay.Value != GuestRights.Everything && !HostGuard.IsFriend(target.ClientId))
                 {
                     var trustedNow = HostGuard.IsTrusted(target.ClientId);
                     buttons.Add((trustedNow ? "Untrust" : "Trust",
@@ -951,7 +951,7 @@ internal partial class UICoopWindow
                     MainGame.PlayerController?.PhysicalBody?.transform.position ?? remote.Position));
             // The host's line shows our ping to it; others' show their own.
             var pingText = remote.ClientId == 0 ? SessionTools.OurPing() : SessionTools.PingOf(remote.ClientId);
-            var guest = CoopSession.Role == CoopRole.Host && Plugin.GuestsMay.Value != GuestRights.DoAnything
+            var guest = CoopSession.Role == CoopRole.Host && Plugin.GuestsMay.Value != GuestRights.Everything
                         && HostGuard.IsGuest(remote.ClientId) ? ", guest" : "";
             SetText(line.Value, where + (pingText.Length > 0 ? ", " + pingText : "") + guest);
         }
@@ -976,8 +976,8 @@ internal partial class UICoopWindow
         AddSection("Connecting");
         AddSwitch("Connect through", ConnectTip,
             new[] { "Steam friends", "IP address" },
-            Plugin.Connection.Value == ConnectVia.Ip ? 1 : 0,
-            i => Plugin.Connection.Value = i == 0 ? ConnectVia.Steam : ConnectVia.Ip);
+            Plugin.Connection.Value == ConnectVia.IP ? 1 : 0,
+            i => Plugin.Connection.Value = i == 0 ? ConnectVia.Steam : ConnectVia.IP);
         AddSwitch("Rejoin where I left", "When you join a world again, you start where your character was when you left. " +
                 "Off: you always start next to the host.",
             onOff, Plugin.ReturnToSavedSpot.Value ? 1 : 0,
@@ -997,7 +997,7 @@ internal partial class UICoopWindow
             AddSwitch("New partners start with", "What a player joining your world for the first time carries. " +
                     "Players who joined before keep their own things.",
                 new[] { "Nothing", "The starter kit" }, Plugin.NewPartnerStart.Value == NewPartnerItems.StarterKit ? 1 : 0,
-                i => Plugin.NewPartnerStart.Value = i == 1 ? NewPartnerItems.StarterKit : NewPartnerItems.Nothing);
+                i => Plugin.NewPartnerStart.Value = i == 1 ? NewPartnerItems.StarterKit : NewPartnerItems.Empty);
             // Clamped to 1 to 4 and shown as the closest choice; e.g. 2.4 shows as Twice.
             var hostedDayLength = Mathf.Clamp(Plugin.CoopDayLength.Value, 1f, 4f);
             var hostedDay = System.Linq.Enumerable.Range(0, DayLengths.Length)

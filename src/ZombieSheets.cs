@@ -137,11 +137,11 @@ namespace GK2Coop
         /// </summary>
         private static void TickHost()
         {
-            if (Time.unscaledTime < nextPoll)
+            if (UnityEngine.Time.unscaledTime < nextPoll)
             {
                 return;
             }
-            nextPoll = Time.unscaledTime + PollInterval;
+            nextPoll = UnityEngine.Time.unscaledTime + PollInterval;
             var zombieSystem = MainGame.ZombieSystemData;
             var partnerScenes = NpcSync.ScenesWithPartners();
             if (zombieSystem?.zombieOnSceneWgoIds == null || partnerScenes.Count == 0)

@@ -60,9 +60,9 @@ namespace GK2Coop
             return zombie;
         }
 
-        private static readonly FieldRef<ZombieSystemData, Dictionary<Guid, ZombieWgoData>> CacheField =
+        private static readonly AccessTools.FieldRef<ZombieSystemData, Dictionary<Guid, ZombieWgoData>> CacheField =
             AccessTools.FieldRefAccess<ZombieSystemData, Dictionary<Guid, ZombieWgoData>>("cache");
-        private static readonly FieldRef<PlayerData, List<Item>> OverheadField =
+        private static readonly AccessTools.FieldRef<PlayerData, List<Item>> OverheadField =
             AccessTools.FieldRefAccess<PlayerData, List<Item>>("overheadItems");
         private static readonly MethodInfo DropViewUpdateMethod = AccessTools.Method(typeof(DropView), "UpdateView");
         private static readonly MethodInfo RefreshOverheadMethod = AccessTools.Method(typeof(PlayerData), "RefreshOverheadVisuals");
