@@ -258,6 +258,10 @@ namespace GK2Coop
             return fightHere != FightState.None && !string.IsNullOrEmpty(scene) && scene == fightScene;
         }
 
+        /// <summary>Is a fight on in the scene we are in: our own as the host, or the host's as a partner?</summary>
+        public static bool FightInOurArea =>
+            (HostInFight && MainGame.PlayerData?.currentGameSceneId == hostScene) || InHostFightArea();
+
         /// <summary>Is the position inside the arena of the host's fight level, in our scene?</summary>
         public static bool InHostFightArena(Vector3 position)
         {

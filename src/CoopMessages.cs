@@ -49,6 +49,9 @@ namespace GK2Coop
         public const string Fighters = "GK2Coop.Fighters";
         public const string Map = "GK2Coop.Map";
         public const string Session = "GK2Coop.Session";
+        /// <summary>The World and Zombies messages, under the names MilitarySync and StationOrders send on.</summary>
+        public const string Channel = World;
+        public const string ZombiesChannel = Zombies;
 
         /// <summary>
         /// Every entry here gets a receive handler in Register, and FlushKept looks kept messages

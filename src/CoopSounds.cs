@@ -54,6 +54,16 @@ namespace GK2Coop
             return true;
         }
 
+        /// <summary>How far from our own character a mirrored sound can still be heard.</summary>
+        private const float HearingRange = 20f;
+
+        /// <summary>Whether a sound played at this spot is near enough to our own character to hear.</summary>
+        public static bool Audible(Vector3 position)
+        {
+            var body = MainGame.PlayerController?.PhysicalBody;
+            return body == null || (body.transform.position - position).sqrMagnitude <= HearingRange * HearingRange;
+        }
+
         public static void Started(SoundController controller)
         {
             if (fromOthers <= 0 || controller == null) return;

@@ -36,6 +36,9 @@ namespace GK2Coop
     // host forwards the chest rummage played at an object.
     internal static class PlayerSounds
     {
+        /// <summary>The op byte of these messages: EffectSync.OnEffects hands op 19 to OnMessage.</summary>
+        enum MessageType : byte { Effects = EffectSync.OpPlayerSound }
+
         /// <summary>
         /// The placement codes are written into each message and must match on both ends; FlagPuff
         /// is a bit in the flags byte.

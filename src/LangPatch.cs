@@ -146,6 +146,34 @@ namespace GK2Coop
             return null;
         }
 
+        // A key's fixed text has to stand in the line as written, and each {n} hole catches any
+        // text as group a<n>; null when the key makes no regex.
+        private static Pattern Compile(string key, string translation)
+        {
+            var regex = new StringBuilder("^");
+            var runs = new List<string>();
+            int at = 0;
+            foreach (Match hole in Hole.Matches(key))
+            {
+                runs.Add(key.Substring(at, hole.Index - at));
+                regex.Append(Regex.Escape(runs[runs.Count - 1])).Append("(?<a").Append(hole.Groups[1].Value).Append(">.*?)");
+                at = hole.Index + hole.Length;
+            }
+            runs.Add(key.Substring(at));
+            regex.Append(Regex.Escape(runs[runs.Count - 1])).Append('$');
+            try
+            {
+                return new Pattern
+                {
+                    Regex = new Regex(regex.ToString(), RegexOptions.Singleline | RegexOptions.CultureInvariant),
+                    Longest = runs.OrderByDescending(r => r.Length).First(),
+                    Literal = runs.Sum(r => r.Length),
+                    Translation = translation,
+                };
+            }
+            catch (ArgumentException) { return null; }
+        }
+
         private sealed class Pattern
         {
             public Regex Regex;

@@ -84,6 +84,15 @@ namespace GK2Coop
             return MovableField(component) is WgoData data && data.id == WispId;
         }
 
+        /// <summary>
+        /// A walk this game started on its own while following the host: the walker leaves the
+        /// moving list, so only the host's mirrored positions move it.
+        /// </summary>
+        public static void EndStrayWalk(MovementComponent component)
+        {
+            MainGame.Instance.GameSave?.movementSystemData?.movingObjects?.Remove(component);
+        }
+
         public static void Reset()
         {
             sentMovers.Clear();

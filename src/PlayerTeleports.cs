@@ -360,6 +360,30 @@ namespace GK2Coop
         false));
     }
 
+    /// <summary>
+    /// Gets us unstuck: in the intro a partner goes to the host and the host back where it last
+    /// stood; after it, home to the bed in the house, or where we last stood if there is no way home.
+    /// </summary>
+    static void Unstuck()
+    {
+      if (TutorialSync.GuidedIntro && CoopSession.Role == CoopRole.Client) { AskToGo(0); return; }
+      CoopRunner.CloseMenus();
+      if (!TutorialSync.GuidedIntro && GoHome()) return;
+      if (safeScene != null) Rescue(safeScene, safeSpot, safeLight);
+      else CoopRunner.Notify("There's nowhere to take you back to yet.");
+    }
+
+    /// <summary>Why we can't take anyone anywhere now, or null when we can.</summary>
+    static string HostBusy()
+    {
+      var pc = MainGame.PlayerController;
+      if (!CoopSession.IsInGame || pc?.PhysicalBody == null) return "you're not in the world";
+      if (StandIn.Engaged || StorySync.HostStoryActive) return "a scene is running";
+      if (!pc.IsControlEnabledByType(TakenControlType.Physical) || !pc.IsControlEnabledByType(TakenControlType.PerformScripts))
+        return "you're on your way somewhere";
+      return null;
+    }
+
     static bool GoHome()
     {
       try

@@ -253,6 +253,14 @@ namespace GK2Coop
             Sent++;
         }
 
+        /// <summary>Sends one of a partner's own talent changes to the host's game; false when there is no host to take it.</summary>
+        public static bool SendInspiration(TalentOp op, string id, int value)
+        {
+            if (CoopSession.Role != CoopRole.Client || string.IsNullOrEmpty(id)) return false;
+            SendTalentOp(op, id, value, null);
+            return true;
+        }
+
         /// <summary>The talent level is already bought in this game's talent tree (a duplicate purchase report).</summary>
         private static bool LevelBought(string id)
         {

@@ -174,6 +174,39 @@ namespace GK2Coop
             MainGame.UpdateManager.SetTimeSpeedMultiplier(SharedRest ? Fast : 1f);
         }
 
+        /// <summary>
+        /// On the host: the rest is shared while we and every partner in the world rest. A change
+        /// goes to the partners as OpSpeed and to our own clock.
+        /// </summary>
+        private static void Evaluate()
+        {
+            if (CoopSession.Role != CoopRole.Host)
+            {
+                return;
+            }
+
+            resting.RemoveWhere(id => !CoopSession.ReadyClients.Contains(id));
+            EnergySystem energy = OwnEnergy;
+            bool shared = CoopSession.KeepWorldRunning && energy != null && energy.IsResting &&
+                          CoopSession.ReadyClients.All(resting.Contains);
+            if (shared == SharedRest)
+            {
+                return;
+            }
+
+            SharedRest = shared;
+            CoopLog.Info(shared ? "Everyone is resting: time runs fast." : "Not everyone is resting: time keeps its pace.");
+            using (FastBufferWriter writer = CoopMessages.NewWriter())
+            {
+                FastBufferWriter w = writer;
+                w.WriteValueSafe(OpSpeed);
+                w.WriteValueSafe((byte)(shared ? 1 : 0));
+                CoopMessages.SendToReadyClients("GK2Coop.Session", w, NetworkDelivery.ReliableSequenced);
+            }
+
+            Apply();
+        }
+
         public static void OnPlayersChanged()
         {
             Evaluate();

@@ -677,6 +677,11 @@ namespace GK2Coop
 		/// the values of what it works on nearby to the host.</summary>
 		public static void OnResChanged(WgoData data)
 		{
+			// A call that left every value as it was is no change.
+			if (data != null && resBefore.Remove(data, out string before) && before == ResSignature(data))
+			{
+				return;
+			}
 			if (data?.UniqueId == null || applyingState || ApplyingRemote || data.isTempObject)
 			{
 				return;
@@ -702,6 +707,22 @@ namespace GK2Coop
 			}
 		}
 		static readonly Dictionary<string, WgoData> resDirty = new Dictionary<string, WgoData>();
+		static readonly Dictionary<WgoData, string> resBefore = new Dictionary<WgoData, string>();
+
+		/// <summary>Notes the object's values before a change, for OnResChanged to compare.</summary>
+		public static void BeforeResChange(WgoData data)
+		{
+			if (data != null)
+			{
+				resBefore[data] = ResSignature(data);
+			}
+		}
+
+		static string ResSignature(WgoData data)
+		{
+			var atoms = GameResField.Invoke(data)?.List;
+			return atoms == null ? "" : string.Join(";", atoms.Select(a => a.type + "=" + a.value));
+		}
 		static int ownChangeDepth;
 		static float nextResFlush;
 
