@@ -306,6 +306,7 @@ namespace GK2Coop
             // Player count changes before the new client's sleep state is sent, so the state it
             // gets already counts it.
             SleepSync.OnPlayersChanged();
+            RestSync.OnPlayersChanged();
             SleepSync.OnClientReady(clientId);
             MapSync.OnClientReady(clientId);
             PlayerSync.SendAllInfoTo(clientId);
@@ -383,6 +384,7 @@ namespace GK2Coop
             Run("other mods", ModCompat.Tick);
             Run("early steps", EarlySteps.Tick);
             Run("bodies under the map", BodyCount.Tick);
+            Run("repairs left broken", RepairsLeftBroken.Tick);
             // Session modules below assume a host or client; with no session they are skipped.
             if (Role == CoopRole.None) return;
             // a client can receive its Hello (and so its character) a beat after the world
@@ -408,6 +410,7 @@ namespace GK2Coop
             Run("containers", ContainerSync.Tick);
             Run("drops", DropSync.Tick);
             Run("sleep", SleepSync.Tick);
+            Run("rest", RestSync.Tick);
             Run("world state", WorldStateSync.Tick);
             Run("story bag", StoryBag.Tick);
             Run("vendors", VendorSync.Tick);
@@ -433,6 +436,8 @@ namespace GK2Coop
             Run("troops", TroopSync.Tick);
             Run("military", MilitarySync.Tick);
             Run("tutorial", TutorialSync.Tick);
+            Run("outfits", OutfitUnlocks.Tick);
+            Run("sermons", SermonSync.Tick);
             Run("lobby", Lobby.Tick);
             string why = null;
             // Example: the key is rebuilt at t=3.25s, and if it differs from the one at t=3.0s, a
@@ -595,7 +600,9 @@ namespace GK2Coop
                 PartnerProfiles.SaveAll(who + " left");
                 PartnerProfiles.ForgetClient(id);
                 ChestLocks.OnPlayerLeft(id);
+                ContainerSync.OnPartnerLeft(id);
                 SleepSync.OnPlayersChanged();
+            RestSync.OnPlayersChanged();
                 Status = who + " left. Still hosting.";
                 CoopLog.Info(Status);
                 SessionTools.Notice(who + " left.");
@@ -699,6 +706,7 @@ namespace GK2Coop
             KnowledgeSync.Reset();
             ContainerSync.Reset();
             SleepSync.Reset();
+            RestSync.Reset();
             WorldStateSync.Reset();
             VendorSync.Reset();
             EffectSync.Reset();
@@ -767,6 +775,7 @@ namespace GK2Coop
             KnowledgeSync.Reset();
             ContainerSync.Reset();
             SleepSync.Reset();
+            RestSync.Reset();
             WorldStateSync.Reset();
             VendorSync.Reset();
             EffectSync.Reset();

@@ -398,6 +398,15 @@ internal static class SessionTools
             case 12:
                 PlayerTeleports.OnMessage(op, sender, ref reader);
                 break;
+
+            case GiveItems.OpGive:
+                GiveItems.OnMessage(sender, ref reader);
+                break;
+
+            case RestSync.OpRest:
+            case RestSync.OpSpeed:
+                RestSync.OnMessage(op, sender, ref reader);
+                break;
         }
     }
 }

@@ -168,6 +168,7 @@ internal static class WorldTransfer
         {
             CoopSession.OnClientLoading(clientId);
             raw = SerializeHostWorld();
+            ContainerSync.NoteWorldPacked(clientId);
             rawLength = raw.Length;
             // On failure TryCompress returns the raw bytes unchanged, so raw always holds what is
             // sent. rawLength still records the uncompressed size that the joiner checks against.
