@@ -363,6 +363,10 @@ namespace GK2Coop
                 ConveyorLinks.OnLinks(sender, ref reader);
             else if (operation == 4 && CoopSession.Role == CoopRole.Client)
                 ConveyorLinks.OnHostLinks(ref reader);
+            else if (operation == ConveyorLinks.OpLinkHere)
+                ConveyorLinks.OnLinkHere(ref reader);
+            else if (operation == ConveyorLinks.OpSlot)
+                ConveyorLinks.OnSlot(sender, ref reader);
         }
 
         public static string Describe()
