@@ -16,6 +16,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using Unity.Netcode;
+using LazyBearTechnology;
 using UnityEngine;
 
 namespace GK2Coop

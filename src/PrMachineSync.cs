@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using GK2Coop.Patches;
 using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;

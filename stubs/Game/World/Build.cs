@@ -1,0 +1,160 @@
+// Stand-in of the game's own assembly (not the real game): building, moving and taking down objects.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using LazyBearTechnology;
+using UnityEngine;
+
+[Serializable]
+public class BuildingDef
+{
+    public enum BuildingMode { Add, RemoveAndAdd, Remove, Move }
+    public string id;
+    public string wgoId;
+    public List<LazyExpression> expressionAfterBuilding = new List<LazyExpression>();
+    public List<string> builders = new List<string>();
+
+    public static List<BuildData> GetBuildingsInBuilder(Wgo builder)
+    {
+        var builds = new List<BuildData>();
+        foreach (BuildingDef def in (GameBalance.Me?.data.Values ?? Enumerable.Empty<object>()).OfType<BuildingDef>())
+            if (builder?.Data != null && def.builders.Contains(builder.Data.id)) builds.Add(new BuildData(def));
+        return builds;
+    }
+}
+
+[Serializable] public class TownBuildingDef { public string id; public string lvlUpId; }
+
+public class BuildData
+{
+    public BuildingDef Definition;
+    public BuildingDef.BuildingMode BuildingMode;
+    public bool IsMoveSelection;
+    public BuildData(BuildingDef definition) { Definition = definition; }
+}
+
+public class NeedItemData
+{
+    public Item item;
+}
+
+public class UIBuildingWindowData : LazyWidgetDataBase
+{
+    public Wgo AssignedWgo;
+    public PlayerData PlayerData;
+    public Dictionary<string, List<BuildData>> TabSortedBuilds = new Dictionary<string, List<BuildData>>();
+    public Action<BuildData, List<NeedItemData>> OnBuildPressed;
+    public Func<BuildData, List<NeedItemData>, bool> CanBuild;
+    public List<Inventory> Inventories;
+
+    public UIBuildingWindowData(Wgo assignedWgo, PlayerData playerData, List<BuildData> builds,
+        Action<BuildData, List<NeedItemData>> onBuildPressed, Func<BuildData, List<NeedItemData>, bool> canBuild, List<Inventory> inventories)
+    {
+        AssignedWgo = assignedWgo;
+        PlayerData = playerData;
+        TabSortedBuilds[""] = builds ?? new List<BuildData>();
+        OnBuildPressed = onBuildPressed;
+        CanBuild = canBuild;
+        Inventories = inventories;
+    }
+}
+
+public class BuildManager
+{
+    public BuildData pressed;
+    public UIBuildingWindowData OpenBuildingWindow(Wgo builder, PlayerData player)
+    {
+        void OnBuildPressed(BuildData buildData, List<NeedItemData> needs)
+        {
+            pressed = buildData;
+            BuildController.Instance?.EnableBuildMode(buildData);
+        }
+        return new UIBuildingWindowData(builder, player, BuildingDef.GetBuildingsInBuilder(builder), OnBuildPressed,
+            (build, needs) => build != null, new List<Inventory> { player?.inventory });
+    }
+}
+
+public class BuildController
+{
+    public static BuildController Instance;
+    public BuildData CurrentBuild;
+    public bool IsBuildModeActive { get; private set; }
+    public int movePlacementReturns;
+    public void EnableBuildMode(BuildData build)
+    {
+        CurrentBuild = build;
+        IsBuildModeActive = true;
+    }
+    public void DisableBuildMode()
+    {
+        CurrentBuild = null;
+        IsBuildModeActive = false;
+    }
+    public void ReturnFromMovePlacement() => movePlacementReturns++;
+}
+
+public class BuildMoveData
+{
+    public Wgo RootData;
+    public List<Wgo> Members = new List<Wgo>();
+    public List<MovedZombie> Zombies = new List<MovedZombie>();
+    public class MovedZombie { public ZombieWgoData Zombie; }
+    public IEnumerable<SGuid> MemberIds => Members.Where(m => m?.Data != null).Select(m => m.Data.UniqueId);
+}
+
+public static class BuildMoveHelper
+{
+    public static BuildMoveData ActiveMove { get; private set; }
+    public static bool HasActiveMove => ActiveMove != null;
+    public static bool IsLifted(SGuid uniqueId) => ActiveMove != null && ActiveMove.MemberIds.Any(id => id == uniqueId);
+    public static bool TryLift(Wgo rootView)
+    {
+        if (rootView?.Data == null || HasActiveMove) return false;
+        ActiveMove = new BuildMoveData { RootData = rootView, Members = new List<Wgo> { rootView } };
+        return true;
+    }
+    public static bool TryPlace(Vector3 position, bool restoreOriginalLinks)
+    {
+        if (!HasActiveMove) return false;
+        foreach (Wgo member in ActiveMove.Members.Where(m => m?.Data != null)) member.Data.Position = position;
+        ActiveMove = null;
+        return true;
+    }
+    public static void Cancel() => ActiveMove = null;
+}
+
+public class BuildPointer : MonoBehaviour
+{
+    public Transform VisualCenter;
+    public int buildInputs;
+    public void TryBuildActionInput() => buildInputs++;
+}
+
+public class BuildPointerObject : MonoBehaviour
+{
+    protected BuildData buildData;
+    public int buildActions;
+    public virtual bool TryDoBuildAction()
+    {
+        buildActions++;
+        return true;
+    }
+}
+
+public class WgoBuildPointer : BuildPointerObject { public override bool TryDoBuildAction() => base.TryDoBuildAction(); }
+public class UpgradeBuildPointer : BuildPointerObject { public override bool TryDoBuildAction() => base.TryDoBuildAction(); }
+
+public class RemovePointer : BuildPointerObject
+{
+    private BuildingDef currentSelectedBuildingDef;
+    public override bool TryDoBuildAction() => base.TryDoBuildAction();
+}
+
+public class ConveyorBuildPointer : BuildPointerObject
+{
+    public static readonly List<Wgo> connected = new List<Wgo>();
+    public override bool TryDoBuildAction() => base.TryDoBuildAction();
+    public static void ConnectConveyorElement(Wgo builtWgo) { if (builtWgo != null) connected.Add(builtWgo); }
+    private static void MakeConnections(Wgo builtWgo) => ConnectConveyorElement(builtWgo);
+    public static void TryMakeConnectionsOutsideBuildSystem(Wgo builtWgo) => ConnectConveyorElement(builtWgo);
+}
