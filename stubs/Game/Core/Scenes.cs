@@ -255,9 +255,23 @@ public class Microphone : MonoBehaviour
     public void SetTarget(Transform target) { this.target = target; }
 }
 
-public class SoundZoneCollider : MonoBehaviour { }
+public class SoundZoneCollider : MonoBehaviour
+{
+    public List<Collider> inside = new List<Collider>();
 
-public class VerticalFogDisableZone : MonoBehaviour { }
+    private void OnTriggerEnter(Collider other) { inside.Add(other); }
+
+    private void OnTriggerExit(Collider other) { inside.Remove(other); }
+}
+
+public class VerticalFogDisableZone : MonoBehaviour
+{
+    public List<Collider> inside = new List<Collider>();
+
+    private void OnTriggerEnter(Collider other) { inside.Add(other); }
+
+    private void OnTriggerExit(Collider other) { inside.Remove(other); }
+}
 
 public class LightEnvironmentPreset : ScriptableObject { }
 

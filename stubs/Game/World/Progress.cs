@@ -249,6 +249,7 @@ public class QuestData
     public void Await() => status = QuestStatus.WAITING;
     public void Complete() => status = QuestStatus.DONE;
     public void Cancel() => status = QuestStatus.Canceled;
+    public void ResetToAvailable() => status = QuestStatus.NOT_STARTED;
 }
 
 [Serializable]
@@ -281,5 +282,5 @@ public class QuestSystemData
     public void AwaitQuest(string questId) => Find(questId).Await();
     public void CompleteQuest(string questId) { var q = Find(questId); q.Complete(); OnQuestCompleted?.Invoke(q); }
     public void CancelQuest(string questId) { var q = Find(questId); q.Cancel(); OnQuestCanceled?.Invoke(q); }
-    public void ResetQuestToAvailable(string questId) => Find(questId).status = QuestStatus.NOT_STARTED;
+    public void ResetQuestToAvailable(string questId) => Find(questId).ResetToAvailable();
 }

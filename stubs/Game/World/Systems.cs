@@ -174,7 +174,14 @@ public class TownSystem
     }
 }
 
-public class TownSoundZone : MonoBehaviour { }
+public class TownSoundZone : MonoBehaviour
+{
+    public List<Collider> inside = new List<Collider>();
+
+    private void OnTriggerEnter(Collider other) { inside.Add(other); }
+
+    private void OnTriggerExit(Collider other) { inside.Remove(other); }
+}
 
 public class ToolComponent : MonoBehaviour
 {

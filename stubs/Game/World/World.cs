@@ -151,9 +151,9 @@ public class WorldData
         GameSceneData scene = GetGameSceneDataById(data.WorldId);
         if (scene != null && !scene.wgoDataList.Contains(data)) scene.wgoDataList.Add(data);
     }
-    public bool AddWgoData(string wgoId, Vector3 position, string gameSceneId, string customTag, WgoData wgoData, bool addToScene)
+    public bool AddWgoData(string wgoId, Vector3 position, string gameSceneId, string customTag, out WgoData wgoData, bool addToScene)
     {
-        if (wgoData == null) wgoData = new WgoData(wgoId, position, gameSceneId, customTag ?? "", false);
+        wgoData = new WgoData(wgoId, position, gameSceneId, customTag ?? "", false);
         AddWgoData(wgoData, addToScene);
         return true;
     }
@@ -190,9 +190,9 @@ public class WorldData
         if (gameSceneId != null && gameSceneId != wgoData.WorldId) MoveWgoDataToAnotherGameScene(wgoData, gameSceneId);
     }
 
-    public bool AddWsoData(string wsoId, Vector3 position, string gameSceneId, WsoData wsoData)
+    public bool AddWsoData(string wsoId, Vector3 position, string gameSceneId, out WsoData wsoData)
     {
-        AddWsoData(wsoData ?? new WsoData(new WSODef { id = wsoId }, new SGuid(), position, gameSceneId));
+        AddWsoData(wsoData = new WsoData(new WSODef { id = wsoId }, new SGuid(), position, gameSceneId));
         return true;
     }
     public void AddWsoData(WsoData wsoData) { if (wsoData != null && !wsoDataList.Contains(wsoData)) wsoDataList.Add(wsoData); }
