@@ -46,7 +46,11 @@ internal static class Program
                 case "click": if (!StandIn.ClickLabel(rest.Trim())) Console.WriteLine($"[host] nothing to click: {rest}"); break;
                 case "type": StandIn.TypeText(rest); break;
                 case "wait": waitUntil = Time.unscaledTime + float.Parse(rest.Trim(), System.Globalization.CultureInfo.InvariantCulture); break;
-                case "show": foreach (var text in StandIn.ScreenText()) Console.WriteLine("[screen] " + text); break;
+                case "show":
+                    var shown = StandIn.ScreenText();
+                    foreach (var text in shown) Console.WriteLine("[screen] " + text);
+                    Console.WriteLine($"[host] shown {shown.Count} lines");
+                    break;
                 case "quit": Frame(); return 0;
                 case "": break;
                 default: Console.WriteLine($"[host] unknown command: {line}"); break;

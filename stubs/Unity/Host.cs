@@ -2,7 +2,8 @@
 // clicks on labelled controls, typing, keys reaching the focused TMP_InputField, and the text on screen.
 // A click on a label goes, in this order, to: an active uGUI control (any component with an onClick
 // UnityEvent, Button, Toggle) whose own texts include the label, an active TMP_InputField showing that text or
-// placeholder (it gets selected and focused), then an IMGUI control drawn in the last OnGUI pass.
+// placeholder (it gets selected and focused), an active TMP_InputField near a plain text with that label (in
+// the text's parent, up to three levels), then an IMGUI control drawn in the last OnGUI pass.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -85,13 +86,29 @@ namespace UnityEngine
                 if (!f.isActiveAndEnabled || !f.IsInteractable()) continue;
                 bool shows = Matches(f.text, label) || (f.placeholder is TMP_Text ph && Matches(ph.text, label));
                 if (!shows) continue;
-                var es = EventSystem.current;
-                if (es != null) es.SetSelectedGameObject(f.gameObject);
-                f.ActivateInputField();
+                Focus(f);
                 return true;
+            }
+            foreach (var t in Enumerable.Reverse(comps.OfType<TMP_Text>().ToArray()))
+            {
+                if (!t.isActiveAndEnabled || !Matches(t.text, label) || t.GetComponentInParent<TMP_InputField>() != null) continue;
+                var near = t.transform.parent;
+                for (int up = 0; up < 3 && near != null; up++, near = near.parent)
+                {
+                    var f = near.GetComponentsInChildren<TMP_InputField>().FirstOrDefault(x => x.isActiveAndEnabled && x.IsInteractable());
+                    if (f == null) continue;
+                    Focus(f);
+                    return true;
+                }
             }
             if (GUIRunner.HasClickable(label)) { GUIRunner.queuedClicks.Add(label); return true; }
             return false;
+        }
+        static void Focus(TMP_InputField f)
+        {
+            var es = EventSystem.current;
+            if (es != null) es.SetSelectedGameObject(f.gameObject);
+            f.ActivateInputField();
         }
 
         // Lines of text on screen: active, enabled texts (TMP_Text) in hierarchy order of the root objects (in
@@ -113,6 +130,9 @@ namespace UnityEngine
             if (group != null && group.enabled && group.alpha <= 0f) return;
             var canvas = t.GetComponent<Canvas>();
             if (canvas != null && !canvas.enabled) return;
+            var field = t.GetComponent<TMP_InputField>();
+            if (field != null && field.enabled && field.text.Length == 0 && !(field.placeholder is TMP_Text ph && ph.isActiveAndEnabled && ph.text.Length > 0))
+                lines.Add("field" + (field.isFocused ? "*" : "") + ": ");
             foreach (var text in t.GetComponents<TMP_Text>())
                 if (text.enabled) Add(lines, text, TMP_Text.Plain(text.text, text.richText));
             foreach (Transform child in t) Collect(child, lines, visible);

@@ -1,5 +1,5 @@
-// Stand-in of the game's own assembly (not the real game): core — singletons, MainGame, balance tables,
-// localization, global events, input, and the entry the host's part calls to start the game stand-in.
+// Stand-in of the game's own assembly (not the real game): core — singletons, balance tables, localization,
+// global events, key bindings and input, the time-speed manager.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -14,7 +14,7 @@ namespace LazyBearTechnology
         {
             get
             {
-                if (instance == null) instance = UnityEngine.Object.FindObjectOfType<T>();
+                if (instance == null) instance = UnityEngine.Object.FindObjectOfType<T>(true);
                 return instance;
             }
         }

@@ -186,6 +186,11 @@ public static class GameStandIn
         }
         cameras.ActiveCameraController = cameras.GetCameraController(CameraType.Main);
 
+        var network = new GameObject("LazyNetwork");
+        network.SetActive(false);
+        network.transform.SetParent(root.transform, false);
+        network.AddComponent<LazyNetwork>();
+
         game.SetPlayerPrefab(StandInUI.BuildPlayerPrefab(root.transform));
         StandInUI.BuildUI(root.transform);
         LazyUI.GetWindow<UIMainMenuWindow>().Open(null);

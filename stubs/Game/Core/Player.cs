@@ -18,8 +18,6 @@ public class MultiFlag<T>
     public Dictionary<T, bool> flags = new Dictionary<T, bool>();
 
     public void UpdateFlag(T flag, bool value) { flags[flag] = value; }
-
-    public bool Any => flags.ContainsValue(true);
 }
 
 public enum AnimationState { None = 0, Normal = 1, Idle = 2, Walk = 3, AttackHostile = 4, DeathStart = 5, Die = 6 }

@@ -17,7 +17,6 @@ public class UIMainMenuWindow : LazyWindow<LazyWidgetDataBase>
     [SerializeField] private LazyButton settingsButton;
     [SerializeField] private LazyButton creditsButton;
     [SerializeField] private LazyButton quitButton;
-    public bool quitRequested;
 
     public override void Init()
     {
@@ -28,7 +27,7 @@ public class UIMainMenuWindow : LazyWindow<LazyWidgetDataBase>
         Bind(consolesGameButton, OnConsolesGameButtonClicked);
         Bind(settingsButton, () => LazyUI.GetWindow<UIGameSettingsWindow>()?.Open(null));
         Bind(creditsButton, () => { });
-        Bind(quitButton, () => quitRequested = true);
+        Bind(quitButton, () => Application.Quit());
     }
 
     private static void Bind(LazyButton button, UnityEngine.Events.UnityAction action)
@@ -40,19 +39,25 @@ public class UIMainMenuWindow : LazyWindow<LazyWidgetDataBase>
 
     public override void Open(LazyWidgetDataBase data)
     {
+        bool anySave = SaveSystem.GetLastSaveSlot() != null;
+        bool limited = SaveSystem.IsLimitedSaveSlotsEnabled;
+        SetShown(startNewGameButton, !limited);
+        SetShown(continueGameButton, anySave);
+        SetShown(loadGameButton, anySave && !limited);
+        SetShown(consolesGameButton, limited);
         base.Open(data);
+    }
+
+    private static void SetShown(LazyButton button, bool shown)
+    {
+        if (button != null) button.gameObject.SetActive(shown);
     }
 
     private void OnContinueButtonClicked()
     {
         var slot = SaveSystem.GetLastSaveSlot();
         var save = slot != null ? SaveSystem.Load(slot) : null;
-        if (save == null)
-        {
-            OnStartNewGameButtonClicked();
-            return;
-        }
-        MainGame.Instance.ContinueGame(slot, save);
+        if (save != null) MainGame.Instance.ContinueGame(slot, save);
     }
 
     private void OnStartNewGameButtonClicked()
@@ -298,8 +303,28 @@ public class UICustomizationWindowData : LazyWidgetDataBase
 
 public class UICustomizationWindow : LazyWindow<UICustomizationWindowData>
 {
+    [SerializeField] private LazyButton nextBodyButton;
+    [SerializeField] private LazyButton applyButton;
+    [SerializeField] private LazyButton cancelButton;
+
     public event Action<PlayerCustomizationData> OnCustomizationApplied;
     public event Action OnCustomizationCanceled;
+
+    public override void Init()
+    {
+        base.Init();
+        nextBodyButton.onClick.AddListener(NextBody);
+        applyButton.onClick.AddListener(Apply);
+        cancelButton.onClick.AddListener(Cancel);
+    }
+
+    public void NextBody()
+    {
+        var parts = data?.CurrentData?.parts;
+        if (parts == null) return;
+        parts.TryGetValue(CustomizablePartType.Body, out var body);
+        parts[CustomizablePartType.Body] = body + 1;
+    }
 
     public void Apply()
     {
@@ -490,6 +515,12 @@ internal static class StandInUI
         Set(dialog, "backButton", DialogButton("BackButton", dialogButtons, "Cancel"));
         Set(dialog, "isModalWindow", true);
 
+        var look = Window<UICustomizationWindow>("UICustomizationWindow", t);
+        Set(look, "nextBodyButton", Button("NextBodyButton", look.transform, "Next body"));
+        Set(look, "applyButton", Button("ApplyButton", look.transform, "Apply"));
+        Set(look, "cancelButton", Button("CancelButton", look.transform, "Cancel"));
+        Set(look, "isModalWindow", true);
+
         var loading = Window<UILoadingOverlay>("UILoadingOverlay", t);
         var notes = Make("UINotificator", t, true).AddComponent<UINotificator>();
 
@@ -520,7 +551,9 @@ internal static class StandInUI
         bug.Init();
         settings.Init();
         dialog.Init();
+        look.Init();
         loading.Init();
+        Make("UITutorialArrow", t).AddComponent<UITutorialArrow>();
         foreach (var element in new MonoBehaviour[] { notes, hud, fade, sleepFade, textFade, cinematic }) LazyUI.Register(element);
     }
 

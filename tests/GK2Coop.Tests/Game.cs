@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+
+namespace GK2Coop.Tests
+{
+    /// <summary>
+    /// One player's game: example/ run as its own process on a folder of its own, driven through
+    /// standard input the way a player would, and read back from what it prints and writes.
+    /// </summary>
+    internal sealed class Game : IDisposable
+    {
+        private static readonly string Root = FindRoot();
+        private readonly Process process;
+        private readonly List<string> lines = new List<string>();
+        private int read;
+
+        public readonly string Dir;
+
+        public Game(string dir = null, string config = null)
+        {
+            Dir = dir ?? Path.Combine(Path.GetTempPath(), "gk2coop-tests", Guid.NewGuid().ToString("N"));
+            if (config != null)
+            {
+                Directory.CreateDirectory(Path.Combine(Dir, "BepInEx", "config"));
+                File.WriteAllText(ConfigFile, config);
+            }
+            var exe = Path.Combine(Root, "example", "bin", "Debug", "net10.0", "example.dll");
+            process = Process.Start(new ProcessStartInfo("dotnet", $"\"{exe}\" --dir \"{Dir}\"")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+            });
+            process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+            process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+        }
+
+        public string ConfigFile => Path.Combine(Dir, "BepInEx", "config", "com.gk2coop.prototype.cfg");
+
+        public void Do(params string[] commands)
+        {
+            foreach (var command in commands) process.StandardInput.WriteLine(command);
+            process.StandardInput.Flush();
+        }
+
+        /// <summary>Waits for a printed line holding the text, after the last one waited for.</summary>
+        public string WaitFor(string text, int seconds = 30)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (DateTime.UtcNow < until)
+            {
+                lock (lines)
+                {
+                    for (var i = read; i < lines.Count; i++)
+                    {
+                        if (!lines[i].Contains(text)) continue;
+                        read = i + 1;
+                        return lines[i];
+                    }
+                }
+                if (process.HasExited) break;
+                Thread.Sleep(50);
+            }
+            throw new TimeoutException($"No line with '{text}'. Printed:\n" + Output);
+        }
+
+        /// <summary>What is on screen now, one line each.</summary>
+        public List<string> Show()
+        {
+            Do("show");
+            WaitFor("[host] shown ");
+            lock (lines)
+            {
+                var end = read - 1;
+                var start = lines.FindLastIndex(end - 1, l => !l.StartsWith("[screen] ")) + 1;
+                return lines.Skip(start).Take(end - start).Select(l => l.Substring(9)).ToList();
+            }
+        }
+
+        public string Output { get { lock (lines) return string.Join("\n", lines); } }
+
+        public void Quit(int seconds = 20)
+        {
+            Do("quit");
+            if (!process.WaitForExit(seconds * 1000)) process.Kill(true);
+        }
+
+        public void Dispose()
+        {
+            if (!process.HasExited) process.Kill(true);
+            process.Dispose();
+        }
+
+        private static string FindRoot()
+        {
+            var dir = AppContext.BaseDirectory;
+            while (dir != null && !File.Exists(Path.Combine(dir, "README.md"))) dir = Path.GetDirectoryName(dir);
+            return dir;
+        }
+    }
+}
