@@ -17,8 +17,9 @@ internal static class Program
         Paths.SetRoot(dir);
         StandIn.SetDataPath(Path.Combine(dir, "GK2_Data"));
         StandIn.SetPersistentDataPath(Path.Combine(dir, "save"));
-        GameStandIn.Boot();
+        // BepInEx's chainloader runs before the game shows its first screen.
         Chainloader.LoadPlugin(typeof(GK2Coop.Plugin));
+        GameStandIn.Boot();
 
         var commands = new BlockingCollection<string>();
         new Thread(() =>

@@ -12,9 +12,6 @@ namespace UnityEngine.SceneManagement
         internal static readonly Dictionary<int, string> names = new Dictionary<int, string> { { 1, "Main" }, { -1, "DontDestroyOnLoad" } };
         internal static Scene DontDestroyOnLoadScene => new Scene { handle = -1 };
         public string name { get { return names.TryGetValue(handle, out var n) ? n : ""; } }
-        public bool IsValid() { return handle != 0; }
-        public bool isLoaded => handle != 0;
-        public int buildIndex => handle > 0 ? handle - 1 : -1;
         public GameObject[] GetRootGameObjects()
         {
             int h = handle;
@@ -27,23 +24,14 @@ namespace UnityEngine.SceneManagement
         public override int GetHashCode() { return handle; }
     }
 
-    public enum LoadSceneMode { Single, Additive }
-
     public static class SceneManager
     {
-        static Scene active = new Scene { handle = 1 };
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
-        public static event Action<Scene, Scene> activeSceneChanged;
+        static readonly Scene active = new Scene { handle = 1 };
         public static Scene GetActiveScene() { return active; }
-        public static bool SetActiveScene(Scene scene) { var old = active; active = scene; activeSceneChanged?.Invoke(old, scene); return true; }
-        public static int sceneCount => 1;
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
         {
             if (go == null) return;
             foreach (var g in go.SelfAndDescendants(true)) g.scene = scene;
         }
-        internal static void RaiseSceneLoaded(Scene s, LoadSceneMode mode) { sceneLoaded?.Invoke(s, mode); }
-        internal static void RaiseSceneUnloaded(Scene s) { sceneUnloaded?.Invoke(s); }
     }
 }
