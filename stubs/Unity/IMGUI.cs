@@ -7,7 +7,7 @@
 // pass, flips a Toggle with that text, picks that Toolbar entry; clicking a TextField's current text or its
 // control name, or the Label drawn just before it, gives that field the keyboard focus.
 // Keyboard focus: the focused field is the one clicked or named in GUI.FocusControl; typing
-// (StandIn.TypeText) with no focused field focuses the first field drawn. The first typing after a field got
+// (StandIn.TypeText) with no focused field focuses the last field drawn. The first typing after a field got
 // focus replaces its text, later typing appends (up to maxLength).
 using System;
 using System.Collections.Generic;
@@ -89,8 +89,6 @@ namespace UnityEngine
         public GUIStyle box { get; set; } = new GUIStyle { name = "box" };
         public GUIStyle label { get; set; } = new GUIStyle { name = "label", normal = new GUIStyleState { textColor = Color.white } };
         public GUIStyle button { get; set; } = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter };
-        public GUIStyle toggle { get; set; } = new GUIStyle { name = "toggle" };
-        public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield" };
         public GUIStyle window { get; set; } = new GUIStyle { name = "window", alignment = TextAnchor.UpperCenter };
     }
 
@@ -125,23 +123,9 @@ namespace UnityEngine
         public static void DragWindow() { }
         public static void DragWindow(Rect position) { }
 
-        public static void Label(Rect position, string text) { GUIRunner.Draw("", text); }
         public static void Label(Rect position, string text, GUIStyle style) { GUIRunner.Draw("", text); }
-        public static void Label(Rect position, GUIContent content) { GUIRunner.Draw("", content?.text); }
-        public static void Label(Rect position, GUIContent content, GUIStyle style) { GUIRunner.Draw("", content?.text); }
-        public static void Box(Rect position, string text) { GUIRunner.Draw("", text); }
-        public static void Box(Rect position, string text, GUIStyle style) { GUIRunner.Draw("", text); }
         public static void Box(Rect position, GUIContent content) { GUIRunner.Draw("", content?.text); }
-        public static void Box(Rect position, GUIContent content, GUIStyle style) { GUIRunner.Draw("", content?.text); }
         public static bool Button(Rect position, string text) { return GUIRunner.Button(text); }
-        public static bool Button(Rect position, string text, GUIStyle style) { return GUIRunner.Button(text); }
-        public static bool Button(Rect position, GUIContent content) { return GUIRunner.Button(content?.text); }
-        public static bool Toggle(Rect position, bool value, string text) { return GUIRunner.Toggle(value, text); }
-        public static string TextField(Rect position, string text) { return GUIRunner.TextField(text, -1, false); }
-        public static string TextField(Rect position, string text, int maxLength) { return GUIRunner.TextField(text, maxLength, false); }
-        public static string PasswordField(Rect position, string password, char maskChar) { return GUIRunner.TextField(password, -1, true); }
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) { return GUIRunner.Window(id, clientRect, func, text); }
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) { return GUIRunner.Window(id, clientRect, func, text); }
     }
 
     public static class GUILayout
@@ -151,30 +135,18 @@ namespace UnityEngine
 
         public static void Label(string text, params GUILayoutOption[] options) { GUIRunner.Draw("", text); }
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { GUIRunner.Draw("", text); }
-        public static void Label(GUIContent content, params GUILayoutOption[] options) { GUIRunner.Draw("", content?.text); }
-        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { GUIRunner.Draw("", content?.text); }
         public static bool Button(string text, params GUILayoutOption[] options) { return GUIRunner.Button(text); }
-        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) { return GUIRunner.Button(text); }
-        public static bool Button(GUIContent content, params GUILayoutOption[] options) { return GUIRunner.Button(content?.text); }
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) { return GUIRunner.Toggle(value, text); }
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) { return GUIRunner.Toggle(value, text); }
         public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) { return GUIRunner.Toolbar(selected, texts); }
-        public static int Toolbar(int selected, string[] texts, GUIStyle style, params GUILayoutOption[] options) { return GUIRunner.Toolbar(selected, texts); }
         public static string TextField(string text, params GUILayoutOption[] options) { return GUIRunner.TextField(text, -1, false); }
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options) { return GUIRunner.TextField(text, maxLength, false); }
-        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) { return GUIRunner.TextField(text, -1, false); }
-        public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) { return GUIRunner.TextField(text, maxLength, false); }
-        public static string PasswordField(string password, char maskChar, params GUILayoutOption[] options) { return GUIRunner.TextField(password, -1, true); }
         public static string PasswordField(string password, char maskChar, int maxLength, params GUILayoutOption[] options) { return GUIRunner.TextField(password, maxLength, true); }
         public static void Space(float pixels) { }
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
-        public static void BeginArea(Rect screenRect) { }
         public static void BeginArea(Rect screenRect, GUIStyle style) { }
         public static void EndArea() { }
         public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options) { return GUIRunner.Window(id, screenRect, func, text); }
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, GUIStyle style, params GUILayoutOption[] options) { return GUIRunner.Window(id, screenRect, func, text); }
     }
 
     // Runs the OnGUI passes and keeps IMGUI's per-frame state (clicks, focus, typing, what was drawn).
@@ -290,7 +262,7 @@ namespace UnityEngine
                 if (maxLength >= 0 && text.Length > maxLength) text = text.Substring(0, maxLength);
                 GUI.changed = true;
             }
-            if (recording) drawing.Add((lastLabel != null ? "" : "") + "field" + (focusKey == key ? "*" : "") + ": " + (password ? new string('*', text.Length) : text));
+            if (recording) drawing.Add("field" + (focusKey == key ? "*" : "") + ": " + (password ? new string('*', text.Length) : text));
             lastLabel = null;
             return text;
         }
@@ -315,7 +287,7 @@ namespace UnityEngine
         internal static bool HasField => lastFieldKeys.Count > 0;
         internal static void Type(string text)
         {
-            if (focusKey == null || !lastFieldKeys.Contains(focusKey)) { focusKey = lastFieldKeys.FirstOrDefault(); selectAll = true; }
+            if (focusKey == null || !lastFieldKeys.Contains(focusKey)) { focusKey = lastFieldKeys.LastOrDefault(); selectAll = true; }
             pendingTyping = (pendingTyping ?? "") + text;
         }
     }
