@@ -35,6 +35,7 @@ namespace GK2Coop.Tests
             Join(partner);
             host.WaitFor("Hosting. Joiny is in your world.");
             host.WaitFor("Spawned Joiny's character");
+            host.Do("wait 1");
             Assert.Contains("Joiny", host.Show());
 
             host.Do("click Close", "key Return", "wait 0.2", "type hello there", "key Return");
