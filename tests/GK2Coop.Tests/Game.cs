@@ -13,7 +13,6 @@ namespace GK2Coop.Tests
     /// </summary>
     internal sealed class Game : IDisposable
     {
-        private static readonly string Root = FindRoot();
         private readonly Process process;
         private readonly List<string> lines = new List<string>();
         private int read;
@@ -28,7 +27,8 @@ namespace GK2Coop.Tests
                 Directory.CreateDirectory(Path.Combine(Dir, "BepInEx", "config"));
                 File.WriteAllText(ConfigFile, config);
             }
-            var exe = Path.Combine(Root, "example", "bin", "Debug", "net10.0", "example.dll");
+            // example/ is built beside the tests, as its project reference.
+            var exe = Path.Combine(AppContext.BaseDirectory, "example.dll");
             process = Process.Start(new ProcessStartInfo("dotnet", $"\"{exe}\" --dir \"{Dir}\"")
             {
                 RedirectStandardInput = true,
@@ -96,13 +96,6 @@ namespace GK2Coop.Tests
         {
             if (!process.HasExited) process.Kill(true);
             process.Dispose();
-        }
-
-        private static string FindRoot()
-        {
-            var dir = AppContext.BaseDirectory;
-            while (dir != null && !File.Exists(Path.Combine(dir, "README.md"))) dir = Path.GetDirectoryName(dir);
-            return dir;
         }
     }
 }
