@@ -7,6 +7,7 @@ using System.IO;
 using System.Threading;
 using BepInEx;
 using BepInEx.Bootstrap;
+using Steamworks;
 using UnityEngine;
 
 internal static class Program
@@ -17,6 +18,9 @@ internal static class Program
         Paths.SetRoot(dir);
         StandIn.SetDataPath(Path.Combine(dir, "GK2_Data"));
         StandIn.SetPersistentDataPath(Path.Combine(dir, "save"));
+        // Other (pretend) plugins already loaded: --mod guid=name=version.
+        for (var i = 0; i + 1 < args.Length; i++)
+            if (args[i] == "--mod") { var m = args[i + 1].Split('='); Chainloader.AddPluginInfo(m[0], m[1], m[2]); }
         // BepInEx's chainloader runs before the game shows its first screen.
         Chainloader.LoadPlugin(typeof(GK2Coop.Plugin));
         GameStandIn.Boot();
@@ -45,10 +49,13 @@ internal static class Program
             {
                 case "key": StandIn.PressKey(Enum.Parse<KeyCode>(rest.Trim(), true)); break;
                 case "click": if (!StandIn.ClickLabel(rest.Trim())) Console.WriteLine($"[host] nothing to click: {rest}"); break;
-                case "type": StandIn.TypeText(rest); break;
+                // Steam's full-screen gamepad keyboard, while it is up, takes what is typed (one line, then submitted).
+                case "type": if (SteamStandIn.GamepadTextOpen) SteamStandIn.SubmitGamepadText(rest); else StandIn.TypeText(rest); break;
                 case "wait": waitUntil = Time.unscaledTime + float.Parse(rest.Trim(), System.Globalization.CultureInfo.InvariantCulture); break;
                 case "show":
+                    ShowSteam();
                     var shown = StandIn.ScreenText();
+                    if (SteamStandIn.GamepadTextOpen) shown.Add("Steam keyboard: " + SteamStandIn.GamepadTextDescription);
                     foreach (var text in shown) Console.WriteLine("[screen] " + text);
                     Console.WriteLine($"[host] shown {shown.Count} lines");
                     break;
@@ -57,6 +64,18 @@ internal static class Program
                 default: Console.WriteLine($"[host] unknown command: {line}"); break;
             }
         }
+    }
+
+    // What the game has put on Steam (not on screen): rich presence, lobbies with their data, overlay windows opened.
+    private static void ShowSteam()
+    {
+        foreach (var p in SteamStandIn.RichPresence) Console.WriteLine($"[steam] rich presence {p.Key} = {p.Value}");
+        foreach (var l in SteamStandIn.Lobbies)
+        {
+            Console.WriteLine($"[steam] lobby {l.Id}: {l.Type}, up to {l.Limit}, {l.Members} member(s)");
+            foreach (var d in l.Data) Console.WriteLine($"[steam] lobby data {d.Key} = {d.Value}");
+        }
+        foreach (var o in SteamStandIn.OverlayOpened) Console.WriteLine("[steam] overlay opened: " + o);
     }
 
     // One frame, paced to about 30 a second.

@@ -86,6 +86,7 @@ namespace GK2Coop
             catch (Exception ex) { CoopLog.Error("Reading prepaid materials from the save failed", ex); }
             try { PartnerProfiles.OnWorldLoading(gameSave, saveSlotData?.slotName); }
             catch (Exception ex) { CoopLog.Error("Reading partners from the save failed", ex); }
+            SaveMend.MendSave(gameSave);
         }
     }
 

@@ -123,12 +123,19 @@ namespace BepInEx.Bootstrap
             }
         }
 
-        // Another (pretend) plugin's entry in PluginInfos, with no instance.
+        // Another (pretend) plugin's entry in PluginInfos. Its instance, as a loaded plugin's, is a
+        // component on a GameObject named after its GUID; it does nothing.
         public static PluginInfo AddPluginInfo(string guid, string name, string version, string location = null)
         {
             var info = new PluginInfo { Metadata = new BepInPlugin(guid, name, version), Location = location };
             PluginInfos[guid] = info;
+            var holder = new GameObject(guid);
+            UnityEngine.Object.DontDestroyOnLoad(holder);
+            info.Instance = holder.AddComponent<PretendPlugin>();
             return info;
         }
     }
+
+    [BepInPlugin("bepinex.standin.pretend", "Pretend plugin", "1.0")]
+    internal sealed class PretendPlugin : BaseUnityPlugin { }
 }

@@ -163,6 +163,20 @@ namespace Steamworks
 
         public static IReadOnlyDictionary<string, string> RichPresence => Client.RichPresence;
 
+        // The lobbies of this process as Steam keeps them: id, type, member limit, member count and data.
+        public static List<(ulong Id, ELobbyType Type, int Limit, int Members, Dictionary<string, string> Data)> Lobbies
+        {
+            get
+            {
+                lock (Client.Gate)
+                {
+                    var list = new List<(ulong, ELobbyType, int, int, Dictionary<string, string>)>();
+                    foreach (var l in Steamworks.Lobbies.All.Values) list.Add((l.Id, l.Type, l.Limit, l.Members.Count, new Dictionary<string, string>(l.Data)));
+                    return list;
+                }
+            }
+        }
+
         public static bool RelayNetworkAccessStarted { get; internal set; }
 
         // The full-screen gamepad keyboard while it is up (null when not).

@@ -19,7 +19,7 @@ namespace GK2Coop.Tests
 
         public readonly string Dir;
 
-        public Game(string dir = null, string config = null)
+        public Game(string dir = null, string config = null, string[] mods = null, Dictionary<string, string> env = null)
         {
             Dir = dir ?? Path.Combine(Path.GetTempPath(), "gk2coop-tests", Guid.NewGuid().ToString("N"));
             if (config != null)
@@ -29,13 +29,15 @@ namespace GK2Coop.Tests
             }
             // example/ is built beside the tests, as its project reference.
             var exe = Path.Combine(AppContext.BaseDirectory, "example.dll");
-            process = Process.Start(new ProcessStartInfo("dotnet", $"\"{exe}\" --dir \"{Dir}\"")
+            var start = new ProcessStartInfo("dotnet", $"\"{exe}\" --dir \"{Dir}\"" + string.Concat((mods ?? new string[0]).Select(m => $" --mod \"{m}\"")))
             {
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
-            });
+            };
+            foreach (var pair in env ?? new Dictionary<string, string>()) start.Environment[pair.Key] = pair.Value;   // e.g. the Steam stand-in's user
+            process = Process.Start(start);
             process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
             process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
             process.BeginOutputReadLine();

@@ -67,7 +67,8 @@ namespace GK2Coop.Tests
         [Fact]
         public void RefusalsOfHostingAndJoining()
         {
-            using (var nameless = new Game(config: Config("", 27803)))
+            // Without Steam running, as a nameless player would otherwise go by their Steam name.
+            using (var nameless = new Game(config: Config("", 27803), env: new System.Collections.Generic.Dictionary<string, string> { ["GK2COOP_STEAM_RUNNING"] = "0" }))
             {
                 HostAttempt(nameless);
                 Assert.Contains("Enter your name first.", string.Join("\n", nameless.Show()));

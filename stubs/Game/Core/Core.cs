@@ -195,5 +195,6 @@ public static class GlobalEventsSystem
     {
         fired.Add(new KeyValuePair<Event.Type, string>(type, id));
         OnTrigger?.Invoke(type, id);
+        if (type == Event.Type.QuestStart) MainGame.Instance?.GameSave?.questSystemData?.StartQuest(id);
     }
 }

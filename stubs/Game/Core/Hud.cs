@@ -215,6 +215,8 @@ public class MapPageWidget : MonoBehaviour
         if (playerIcon != null && MainGame.PlayerController != null)
             playerIcon.anchoredPosition = new Vector2(MainGame.PlayerController.transform.position.x, MainGame.PlayerController.transform.position.z);
     }
+
+    private void Update() { UpdatePlayerPos(); }
 }
 
 public class StaminaBarPlayerWidgetData : LazyWidgetDataBase { }

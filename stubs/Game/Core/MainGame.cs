@@ -7,7 +7,8 @@ using LazyBearTechnology;
 
 public class MainGame : MonoBehaviour
 {
-    public enum GameState { Menu, InGame, GameScene, Normal }
+    // Playing in a world is one state, read by the plugin under three names.
+    public enum GameState { Menu, InGame, GameScene = InGame, Normal = InGame }
 
     public static MainGame Instance;
     public static event Action OnGoToMainMenu;
@@ -17,7 +18,7 @@ public class MainGame : MonoBehaviour
     public GameState gameState = GameState.Menu;
     public GameSave GameSave;
     public SaveSlotData SaveSlotData;
-    public DropSystem dropSystem;
+    public DropSystem dropSystem = new DropSystem();
     public ConveyorSystem conveyorSystem;
     public RiverDropSystem riverDropSystem;
     public bool mainMenuInfoPanelEnabled = true;
@@ -44,9 +45,13 @@ public class MainGame : MonoBehaviour
     public void CreateGameSaveAndStart()
     {
         startingNewGame = true;
-        var save = new GameSave { worldData = new WorldData(), playerData = PlayerData.CreatePlayerData() };
+        var save = new GameSave { worldData = new WorldData(), environmentData = new EnvironmentData(), playerData = PlayerData.CreatePlayerData(),
+            knowledgeSystem = new KnowledgeSystem(), questSystemData = WorldQuests.NewQuestLog(), achievementsSystem = new AchievementsSystem(),
+            vendorSystem = WorldTown.NewVendorSystem() };
         save.playerData.TryApplyStartState();
         StartGame(save);
+        StartingBag.FillWorld(save.worldData, PlayerData.currentGameSceneId);
+        WorldTown.FillWorld(save.worldData, PlayerData.currentGameSceneId);
         startingNewGame = false;
         GlobalEventsSystem.FireTrigger(GlobalEventsSystem.Event.Type.GameStarted, "");
     }
@@ -63,6 +68,8 @@ public class MainGame : MonoBehaviour
         if (SaveSlotData == null) SaveSlotData = new SaveSlotData { slotName = "slot0" };
         if (save.playerData == null) save.playerData = PlayerData.CreatePlayerData();
         SaveFixer.Apply(save);
+        // The pre-order check: the stand-in's player has no pre-order (unpaid), so a reward in the world is taken away.
+        save.TryRemovePreorderReward();
         PlayerData = save.playerData;
         if (playerController != null) Destroy(playerController.gameObject);
         var player = Instantiate(playerPrefab);
@@ -161,6 +168,7 @@ public static class GameStandIn
         if (Booted) return;
         Booted = true;
         GameBalance.Me = GameBalance.Me ?? new GameBalance();
+        StartingBag.AddDefs(GameBalance.Me);
 
         var root = new GameObject("MainGame");
         UnityEngine.Object.DontDestroyOnLoad(root);
@@ -169,6 +177,9 @@ public static class GameStandIn
         root.AddComponent<LazyAudio>();
         root.AddComponent<GameSceneManager>();
         root.AddComponent<CinematicsSceneDisplayManager>();
+        root.AddComponent<PlayerControls>();
+        root.AddComponent<WorldControls>();
+        root.AddComponent<SteamManager>();   // the game starts Steam (Steamworks.NET's SteamManager) at boot
 
         var cameraGo = new GameObject("CameraSystem");
         cameraGo.transform.SetParent(root.transform, false);

@@ -322,15 +322,22 @@ public class EnergySystem
         IsSleeping = true;
         remainingSleepTime = sleepDuration;
         onSleepEnded = onSleepEndedByEnergyCallback;
+        LazyUI.Get<UISleepFade>()?.FadeIn(null, FadeFlag.Sleep, false, sleepAnimType, false);
     }
 
-    private void RestoreEnergyWhileSleeping(float deltaTime)
+    // Energy comes back while asleep (time runs GetSleepTimeMultiplier times faster); the sleep lasts its
+    // duration in real seconds, then the player wakes up and the sleep screen fades out.
+    internal void RestoreEnergyWhileSleeping(float deltaTime)
     {
-        remainingSleepTime -= deltaTime * GetSleepTimeMultiplier();
+        var data = MainGame.PlayerData;
+        if (data != null && data.energySystem == this)
+            data.SetRes("energy", Mathf.Min(PlayerEnergyGameResSystem.GetSystem().Max, data.GetRes("energy", 0f) + deltaTime * GetSleepTimeMultiplier() * 0.5f));
+        remainingSleepTime -= deltaTime;
         prevFrameTime = Time.time;
         if (IsSleeping && remainingSleepTime <= 0f)
         {
             IsSleeping = false;
+            LazyUI.Get<UISleepFade>()?.FadeOut(null, false);
             onSleepEnded?.Invoke();
         }
     }

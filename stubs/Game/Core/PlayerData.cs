@@ -46,6 +46,7 @@ public class PlayerData
     {
         position.Value = Vector3.zero;
         charState.Value = AnimationState.Normal;
+        StartingBag.Fill(this);
         return true;
     }
 

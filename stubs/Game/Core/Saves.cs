@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Sirenix.Serialization;
 using LazyBearTechnology;
 
@@ -33,9 +34,23 @@ public class GameSave
 
     public void OnBeforeSerialize() { }
 
-    public void GivePreorderReward() { preorderRewardGiven = true; }
+    // The pre-order reward: an outfit unlocked on the player, and the bathhouse its global script puts in the world.
+    public void GivePreorderReward()
+    {
+        preorderRewardGiven = true;
+        var parts = playerData?.customization?.unlockedCustomizationPartsData;
+        if (parts != null && !parts.Exists(p => p.unlockedIds.Contains("preorder_outfit")))
+            parts.Add(new UnlockedCustomizationPartData { type = CustomizablePartType.Body, unlockedIds = { "preorder_outfit" } });
+        GameScriptUtility.RunGlobalScript("DLC_BathhouseSpawn", null);
+    }
 
-    public void TryRemovePreorderReward() { preorderRewardGiven = false; }
+    public void TryRemovePreorderReward()
+    {
+        preorderRewardGiven = false;
+        playerData?.customization?.unlockedCustomizationPartsData?.RemoveAll(p => p.unlockedIds.Contains("preorder_outfit"));
+        foreach (var bathhouse in worldData?.gameSceneDataList.SelectMany(s => s.wgoDataList).Where(w => w.id == "bathhouse").ToList() ?? new List<WgoData>())
+            worldData.RemoveWgoDataFromGameScene(bathhouse, true);
+    }
 }
 
 public class MovementSystemData
@@ -132,8 +147,12 @@ public static class SaveCodeFixes_Helper
         int count = 0;
         if (worldData?.gameSceneDataList == null) return 0;
         foreach (var scene in worldData.gameSceneDataList)
+        {
             foreach (var wgo in scene?.wgoDataList ?? new List<WgoData>())
                 count += CountBodyCorpsesInItems(wgo?.Inventory?.Data?.Inventory);
+            foreach (var drop in (scene?.droppedItems ?? new List<DropData>()).Concat(scene?.queuedDrops ?? new List<DropData>()))
+                if (drop?.Item?.id == "body_corpse") count++;
+        }
         return count;
     }
 
@@ -142,7 +161,7 @@ public static class SaveCodeFixes_Helper
         int count = 0;
         if (items == null) return 0;
         foreach (var item in items)
-            if (item?.id == "body") count++;
+            if (item?.id == "body_corpse") count++;
         return count;
     }
 }

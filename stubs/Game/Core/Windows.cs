@@ -180,11 +180,16 @@ public class UISlider : MonoBehaviour
 public class UIGameSettingsWindow : LazyWindow<LazyWidgetDataBase>
 {
     [SerializeField] private UISwitchButton vSyncButton;
+    [SerializeField] private UISwitchButton languageButton;
+    private static readonly string[] Languages = { "en", "de", "fr", "ru" };
 
     public override void Init()
     {
         base.Init();
         vSyncButton?.Initialize(null, new[] { "Off", "On" }, 1, "", new[] { GameKey.DecSlider }, new[] { GameKey.IncSlider }, true);
+        // The game's language: LLBase.CurrentLang follows the switch.
+        languageButton?.Initialize(i => LLBase.CurrentLang = Languages[i], Languages, Math.Max(0, Array.IndexOf(Languages, LLBase.CurrentLang)),
+            "Language", new[] { GameKey.DecSlider }, new[] { GameKey.IncSlider }, true);
     }
 }
 
@@ -432,6 +437,7 @@ internal static class StandInUI
         var go = Make(name, parent);
         var field = go.AddComponent<TMP_InputField>();
         field.textComponent = Text("Text", go.transform, "");
+        field.placeholder = Text("Placeholder", go.transform, "");   // a TMP input field's hint, shown while it's empty
         return field;
     }
 
@@ -505,6 +511,12 @@ internal static class StandInUI
         Set(vsync, "amountLabel", Text("Amount", vsync.transform, "On"));
         Set(vsync, "increaseButton", Button("Increase", vsync.transform, ">"));
         Set(settings, "vSyncButton", vsync);
+        var language = Make("LanguageSwitchBtn", Make("LanguageRow", settings.transform, true).transform).AddComponent<UISwitchButton>();
+        Set(language, "headerLabel", Text("Header", language.transform, "Language"));
+        Set(language, "decreaseButton", Button("Decrease", language.transform, "Previous language"));
+        Set(language, "amountLabel", Text("Amount", language.transform, "en"));
+        Set(language, "increaseButton", Button("Increase", language.transform, "Next language"));
+        Set(settings, "languageButton", language);
         Set(settings, "isModalWindow", true);
 
         var dialog = Window<UIDialogWindow>("UIDialogWindow", t);

@@ -38,7 +38,15 @@ public class CraftInteractionHandler : WGOInteractionHandlerBase
     private bool CanPlayerStartZombieServicedCraft() => assignedCraftComponent?.CurrentCraftElement != null;
 }
 
-public class ChestInteractionHandler : WGOInteractionHandlerBase { public override bool Interact(PlayerController interactor) => base.Interact(interactor); }
+public class ChestInteractionHandler : WGOInteractionHandlerBase
+{
+    public override bool Interact(PlayerController interactor)
+    {
+        base.Interact(interactor);
+        LazyBearTechnology.LazyUI.GetWindow<UIChestWindow>()?.Open(assignedWgo?.Data);
+        return true;
+    }
+}
 public class BigDropInteractionHandler : WGOInteractionHandlerBase
 {
     private DropView drop;

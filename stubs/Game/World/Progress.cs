@@ -43,6 +43,8 @@ public class TechDef
     {
         if (techState == TechState.Unlocked) return false;
         techState = TechState.Unlocked;
+        var knowledge = MainGame.Instance?.GameSave?.knowledgeSystem;
+        if (knowledge != null && !knowledge.unlockedTechs.Contains(id)) knowledge.unlockedTechs.Add(id);
         return true;
     }
 }
