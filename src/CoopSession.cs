@@ -408,7 +408,6 @@ namespace GK2Coop
             Run("economy", EconomySync.Tick);
             Run("profiles", PartnerProfiles.Tick);
             Run("containers", ContainerSync.Tick);
-            Run("chest locks", ChestLocks.Tick);
             Run("drops", DropSync.Tick);
             Run("sleep", SleepSync.Tick);
             Run("rest", RestSync.Tick);

@@ -57,6 +57,19 @@ public class PlayerControls : MonoBehaviour
             if (chestWindow.IsShown) chestWindow.Close();
             else UseChest(player);
         }
+        if (Input.GetKeyDown(KeyCode.F))
+        {
+            var drop = MainGame.WorldData?.GetGameSceneDataById(player.PlayerData.currentGameSceneId)?.droppedItems
+                .Where(d => d?.Item != null && Vector3.Distance(d.Position, player.transform.position) <= 2f)
+                .OrderBy(d => Vector3.Distance(d.Position, player.transform.position)).FirstOrDefault();
+            if (drop != null)
+            {
+                var view = new GameObject("Drop " + drop.Id).AddComponent<DropView>();
+                view.Data = drop;
+                player.PlayerData.CollectDrop(view);
+                Destroy(view.gameObject);
+            }
+        }
         var build = BuildController.Instance;
         if (Input.GetKeyDown(KeyCode.N))
         {

@@ -130,6 +130,7 @@ public class PlayerData
         var item = dropView?.Data?.Item;
         if (item == null) return;
         inventory?.AddItemToInventory(item, null);
+        MainGame.WorldData?.GetGameSceneDataById(dropView.Data.WorldId)?.RemoveDrop(dropView.Data);
         OnDropCollected?.Invoke(new List<Item> { item });
     }
 

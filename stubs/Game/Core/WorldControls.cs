@@ -10,7 +10,7 @@
 //   O  opens and closes the town board beside the player (UIVendorOrdersWindow): its slots; a button per active
 //      order not on the board that puts it in the first free slot; a button per active order on the board that
 //      hands in its goods: the order is done and the game counts it (AchievementsSystem.TriggerCountable).
-//   E  talks to the NPC beside the player (within 3 m): the merchant says his line in a bubble (Bubble.Talk).
+//   G  greets and talks to the NPC beside the player (within 3 m): the merchant says his line in a bubble (Bubble.Talk).
 // Wherever the player stands is one of the world's zones (WorldZones): entering one makes it the current zone and,
 // the first time, a visited one (KnowledgeSystem.visitedWorldZones). WorldTown: a new game's vendors, orders,
 // town board and merchant.
@@ -66,7 +66,7 @@ public class WorldControls : MonoBehaviour
                 LazyBearTechnology.LazyUI.GetWindow<UITutorialWindow>()?.Open(new UITutorialWindowData(TechTreeTutorialPage, null) { CanCloseFromAnyPage = false });
             }
         }
-        if (Input.GetKeyDown(KeyCode.E))
+        if (Input.GetKeyDown(KeyCode.G))
         {
             var here = MainGame.PlayerController.transform.position;
             var npc = MainGame.WorldData?.gameSceneDataList.Where(g => g?.wgoDataList != null).SelectMany(g => g.wgoDataList)

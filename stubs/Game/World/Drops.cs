@@ -25,7 +25,7 @@ public class DropData
     public Item Item => item;
     public string Id => item?.id;
     public int Count => item?.Count ?? 0;
-    public SGuid UniqueId => uniqueId;
+    public SGuid UniqueId => item?.UniqueId ?? uniqueId;   // a drop is known by its item's id
     public Vector3 Position { get => position; set => position = value; }
     public event Action OnCountChanged;
     public void NotifyCountChanged() => OnCountChanged?.Invoke();
