@@ -1,6 +1,0 @@
-using BepInEx;
-using BepInEx.Configuration;
-using Unity.Netcode;
-using UnityEngine;
-
-namespace GK2Coop;
