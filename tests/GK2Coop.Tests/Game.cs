@@ -5,6 +5,10 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 
+// Each test runs one or two games as processes of their own; a few test classes at a time keep a
+// small machine from starving their frames.
+[assembly: Xunit.CollectionBehavior(MaxParallelThreads = 3)]
+
 namespace GK2Coop.Tests
 {
     /// <summary>
@@ -53,7 +57,7 @@ namespace GK2Coop.Tests
         }
 
         /// <summary>Waits for a printed line holding the text, after the last one waited for.</summary>
-        public string WaitFor(string text, int seconds = 30)
+        public string WaitFor(string text, int seconds = 60)
         {
             var until = DateTime.UtcNow.AddSeconds(seconds);
             while (DateTime.UtcNow < until)
