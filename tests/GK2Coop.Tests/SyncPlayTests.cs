@@ -10,11 +10,7 @@ namespace GK2Coop.Tests
     {
         private static (Game host, Game partner) Connect(int port, string hostMore = "")
         {
-            var host = new Game(config: Config("Hosty", port, "[Hosting]\nAskFirst = Nobody\n" + hostMore));
-            var partner = new Game(config: Config("Joiny", port));
-            HostThisWorld(host, port);
-            Join(partner);
-            host.WaitFor("Spawned Joiny's character");
+            var (host, partner) = SyncWorldTests.Connected(port, hostMore);
             host.Do("click Close");
             return (host, partner);
         }
