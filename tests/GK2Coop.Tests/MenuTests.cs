@@ -228,14 +228,14 @@ namespace GK2Coop.Tests
         }
 
         [Fact]
-        public void UnstuckInThePauseMenuAsksAndThenTakesYouBack()
+        public void UnstuckInThePauseMenuAsksAndThenTakesYouHome()
         {
             using var game = new Game();
             game.WaitFor("loaded.");
             game.Do("click New game", "wait 0.5", "key Escape", "wait 0.3", "click Unstuck", "wait 0.3");
             Assert.Contains("Go home to the bed in your house? Use it if you're stuck or fell through the map.", game.Show());
-            game.Do("click btn_ok", "wait 0.3");
-            Assert.Contains(game.Show(), l => l.Contains("There's nowhere to take you back to yet."));
+            game.Do("click btn_ok", "wait 0.3", "key M", "wait 0.3");
+            Assert.Contains(game.Show(), l => l.StartsWith("PlayerIcon at (4") && l.Contains(", 6"));
         }
 
         [Fact]
@@ -250,6 +250,30 @@ namespace GK2Coop.Tests
             partner.WaitFor("Applied a new look from the customization window.");
             partner.WaitFor("Our look changed; sending it to everyone.");
             host.WaitFor("Player info from Joiny");
+        }
+
+        [Fact]
+        public void WithoutTheGamesBugReportWindowF8OpensThePlainWindowThatHostsJoinsListsSaysAndDisconnects()
+        {
+            var plain = new System.Collections.Generic.Dictionary<string, string> { ["GK2COOP_GAME_NO_BUG_REPORT"] = "1" };
+            using var host = new Game(config: Config("Hosty", 27847, NoAsking), env: plain);
+            using var partner = new Game(config: Config("Joiny", 27847), env: plain);
+            host.WaitFor("loaded.");
+            host.Do("click New game", "wait 0.5", "key F8", "wait 0.3");
+            host.WaitFor("The game has no bug report window here to make the co-op menu from.");
+            host.Do("click Host this world");
+            host.WaitFor("Hosting on port 27847");
+            partner.WaitFor("loaded.");
+            partner.Do("key F8", "wait 0.3", "click Join");
+            partner.WaitFor("Spawned Hosty's character");
+            host.WaitFor("Spawned Joiny's character");
+            host.Do("wait 1");
+            Assert.Contains(host.Show(), l => l.StartsWith("Joiny: ") && l.Contains(" m away"));
+            // Joining closed the partner's window; F8 opens it again in the host's world.
+            partner.Do("key F8", "wait 0.5", "type hello plainly", "click Send");
+            host.WaitFor("Message from Joiny: hello plainly");
+            partner.Do("click Disconnect");
+            host.WaitFor("Joiny left. Still hosting.");
         }
 
         /// <summary>Stops or continues the game's process, as a game that hangs and comes back.</summary>

@@ -485,23 +485,28 @@ internal static class StandInUI
         Set(pause, "goToMenuBtn", Button("GoToMenuButton", pauseList, "Main menu"));
         Set(pause, "isModalWindow", true);
 
-        var bug = Window<UIBugReportWindow>("UIBugReportWindow", t);
-        Set(bug, "headerLabel", Text("Header", bug.transform, "Report a bug"));
-        Set(bug, "closeButton", Button("CloseButton", bug.transform, "X"));
-        var body = Make("Body", bug.transform, true).transform;
-        Set(bug, "titleInput", Input("Title", body));
-        Set(bug, "stepsInput", Input("Steps", body));
-        Input("Email", body);
-        Set(bug, "categoryHeader", Text("CategoryHeader", body, "Category"));
-        var categories = Make("Categories", body, true);
-        Set(bug, "categoryContainer", (RectTransform)categories.transform);
-        Set(bug, "categoryButtonTemplate", DialogButton("CategoryButton", categories.transform, "Category"));
-        Set(bug, "privacyLabel", Text("Privacy", body, "Your report is sent with your save."));
-        Set(bug, "statusLabel", Text("Status", body, ""));
-        var bugButtons = Make("Buttons", bug.transform, true).transform;
-        Set(bug, "sendButton", DialogButton("SendButton", bugButtons, "Send"));
-        Set(bug, "cancelButton", DialogButton("CancelButton", bugButtons, "Cancel"));
-        Set(bug, "isModalWindow", true);
+        // GK2COOP_GAME_NO_BUG_REPORT=1: a build of the game without the bug report window.
+        UIBugReportWindow bug = null;
+        if (System.Environment.GetEnvironmentVariable("GK2COOP_GAME_NO_BUG_REPORT") != "1")
+        {
+            bug = Window<UIBugReportWindow>("UIBugReportWindow", t);
+            Set(bug, "headerLabel", Text("Header", bug.transform, "Report a bug"));
+            Set(bug, "closeButton", Button("CloseButton", bug.transform, "X"));
+            var body = Make("Body", bug.transform, true).transform;
+            Set(bug, "titleInput", Input("Title", body));
+            Set(bug, "stepsInput", Input("Steps", body));
+            Input("Email", body);
+            Set(bug, "categoryHeader", Text("CategoryHeader", body, "Category"));
+            var categories = Make("Categories", body, true);
+            Set(bug, "categoryContainer", (RectTransform)categories.transform);
+            Set(bug, "categoryButtonTemplate", DialogButton("CategoryButton", categories.transform, "Category"));
+            Set(bug, "privacyLabel", Text("Privacy", body, "Your report is sent with your save."));
+            Set(bug, "statusLabel", Text("Status", body, ""));
+            var bugButtons = Make("Buttons", bug.transform, true).transform;
+            Set(bug, "sendButton", DialogButton("SendButton", bugButtons, "Send"));
+            Set(bug, "cancelButton", DialogButton("CancelButton", bugButtons, "Cancel"));
+            Set(bug, "isModalWindow", true);
+        }
 
         var settings = Window<UIGameSettingsWindow>("UIGameSettingsWindow", t);
         Set(settings, "closeButton", Button("CloseButton", settings.transform, "Back"));
@@ -560,7 +565,7 @@ internal static class StandInUI
 
         menu.Init();
         pause.Init();
-        bug.Init();
+        bug?.Init();
         settings.Init();
         dialog.Init();
         look.Init();

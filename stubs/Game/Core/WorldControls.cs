@@ -13,7 +13,7 @@
 //   G  greets and talks to the NPC beside the player (within 3 m): the merchant says his line in a bubble (Bubble.Talk).
 // Wherever the player stands is one of the world's zones (WorldZones): entering one makes it the current zone and,
 // the first time, a visited one (KnowledgeSystem.visitedWorldZones). WorldTown: a new game's vendors, orders,
-// town board and merchant.
+// town board, merchant and the player's house bed (point RT_home_player).
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
@@ -208,6 +208,8 @@ public static class WorldTown
     internal static void FillWorld(WorldData world, string sceneId)
     {
         world?.AddWgoData(Merchant, new Vector3(-2f, 0f, 0f), sceneId, "", out _, true);
+        // The bed in the player's house, where the game takes a player home.
+        world?.gdPointsData.points.Add(new GDPointData { Id = "RT_home_player", GameSceneDataId = sceneId, Position = new Vector3(4f, 0f, 6f) });
     }
 
     internal static VendorSystem NewVendorSystem()
