@@ -49,6 +49,22 @@ namespace GK2Coop.Tests
         }
 
         [Fact]
+        public void AModTheGamesModLoaderLoadedCountsAsOneOfTheHostsMods()
+        {
+            // Any assembly will do as the mod's code: this one, in the game's Kebo/mods/Foo folder.
+            var dir = Path.Combine(Path.GetTempPath(), "gk2coop-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "Kebo", "mods", "Foo"));
+            File.Copy(typeof(ModLangLogTests).Assembly.Location, Path.Combine(dir, "Kebo", "mods", "Foo", "Foo.dll"));
+            using var host = new Game(dir, Config("Hosty", 27882, "[Hosting]\nAskFirst = Nobody\nOtherMods = SameAsMine\n"));
+            using var partner = new Game(config: Config("Joiny", 27882));
+            HostThisWorld(host, 27882);
+            TryToJoin(partner);
+            var refusal = partner.WaitFor("The host turned you away:", 60);
+            Assert.Contains("Kebo: Foo 1.0.0 is a mod loaded outside BepInEx: it counts as one of our mods.", host.Output);
+            Assert.EndsWith("The host turned you away: this world needs the host's mods: add Kebo: Foo 1.0.0", refusal);
+        }
+
+        [Fact]
         public void KnownModsOfAnotherBuildGetOneNoticeAndOtherModsNone()
         {
             const string notice = "GK2 Co-op was made to work with";

@@ -161,12 +161,17 @@ public static class GameStandIn
 {
     public static bool Booted;
 
-    // Starts the game stand-in: MainGame, the balance tables, audio/input/camera singletons, the player
-    // prefab, the UI root with its windows (each Init'ed), and opens the main menu.
+    // Starts the game stand-in: the mods of its mod loader (each <game folder>/Kebo/mods/<mod>/*.dll, loaded),
+    // MainGame, the balance tables, audio/input/camera singletons, the player prefab, the UI root with its
+    // windows (each Init'ed), and opens the main menu.
     public static void Boot()
     {
         if (Booted) return;
         Booted = true;
+        var kebo = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Application.dataPath), "Kebo", "mods");
+        if (System.IO.Directory.Exists(kebo))
+            foreach (var mod in System.IO.Directory.GetFiles(kebo, "*.dll", System.IO.SearchOption.AllDirectories))
+                System.Reflection.Assembly.LoadFrom(mod);
         GameBalance.Me = GameBalance.Me ?? new GameBalance();
         StartingBag.AddDefs(GameBalance.Me);
 
