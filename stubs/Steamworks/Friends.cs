@@ -22,7 +22,8 @@ namespace Steamworks
 
         public static string GetFriendPersonaName(CSteamID steamIDFriend)
         {
-            lock (Client.Gate) { Client.Check(); return steamIDFriend.m_SteamID == Client.User ? Client.Name : "[unknown]"; }
+            // Other users are known by name only when they are signed in to the shared folder (Shared.cs).
+            lock (Client.Gate) { Client.Check(); return steamIDFriend.m_SteamID == Client.User ? Client.Name : Shared.Find(steamIDFriend.m_SteamID)?.Name ?? "[unknown]"; }
         }
 
         // The user has no friends.

@@ -1,4 +1,5 @@
-// Stand-in of Steamworks.NET and Steam's lobbies (not Steam): a registry of the lobbies made in this process.
+// Stand-in of Steamworks.NET and Steam's lobbies (not Steam): a registry of the lobbies made in this process,
+// or, with GK2COOP_STEAM_DIR, of every process sharing that folder (Shared.cs).
 using System;
 using System.Collections.Generic;
 
@@ -11,6 +12,7 @@ namespace Steamworks
             lock (Client.Gate)
             {
                 Client.Check();
+                using var shared = Shared.Open();
                 if (cMaxMembers < 1 || cMaxMembers > 250)
                     return Client.Result(new LobbyCreated_t { m_eResult = EResult.k_EResultInvalidParam });
                 var lobby = new Lobbies.Lobby { Id = Lobbies.NewId(), Owner = Client.User, Type = eLobbyType, Limit = cMaxMembers };
@@ -27,6 +29,7 @@ namespace Steamworks
             lock (Client.Gate)
             {
                 Client.Check();
+                using var shared = Shared.Open();
                 var response = EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess;
                 if (!Lobbies.All.TryGetValue(steamIDLobby.m_SteamID, out var lobby)) response = EChatRoomEnterResponse.k_EChatRoomEnterResponseDoesntExist;
                 else if (!lobby.Members.Contains(Client.User))
@@ -45,6 +48,7 @@ namespace Steamworks
             lock (Client.Gate)
             {
                 Client.Check();
+                using var shared = Shared.Open();
                 Lobbies.Leave(steamIDLobby.m_SteamID);
             }
         }
@@ -54,6 +58,7 @@ namespace Steamworks
             lock (Client.Gate)
             {
                 Client.Check();
+                using var shared = Shared.Open();
                 var lobby = Lobbies.Owned(steamIDLobby);
                 if (lobby == null || string.IsNullOrEmpty(pchKey)) return false;
                 pchValue = pchValue ?? "";
@@ -69,6 +74,7 @@ namespace Steamworks
             lock (Client.Gate)
             {
                 Client.Check();
+                using var shared = Shared.Open();
                 return pchKey != null && Lobbies.All.TryGetValue(steamIDLobby.m_SteamID, out var lobby) && lobby.Data.TryGetValue(pchKey, out var v) ? v : "";
             }
         }
@@ -78,6 +84,7 @@ namespace Steamworks
             lock (Client.Gate)
             {
                 Client.Check();
+                using var shared = Shared.Open();
                 var lobby = Lobbies.Owned(steamIDLobby);
                 if (lobby == null) return false;
                 lobby.Joinable = bLobbyJoinable;
@@ -90,6 +97,7 @@ namespace Steamworks
             lock (Client.Gate)
             {
                 Client.Check();
+                using var shared = Shared.Open();
                 var lobby = Lobbies.Owned(steamIDLobby);
                 if (lobby == null) return false;
                 lobby.Type = eLobbyType;
@@ -102,6 +110,7 @@ namespace Steamworks
             lock (Client.Gate)
             {
                 Client.Check();
+                using var shared = Shared.Open();
                 var lobby = Lobbies.Owned(steamIDLobby);
                 if (lobby == null || cMaxMembers < 1 || cMaxMembers > 250) return false;
                 lobby.Limit = cMaxMembers;
@@ -114,6 +123,7 @@ namespace Steamworks
             lock (Client.Gate)
             {
                 Client.Check();
+                using var shared = Shared.Open();
                 return Lobbies.All.TryGetValue(steamIDLobby.m_SteamID, out var lobby) ? lobby.Limit : 0;
             }
         }
@@ -124,6 +134,7 @@ namespace Steamworks
             lock (Client.Gate)
             {
                 Client.Check();
+                using var shared = Shared.Open();
                 return Lobbies.Entered(steamIDLobby)?.Members.Count ?? 0;
             }
         }
@@ -133,6 +144,7 @@ namespace Steamworks
             lock (Client.Gate)
             {
                 Client.Check();
+                using var shared = Shared.Open();
                 var lobby = Lobbies.Entered(steamIDLobby);
                 return lobby != null && iMember >= 0 && iMember < lobby.Members.Count ? new CSteamID(lobby.Members[iMember]) : CSteamID.Nil;
             }
@@ -143,6 +155,7 @@ namespace Steamworks
             lock (Client.Gate)
             {
                 Client.Check();
+                using var shared = Shared.Open();
                 return Lobbies.All.TryGetValue(steamIDLobby.m_SteamID, out var lobby) ? new CSteamID(lobby.Owner) : CSteamID.Nil;
             }
         }
@@ -178,6 +191,7 @@ namespace Steamworks
             lock (Client.Gate)
             {
                 Client.Check();
+                using var shared = Shared.Open();
                 var found = new List<ulong>();
                 foreach (var lobby in Lobbies.All.Values)
                 {
@@ -209,6 +223,7 @@ namespace Steamworks
             lock (Client.Gate)
             {
                 Client.Check();
+                using var shared = Shared.Open();
                 if (!steamIDLobby.IsValid()) return false;
                 bool exists = Lobbies.All.ContainsKey(steamIDLobby.m_SteamID);
                 Client.Post(new LobbyDataUpdate_t { m_ulSteamIDLobby = steamIDLobby.m_SteamID, m_ulSteamIDMember = steamIDLobby.m_SteamID, m_bSuccess = (byte)(exists ? 1 : 0) });
@@ -225,18 +240,18 @@ namespace Steamworks
             public ELobbyType Type;
             public int Limit;
             public bool Joinable = true;
-            public readonly List<ulong> Members = new List<ulong>();
-            public readonly Dictionary<string, string> Data = new Dictionary<string, string>();
+            public List<ulong> Members = new List<ulong>();
+            public Dictionary<string, string> Data = new Dictionary<string, string>();
         }
 
         internal static readonly Dictionary<ulong, Lobby> All = new Dictionary<ulong, Lobby>();
         internal static readonly List<KeyValuePair<string, string>> StringFilters = new List<KeyValuePair<string, string>>();
         internal static int MaxResults = 50;
         internal static List<ulong> Listed = new List<ulong>();
-        private static uint next = 1;
+        internal static uint Next = 1;
 
         // Universe Public, account type Chat, the lobby instance flag.
-        internal static ulong NewId() => (1UL << 56) | (8UL << 52) | (0x40000UL << 32) | next++;
+        internal static ulong NewId() => (1UL << 56) | (8UL << 52) | (0x40000UL << 32) | Next++;
 
         internal static Lobby Entered(CSteamID id) =>
             All.TryGetValue(id.m_SteamID, out var lobby) && lobby.Members.Contains(Client.User) ? lobby : null;
@@ -253,6 +268,7 @@ namespace Steamworks
 
         internal static void LeaveAll()
         {
+            using var shared = Shared.Open();
             foreach (var id in new List<ulong>(All.Keys)) Leave(id);
         }
     }

@@ -1,11 +1,14 @@
 // Stand-in of Steamworks.NET and Steam's networking sockets (not Steam): P2P listen sockets, connections and
-// poll groups of this process. A connection to a listen socket of this process works; anything else fails
-// as Steam reports it, through SteamNetConnectionStatusChangedCallback_t. Received messages are unmanaged
+// poll groups of this process. A connection to a listen socket of this process works, and so does one to a
+// user signed in to the shared folder (GK2COOP_STEAM_DIR), over TCP (Wire.cs); anything else fails as Steam
+// reports it, through SteamNetConnectionStatusChangedCallback_t. Received messages are unmanaged
 // SteamNetworkingMessage_t blocks, freed by SteamNetworkingMessage_t.Release.
 using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace Steamworks
 {
@@ -163,13 +166,14 @@ namespace Steamworks
             {
                 Client.Check();
                 foreach (var l in Net.Listens.Values) if (l.Port == nLocalVirtualPort) return HSteamListenSocket.Invalid;
+                if (Shared.Dir != null && !Wire.Listen()) return HSteamListenSocket.Invalid;
                 var socket = new Net.Listen { Handle = Net.NextHandle(), Port = nLocalVirtualPort, TimeoutInitial = Net.TimeoutInitial(nOptions, pOptions) };
                 Net.Listens[socket.Handle] = socket;
                 return new HSteamListenSocket(socket.Handle);
             }
         }
 
-        // Only the user of this process can be reached, on a virtual port with a listen socket.
+        // The user of this process, or one signed in to the shared folder, on a virtual port with a listen socket.
         public static HSteamNetConnection ConnectP2P(ref SteamNetworkingIdentity identityRemote, int nRemoteVirtualPort, int nOptions, SteamNetworkingConfigValue_t[] pOptions)
         {
             lock (Client.Gate)
@@ -178,7 +182,9 @@ namespace Steamworks
                 var remote = identityRemote.GetSteamID();
                 if (!remote.IsValid()) return HSteamNetConnection.Invalid;
                 var conn = Net.Open(remote.m_SteamID, 0, Net.TimeoutInitial(nOptions, pOptions));
-                if (remote.m_SteamID != Client.User)
+                var user = remote.m_SteamID != Client.User ? Shared.Find(remote.m_SteamID) : null;
+                if (user != null) Wire.Dial(conn, user, nRemoteVirtualPort);
+                else if (remote.m_SteamID != Client.User)
                     Net.End(conn, ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_ProblemDetectedLocally, Net.EndP2PRendezvous,
                         "Failed to find " + remote.m_SteamID + ": no such user is signed in to Steam here");
                 else
@@ -205,10 +211,11 @@ namespace Steamworks
             {
                 Client.Check();
                 if (!Net.Conns.TryGetValue(hConn.m_HSteamNetConnection, out var conn)) return EResult.k_EResultInvalidParam;
-                if (conn.Listen == 0 || conn.State != ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connecting || conn.Peer == null)
+                if (conn.Listen == 0 || conn.State != ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connecting || (conn.Peer == null && conn.Link == null))
                     return EResult.k_EResultInvalidState;
+                conn.Link?.Send(Wire.Accept, new byte[0]);
                 Net.Connected(conn);
-                Net.Connected(conn.Peer);
+                if (conn.Peer != null) Net.Connected(conn.Peer);
                 return EResult.k_EResultOK;
             }
         }
@@ -289,7 +296,7 @@ namespace Steamworks
                 var message = new Net.Message { Data = data, Number = conn.NextNumber++, Flags = nSendFlags & Constants.k_nSteamNetworkingSend_Reliable };
                 pOutMessageNumber = message.Number;
                 if (conn.State == ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connecting) conn.Outgoing.Add(message);
-                else Net.Deliver(conn.Peer, message);
+                else Net.Send(conn, message);
                 return EResult.k_EResultOK;
             }
         }
@@ -299,6 +306,7 @@ namespace Steamworks
             lock (Client.Gate)
             {
                 Client.Check();
+                Net.Pump();
                 if (!Net.Conns.TryGetValue(hConn.m_HSteamNetConnection, out var conn)) return -1;
                 int max = Math.Min(nMaxMessages, ppOutMessages.Length), n = 0;
                 while (n < max && conn.Inbox.Count > 0) ppOutMessages[n++] = Net.Hand(conn, conn.Inbox.Dequeue());
@@ -312,6 +320,7 @@ namespace Steamworks
             lock (Client.Gate)
             {
                 Client.Check();
+                Net.Pump();
                 if (!Net.PollGroups.Contains(hPollGroup.m_HSteamNetPollGroup)) return -1;
                 var members = new List<Net.Conn>();
                 foreach (var c in Net.Conns.Values) if (c.PollGroup == hPollGroup.m_HSteamNetPollGroup && c.Inbox.Count > 0) members.Add(c);
@@ -327,7 +336,7 @@ namespace Steamworks
             }
         }
 
-        // Both ends are in this process: no time passes on the way.
+        // Both ends are in this process, or on this machine: no time passes on the way.
         public static EResult GetConnectionRealTimeStatus(HSteamNetConnection hConn, ref SteamNetConnectionRealTimeStatus_t pStatus, int nLanes, ref SteamNetConnectionRealTimeLaneStatus_t pLanes)
         {
             lock (Client.Gate)
@@ -368,6 +377,7 @@ namespace Steamworks
             public int EndReason;
             public string EndDebug = "";
             public Conn Peer;
+            public Link Link;
             public long NextNumber = 1;
             public int TimeoutInitial;
             public long Started;
@@ -424,7 +434,7 @@ namespace Steamworks
         internal static void Connected(Conn conn)
         {
             Changed(conn, ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connected);
-            foreach (var m in conn.Outgoing) Deliver(conn.Peer, m);
+            foreach (var m in conn.Outgoing) Send(conn, m);
             conn.Outgoing.Clear();
         }
 
@@ -432,6 +442,7 @@ namespace Steamworks
         internal static void End(Conn conn, ESteamNetworkingConnectionState state, int reason, string debug)
         {
             conn.Peer = null;
+            conn.Link?.Finish();
             conn.EndReason = reason;
             conn.EndDebug = debug ?? "";
             conn.Outgoing.Clear();
@@ -441,11 +452,65 @@ namespace Steamworks
         internal static void Close(Conn conn, int reason, string debug)
         {
             Conns.Remove(conn.Handle);
+            conn.Link?.Send(Wire.Close, Wire.Ending(reason == 0 ? EndAppGeneric : reason, string.IsNullOrEmpty(debug) ? "Application closed connection" : debug));
+            conn.Link?.Finish();
             var peer = conn.Peer;
             conn.Peer = null;
             if (peer != null && Conns.ContainsKey(peer.Handle))
                 End(peer, ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_ClosedByPeer,
                     reason == 0 ? EndAppGeneric : reason, string.IsNullOrEmpty(debug) ? "Application closed connection" : debug);
+        }
+
+        internal static void Send(Conn from, Message message)
+        {
+            if (from.Link != null) from.Link.Send(Wire.Data, Wire.Message(message));
+            else Deliver(from.Peer, message);
+        }
+
+        // What came over the wire (Wire.cs): a caller for a listen socket, the accept, messages and ends.
+        internal static void Pump()
+        {
+            while (Wire.Arrived.TryDequeue(out var a))
+            {
+                var conn = a.Link.Conn;
+                bool live = conn != null && Conns.ContainsKey(conn.Handle) &&
+                    (conn.State == ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connecting ||
+                     conn.State == ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connected);
+                switch (a.Kind)
+                {
+                    case Wire.Hello when conn == null && a.Body.Length >= 12:
+                        int port = BinaryPrimitives.ReadInt32LittleEndian(a.Body.AsSpan(8));
+                        Listen socket = null;
+                        foreach (var l in Listens.Values) if (l.Port == port) socket = l;
+                        if (socket == null)
+                        {
+                            a.Link.Send(Wire.Close, Wire.Ending(EndMiscGeneric, "No listen socket on virtual port " + port));
+                            a.Link.Finish();
+                            break;
+                        }
+                        a.Link.Conn = Open(BinaryPrimitives.ReadUInt64LittleEndian(a.Body), socket.Handle, socket.TimeoutInitial);
+                        a.Link.Conn.Link = a.Link;
+                        break;
+                    case Wire.Accept when live && conn.Listen == 0 && conn.State == ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connecting:
+                        Connected(conn);
+                        break;
+                    case Wire.Data when live && a.Body.Length >= 12:
+                        Deliver(conn, new Message
+                        {
+                            Number = BinaryPrimitives.ReadInt64LittleEndian(a.Body), Flags = BinaryPrimitives.ReadInt32LittleEndian(a.Body.AsSpan(8)),
+                            Data = a.Body.AsSpan(12).ToArray(),
+                        });
+                        break;
+                    case Wire.Close when live && a.Body.Length >= 4:
+                        End(conn, ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_ClosedByPeer,
+                            BinaryPrimitives.ReadInt32LittleEndian(a.Body), Encoding.UTF8.GetString(a.Body, 4, a.Body.Length - 4));
+                        break;
+                    case Wire.Gone when live:
+                        End(conn, ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_ProblemDetectedLocally, EndMiscTimeout,
+                            "Connection to the remote host was lost");
+                        break;
+                }
+            }
         }
 
         internal static void Deliver(Conn to, Message message)
@@ -487,6 +552,8 @@ namespace Steamworks
         // Steam going away ends every connection of this process; handed-out messages stay until released.
         internal static void CloseAll()
         {
+            foreach (var conn in Conns.Values) conn.Link?.Finish();
+            Wire.Stop();
             Conns.Clear();
             Listens.Clear();
             PollGroups.Clear();

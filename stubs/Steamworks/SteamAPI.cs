@@ -1,6 +1,7 @@
 // Stand-in of Steamworks.NET and a running Steam client (not Steam): the API entry points, callbacks and
-// call results. Everything lives in THIS process: one signed-in user, no friends, lobbies and P2P sockets
-// of this process only.
+// call results. One signed-in user per process, no friends. Lobbies and P2P sockets are of this process
+// only, unless GK2COOP_STEAM_DIR names a folder that other processes on this machine share (Shared.cs):
+// then lobbies are kept there and P2P connections to their users go over TCP on 127.0.0.1 (Wire.cs).
 //
 // Environment settings, read on SteamAPI.Init():
 //   GK2COOP_STEAM_ID       the signed-in user's Steam id (default 76561198000000001)
@@ -9,6 +10,8 @@
 //   GK2COOP_STEAM_RUNNING  "0": Steam is not running, SteamAPI.Init() fails (default: running)
 //   GK2COOP_STEAM_OVERLAY  "0": the overlay is switched off (default: on)
 //   GK2COOP_STEAM_DECK     "1": running on a Steam Deck, the floating keyboard is offered (default: off)
+//   GK2COOP_STEAM_DIR      a folder shared with other processes: one Steam for all of them (default: none)
+//   GK2COOP_STEAM_PORT     the TCP port this user's P2P listen sockets are reached on (default: one the system picks)
 //
 // Callbacks (Callback<T>.Create) and call results (CallResult<T>.Set) are queued and delivered on
 // SteamAPI.RunCallbacks(), never before. SteamStandIn is the host's part's handle on the user's side of
@@ -31,7 +34,10 @@ namespace Steamworks
                 Client.AppId = uint.TryParse(Env("GK2COOP_STEAM_APPID", ""), out var app) ? app : 480u;
                 SteamStandIn.OverlayEnabled = Env("GK2COOP_STEAM_OVERLAY", "1") != "0";
                 SteamStandIn.OnSteamDeck = Env("GK2COOP_STEAM_DECK", "0") == "1";
+                Shared.Dir = Env("GK2COOP_STEAM_DIR", null);
+                Wire.Port = int.TryParse(Env("GK2COOP_STEAM_PORT", ""), out var port) ? port : 0;
                 Client.Initialized = true;
+                Shared.SignIn(true);
                 return true;
             }
         }
@@ -42,6 +48,7 @@ namespace Steamworks
             lock (Client.Gate)
             {
                 if (!Client.Initialized) return;
+                Net.Pump();
                 Net.CheckTimeouts();
                 due = new List<Client.Queued>(Client.Queue);
                 Client.Queue.Clear();
@@ -56,6 +63,7 @@ namespace Steamworks
                 if (!Client.Initialized) return;
                 Lobbies.LeaveAll();
                 Net.CloseAll();
+                Shared.SignIn(false);
                 Client.Queue.Clear();
                 Client.Bound.Clear();
                 Client.RichPresence.Clear();
@@ -163,13 +171,14 @@ namespace Steamworks
 
         public static IReadOnlyDictionary<string, string> RichPresence => Client.RichPresence;
 
-        // The lobbies of this process as Steam keeps them: id, type, member limit, member count and data.
+        // The lobbies of this process (or of the shared folder) as Steam keeps them: id, type, member limit, member count and data.
         public static List<(ulong Id, ELobbyType Type, int Limit, int Members, Dictionary<string, string> Data)> Lobbies
         {
             get
             {
                 lock (Client.Gate)
                 {
+                    using var shared = Shared.Open();
                     var list = new List<(ulong, ELobbyType, int, int, Dictionary<string, string>)>();
                     foreach (var l in Steamworks.Lobbies.All.Values) list.Add((l.Id, l.Type, l.Limit, l.Members.Count, new Dictionary<string, string>(l.Data)));
                     return list;

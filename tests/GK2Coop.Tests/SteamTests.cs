@@ -1,12 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Xunit;
 
 namespace GK2Coop.Tests
 {
-    // Steam is the plugin's default way to connect. The Steam stand-in lives in one process with one
-    // signed-in user, so each test is one player's side on it.
+    // Steam is the plugin's default way to connect. The Steam stand-in has one signed-in user per process;
+    // alone it is one player's side, and two processes naming one shared folder meet on it (OnOneSteam).
     public class SteamTests
     {
         private const ulong Banned = 76561198000000002;
@@ -93,6 +94,125 @@ namespace GK2Coop.Tests
             host.WaitFor("Message from Hosty: hello pad");
             host.Do("wait 0.3");
             Assert.Contains("Hosty: hello pad", host.Show());
+        }
+
+        // Two players on one Steam: the stand-in's shared folder (GK2COOP_STEAM_DIR), the host's P2P port given.
+        private const ulong HostId = 76561198000000001, PartnerId = 76561198000000002;
+
+        private static (Game host, Game partner) OnOneSteam(int port, string hostConfig)
+        {
+            var steam = Path.Combine(Path.GetTempPath(), "gk2coop-tests", Guid.NewGuid().ToString("N"));
+            var host = new Game(config: "[Player]\nName = Hosty\n" + hostConfig, env: new Dictionary<string, string>
+                { ["GK2COOP_STEAM_DIR"] = steam, ["GK2COOP_STEAM_ID"] = HostId.ToString(), ["GK2COOP_STEAM_NAME"] = "Hosty", ["GK2COOP_STEAM_PORT"] = port.ToString() });
+            var partner = new Game(config: "[Player]\nName = Joiny\n", env: new Dictionary<string, string>
+                { ["GK2COOP_STEAM_DIR"] = steam, ["GK2COOP_STEAM_ID"] = PartnerId.ToString(), ["GK2COOP_STEAM_NAME"] = "Joiny" });
+            host.WaitFor("loaded.");
+            host.Do("click New game", "wait 0.5", "key F8", "wait 0.3", "click Host this world on Steam");
+            host.WaitFor("Steam: lobby open (public");
+            partner.WaitFor("loaded.");
+            partner.Do("key F8", "wait 0.3", "click Browse public games");
+            return (host, partner);
+        }
+
+        [Fact]
+        public void APublicGameIsListedByItsTitleAndThePartnerJoinsItOverSteam()
+        {
+            var (host, partner) = OnOneSteam(28000, "[Hosting]\nWhoCanJoin = Public\nGameName = Night shift\nAskFirst = Nobody\n");
+            using (host) using (partner)
+            {
+                partner.WaitFor("Steam: 1 public game(s) listed.");
+                partner.Do("wait 0.7");
+                Assert.Contains(partner.Show(), l => l.StartsWith("Night shift, hosted by Hosty: Day "));
+                partner.Do("click Join Night shift");
+                partner.WaitFor("Steam: connected to the host, Hosty.");
+                partner.WaitFor("In the host's world. Saving is off on this side.");
+                host.WaitFor("Steam: Joiny connected (transport id 1).");
+                host.WaitFor("Spawned Joiny's character");
+                host.Do("wait 0.5");
+                Assert.Contains("Joiny", host.Show());
+            }
+        }
+
+        [Fact]
+        public void APublicGameThatBannedTheBrowsingPlayerIsLeftOutOfTheirList()
+        {
+            var (host, partner) = OnOneSteam(28001, $"[Hosting]\nWhoCanJoin = Public\nGameName = Night shift\nBanned = {PartnerId}=Joiny\n");
+            using (host) using (partner)
+            {
+                partner.WaitFor("Steam: 0 public game(s) listed.");
+                partner.Do("wait 0.7");
+                Assert.Contains("No public games right now. The list checks again every 15 seconds.", partner.Show());
+                // The game is on their Steam, with a ban token made from their own id.
+                var steam = Steam(partner);
+                Assert.Equal("Night shift", Data(steam, "gk2coop_title"));
+                Assert.Equal(HostRules.BanToken(Data(steam, "gk2coop_salt"), PartnerId), Data(steam, "gk2coop_bans"));
+            }
+        }
+
+        [Fact]
+        public void ALockedGameAsksForThePasswordAndTheRightOneGetsIn()
+        {
+            var (host, partner) = OnOneSteam(28003, "[Hosting]\nWhoCanJoin = Public\nPassword = secret\nAskFirst = Nobody\n");
+            using (host) using (partner)
+            {
+                partner.WaitFor("Steam: 1 public game(s) listed.");
+                // The menu redraws every half second.
+                partner.Do("wait 0.7", "click Join Hosty's world", "wait 0.7");
+                Assert.Contains("Hosty's world has a password", partner.Show());
+                partner.Do("click Password", "type secret", "click Join");
+                partner.WaitFor("In the host's world. Saving is off on this side.");
+                host.WaitFor("Spawned Joiny's character");
+            }
+        }
+
+        [Fact]
+        public void BanOnThePlayersListWritesTheBanAndSendsThePartnerAway()
+        {
+            var (host, partner) = OnOneSteam(28004, "[Hosting]\nWhoCanJoin = Public\nAskFirst = Nobody\n");
+            using (host) using (partner)
+            {
+                JoinFromTheList(host, partner);
+                host.Do("wait 0.6", "click Ban", "wait 0.3", "click btn_ok");
+                host.WaitFor($"Banned Joiny ({PartnerId}).");
+                partner.WaitFor("Hosty removed us from their world: leaving.");
+                partner.WaitFor("Returning to the main menu.");
+                Assert.Contains($"Banned = {PartnerId}=Joiny", File.ReadAllText(host.ConfigFile));
+            }
+        }
+
+        [Fact]
+        public void ABanFromPlayedWithYouKeepsThatPlayerOut()
+        {
+            var (host, partner) = OnOneSteam(28005, "[Hosting]\nWhoCanJoin = Public\nAskFirst = Nobody\n");
+            using (host) using (partner)
+            {
+                JoinFromTheList(host, partner);
+                partner.Do("key F8", "wait 0.3", "click Leave");
+                host.WaitFor("Joiny left. Still hosting.");
+                partner.WaitFor("Returning to the main menu.");
+                partner.Do("wait 1", "key F8", "wait 0.3", "click Browse public games");
+                partner.WaitFor("Steam: 1 public game(s) listed.");
+
+                host.Do("click Banned players", "wait 0.3", "click Ban", "wait 0.3", "click btn_ok");
+                host.WaitFor($"Banned Joiny ({PartnerId}).");
+                Assert.Contains($"Banned = {PartnerId}=Joiny", File.ReadAllText(host.ConfigFile));
+                // Once the lobby lists the ban, Joiny's join from the list they still have is refused.
+                var token = "";
+                for (var until = DateTime.UtcNow.AddSeconds(10); token == "" && DateTime.UtcNow < until; ) token = Data(Steam(partner), "gk2coop_bans");
+                Assert.Equal(HostRules.BanToken(Data(Steam(partner), "gk2coop_salt"), PartnerId), token);
+                partner.Do("click Join Hosty's world");
+                partner.WaitFor("Hosty banned us: not joining.");
+                partner.Do("wait 0.7");
+                Assert.Contains("You can't join Hosty's worlds.", partner.Show());
+            }
+        }
+
+        private static void JoinFromTheList(Game host, Game partner)
+        {
+            partner.WaitFor("Steam: 1 public game(s) listed.");
+            partner.Do("wait 0.7", "click Join Hosty's world");
+            partner.WaitFor("In the host's world. Saving is off on this side.");
+            host.WaitFor("Spawned Joiny's character");
         }
 
         /// <summary>What the game has put on Steam, as the host's part prints it on "show" (the "[steam] " lines).</summary>
