@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using Steamworks;
 using Xunit;
 
 namespace GK2Coop.Tests
@@ -204,6 +206,48 @@ namespace GK2Coop.Tests
                 partner.WaitFor("Hosty banned us: not joining.");
                 partner.Do("wait 0.7");
                 Assert.Contains("You can't join Hosty's worlds.", partner.Show());
+            }
+        }
+
+        // A banned account that skips the lobby (and its ban tokens) and calls the host's P2P listen socket straight.
+        // This test process is that client, on the Steam stand-in itself: process-wide, so run apart like HostGuardTests.
+        [Collection(HostGuardTests.InProcess)]
+        public class StraightToTheListenSocket
+        {
+            [Fact]
+            public void ABannedAccountCallingTheHostDirectlyIsRefusedWhenItsConnectionComesIn()
+            {
+                var dir = Path.Combine(Path.GetTempPath(), "gk2coop-tests", Guid.NewGuid().ToString("N"));
+                using var host = new Game(config: $"[Player]\nName = Hosty\n[Hosting]\nBanned = {PartnerId}=Baddy\n", env: new Dictionary<string, string>
+                    { ["GK2COOP_STEAM_DIR"] = dir, ["GK2COOP_STEAM_ID"] = HostId.ToString(), ["GK2COOP_STEAM_NAME"] = "Hosty", ["GK2COOP_STEAM_PORT"] = "28010" });
+                host.WaitFor("loaded.");
+                host.Do("click New game", "wait 0.5", "key F8", "wait 0.3", "click Host this world on Steam");
+                host.WaitFor("Steam: listening for friends as Hosty");
+
+                // Signed in as the banned account only while Init reads the settings, so no game started later inherits them.
+                SteamAPI.Shutdown();
+                var settings = new Dictionary<string, string> { ["GK2COOP_STEAM_DIR"] = dir, ["GK2COOP_STEAM_ID"] = PartnerId.ToString(), ["GK2COOP_STEAM_NAME"] = "Baddy" };
+                foreach (var s in settings) Environment.SetEnvironmentVariable(s.Key, s.Value);
+                try { Assert.True(SteamAPI.Init()); }
+                finally { foreach (var s in settings) Environment.SetEnvironmentVariable(s.Key, null); }
+                try
+                {
+                    SteamNetConnectionInfo_t? end = null;
+                    using var status = Callback<SteamNetConnectionStatusChangedCallback_t>.Create(c =>
+                        { if (c.m_info.m_eState >= ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_ClosedByPeer) end = c.m_info; });
+                    var identity = default(SteamNetworkingIdentity);
+                    identity.SetSteamID(new CSteamID(HostId));
+                    var conn = SteamNetworkingSockets.ConnectP2P(ref identity, 0, 0, null);
+                    for (var until = DateTime.UtcNow.AddSeconds(15); end == null && DateTime.UtcNow < until; Thread.Sleep(20)) SteamAPI.RunCallbacks();
+                    Assert.NotNull(end);
+                    Assert.Equal(ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_ClosedByPeer, end.Value.m_eState);
+                    Assert.Equal(1001, end.Value.m_eEndReason);
+                    Assert.Equal("You can't join this host's games.", end.Value.m_szEndDebug);
+                    SteamNetworkingSockets.CloseConnection(conn, 0, null, false);
+                }
+                finally { SteamAPI.Shutdown(); }
+                host.WaitFor($"Steam: turned away Baddy ({PartnerId}): banned.");
+                Assert.DoesNotContain("Steam: Baddy is connecting.", host.Output);
             }
         }
 
