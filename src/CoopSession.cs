@@ -421,6 +421,7 @@ namespace GK2Coop
             Run("conveyors", ConveyorSync.Tick);
             Run("conveyor links", ConveyorLinks.Tick);
             Run("progress", ProgressSync.Tick);
+            Run("own talents", OwnTalents.Tick);
             Run("stand-in", StandIn.Tick);
             Run("scene wait", SceneWait.Tick);
             Run("effects", EffectSync.Tick);

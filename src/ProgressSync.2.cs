@@ -442,6 +442,9 @@ namespace GK2Coop
                     finally { ApplyingRemote = false; }
                     break;
                 }
+                case OwnTalents.OpState:
+                    if (CoopSession.Role == CoopRole.Host) OwnTalents.OnState(sender, CoopMessages.ReadString(ref reader));
+                    break;
                 case OpKnowledge:
                 {
                     var name = CoopMessages.ReadString(ref reader);

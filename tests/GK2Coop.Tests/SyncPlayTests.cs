@@ -15,6 +15,220 @@ namespace GK2Coop.Tests
             return (host, partner);
         }
 
+        // Steps with a W/A/S/D key, one metre each.
+        private static void Walk(Game game, string key, int steps)
+        {
+            for (var i = 0; i < steps; i++) game.Do("key " + key, "wait 0.1");
+        }
+
+        // The co-op log (BepInEx/GK2Coop-logs) with its debug lines.
+        private static void Logged(Game game, string text, int seconds = 20)
+        {
+            string Log()
+            {
+                var file = System.IO.Directory.GetFiles(System.IO.Path.Combine(game.Dir, "BepInEx", "GK2Coop-logs"), "coop_*.log").Single();
+                using var reader = new System.IO.StreamReader(new System.IO.FileStream(file, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite));
+                return reader.ReadToEnd();
+            }
+            for (var i = 0; i < seconds * 10 && !Log().Contains(text); i++) System.Threading.Thread.Sleep(100);
+            Assert.Contains(text, Log());
+        }
+
+        [Fact]
+        public void APartnersTradeWithAVendorIsSettledOnTheHost()
+        {
+            var (host, partner) = Connect(28100, "[Player]\nNewPartnerStartsWith = StarterKit\n");
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                // The partner comes in a step east of the host; the butcher stands nine steps west and eight south.
+                Walk(partner, "A", 9);
+                Walk(partner, "S", 8);
+                partner.Do("key V", "wait 0.3", "click Sell stick", "wait 0.2", "click Close shop");
+                partner.WaitFor("Closed vendor_butcher's shop; sent the vendor's stock and money to the host.");
+                host.WaitFor("Joiny traded with vendor_butcher.");
+                Logged(host, "Vendor vendor_butcher updated from client 1: money 98, 1 stacks.");
+            }
+        }
+
+        [Fact]
+        public void APartnersSwordHitOnAnEnemyIsAppliedOnTheHost()
+        {
+            var (host, partner) = Connect(28101);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                // The enemy stands eight steps south of where the partner comes in.
+                Walk(partner, "S", 8);
+                partner.Do("key H");
+                Logged(host, "Joiny hit enemy_skeleton for 25 (HP 75/100).");
+                // The host's HP comes back to the partner's fight window.
+                partner.Do("wait 0.5");
+                Assert.Contains("enemy_skeleton: HP 75/100, None", partner.Show());
+            }
+        }
+
+        [Fact]
+        public void InTheHostsFightThePartnerGearsUpAndIsKnockedOutByTheHostsEnemy()
+        {
+            var (host, partner) = Connect(28102);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                // The battle camp stands two steps south of the start.
+                host.Do("key U");
+                host.WaitFor("Host fight state: Start (level 'fight_camp', area 'main').");
+                partner.WaitFor("We had no weapon of our own: got the intro's sword (sword_0).");
+                partner.WaitFor("Joined Hosty's fight with sword_0.");
+                Walk(partner, "S", 8);
+                host.WaitFor("Joiny is now a fight target.");
+                partner.WaitFor("Knocked out in the host's fight.");
+                host.WaitFor("Joiny is knocked out.");
+                var screen = partner.Show();
+                Assert.Contains("You're knocked out until the fight ends.", screen);
+                // The enemy's blows show on the partner in its attack pose.
+                Assert.Contains("enemy_skeleton: HP 100/100, AttackHostile", screen);
+            }
+        }
+
+        [Fact]
+        public void APartnersArrowIsShownOnTheHost()
+        {
+            var (host, partner) = Connect(28103);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                partner.Do("key K");
+                host.WaitFor("Showing other players' shots here (an arrow, 'arrow').");
+            }
+        }
+
+        [Fact]
+        public void APartnersExhumingIsDoneInTheHostsWorld()
+        {
+            var (host, partner) = Connect(28104);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                // The grave lies three steps east and four south; the host turns it into an exhumed one.
+                Walk(partner, "D", 3);
+                Walk(partner, "S", 4);
+                partner.Do("key U", "wait 0.2", "click Exhume");
+                partner.WaitFor("Exhuming grave_old: sent to the host's game.");
+                host.WaitFor("Joiny exhumed grave_exhume (");
+            }
+        }
+
+        [Fact]
+        public void APartnersResurrectionMakesTheZombieOnTheHostWhichReachesThePartnersList()
+        {
+            var (host, partner) = Connect(28105);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                // The resurrection table stands five steps west and eight south.
+                Walk(partner, "A", 5);
+                Walk(partner, "S", 8);
+                partner.Do("key U", "wait 0.2", "click Resurrect");
+                partner.WaitFor("Preparing a resurrection at resurrection_table: sent to the host's game.");
+                host.WaitFor("Joiny prepared a resurrection at resurrection_table: zombie ");
+                host.WaitFor("New zombie Grim (");
+                partner.WaitFor("The host's new zombie Grim (");
+            }
+        }
+
+        [Fact]
+        public void APartnerPicksUpAZombieInTheHostsGameAndCarriesWhatTheHostSays()
+        {
+            var (host, partner) = Connect(28108);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                // The worker zombie Bob stands five steps west and four south.
+                Walk(partner, "A", 5);
+                Walk(partner, "S", 4);
+                partner.Do("key U");
+                partner.WaitFor("Zombie interaction with zombie (ZombieInteractionHandler) sent to the host's game.");
+                host.WaitFor("Ran Joiny's ZombieInteractionHandler on zombie; they carry [body_zombie");
+                partner.WaitFor("The host's game says we now carry [body_zombie");
+            }
+        }
+
+        [Fact]
+        public void APartnersZombieRenameReachesTheHostsZombie()
+        {
+            var (host, partner) = Connect(28109);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                Walk(partner, "A", 5);
+                Walk(partner, "S", 4);
+                partner.Do("key Z", "wait 0.2", "click Rename");
+                partner.WaitFor("Renamed zombie to 'Bob the Second': sent to the host.");
+                host.WaitFor("Joiny changed zombie's equipment or body (");
+            }
+        }
+
+        [Fact]
+        public void APartnersFlagIsTakenUpInTheHostsGameAndReplayed()
+        {
+            var (host, partner) = Connect(28110);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                // The battle camp's flag stands three steps east and nine south.
+                Walk(partner, "D", 3);
+                Walk(partner, "S", 9);
+                partner.Do("key U");
+                partner.WaitFor("Flag action FlagInteractionHandler on fight_flag (");
+                host.WaitFor("Ran Joiny's FlagInteractionHandler on fight_flag; they carry '");
+                partner.WaitFor("Replayed FlagInteractionHandler on ");
+            }
+        }
+
+        [Fact]
+        public void APartnersBarracksJoinsTheHostsMilitaryBase()
+        {
+            var (host, partner) = Connect(28111);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                partner.Do("key N", "wait 0.1", "key Alpha1");
+                partner.WaitFor("Military base change 1 for barracks: sent to the host.");
+                host.WaitFor("Joiny's military base change 1 for barracks made here.");
+            }
+        }
+
+        [Fact]
+        public void APartnersSermonSendsTheWeeksFlagsAndTheCollectionToTheHost()
+        {
+            var (host, partner) = Connect(28106);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                // The pulpit stands nine steps west and four south, the church's box beside it.
+                Walk(partner, "A", 9);
+                Walk(partner, "S", 4);
+                partner.Do("key U", "wait 0.2", "click Hold sermon_basic");
+                host.WaitFor("Joiny's sermon: the week's flags set here (sermon_ready=1).");
+                host.WaitFor("Joiny's sermon collection (30) put in sermon_box.");
+            }
+        }
+
+        [Fact]
+        public void OtherPlayersOnTheMapAreSizedByTheMarkerScale()
+        {
+            var (host, partner) = Connect(28107, "[UI]\nMapMarkerScale = 0.4\n");
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                host.Do("key M", "wait 0.5");
+                var map = host.Show();
+                Assert.Contains(map, line => line.StartsWith("PlayerIcon at ") && line.EndsWith(", size 0.4"));
+                Assert.Contains(map, line => line.StartsWith("Joiny at ") && line.EndsWith(", size 0.4"));
+            }
+        }
+
         [Fact]
         public void APartnersBedAsksTheHostAndTheHostsBedSleepsEveryoneUntilAllAreRested()
         {

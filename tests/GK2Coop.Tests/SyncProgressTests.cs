@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -8,11 +9,34 @@ namespace GK2Coop.Tests
     /// <summary>Sync, part 2: progress shared between host and partner.</summary>
     public class SyncProgressTests
     {
-        private static (Game host, Game partner) Connect(int port)
+        private static (Game host, Game partner) Connect(int port, string hostMore = "")
         {
-            var (host, partner) = SyncWorldTests.Connected(port);
+            var (host, partner) = SyncWorldTests.Connected(port, hostMore);
             host.Do("click Close");
             return (host, partner);
+        }
+
+        private const string StarterKit = "[Player]\nNewPartnerStartsWith = StarterKit\n";
+
+        // The co-op log (with its debug lines), read until it holds the text.
+        private static void Logged(Game game, string text, int seconds = 20)
+        {
+            string log = "";
+            for (var i = 0; i < seconds * 10 && !log.Contains(text); i++)
+            {
+                System.Threading.Thread.Sleep(100);
+                var file = Directory.GetFiles(Path.Combine(game.Dir, "BepInEx", "GK2Coop-logs"), "coop_*.log").Single();
+                using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+                log = reader.ReadToEnd();
+            }
+            Assert.Contains(text, log);
+        }
+
+        // Five steps north from the start: beside the bishop (7 m north).
+        private static void ToTheBishop(Game game)
+        {
+            for (var i = 0; i < 5; i++) game.Do("key W", "wait 0.1");
+            game.Do("wait 0.5");
         }
 
         [Fact]
@@ -101,6 +125,117 @@ namespace GK2Coop.Tests
                 host.Show();
                 partner.Do("wait 1");
                 Assert.Contains(partner.Show(), line => line.Contains("Merchant") && line.Contains("Good day, keeper."));
+            }
+        }
+
+        [Fact]
+        public void APartnersBookAndTalentLevelReachTheHost()
+        {
+            var (host, partner) = Connect(28060, StarterKit);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                partner.Do("key I", "wait 0.3", "click book_masonry", "wait 0.3", "click Use", "wait 0.2", "key I");
+                partner.WaitFor("We learned Craft 'craft_grave_stone'; sent to the host.");
+                host.WaitFor("Joiny learned Craft 'craft_grave_stone' in their game: learned here and shared.");
+
+                partner.Do("key T", "wait 0.3", "click Study burial_2");
+                host.WaitFor("Joiny: talent PurchaseLevel 'burial_2' 0.");
+                // Bought in the host's game, it comes back, and the partner's own talents reach the host.
+                Logged(host, "Joiny's talents: burial 1/2 0p, 1 talent perks.");
+            }
+        }
+
+        [Fact]
+        public void APartnersGraveKitRunsItsWorldScriptsOnTheHost()
+        {
+            var (host, partner) = Connect(28061, StarterKit);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                partner.Do("key I", "wait 0.3", "click grave_kit", "wait 0.3", "click Use", "wait 0.2", "key I");
+                partner.WaitFor("Using grave_kit: 2 script call(s) that change the shared world sent to the host's game");
+                host.WaitFor("Ran Joiny's 'SpawnWgo(\"grave\")' (Using grave_kit) here.");
+                // The grave stands in the partner's world too, and the quest it started grew the story's bag.
+                Logged(partner, "Created grave (");
+                host.WaitFor("A quest script changed the bag by +2: the story's bag slots are now 2, for the partners too.");
+                partner.WaitFor("The host's story changed the bag by +2: ours now has 22 slots.");
+                // The grave was placed before its quest opened: the host counts it once things are quiet.
+                host.WaitFor("Counting OBJECT_WAS_PLACED 'grave' for quest 'quest_tend_graves' (done before the quest opened).");
+                partner.WaitFor("Quest 'quest_tend_graves': IN_PROGRESS -> DONE (from the host).");
+            }
+        }
+
+        [Fact]
+        public void APartnersTalkWithTheBishopRunsOnTheHostAndThePartnerPicksTheAnswer()
+        {
+            var (host, partner) = Connect(28062);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                // The host comes along (the talk needs the host near); the partner, beside the host, steps west to the bishop.
+                ToTheBishop(host);
+                ToTheBishop(partner);
+                partner.Do("key A", "wait 0.3", "key G");
+                partner.WaitFor("Forwarded talk with npc_bishop");
+                host.WaitFor("Running Joiny's talk with npc_bishop on the host.");
+                partner.WaitFor("Showing the answer menu (we pick): bishop_blessing / bishop_rite / common_bye.");
+                partner.Do("click Bless me, father.");
+                host.WaitFor("Joiny picked 'bishop_blessing'.");
+                host.Do("wait 0.5");
+                Assert.Contains(host.Show(), line => line.Contains("Joiny") && line.Contains("Bless me, father."));
+            }
+        }
+
+        [Fact]
+        public void TheHostsTalkWaitsForThePartnerWhoCallsItOff()
+        {
+            var (host, partner) = Connect(28063,
+                "[Story]\nRequireBothPlayers = true\nStandInForHost = false\n[Advanced]\nSettingsVersion = 2\n");
+            using (host) using (partner)
+            {
+                // The partner is ten steps east, well outside the 8 m everyone must be within: the talk waits.
+                partner.WaitFor("Join fix done");
+                for (var i = 0; i < 10; i++) partner.Do("key D", "wait 0.1");
+                ToTheBishop(host);
+                host.Do("wait 1", "key G");
+                host.WaitFor("Hosty wants to talk to npc_bishop; waiting for everyone to gather.");
+                partner.Do("wait 1", "key F8", "wait 0.5", "click Cancel the talk request");
+                host.WaitFor("Talk gathering for npc_bishop ended (cancelled by Joiny).");
+            }
+        }
+
+        [Fact]
+        public void ThePartnerStandsInForTheHostsBurialRite()
+        {
+            var (host, partner) = Connect(28064);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                ToTheBishop(host);
+                host.Do("key G", "wait 0.3", "click Read the burial rite.");
+                // The scene's first line waits for the partner to stand in; its text screen is shown to them.
+                partner.WaitFor("Watch mode on (cinematic).");
+                partner.WaitFor("Standing in for the host");
+                host.WaitFor("until Joiny is here to see it.");
+                partner.WaitFor("Showing the host's text screen 'The bishop reads the rite over the old graves.'.");
+                partner.WaitFor("Watch mode off");
+            }
+        }
+
+        [Fact]
+        public void TheHostsTalkIsInThePartnersChatAndTheBishopsBatIsThePartnersToo()
+        {
+            var (host, partner) = Connect(28065);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                ToTheBishop(host);
+                host.Do("key G", "wait 0.3", "click Bless me, father.");
+                partner.WaitFor("The host has a BaseballBat (bat) and we had none: got ours (bat).");
+                var chat = partner.Show();
+                Assert.Contains(chat, line => line.Contains("Bishop") && line.Contains("Peace be with you, keeper."));
+                Assert.Contains(chat, line => line.Contains("Hosty") && line.Contains("Bless me, father."));
             }
         }
     }

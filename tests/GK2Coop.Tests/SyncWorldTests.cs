@@ -159,6 +159,119 @@ namespace GK2Coop.Tests
             }
         }
 
+        [Fact]
+        public void ThePartnersToolStrokeCarriedLogAndBuildAreSeenAndHeardOnTheHost()
+        {
+            var (host, partner) = Connected(28020);
+            using (host) using (partner)
+            {
+                // The partner swings the tool, walks to the log, carries it and builds a fence.
+                partner.WaitFor("Join fix done");
+                partner.Do("key P", "wait 0.6", "key S", "key S", "key S", "wait 0.2", "key C", "key N", "wait 0.1", "key Space", "key N");
+                Logged(host, "Joiny's carried items changed (");
+                host.Do("wait 0.5", "key L");
+                var look = Screen(host, "someone at (1.2, -3.4), carrying wood");
+                Assert.Contains("someone at (1.2, -3.4), carrying wood", look);
+                var heard = look.FirstOrDefault(l => l.StartsWith("Heard: ")) ?? "";
+                Assert.Contains("tool_any", heard);
+                Assert.Contains("oh_wood_grab", heard);
+                Assert.Contains("build_place", heard);
+            }
+        }
+
+        [Fact]
+        public void TheHostsWeatherAfterTheNightIsThePartners()
+        {
+            var (host, partner) = Connected(28021);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                // The host's bed sleeps everyone; the morning's weather is rolled by the host's game only.
+                host.Do("key B");
+                Logged(host, "Weather on host: rain");
+                Logged(partner, "Weather clear -> rain (host).");
+            }
+        }
+
+        [Fact]
+        public void TheHostsMerchantComesOverOnThePartnersSideToo()
+        {
+            var (host, partner) = Connected(28022);
+            using (host) using (partner)
+            {
+                // The merchant comes over to the host, and on the partner's side he stands just where the host's game has
+                // him: the partner's own NPCs, which would bring him over to the partner (4.7 m away), stand still.
+                partner.WaitFor("Join fix done");
+                host.Do("key W", "wait 0.1", "key W", "wait 0.1", "key W");
+                partner.Do("wait 1", "key L");
+                Assert.Contains("npc_merchant at (-2.0, 3.0)", Screen(partner, "npc_merchant at (-2.0, 3.0)"));
+            }
+        }
+
+        [Fact]
+        public void AnUpgradeAndATakeDownGoBothWays()
+        {
+            var (host, partner) = Connected(28023);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                host.Do("key N", "wait 0.1", "key Space");
+                Logged(partner, "Created fence (");
+                // The partner, in front of the host's fence, upgrades it to stone; the host takes that down.
+                partner.Do("key A", "key N", "wait 0.1", "key P");
+                host.WaitFor("Client 1 sent world Replace for fence_stone ");
+                Logged(host, "Applied world Replace to fence (");
+                host.Do("key X");
+                Logged(partner, "Applied world Remove to fence_stone (");
+            }
+        }
+
+        [Fact]
+        public void ABuildTheHostTurnsAndMovesIsTurnedAndMovedForThePartnerWhoCannotMoveIt()
+        {
+            var (host, partner) = Connected(28024);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                host.Do("key N", "wait 0.1", "key Space", "wait 0.3", "key Y");
+                Logged(partner, "default/1,");
+                host.Do("key C", "key D", "key D", "key C");
+                Logged(partner, "Moved fence to ");
+                partner.Do("key D", "key L");
+                Assert.Contains("fence at (2.0, 1.0), turned 1", Screen(partner, "fence at (2.0, 1.0), turned 1"));
+                partner.Do("key N", "wait 0.1", "key C");
+                Assert.Contains(Screen(partner, "Only the host can move things for now."), l => l.Contains("Only the host can move things for now."));
+            }
+        }
+
+        [Fact]
+        public void APartnersStrokesBreakARockWhoseDeathTheHostRuns()
+        {
+            var (host, partner) = Connected(28025);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                partner.Do("key D", "key D", "key P", "wait 0.6", "key P", "wait 0.6", "key P");
+                partner.WaitFor("Destroyed rock (");
+                Logged(host, "Ran the death of rock (");
+                host.Do("key L");
+                Assert.Contains(Screen(host, "rock at (3.0, 1.0)"), l => l.StartsWith("rock at (3.0, 1.0)") && l.EndsWith(", dead"));
+            }
+        }
+
+        [Fact]
+        public void AHouseTheHostRepairsIsRepairedForThePartner()
+        {
+            var (host, partner) = Connected(28026);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                host.Do("key Y");
+                partner.Do("wait 1", "key L");
+                Assert.Contains("house at (-3.0, -3.0), repair stage 1", Screen(partner, "house at (-3.0, -3.0), repair stage 1"));
+            }
+        }
+
         // E until the chest window opens (a lock the other player just gave back may still be on its way).
         private static System.Collections.Generic.List<string> OpenChest(Game game)
         {

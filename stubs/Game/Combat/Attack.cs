@@ -173,7 +173,17 @@ namespace LazyBearTechnology
     {
         private int damage;
 
+        public ZombieMeleeAttackCommand() { }
+        public ZombieMeleeAttackCommand(int damage) { this.damage = damage; }
+
         private void HandleAttackHit() { TargetEntity?.CombatEntityHpComponent?.ApplyDamage(damage); }
+
+        // The blow lands on the target.
+        internal void Strike(ICombatEntity target)
+        {
+            TargetEntity = target;
+            HandleAttackHit();
+        }
     }
 
     public class AgentsGroupBehaviourController : MonoBehaviour
@@ -205,7 +215,11 @@ public class NPCLifeSimulator : ICustomUpdatable
 {
     public float simulatedTime;
 
-    public void CustomUpdate(float deltaTime) { simulatedTime += deltaTime; }
+    public void CustomUpdate(float deltaTime)
+    {
+        simulatedTime += deltaTime;
+        NpcLife.Step(deltaTime);
+    }
 }
 
 public class SwordAttackEmulationComponent : MonoBehaviour

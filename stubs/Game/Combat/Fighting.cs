@@ -2,6 +2,7 @@
 // capture points, ally spawns, the military base and its build pointers.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using LazyBearTechnology;
 using UnityEngine;
 
@@ -71,6 +72,54 @@ public class FightingGameController : LazySingleton<FightingGameController>
     {
         targets.Remove(target);
         if (target is Wgo wgo) combatants.Remove(wgo);
+    }
+
+    // A fight level begins: its enemies (the objects with hit points in its bounds) become the fight's combatants.
+    public void StartFight(FightingLevel level)
+    {
+        CurrentLevel = level;
+        EnsureFightingLevelLoaded(level.id);
+        SetFightState(FightState.Loading);
+        foreach (var data in MainGame.WorldData?.GetGameSceneDataById(level.WorldId)?.wgoDataList.ToList() ?? new List<WgoData>())
+            if (data?.HpComponent != null && data.HpComponent.Hp > 0 && level.LevelBounds.Contains(data.Position) && FightWorld.IsEnemy(data))
+            {
+                var view = FightWorld.View(data);
+                view.IsActiveCombatant = true;
+                RegisterCombatantTarget(view, false);
+            }
+        SetFightState(FightState.Start);
+        LazyAudio.PlayAndForget("fight_start");
+    }
+
+    // While the fight runs, every BlowSeconds each enemy strikes the nearest target (the player or a registered
+    // one) within its reach, in its attack pose; the fight is won when no enemy stands.
+    public const float BlowSeconds = 1f, Reach = 2f;
+    private float nextBlow;
+
+    private void Update()
+    {
+        if (CurrentFightState != FightState.Start || Time.time < nextBlow) return;
+        nextBlow = Time.time + BlowSeconds;
+        var standing = combatants.Where(c => c != null && c.Data?.HpComponent != null && c.Data.HpComponent.Hp > 0).ToList();
+        if (standing.Count == 0)
+        {
+            LazyAudio.PlayAndForget("fight_win");
+            Stop();
+            return;
+        }
+        var all = new List<ICombatEntity>(targets);
+        if (MainGame.PlayerController != null) all.Add(MainGame.PlayerController.PhysicalBody);
+        foreach (var enemy in standing)
+        {
+            var target = all.OfType<Component>().Where(t => t != null && Vector3.Distance(t.transform.position, enemy.Data.Position) <= Reach)
+                .OrderBy(t => Vector3.Distance(t.transform.position, enemy.Data.Position)).FirstOrDefault();
+            var agent = enemy.GetComponent<FightingAgent>();
+            if (target == null || agent == null) continue;
+            enemy.MainWgoPart?.AnimationComponent?.SetState(AnimationState.AttackHostile);
+            var blow = new ZombieMeleeAttackCommand(FightWorld.EnemyDamage);
+            agent.MobCommand = blow;
+            blow.Strike((ICombatEntity)target);
+        }
     }
 
     public void TryCloseFightEndWindows()
@@ -191,9 +240,24 @@ namespace LazyBearTechnology
         public override bool TryDoBuildAction() => base.TryDoBuildAction();
     }
 
+    // Builds its building where it points, as a building of the military base.
     public class MilitaryBaseBuildPointer : BuildPointerObject
     {
-        public override bool TryDoBuildAction() => base.TryDoBuildAction();
+        public void PointAt(BuildData build, Vector3 position)
+        {
+            buildData = build;
+            transform.position = position;
+        }
+
+        public override bool TryDoBuildAction()
+        {
+            var world = MainGame.WorldData;
+            var save = MainGame.Instance?.GameSave;
+            if (!base.TryDoBuildAction() || buildData?.Definition == null || world == null || save == null
+                || !world.AddWgoData(buildData.Definition.wgoId, transform.position, MainGame.PlayerData.currentGameSceneId, "", out var building, true)) return false;
+            (save.militaryBaseData ??= new MilitaryBaseData()).AddBaseBuilding(building);
+            return true;
+        }
     }
 
     [Serializable]

@@ -12,7 +12,20 @@ namespace LazyBearTechnology
             return this;
         }
 
-        public override bool Interact(PlayerController interactor) => base.Interact(interactor);
+        // The player picks the zombie up: it leaves the scene for the zombie store and is carried overhead.
+        public override bool Interact(PlayerController interactor)
+        {
+            var zombie = assignedWgo?.Data as ZombieWgoData;
+            var player = interactor != null ? interactor.PlayerData : MainGame.PlayerData;
+            var zombies = MainGame.ZombieSystemData;
+            if (zombie?.ZombieItem == null || player == null || player.HasOverheadItem || zombies == null) return false;
+            MainGame.WorldData?.RemoveWgoDataFromGameScene(zombie, true);
+            zombies.zombieOnSceneWgoIds.Remove(zombie.UniqueId);
+            zombies.zombieDrops.Add(zombie);
+            zombies.ResetCache();
+            player.AddOverheadItem(zombie.ZombieItem);
+            return base.Interact(interactor);
+        }
     }
 
     public class ZombieCarrierInteractionHandler : WGOInteractionHandlerBase { public override bool Interact(PlayerController interactor) => base.Interact(interactor); }
@@ -42,6 +55,16 @@ namespace LazyBearTechnology
 }
 
 public class ZombieDropInteractionHandler : BigDropInteractionHandler { public override bool Interact(PlayerController interactor) => base.Interact(interactor); }
-public class FlagInteractionHandler : WGOInteractionHandlerBase { public override bool Interact(PlayerController interactor) => base.Interact(interactor); }
+// The player takes the flag up and carries it (nobody else can take it meanwhile).
+public class FlagInteractionHandler : WGOInteractionHandlerBase
+{
+    public override bool Interact(PlayerController interactor)
+    {
+        if (interactor == null || assignedWgo == null || interactor.attachedWgo != null || AgentsGroupFlagController.LockedFlags.Contains(assignedWgo)) return false;
+        interactor.AttachTheFlag(assignedWgo);
+        AgentsGroupFlagController.SetInteractionLocked(assignedWgo, true);
+        return base.Interact(interactor);
+    }
+}
 public class FlagStandInteractionHandler : WGOInteractionHandlerBase { public override bool Interact(PlayerController interactor) => base.Interact(interactor); }
 public class BarricadeInteractionHandler : WGOInteractionHandlerBase { public override bool Interact(PlayerController interactor) => base.Interact(interactor); }

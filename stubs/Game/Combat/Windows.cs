@@ -264,6 +264,8 @@ public class UIPrayWindowData : LazyWidgetDataBase
     public SermonDef ChosenSermon;
     public CraftElement CraftElement;
     public bool IsPraying;
+    public WgoData CollectionBox;
+    public const int Collection = 30;
 
     private void CreateCraftElementForChosenSermon()
     {
@@ -279,11 +281,25 @@ public class UIPrayWindowData : LazyWidgetDataBase
     {
         if (CraftElement == null) CreateCraftElementForChosenSermon();
         IsPraying = CraftElement != null;
+        if (IsPraying) MainGame.PlayerData?.SetRes("sermon_ready", 1f);
     }
 
+    // The sermon ends: its collection goes into the church's box.
     private void OnPrayFinished()
     {
         IsPraying = false;
         CraftElement = null;
+        var result = new SermonResultData { Money = Collection, success = true };
+        if (MainGame.PlayerData != null) MainGame.PlayerData.currentSermon = result;
+        CollectionBox?.StoreSermonResult(result);
     }
+
+    // The prayer window's "Hold": the chosen sermon's craft is made and started; FinishSermon when its time is up.
+    internal void BeginSermon()
+    {
+        CreateCraftElementForChosenSermon();
+        StartCraft();
+    }
+
+    internal void FinishSermon() => OnPrayFinished();
 }

@@ -2,6 +2,7 @@
 // global events, key bindings and input, the time-speed manager.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace LazyBearTechnology
@@ -196,5 +197,10 @@ public static class GlobalEventsSystem
         fired.Add(new KeyValuePair<Event.Type, string>(type, id));
         OnTrigger?.Invoke(type, id);
         if (type == Event.Type.QuestStart) MainGame.Instance?.GameSave?.questSystemData?.StartQuest(id);
+        // A quest in progress whose finish check is this trigger is done.
+        var log = MainGame.Instance?.GameSave?.questSystemData;
+        foreach (var quest in log?.questCollection.quests.Where(q => q?.status == QuestStatus.IN_PROGRESS && q.Definition?.finishCheck is QuestCheck c
+                     && c.hasTrigger && c.triggerType == type && c.triggerId == id).ToList() ?? new List<QuestData>())
+            log.CompleteQuest(quest.id);
     }
 }

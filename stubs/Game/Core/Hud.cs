@@ -217,6 +217,18 @@ public class MapPageWidget : MonoBehaviour
     }
 
     private void Update() { UpdatePlayerPos(); }
+
+    // The map's icons in words: each shown icon on the map, by its label (else its name), where and how big.
+    private void OnGUI()
+    {
+        if (mapRect == null) return;
+        GUILayout.Window(73105, new Rect(10f, 220f, 300f, 120f), _ =>
+        {
+            foreach (Transform child in mapRect)
+                if (child.gameObject.activeSelf && child is RectTransform icon)
+                    GUILayout.Label((icon.GetComponentInChildren<TMPro.TMP_Text>()?.text ?? icon.name) + " at " + icon.anchoredPosition + ", size " + icon.localScale.x.ToString("0.##"));
+        }, "Map");
+    }
 }
 
 public class StaminaBarPlayerWidgetData : LazyWidgetDataBase { }

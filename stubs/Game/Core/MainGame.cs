@@ -47,11 +47,16 @@ public class MainGame : MonoBehaviour
         startingNewGame = true;
         var save = new GameSave { worldData = new WorldData(), environmentData = new EnvironmentData(), playerData = PlayerData.CreatePlayerData(),
             knowledgeSystem = new KnowledgeSystem(), questSystemData = WorldQuests.NewQuestLog(), achievementsSystem = new AchievementsSystem(),
-            vendorSystem = WorldTown.NewVendorSystem() };
+            vendorSystem = WorldTown.NewVendorSystem(), weatherData = new WeatherData { stateName = WorldWeather.First } };
         save.playerData.TryApplyStartState();
         StartGame(save);
         StartingBag.FillWorld(save.worldData, PlayerData.currentGameSceneId);
         WorldTown.FillWorld(save.worldData, PlayerData.currentGameSceneId);
+        FightWorld.FillWorld(save, PlayerData.currentGameSceneId);
+        ShopControls.FillWorld(save.worldData, PlayerData.currentGameSceneId);
+        WorldStory.FillWorld(save, PlayerData.currentGameSceneId);
+        WorldYard.FillWorld(save.worldData, PlayerData.currentGameSceneId);
+        WorldWorkshop.FillWorld(save.worldData, PlayerData.currentGameSceneId);
         startingNewGame = false;
         GlobalEventsSystem.FireTrigger(GlobalEventsSystem.Event.Type.GameStarted, "");
     }
@@ -184,6 +189,12 @@ public static class GameStandIn
         root.AddComponent<CinematicsSceneDisplayManager>();
         root.AddComponent<PlayerControls>();
         root.AddComponent<WorldControls>();
+        root.AddComponent<FightControls>();
+        root.AddComponent<ShopControls>();
+        root.AddComponent<StoryControls>();
+        root.AddComponent<WorldEditControls>();
+        root.AddComponent<WeatherSystem>().states.AddRange(WorldWeather.States);
+        root.AddComponent<CraftControls>();
         root.AddComponent<SteamManager>();   // the game starts Steam (Steamworks.NET's SteamManager) at boot
 
         var cameraGo = new GameObject("CameraSystem");

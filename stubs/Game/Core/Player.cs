@@ -20,7 +20,7 @@ public class MultiFlag<T>
     public void UpdateFlag(T flag, bool value) { flags[flag] = value; }
 }
 
-public enum AnimationState { None = 0, Normal = 1, Idle = 2, Walk = 3, AttackHostile = 4, DeathStart = 5, Die = 6 }
+public enum AnimationState { None = 0, Normal = 1, Idle = 2, Walk = 3, AttackHostile = 4, DeathStart = 5, Die = 6, ToolUse = 20 }
 
 public enum MovementType { Running, WalkAndRunNavMesh, ByTeleport }
 
@@ -115,6 +115,15 @@ public class PlayerAnimation : AnimationComponent
     public List<ItemType> toolSounds = new List<ItemType>();
     public List<string> attacks = new List<string>();
     private Action customDeathFinished;
+    private AnimationState playedState;
+
+    // A tool-use state (20 to 23) plays its stroke, whose clip sends the work event to the view.
+    private void Update()
+    {
+        if (state == playedState) return;
+        playedState = state;
+        if ((int)state >= 20 && (int)state <= 23) GetComponent<PlayerView>()?.OnAnimationEvent("tool_stroke");
+    }
 
     public void ApplyPlayerColors(Texture2D palette, List<CustomizablePartType> partTypes, SkinPresetGK2 preset)
     {
@@ -122,7 +131,11 @@ public class PlayerAnimation : AnimationComponent
         colorizedParts = new List<CustomizablePartType>(partTypes ?? new List<CustomizablePartType>());
     }
 
-    public void PlayToolUseSound(ItemType type) { toolSounds.Add(type); }
+    public void PlayToolUseSound(ItemType type)
+    {
+        toolSounds.Add(type);
+        LazyAudio.PlayAtGameObject("tool_" + type.ToString().ToLowerInvariant(), transform, SpatialType.ThreeD);
+    }
 
     public void ResetArmorLayers()
     {
@@ -196,7 +209,15 @@ public class PlayerView : MonoBehaviour
         if (sermonContainer != null) sermonContainer.gameObject.SetActive(active);
     }
 
-    private void SendWorkActionAnimationEvent(string id) { workActionEvents.Add(id); }
+    // The tool-use animation's work event: the player's work activity acts on its target.
+    private void SendWorkActionAnimationEvent(string id)
+    {
+        workActionEvents.Add(id);
+        GetComponentInParent<PlayerController>()?.PlayerWorkComponent?.Activity?.OnWorkAction();
+    }
+
+    // An animation clip's event reaches the view.
+    internal void OnAnimationEvent(string id) => SendWorkActionAnimationEvent(id);
 
     private void Update()
     {
@@ -223,6 +244,8 @@ public class PlayerPhysicalBody : MonoBehaviour, ICombatEntity
     {
         this.networkPlayer = networkPlayer;
         playerData = networkPlayer?.PlayerData;
+        var controller = GetComponent<PlayerController>();
+        if (controller != null) controller.PlayerData = playerData;
     }
 }
 
@@ -252,6 +275,7 @@ public class PlayerWorkComponent : MonoBehaviour
     public bool WorkIsTookControl;
     public ToolComponent ToolComponent;
     public WgoData gardenBedWorkerOf;
+    public PlayerActivity Activity;
 
     public void StopInteraction()
     {
@@ -270,6 +294,8 @@ public class PlayerActivity
     public WgoData WgoData;
 
     protected virtual bool CanStartActivity() => WgoData != null;
+
+    internal virtual void OnWorkAction() { }
 }
 
 public class PlayerCraftActivity : PlayerActivity
@@ -283,7 +309,19 @@ public class PlayerHPActivity : PlayerActivity
 {
     public int uses;
 
-    private void UseTool() { uses++; }
+    // One stroke: a point of the target's HP; at none left it dies.
+    private void UseTool()
+    {
+        uses++;
+        var hp = WgoData?.HpComponent;
+        if (hp == null || WgoData.isDead || hp.Hp <= 0) return;
+        bool first = !hp.WasDamagedAtLeastOnce;
+        hp.ApplyDamage(1);
+        WgoData.NotifyApplyTool(first);
+        if (hp.Hp <= 0) WgoData.HandleDeath();
+    }
+
+    internal override void OnWorkAction() => UseTool();
 
     protected override bool CanStartActivity() => WgoData != null;
 }
@@ -326,7 +364,7 @@ public class EnergySystem
     }
 
     // Energy comes back while asleep (time runs GetSleepTimeMultiplier times faster); the sleep lasts its
-    // duration in real seconds, then the player wakes up and the sleep screen fades out.
+    // duration in real seconds, then the player wakes up, the sleep screen fades out and the new day's weather rolls.
     internal void RestoreEnergyWhileSleeping(float deltaTime)
     {
         var data = MainGame.PlayerData;
@@ -338,6 +376,7 @@ public class EnergySystem
         {
             IsSleeping = false;
             LazyUI.Get<UISleepFade>()?.FadeOut(null, false);
+            WeatherSystem.Instance?.RollNextWeatherState();   // the new day's weather
             onSleepEnded?.Invoke();
         }
     }
@@ -420,8 +459,9 @@ public class PlayerController : MonoBehaviour, IWorker
     public Transform BubblePoint;
     public GameScene CurrentGameScene;
     public Wgo attachedWgo;
-    public Item Sword;
-    public Item Bow;
+    // The weapons in the tool belt, else the ones equipped otherwise.
+    public Item Sword => Weapon(ItemType.Sword) ?? Weapon(ItemType.Sword_1);
+    public Item Bow => Weapon(ItemType.Bow);
     public List<Item> overheadItems = new List<Item>();
     private readonly HashSet<TakenControlType> takenControls = new HashSet<TakenControlType>();
     public static List<TeleportDataBase> teleports = new List<TeleportDataBase>();
@@ -436,9 +476,10 @@ public class PlayerController : MonoBehaviour, IWorker
 
     public bool IsControlEnabledByType(TakenControlType type) => !takenControls.Contains(type);
 
-    public void SetControlTakenType(TakenControlType type, bool taken)
+    // enabled: false takes that control away, true gives it back.
+    public void SetControlTakenType(TakenControlType type, bool enabled)
     {
-        if (taken) takenControls.Add(type); else takenControls.Remove(type);
+        if (enabled) takenControls.Remove(type); else takenControls.Add(type);
         OnControlStateChanged?.Invoke();
     }
 
@@ -482,6 +523,9 @@ public class PlayerController : MonoBehaviour, IWorker
         attachedWgo = null;
         return flag;
     }
+
+    private Item Weapon(ItemType type) =>
+        PlayerData?.toolBeltInventory?.Data?.GetItemByType(type) ?? PlayerData?.equipped.Find(i => i?.Definition?.type == type);
 
     public int GetMasteryLevelForTalentBranch(string talentId) => 0;
     public int GetPerksCraftMasteryBonusValue(CraftDefBase craftDef) => 0;

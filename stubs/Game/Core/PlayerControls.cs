@@ -4,7 +4,7 @@
 // (PlayerInventoryUIItemOpHandler.FillContextPressData into UIContextMenuWindow), its options drawn as buttons
 // (a disabled one in brackets); its Drop puts the item at the player's feet. N turns build mode on and off
 // (BuildController, with the balance's one build, a fence); Space in build mode builds it one step ahead of the
-// player (WorldData.AddWgoData); X in build mode takes down what stands one step ahead (WorldData.
+// player (WorldData.AddWgoData, with the build sound); X in build mode takes down what stands one step ahead (WorldData.
 // RemoveWgoDataFromGameScene). StartingBag: the item definitions of the balance and what a new game's bag holds.
 using System.Linq;
 using LazyBearTechnology;
@@ -62,7 +62,8 @@ public class PlayerControls : MonoBehaviour
             var drop = MainGame.WorldData?.GetGameSceneDataById(player.PlayerData.currentGameSceneId)?.droppedItems
                 .Where(d => d?.Item != null && Vector3.Distance(d.Position, player.transform.position) <= 2f)
                 .OrderBy(d => Vector3.Distance(d.Position, player.transform.position)).FirstOrDefault();
-            if (drop != null)
+            if (drop != null && drop.IsResDrop) player.PlayerData.CollectResDrop(drop);
+            else if (drop != null)
             {
                 var view = new GameObject("Drop " + drop.Id).AddComponent<DropView>();
                 view.Data = drop;
@@ -76,9 +77,10 @@ public class PlayerControls : MonoBehaviour
             if (build.IsBuildModeActive) build.DisableBuildMode();
             else build.EnableBuildMode(new BuildData(Builds.Fence));
         }
-        if (Input.GetKeyDown(KeyCode.Space) && build.IsBuildModeActive && build.CurrentBuild?.Definition != null)
-            MainGame.WorldData?.AddWgoData(build.CurrentBuild.Definition.wgoId, player.transform.position + new Vector3(0f, 0f, StepMeters),
-                player.PlayerData.currentGameSceneId, "", out _, true);
+        if (Input.GetKeyDown(KeyCode.Space) && build.IsBuildModeActive && build.CurrentBuild?.Definition != null
+            && MainGame.WorldData != null && MainGame.WorldData.AddWgoData(build.CurrentBuild.Definition.wgoId, player.transform.position + new Vector3(0f, 0f, StepMeters),
+                player.PlayerData.currentGameSceneId, "", out _, true))
+            LazyAudio.PlayAndForget("build_place");
         if (Input.GetKeyDown(KeyCode.X) && build.IsBuildModeActive && MainGame.WorldData != null)
         {
             var ahead = player.transform.position + new Vector3(0f, 0f, StepMeters);
@@ -105,6 +107,7 @@ public class PlayerControls : MonoBehaviour
 
     private void DrawBag(int id)
     {
+        GUILayout.Label("money " + MainGame.PlayerData.GetResInt("money"));
         foreach (var item in MainGame.PlayerData.Inventory.Data.inventory.ToList())
         {
             if (item == null || item.IsEmpty) continue;
@@ -168,11 +171,16 @@ public class PlayerControls : MonoBehaviour
 public static class StartingBag
 {
     public const string Chest = "chest";
+    // A story item (the game's quest items), a motivator banner (its use starts the village's first motivator
+    // buff), money in the purse and a pile of coins (a resource drop) nearby.
+    public const string Letter = "keeper_letter", Banner = "motivator_banner", Motivation = "buff_motivator_1", Coins = "game_res_money";
+    public const int Money = 10;
 
     internal static void FillWorld(WorldData world, string sceneId)
     {
         if (world == null || !world.AddWgoData(Chest, new Vector3(0f, 0f, 2f), sceneId, "", out var chest, true)) return;
         chest.Inventory.AddItemToInventory(new Item("apple", 3));
+        world.GetGameSceneDataById(sceneId)?.AddDrop(new DropData(new Item(Coins, 5), new Vector3(-1f, 0f, -1f), sceneId));
     }
 
     private static readonly string[] Ids = { "apple", "stick" };
@@ -181,12 +189,21 @@ public static class StartingBag
     {
         foreach (var id in Ids)
             if (!balance.data.ContainsKey(id)) balance.data[id] = new ItemDef { id = id, stackCount = 20 };
+        if (!balance.data.ContainsKey(Letter)) balance.data[Letter] = new ItemDef { id = Letter, isQuestItem = true };
+        if (!balance.data.ContainsKey(Coins)) balance.data[Coins] = new ItemDef { id = Coins, stackCount = 999 };
+        if (!balance.data.ContainsKey(Banner)) balance.data[Banner] = new ItemDef { id = Banner, canBeUsed = true,
+            useExpressions = { LazyExpressionBase.ParseExpression<LazyExpression>("AddPerk(\"" + Motivation + "\")") } };
+        if (!balance.data.ContainsKey(Motivation)) balance.data[Motivation] = new PerkDef { id = Motivation, perkType = PerkType.Buff, duration = 300f };
     }
 
     internal static void Fill(PlayerData data)
     {
         data.inventory?.AddItemToInventory(new Item("apple", 1));
         data.inventory?.AddItemToInventory(new Item("stick", 5));
+        WorldStory.FillBag(data);
+        data.inventory?.AddItemToInventory(new Item(Letter, 1));
+        data.inventory?.AddItemToInventory(new Item(Banner, 1));
+        data.SetRes("money", Money);
     }
 }
 

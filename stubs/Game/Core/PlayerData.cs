@@ -28,7 +28,6 @@ public class PlayerData
     public Item interactingItem;
     public List<Item> equipped = new List<Item>();
     public List<Item> usedItems = new List<Item>();
-    public int inventorySize = 20;
 
     public event Action<List<Item>> OnDropCollected;
 
@@ -39,7 +38,7 @@ public class PlayerData
 
     public static PlayerData CreatePlayerData()
     {
-        return new PlayerData { inventory = new Inventory(), toolBeltInventory = new Inventory() };
+        return new PlayerData { inventory = new Inventory(new Item { InventorySize = 20 }), toolBeltInventory = new Inventory(), hpComponent = new HPComponent(100) };
     }
 
     public bool TryApplyStartState()
@@ -74,7 +73,13 @@ public class PlayerData
 
     public void EquipItem(Item item) { equipped.Add(item); }
 
-    public void UseItem(Item item) { usedItems.Add(item); }
+    // Using an item runs its use scripts and uses it up.
+    public void UseItem(Item item)
+    {
+        usedItems.Add(item);
+        foreach (var script in item?.Definition?.useExpressions ?? new List<LazyExpression>()) script?.Evaluate(item);
+        if (item != null) inventory?.RemoveItemById(item.id, 1);
+    }
 
     public void RemoveInteractingItem() { interactingItem = null; }
 
@@ -137,13 +142,15 @@ public class PlayerData
     public void CollectResDrop(DropData drop)
     {
         if (drop?.Item == null) return;
-        AddRes(drop.Item.id, drop.Item.count);
+        // A resource drop (game_res_<resource>) goes into the player's resource of that name.
+        AddRes(drop.IsResDrop ? drop.Item.id.Substring("game_res_".Length) : drop.Item.id, drop.Item.count);
+        MainGame.WorldData?.GetGameSceneDataById(drop.WorldId)?.RemoveDrop(drop);
         OnDropCollected?.Invoke(new List<Item> { drop.Item });
     }
 
-    public void IncreaseInventorySize(int addValue) { inventorySize += addValue; }
+    public void IncreaseInventorySize(int addValue) { inventory.Data.InventorySize += addValue; }   // the bag's slots
 
-    public void ReduceInventorySize(int reduceValue) { inventorySize -= reduceValue; }
+    public void ReduceInventorySize(int reduceValue) { inventory.Data.InventorySize -= reduceValue; }
 }
 
 public class PlayerCustomizationData

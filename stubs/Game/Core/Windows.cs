@@ -598,6 +598,7 @@ internal static class StandInUI
         controller.BubblePoint = bubblePoint.transform;
         controller.PlayerInteractionComponent = player.AddComponent<PlayerInteractionComponent>();
         controller.PlayerWorkComponent = player.AddComponent<PlayerWorkComponent>();
+        controller.AttackComponent = player.AddComponent<AttackComponent>();
         return player;
     }
 }

@@ -10,7 +10,8 @@
 //   O  opens and closes the town board beside the player (UIVendorOrdersWindow): its slots; a button per active
 //      order not on the board that puts it in the first free slot; a button per active order on the board that
 //      hands in its goods: the order is done and the game counts it (AchievementsSystem.TriggerCountable).
-//   G  greets and talks to the NPC beside the player (within 3 m): the merchant says his line in a bubble (Bubble.Talk).
+//   G  greets and talks to the NPC beside the player (within 3 m): the merchant says his line in a bubble (Bubble.Talk);
+//      an NPC with a talk script (the bishop) runs it (StoryControls, stubs/Game/World/Story.cs, with its keys).
 // Wherever the player stands is one of the world's zones (WorldZones): entering one makes it the current zone and,
 // the first time, a visited one (KnowledgeSystem.visitedWorldZones). WorldTown: a new game's vendors, orders,
 // town board, merchant and the player's house bed (point RT_home_player).

@@ -116,7 +116,10 @@ public static class BuildMoveHelper
     public static bool TryPlace(Vector3 position, bool restoreOriginalLinks)
     {
         if (!HasActiveMove) return false;
-        foreach (Wgo member in ActiveMove.Members.Where(m => m?.Data != null)) member.Data.Position = position;
+        // The game puts the lifted objects down where they now stand.
+        foreach (Wgo member in ActiveMove.Members.Where(m => m?.Data != null))
+            if (MainGame.WorldData != null) MainGame.WorldData.RelocateWgoData(member.Data, position, null, -1);
+            else member.Data.Position = position;
         ActiveMove = null;
         return true;
     }

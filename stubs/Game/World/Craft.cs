@@ -87,8 +87,18 @@ public class CraftElementBase
         preOutputItems = MakeOutput();
         isPreFinishUpdated = true;
     }
-    public CraftStatus CanStartCraft(ICraftable craftableObject) => craftStatus;
-    public virtual void RemoveCraftRequirements(ICraftable craftable) => isAllRequirementsTaken = true;
+    // Ready when its materials are taken already or are in the station's inventories (GetCraftableMultiInventory).
+    public CraftStatus CanStartCraft(ICraftable craftableObject) =>
+        isAllRequirementsTaken || requirements.Count == 0
+            || (craftableObject as WgoData)?.GetCraftableMultiInventory(false)?.HasItemsById(requirements) == true
+            ? CraftStatus.Ready : CraftStatus.MissingRequirements;
+    // The materials leave the station's inventories and become the craft's input.
+    public virtual void RemoveCraftRequirements(ICraftable craftable)
+    {
+        var from = (craftable as WgoData)?.GetCraftableMultiInventory(false);
+        if (from != null) craftInput = from.RemoveItems(requirements);
+        isAllRequirementsTaken = true;
+    }
 }
 
 [Serializable]
@@ -158,7 +168,8 @@ public class CraftComponent
     }
     public bool TryStartCraft(CraftElementBase craftElement)
     {
-        if (craftElement == null) return false;
+        if (craftElement == null || craftElement.CanStartCraft(craftableObject) != CraftStatus.Ready) return false;
+        if (!craftElement.isAllRequirementsTaken) craftElement.RemoveCraftRequirements(craftableObject);
         if (!craftElementsQueue.Contains(craftElement)) craftElementsQueue.Add(craftElement);
         curCraftQueueIdx = craftElementsQueue.IndexOf(craftElement);
         craftElement.isStarted = true;
@@ -177,7 +188,12 @@ public class CraftComponent
     public void Finish()
     {
         var element = CurrentCraftElement;
-        if (element != null) element.isFinished = true;
+        if (element != null)
+        {
+            element.isFinished = true;
+            // What it makes drops at the station.
+            if (craftableObject is WgoData station) foreach (var item in element.MakeOutput()) station.MakeDrop(item);
+        }
         Status = CraftComponentStatus.Finished;
     }
     public void ContinueAutoCraft()
@@ -213,7 +229,14 @@ public class CraftComponent
     public void Cancel()
     {
         var element = CurrentCraftElement;
-        if (element != null) element.isStarted = false;
+        if (element != null && element.isStarted)
+        {
+            // A cancelled craft gives back the materials it took.
+            element.isStarted = false;
+            element.isAllRequirementsTaken = false;
+            DropItems(element.craftInput);
+            element.craftInput = new List<Item>();
+        }
         Status = CraftComponentStatus.Idle;
     }
     public void Clear()
@@ -229,6 +252,8 @@ public class CraftComponent
         if (element == null) return;
         element.currentProgressTicks += deltaTicks;
         OnCraftCurProgressNormalizedChanged?.Invoke(element.ProgressTimeNormalized);
+        // Worked to its end, a started craft is finished.
+        if (element.IsStarted && !element.IsFinished && element.currentProgressTicks >= element.totalProgressTicks) Finish();
     }
     public void Update(float deltaTime)
     {

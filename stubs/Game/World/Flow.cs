@@ -33,6 +33,10 @@ namespace GK2.FlowCanvasNodes
         private ValueInput<Item> item;
         private ValueInput<string> itemId;
         private ValueInput<int> itemCount;
+        // A story script's "give the player an item" step.
+        internal static void Give(string id, int count) =>
+            new Flow_AddItem { itemId = new ValueInput<string>(id), itemCount = new ValueInput<int>(count) }.ChangeGameRes();
+
         private void ChangeGameRes()
         {
             Item given = instanceAsInput ? item?.value : new Item(itemId?.value, itemCount?.value ?? 1);

@@ -26,7 +26,14 @@ public class CraftInteractionHandler : WGOInteractionHandlerBase
 {
     private CraftComponent assignedCraftComponent;
     public int secondInteractions;
-    public override bool Interact(PlayerController interactor) => base.Interact(interactor);
+    public CraftComponent AssignedCraftComponent { get => assignedCraftComponent; set => assignedCraftComponent = value; }
+    // Using a station opens its craft window.
+    public override bool Interact(PlayerController interactor)
+    {
+        base.Interact(interactor);
+        LazyBearTechnology.LazyUI.GetWindow<UICraftWindow>()?.Open(assignedWgo?.Data);
+        return true;
+    }
     public bool Interact2(PlayerController interactor)
     {
         this.interactor = interactor;
@@ -52,7 +59,16 @@ public class BigDropInteractionHandler : WGOInteractionHandlerBase
     private DropView drop;
     public override bool Interact(PlayerController interactor) => drop != null && base.Interact(interactor);
 }
-public class ScriptInteractionHandler : WGOInteractionHandlerBase { public override bool Interact(PlayerController interactor) => base.Interact(interactor); }
+// Using an object with a script fires its "interaction" event (its script runs: WorldStory.OnEvent).
+public class ScriptInteractionHandler : WGOInteractionHandlerBase
+{
+    public override bool Interact(PlayerController interactor)
+    {
+        base.Interact(interactor);
+        assignedWgo?.FireEvent("interaction");
+        return true;
+    }
+}
 public class CustomInteractionHandler : WGOInteractionHandlerBase { public override bool Interact(PlayerController interactor) => base.Interact(interactor); }
 public class StationInteractionHandler : WGOInteractionHandlerBase { public override bool Interact(PlayerController interactor) => base.Interact(interactor); }
 public class PorterStationInteractionHandler : WGOInteractionHandlerBase { public override bool Interact(PlayerController interactor) => base.Interact(interactor); }

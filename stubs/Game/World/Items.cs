@@ -70,6 +70,7 @@ public class ItemDef
     public bool isBag, isBattlePotion, isFuel, isLinkedToWgo, isQuestItem, isTechPoint, isTool, isWeapon;
     public bool canBeUsed;
     public bool canNotBeDestroyed;
+    public List<LazyExpression> useExpressions = new List<LazyExpression>();   // run when the item is used
 
     public bool CanBeUsed => canBeUsed;
     public bool CanNotBeDestroyed => canNotBeDestroyed;

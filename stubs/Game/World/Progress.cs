@@ -245,8 +245,13 @@ public class QuestData
     public bool isHidden;
     public bool isUnknown;
     public QuestCheck finishCheck = new QuestCheck();
+    public List<LazyExpression> startExpressions = new List<LazyExpression>();   // the definition's scripts run when it starts
     public QuestData Definition => GameBalance.Me?.GetDataOrNull<QuestData>(id);
-    public void Start() => status = QuestStatus.IN_PROGRESS;
+    public void Start()
+    {
+        status = QuestStatus.IN_PROGRESS;
+        foreach (var script in Definition?.startExpressions ?? new List<LazyExpression>()) script?.Evaluate();
+    }
     public void FailedStart() => status = QuestStatus.NONE;
     public void Await() => status = QuestStatus.WAITING;
     public void Complete() => status = QuestStatus.DONE;

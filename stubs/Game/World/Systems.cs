@@ -58,10 +58,11 @@ public static class LazyExpressionEvaluationScope
 public class LazyExpression : LazyExpressionBase
 {
     public static readonly List<string> evaluated = new List<string>();
-    public string Evaluate() { evaluated.Add(rawExpression); return ""; }
-    public string Evaluate(Item item) { evaluated.Add(rawExpression); return ""; }
-    public bool EvaluateBool() { evaluated.Add(rawExpression); return true; }
-    public bool EvaluateBool(WgoData wgoData) { evaluated.Add(rawExpression); return true; }
+    // Running a script runs its one call (ScriptCalls: the calls the stand-in's scripts use).
+    public string Evaluate() { evaluated.Add(rawExpression); ScriptCalls.Run(rawExpression, null, null); return ""; }
+    public string Evaluate(Item item) { evaluated.Add(rawExpression); ScriptCalls.Run(rawExpression, item, null); return ""; }
+    public bool EvaluateBool() { evaluated.Add(rawExpression); ScriptCalls.Run(rawExpression, null, null); return true; }
+    public bool EvaluateBool(WgoData wgoData) { evaluated.Add(rawExpression); ScriptCalls.Run(rawExpression, null, wgoData); return true; }
 }
 
 public static class GameScriptUtility

@@ -42,7 +42,7 @@ public class Vendor
 {
     public string id;
     private List<VendorOrderData> orders = new List<VendorOrderData>();
-    private int curMoney;
+    private int curMoney = 100;
     private int curTier;
     private float usedHappinessThisWeek;
     private GameRes soldItemsWithHappinessThisWeek = new GameRes();
@@ -51,6 +51,14 @@ public class Vendor
     public VendorDef Definition => GameBalance.Me?.GetDataOrNull<VendorDef>(id);
     public Inventory Inventory => inventory;
     public List<VendorOrderData> Orders => orders;
+    public int Money => curMoney;
+
+    // The vendor buys an item from the player: it goes into the stock, the price out of the vendor's money.
+    public void Buy(Item item, int price)
+    {
+        inventory.AddItemToInventory(item);
+        curMoney -= price;
+    }
 }
 
 [Serializable]
@@ -70,7 +78,41 @@ public class UIVendorWindowData : LazyWidgetDataBase
     public Action onClose;
 }
 
-public class UIVendorWindow : LazyWindow<UIVendorWindowData> { }
+// The shop, drawn as a window: the vendor's money and stock, a Sell button per item in the player's bag (one at
+// Price), and Close, which hands on to the data's onClose.
+public class UIVendorWindow : LazyWindow<UIVendorWindowData>
+{
+    public const int Price = 2;
+
+    public override void Close()
+    {
+        bool was = IsShown;
+        base.Close();
+        if (was) data?.onClose?.Invoke();
+    }
+
+    private void OnGUI()
+    {
+        if (IsShown && data != null) GUILayout.Window(73306, new Rect(10f, 320f, 220f, 200f), DrawShop, "Shop");
+    }
+
+    private void DrawShop(int id)
+    {
+        var vendor = MainGame.Instance?.GameSave?.vendorSystem?.vendors.FirstOrDefault(v => v?.id == data.vendorId);
+        var player = MainGame.PlayerData;
+        if (vendor == null || player == null) return;
+        GUILayout.Label(vendor.id + ": money " + vendor.Money);
+        foreach (var item in vendor.Inventory.Data.inventory.ToList()) GUILayout.Label("Stock: " + item.id + " x" + item.Count);
+        foreach (var item in player.inventory.Data.inventory.ToList())
+        {
+            if (item == null || item.IsEmpty || !GUILayout.Button("Sell " + item.id) || vendor.Money < Price) continue;
+            var sold = player.inventory.RemoveItemById(item.id, 1, null, null, false);
+            foreach (var one in sold) vendor.Buy(one, Price);
+            player.AddRes("money", Price);
+        }
+        if (GUILayout.Button("Close shop")) Close();
+    }
+}
 
 public class Trading
 {

@@ -182,12 +182,13 @@ public class WorldData
         wgoData.WorldId = gameSceneIdTo;
         AddWgoData(wgoData);
     }
-    public void RelocateWgoData(WgoData wgoData, Vector3 position, string gameSceneId, int rotationIndex)
+    // Puts the object at a new place in its scene, with its main part's look and turn (none given: kept).
+    public void RelocateWgoData(WgoData wgoData, Vector3 position, string variationId, int rotationIndex)
     {
         if (wgoData == null) return;
         wgoData.Position = position;
+        if (wgoData.MainWgoPartData != null && !string.IsNullOrEmpty(variationId)) wgoData.MainWgoPartData.variationId = variationId;
         if (wgoData.MainWgoPartData != null && rotationIndex >= 0) wgoData.MainWgoPartData.rotationIndex = rotationIndex;
-        if (gameSceneId != null && gameSceneId != wgoData.WorldId) MoveWgoDataToAnotherGameScene(wgoData, gameSceneId);
     }
 
     public bool AddWsoData(string wsoId, Vector3 position, string gameSceneId, out WsoData wsoData)
@@ -239,8 +240,10 @@ public class WgoPart : MonoBehaviour
     public void UpdateDropViewFromInventory(Inventory inventory) => dropViewUpdates++;
 }
 
-public class Wgo : MonoBehaviour
+public class Wgo : MonoBehaviour, ICombatEntity
 {
+    public int ArmorValue => 0;
+    public HPComponent CombatEntityHpComponent => Data?.HpComponent;
     public WgoData Data;
     public WgoPart MainWgoPart;
     public List<DockPoint> dockPoints = new List<DockPoint>();
@@ -271,7 +274,7 @@ public class Wgo : MonoBehaviour
     public void DrawWidgets() => widgetDraws++;
     public static void RedrawPanicReductionMachineWidgets() => panicReductionRedraws++;
     public void ForceDeath() => Data?.ForceDeath();
-    public void FireEvent(string eventName) => Data?.FireEvent(eventName);
+    public void FireEvent(string eventName) { Data?.FireEvent(eventName); WorldStory.OnEvent(this, eventName); }
     public List<AttackContext> hitsTaken = new List<AttackContext>();
     public void OnOtherCombatTargetHitMe(AttackContext context) => hitsTaken.Add(context);
     public bool IsBuildRemovable() => Data != null;

@@ -71,6 +71,7 @@ public class PlayerInventoryUIItemOpHandler
     {
         if (item == null || contextMenuWindowData == null) return;
         contextMenuWindowData.Options.Add(new UIContextMenuWindowWidgetData(item.id, null, true));
+        if (item.Definition?.CanBeUsed == true) contextMenuWindowData.Options.Add(new UIContextMenuWindowWidgetData("Use", () => WorldStory.UseFromBag(item), true));
         contextMenuWindowData.Options.Add(new UIContextMenuWindowWidgetData("Drop", () => PlayerControls.DropFromBag(item), true));
     }
 }

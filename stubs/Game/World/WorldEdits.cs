@@ -1,0 +1,203 @@
+// Stand-in of the game's own assembly (not the real game): more of the player's keys for the yard and the
+// world's own life.
+//   C  picks up the log (wood) lying beside the player and carries it over the head; C again drops it.
+//   P  strokes with the pickaxe at what stands one step ahead: the player's animation takes the tool-use state,
+//      whose work event (PlayerView) hits the object (PlayerHPActivity): one HP off; at none left it dies.
+//   Y  repairs the house beside the player (within 5 m) by one stage (TownUtils.RepairHouse).
+//   L  opens and closes the look-around panel: the objects, houses and other characters within 6 m, with what
+//      can be seen of them (place, turn, HP, repair stage, what a character carries), and the sounds last heard
+//      (each of the last twelve once).
+//   In build mode, for what stands one step ahead: P upgrades it (a fence to a stone fence, WorldData.
+//   ReplaceWgoData), Y turns it (its part's state), C lifts it (BuildMoveHelper.TryLift) and C again sets it down
+//   one step ahead of the player (BuildMoveHelper.TryPlace).
+// The world's scheduled systems (the NPC life simulator) run every frame in a world; it brings the
+// merchant, within 6 m of the player, over to stand 2 m west of them. WorldYard: a new game's log, rock and house.
+using System.Collections.Generic;
+using System.Linq;
+using LazyBearTechnology;
+using UnityEngine;
+
+public class WorldEditControls : MonoBehaviour
+{
+    public const float LookMeters = 6f, SwingSeconds = 0.4f;
+    private bool lookOpen;
+    private float swingEnds = -1f;
+    private readonly ScheduledUpdate worldSystems = new ScheduledUpdate();
+
+    private void Awake()
+    {
+        worldSystems.customUpdatables.Add(new NPCLifeSimulator());
+        WorldYard.AddDefs(GameBalance.Me);
+    }
+
+    private void Update()
+    {
+        var player = MainGame.PlayerController;
+        if (player == null || MainGame.Instance.gameState != MainGame.GameState.InGame) return;
+        if (!MainGame.IsGamePaused) worldSystems.CallUpdate(Time.deltaTime, true);
+        var animation = player.View?.PlayerAnimation;
+        if (swingEnds >= 0f && Time.time >= swingEnds)
+        {
+            swingEnds = -1f;
+            animation?.SetState(AnimationState.Idle);
+        }
+        if (!LazyInput.IsInputActive()) return;
+        var data = player.PlayerData;
+        var here = player.transform.position;
+        var ahead = Ahead(here);
+        if (Input.GetKeyDown(KeyCode.L)) lookOpen = !lookOpen;
+        var build = BuildController.Instance;
+        if (build != null && build.IsBuildModeActive)
+        {
+            if (MainGame.WorldData != null) BuildModeKeys(here, ahead);
+            return;
+        }
+        if (Input.GetKeyDown(KeyCode.C)) Carry(data, here);
+        if (Input.GetKeyDown(KeyCode.P) && animation != null && swingEnds < 0f)
+        {
+            if (player.PlayerWorkComponent != null) player.PlayerWorkComponent.Activity = new PlayerHPActivity { WgoData = ahead };
+            animation.SetState(AnimationState.ToolUse);
+            swingEnds = Time.time + SwingSeconds;
+        }
+        if (Input.GetKeyDown(KeyCode.Y))
+        {
+            var house = MainGame.WorldData?.wsoDataList.FirstOrDefault(w => w != null && Vector3.Distance(w.Position, here) <= 5f);
+            if (house != null) TownUtils.RepairHouse(house, house.repairStage + 1);
+        }
+    }
+
+    private static void BuildModeKeys(Vector3 here, WgoData ahead)
+    {
+        if (Input.GetKeyDown(KeyCode.P) && ahead != null && ahead.id == Builds.Fence.wgoId)
+            MainGame.WorldData.ReplaceWgoData(ahead, WorldYard.StoneFence);
+        if (Input.GetKeyDown(KeyCode.Y) && ahead?.MainWgoPartData != null)
+        {
+            var part = ahead.MainWgoPartData;
+            ahead.ApplyWgoPartState(string.IsNullOrEmpty(part.variationId) ? "default" : part.variationId, (part.rotationIndex + 1) % 4);
+        }
+        if (Input.GetKeyDown(KeyCode.C))
+        {
+            if (BuildMoveHelper.HasActiveMove) BuildMoveHelper.TryPlace(here + new Vector3(0f, 0f, PlayerControls.StepMeters), false);
+            else if (ahead != null)
+            {
+                var view = GameScene.GetWgoViewGlobal(ahead.UniqueId) ?? new GameObject(ahead.id).AddComponent<Wgo>();
+                view.Data = ahead;
+                BuildMoveHelper.TryLift(view);
+            }
+        }
+    }
+
+    // What stands one step ahead of the player.
+    private static WgoData Ahead(Vector3 here)
+    {
+        var spot = here + new Vector3(0f, 0f, PlayerControls.StepMeters);
+        return MainGame.WorldData?.gameSceneDataList.Where(s => s?.wgoDataList != null).SelectMany(s => s.wgoDataList)
+            .FirstOrDefault(w => w != null && Vector3.Distance(w.Position, spot) < 0.75f);
+    }
+
+    private static void Carry(PlayerData data, Vector3 here)
+    {
+        if (data == null) return;
+        if (data.HasOverheadItem) { data.DropOverheadItem(data.OverheadItems[0]); return; }
+        var scene = MainGame.WorldData?.GetGameSceneDataById(data.currentGameSceneId);
+        var log = scene?.droppedItems.Where(d => d?.Item != null && d.Item.id == WorldYard.Wood && Vector3.Distance(d.Position, here) <= 2f)
+            .OrderBy(d => Vector3.Distance(d.Position, here)).FirstOrDefault();
+        if (log == null) return;
+        scene.RemoveDrop(log);
+        data.AddOverheadItem(log.Item);
+    }
+
+    private void OnGUI()
+    {
+        if (MainGame.PlayerController == null) { lookOpen = false; return; }
+        if (lookOpen) GUILayout.Window(73201, new Rect(10f, 320f, 260f, 220f), DrawLook, "Around you");
+    }
+
+    private static string At(Vector3 p) => "(" + Meters(p.x) + ", " + Meters(p.z) + ")";
+
+    private static string Meters(float v)
+    {
+        var tenths = System.Math.Round(v, 1);
+        return (tenths == 0 ? 0 : tenths).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture);
+    }
+
+    private void DrawLook(int id)
+    {
+        var player = MainGame.PlayerController;
+        var here = player.transform.position;
+        var world = MainGame.WorldData;
+        foreach (var data in world?.gameSceneDataList.Where(s => s?.wgoDataList != null).SelectMany(s => s.wgoDataList)
+                     .Where(w => w != null && Vector3.Distance(w.Position, here) <= LookMeters).ToList() ?? new List<WgoData>())
+        {
+            var line = data.id + " at " + At(data.Position);
+            if (data.MainWgoPartData != null && data.MainWgoPartData.rotationIndex != 0) line += ", turned " + data.MainWgoPartData.rotationIndex;
+            if (data.HpComponent != null) line += ", HP " + data.HpComponent.Hp + "/" + data.HpComponent.MaxHpValue;
+            if (data.isDead) line += ", dead";
+            GUILayout.Label(line);
+        }
+        foreach (var house in world?.wsoDataList.Where(w => w != null && Vector3.Distance(w.Position, here) <= LookMeters).ToList() ?? new List<WsoData>())
+            GUILayout.Label(house.id + " at " + At(house.Position) + ", repair stage " + house.repairStage);
+        foreach (var other in FindObjectsOfType<PlayerController>().Where(c => c != player && Vector3.Distance(c.transform.position, here) <= LookMeters))
+            GUILayout.Label("someone at " + At(other.transform.position) +
+                            (other.overheadItems.Count > 0 ? ", carrying " + string.Join(", ", other.overheadItems.Select(i => i.id)) : ""));
+        var heard = LazyAudio.played.Skip(Mathf.Max(0, LazyAudio.played.Count - 12)).Distinct().ToList();
+        if (heard.Count > 0) GUILayout.Label("Heard: " + string.Join(", ", heard));
+    }
+}
+
+// The NPC life simulator's step: the merchant, when in the player's scene within 6 m of the player, walks (2 m a
+// second) over to stand 2 m west of them.
+public static class NpcLife
+{
+    public const float Near = 6f, Speed = 2f;
+
+    internal static void Step(float deltaTime)
+    {
+        var player = MainGame.PlayerController;
+        var scene = MainGame.WorldData?.GetGameSceneDataById(player?.PlayerData?.currentGameSceneId);
+        if (scene == null) return;
+        var here = player.transform.position;
+        foreach (var npc in scene.wgoDataList.Where(w => w?.id == WorldTown.Merchant).ToList())
+        {
+            var way = here + new Vector3(-2f, 0f, 0f) - npc.Position;
+            if (Vector3.Distance(npc.Position, here) > Near || way.sqrMagnitude < 0.0001f) continue;
+            float step = Mathf.Min(way.magnitude, Speed * deltaTime);
+            npc.MovableDirection = new Vector2(way.x, way.z).normalized;
+            npc.Position += way.normalized * step;
+        }
+    }
+}
+
+// A new game's yard: a log to carry, a rock to break and a town house to repair; and the stone fence a fence
+// upgrades to.
+public static class WorldYard
+{
+    public const string Wood = "wood", Rock = "rock", House = "house", StoneFence = "fence_stone";
+
+    internal static void AddDefs(GameBalance balance)
+    {
+        if (balance == null || balance.data.ContainsKey(StoneFence)) return;
+        balance.data[Wood] = new ItemDef { id = Wood, stackCount = 1 };
+        balance.data[Rock] = new WGODef { id = Rock };
+        balance.data[House] = new WSODef { id = House };
+        var stone = new WGODef { id = StoneFence };
+        balance.data[StoneFence] = stone;
+        balance.buildableWgos[StoneFence] = stone;
+    }
+
+    internal static void FillWorld(WorldData world, string sceneId)
+    {
+        var scene = world?.GetGameSceneDataById(sceneId);
+        if (scene == null) return;
+        scene.AddDrop(new DropData(new Item(Wood, 1), new Vector3(1f, 0f, -3f), sceneId));
+        if (world.AddWgoData(Rock, new Vector3(3f, 0f, 1f), sceneId, "", out var rock, true)) rock.HpComponent = new HPComponent(3);
+        world.AddWsoData(new WsoData(new WSODef { id = House }, new SGuid(), new Vector3(-3f, 0f, -3f), sceneId));
+    }
+}
+
+// The world's weather states, in the order the weather system rolls them (a new one each morning).
+public static class WorldWeather
+{
+    public const string First = "clear";
+    public static readonly string[] States = { First, "rain", "fog" };
+}
