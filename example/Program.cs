@@ -23,6 +23,7 @@ internal static class Program
             if (args[i] == "--mod") { var m = args[i + 1].Split('='); Chainloader.AddPluginInfo(m[0], m[1], m[2]); }
         // BepInEx's chainloader runs before the game shows its first screen.
         Chainloader.LoadPlugin(typeof(GK2Coop.Plugin));
+        Chainloader.LoadPlugins(Paths.PluginPath);
         GameStandIn.Boot();
 
         var commands = new BlockingCollection<string>();

@@ -123,6 +123,16 @@ namespace BepInEx.Bootstrap
             }
         }
 
+        // The other plugins, as the chainloader finds them: each BaseUnityPlugin type with a BepInPlugin
+        // attribute in each *.dll under the folder (BepInEx/plugins), started by LoadPlugin.
+        public static void LoadPlugins(string folder)
+        {
+            foreach (var file in Directory.GetFiles(folder, "*.dll", SearchOption.AllDirectories))
+                foreach (var type in Assembly.LoadFrom(file).GetTypes())
+                    if (typeof(BaseUnityPlugin).IsAssignableFrom(type) && !type.IsAbstract && type.GetCustomAttribute<BepInPlugin>() != null)
+                        LoadPlugin(type);
+        }
+
         // Another (pretend) plugin's entry in PluginInfos. Its instance, as a loaded plugin's, is a
         // component on a GameObject named after its GUID; it does nothing.
         public static PluginInfo AddPluginInfo(string guid, string name, string version, string location = null)
