@@ -591,6 +591,7 @@ namespace GK2Coop
                 string who = PartnerProfiles.NameOf(id) ?? $"Player {id}";
                 awaitingHello.Remove(id);
                 HostRules.Forget(id);
+                OwnTalents.Forget(id);
                 readyClients.Remove(id);
                 loadingClients.Remove(id);
                 CombatSync.OnPartnerLeft(id);
@@ -738,6 +739,7 @@ namespace GK2Coop
             ConveyorLinks.Reset();
             MoveSync.Reset();
             ProgressSync.Reset();
+            OwnTalents.Reset();
             InteractionProxy.Reset();
             TroopSync.Reset();
             MilitarySync.Reset();
@@ -806,6 +808,7 @@ namespace GK2Coop
             ConveyorLinks.Reset();
             MoveSync.Reset();
             ProgressSync.Reset();
+            OwnTalents.Reset();
             InteractionProxy.Reset();
             TroopSync.Reset();
             MilitarySync.Reset();
