@@ -422,6 +422,7 @@ namespace GK2Coop
             Run("conveyor links", ConveyorLinks.Tick);
             Run("progress", ProgressSync.Tick);
             Run("own talents", OwnTalents.Tick);
+            Run("panic reduction machine", PrMachineSync.Tick);
             Run("stand-in", StandIn.Tick);
             Run("scene wait", SceneWait.Tick);
             Run("effects", EffectSync.Tick);
@@ -740,6 +741,7 @@ namespace GK2Coop
             MoveSync.Reset();
             ProgressSync.Reset();
             OwnTalents.Reset();
+            PrMachineSync.Reset();
             InteractionProxy.Reset();
             TroopSync.Reset();
             MilitarySync.Reset();
@@ -809,6 +811,7 @@ namespace GK2Coop
             MoveSync.Reset();
             ProgressSync.Reset();
             OwnTalents.Reset();
+            PrMachineSync.Reset();
             InteractionProxy.Reset();
             TroopSync.Reset();
             MilitarySync.Reset();

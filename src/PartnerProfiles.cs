@@ -280,6 +280,7 @@ namespace GK2Coop
                 }
             }
 
+            bool isNew = character == null;
             if (character == null)
             {
                 //  Nothing saved: a fresh player, with the starter kit if
@@ -340,6 +341,7 @@ namespace GK2Coop
             // Resources are merged only after everything else is in place. The records and sync
             // calls below then work on the finished player.
             ResField(player) = EconomySync.BuildPartnerRes(own, character.res);
+            OwnTalents.OnPartnerWorld(gameSave, OwnTalents.ReadChunks(character.res?.List), isNew, own, ResField(player), character.res);
             AchievementSync.ApplyOurRecords(gameSave, character.res);
             BuffSync.OnPartnerWorld(gameSave);
             DropSync.OnPartnerWorld(gameSave);

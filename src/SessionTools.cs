@@ -407,6 +407,13 @@ internal static class SessionTools
             case RestSync.OpSpeed:
                 RestSync.OnMessage(op, sender, ref reader);
                 break;
+
+            case PrMachineSync.OpLoad:
+            case PrMachineSync.OpUpgrade:
+            case PrMachineSync.OpDone:
+            case PrMachineSync.OpNotice:
+                PrMachineSync.OnMessage(op, sender, ref reader);
+                break;
         }
     }
 }

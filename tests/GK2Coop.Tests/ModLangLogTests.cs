@@ -168,6 +168,111 @@ namespace GK2Coop.Tests
             Assert.DoesNotContain("[snapshot]", Read(Directory.GetFiles(Path.Combine(quiet.Dir, "BepInEx", "GK2Coop-logs")).Single()));
         }
 
+        [Fact]
+        public void PinMyRecipeCountsAPartnersCraftMadeOnTheHostForTheirPin()
+        {
+            var (host, partner) = PartnerWith("PinMyRecipe", 28140, "[Player]\nNewPartnerStartsWith = StarterKit\n");
+            using (host) using (partner)
+            {
+                Assert.Contains("Pin My Recipe 1.6.0 is here: a partner's crafts count for its pins.", partner.Output);
+                partner.Do("click pin plank", "key J", "wait 0.3", "click make plank");
+                host.WaitFor("Joiny queued craft_plank x1 at workbench (1 paid).");
+                Assert.Contains("plank pinned: made 1", Screen(partner, "plank pinned: made 1"));
+            }
+        }
+
+        [Fact]
+        public void MoveBuildingsAPartnersUpgradeInPlaceIsMadeOnTheHost()
+        {
+            var (host, partner) = PartnerWith("MoveBuildings", 28141);
+            using (host) using (partner)
+            {
+                Assert.Contains("GK2 Move Buildings 0.7.5 is here: upgrades in place go through the host.", partner.Output);
+                host.Do("key N", "wait 0.1", "key Space", "key N");
+                partner.Do("key A", "key L");
+                Screen(partner, "fence at (0.0, 1.0)");
+                // Outside build mode, where the partner's own upgrade would stay in their game.
+                partner.Do("key F2");
+                host.WaitFor("Client 1 sent world Replace for fence_stone ");
+                host.Do("key L");
+                Assert.Contains("fence_stone at (0.0, 1.0)", Screen(host, "fence_stone at (0.0, 1.0)"));
+            }
+        }
+
+        [Fact]
+        public void KeepersRelocationAStationThePartnerMovesMovesInTheHostsGame()
+        {
+            var (host, partner) = PartnerWith("Relocation", 28142);
+            using (host) using (partner)
+            {
+                Assert.Contains("Keeper's Relocation Service 2.3.7 is here: moved stations move in everyone's game.", partner.Output);
+                // The partner comes in at (1.2, -0.4), 2.6 m from the workbench.
+                partner.Do("key F3", "key W", "key W", "key F3");
+                host.WaitFor("Moved workbench from (2.00, 0.00, -2.00) to (1.20, 0.00, 2.60), as in the other game.");
+            }
+        }
+
+        [Fact]
+        public void AGraveMoveAGraveThePartnerMovesMovesInTheHostsGame()
+        {
+            var (host, partner) = PartnerWith("GraveMove", 28143);
+            using (host) using (partner)
+            {
+                Assert.Contains("A Grave Move 1.0.9 is here: moved graves and benches move in everyone's game.", partner.Output);
+                partner.Do("key D", "key D", "key S", "key S", "key S", "key F4", "key W", "key W", "key W", "key W", "key F4");
+                host.WaitFor("Moved grave_old from (4.00, 0.00, -4.00) to (3.20, 0.00, 1.60), as in the other game.");
+            }
+        }
+
+        [Fact]
+        public void AModOnlyTheModFrameworkLoadsCountsAsOneOfTheHostsMods()
+        {
+            var dir = WithPlugins("Framework");
+            Directory.CreateDirectory(Path.Combine(dir, "GK2Framework", "mods"));
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "FrameworkMod.dll"), Path.Combine(dir, "GK2Framework", "mods", "FrameworkMod.dll"));
+            using var host = new Game(dir, Config("Hosty", 28144, "[Hosting]\nAskFirst = Nobody\nOtherMods = SameAsMine\n"));
+            using var partner = new Game(config: Config("Joiny", 28144));
+            HostThisWorld(host, 28144);
+            TryToJoin(partner);
+            var refusal = partner.WaitFor("The host turned you away:", 60);
+            Assert.Contains("Tidy Graves 1.0.0 (example.gk2fw.tidygraves) is a mod only the GK2 Mod Framework loads (no BepInEx plugin): " +
+                "it counts as one of our mods.", host.Output);
+            Assert.EndsWith("The host turned you away: this world needs the host's mods: add GK2 Mod Framework 1.0.0, Tidy Graves 1.0.0", refusal);
+        }
+
+        // A player's folder whose BepInEx/plugins holds these stand-ins of other mods (stubs/Mods, built beside the tests).
+        internal static string WithPlugins(params string[] mods)
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "gk2coop-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "plugins"));
+            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
+            foreach (var mod in mods) File.Copy(Path.Combine(AppContext.BaseDirectory, mod + ".dll"), Path.Combine(dir, "BepInEx", "plugins", mod + ".dll"));
+            return dir;
+        }
+
+        // Host and partner in one world by IP, the partner with the mod.
+        private static (Game host, Game partner) PartnerWith(string mod, int port, string hostMore = "")
+        {
+            var host = new Game(config: Config("Hosty", port, "[Hosting]\nAskFirst = Nobody\n" + hostMore));
+            var partner = new Game(WithPlugins(mod), Config("Joiny", port));
+            HostThisWorld(host, port);
+            Join(partner);
+            partner.WaitFor("Join fix done");
+            return (host, partner);
+        }
+
+        // The screen once it shows the line (or after ten seconds).
+        private static System.Collections.Generic.List<string> Screen(Game game, string line)
+        {
+            var screen = game.Show();
+            for (var i = 0; i < 20 && !screen.Contains(line); i++)
+            {
+                game.Do("wait 0.5");
+                screen = game.Show();
+            }
+            return screen;
+        }
+
         private static string Read(string file)
         {
             using var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);

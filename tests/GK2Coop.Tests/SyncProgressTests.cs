@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -236,6 +237,81 @@ namespace GK2Coop.Tests
                 var chat = partner.Show();
                 Assert.Contains(chat, line => line.Contains("Bishop") && line.Contains("Peace be with you, keeper."));
                 Assert.Contains(chat, line => line.Contains("Hosty") && line.Contains("Bless me, father."));
+            }
+        }
+
+        // Host and partner by IP, the partner with settings of their own, the host's game with settings of its own.
+        private static (Game host, Game partner) ConnectWith(int port, string partnerMore = "", Dictionary<string, string> hostEnv = null)
+        {
+            var host = new Game(config: Config("Hosty", port, "[Hosting]\nAskFirst = Nobody\n"), env: hostEnv);
+            var partner = new Game(config: Config("Joiny", port, partnerMore));
+            HostThisWorld(host, port);
+            Join(partner);
+            host.WaitFor("Spawned Joiny's character");
+            host.Do("click Close");
+            return (host, partner);
+        }
+
+        // The screen, read until a line holds the text.
+        private static void OnScreen(Game game, string text)
+        {
+            for (var i = 0; i < 30 && !game.Show().Any(l => l.Contains(text)); i++) game.Do("wait 0.2");
+            Assert.Contains(game.Show(), l => l.Contains(text));
+        }
+
+        [Fact]
+        public void TheStorysItemInTheHostsIntroReachesThePartner()
+        {
+            // The host's new game starts in its guided intro.
+            var (host, partner) = ConnectWith(28200, hostEnv: new Dictionary<string, string> { ["GK2COOP_GAME_INTRO"] = "1" });
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                ToTheBishop(host);
+                host.Do("key G", "wait 0.3", "click Bless me, father.");
+                host.WaitFor("Tutorial: the story gave bat x1; partners get theirs too.");
+                partner.WaitFor("Tutorial item bat x1 added to our inventory.");
+                Logged(host, "The intro is under way (chapter 1): everyone gets its items.");
+            }
+        }
+
+        [Fact]
+        public void APartnersTalentLockedCraftIsJudgedOnTheHostByThePartnersOwnTalent()
+        {
+            const int port = 28201;
+            using var host = new Game(config: Config("Hosty", port, "[Hosting]\nAskFirst = Nobody\n" + StarterKit));
+            using var partner = new Game(config: Config("Joiny", port));
+            // Before anyone joins, the host studies the burial talent's second level, which the grave cross needs.
+            host.WaitFor("loaded.");
+            host.Do("click New game", "wait 0.5", "key T", "wait 0.3", "click Study burial_2", "key T",
+                "key F8", "wait 0.3", "click Host this world");
+            host.WaitFor($"Hosting on port {port}");
+            Join(partner);
+            host.Do("click Close");
+            // New here, the partner has none of the host's levels.
+            Logged(host, "Joiny's talents: burial 1/1 1p, 0 talent perks.");
+            host.Do("key J", "wait 0.3", "click make grave_cross", "wait 0.2", "click work");
+            host.WaitFor("Made grave_cross x1 at workbench: into our bag.");
+            host.Do("click stop working", "key J");
+            // Once the host has let go of the bench, the partner makes one: the host's game finds them below the level.
+            partner.Do("wait 1.5", "key J", "wait 0.3", "click make grave_cross", "wait 0.5", "click work");
+            OnScreen(partner, "grave_cross: failed");
+        }
+
+        [Fact]
+        public void AFarPartnerIsBroughtToTheHostsSceneAndHearsItsMusic()
+        {
+            var (host, partner) = ConnectWith(28202, "[Story]\nStandInForHost = false\n");
+            using (host) using (partner)
+            {
+                // The partner walks 15 m east (past the 12 m TeleportDistance) and looks around; the host goes to the bishop.
+                partner.WaitFor("Join fix done");
+                for (var i = 0; i < 15; i++) partner.Do("key D", "wait 0.1");
+                partner.Do("key L");
+                ToTheBishop(host);
+                host.Do("key G", "wait 0.3", "click Read the burial rite.");
+                partner.WaitFor("Brought the joining player next to the host (");
+                OnScreen(partner, "Music: burial_rite");
             }
         }
     }

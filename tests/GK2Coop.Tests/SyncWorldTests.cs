@@ -272,6 +272,97 @@ namespace GK2Coop.Tests
             }
         }
 
+        [Fact]
+        public void ConveyorBeltsAPartnerLaysAreLinkedInTheHostsGame()
+        {
+            var (host, partner) = Connected(28180);
+            using (host) using (partner)
+            {
+                // The partner lays two belt pieces side by side; the host's copies come unlinked, then take the partner's links.
+                partner.WaitFor("Join fix done");
+                partner.Do("key N", "wait 0.1", "key Alpha5", "key D", "key Alpha5", "key N");
+                host.WaitFor("Client 1 sent world Add for conveyor_belt ");
+                host.Do("key L");
+                var look = Screen(host, "conveyor_belt at (2.2, 0.6), belt links 1");
+                Assert.Contains("conveyor_belt at (2.2, 0.6), belt links 1", look);
+                Assert.Contains("conveyor_belt at (1.2, 0.6), belt links 1", look);
+            }
+        }
+
+        [Fact]
+        public void ThePartnersZombieSpawnAndConveyorSystemsStandStillWhileTheHostRunsThem()
+        {
+            var (host, partner) = Connected(28181);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                host.Do("key L");
+                partner.Do("wait 0.5", "key L");
+                var hostBefore = SystemsRun(host);
+                var partnerBefore = SystemsRun(partner);
+                host.Do("wait 1");
+                partner.Do("wait 1");
+                Assert.NotEqual(hostBefore, SystemsRun(host));
+                Assert.Equal(partnerBefore, SystemsRun(partner));
+                Assert.Contains("zombies ", partnerBefore);
+                Assert.Contains("spawns ", partnerBefore);
+                Assert.Contains("conveyors ", partnerBefore);
+            }
+        }
+
+        [Fact]
+        public void AWorldValueTheHostChangesReachesThePartner()
+        {
+            var (host, partner) = Connected(28182);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                host.Do("key F11");
+                Logged(partner, "World values from the host: bell_rings 0 -> 1.");
+            }
+        }
+
+        [Fact]
+        public void APanicReductionMachineThePartnerLoadsIsLoadedInTheHostsGame()
+        {
+            var (host, partner) = Connected(28183, "[Player]\nNewPartnerStartsWith = StarterKit\n");
+            using (host) using (partner)
+            {
+                // The partner walks up to the machine (2 m north-east) and loads it with their apple: the host's game adds the days.
+                partner.WaitFor("Join fix done");
+                partner.Do("key W", "key W", "key U", "wait 0.3", "click load apple");
+                host.WaitFor("Joiny loaded the panic reduction machine with apple x1: 2 day(s) more, 2 left.");
+                Assert.Contains("Days left: 2", Screen(partner, "Days left: 2"));
+            }
+        }
+
+        [Fact]
+        public void TheOrdersTheHostsGameGivesAZombieStationAreThePartnersToo()
+        {
+            var (host, partner) = Connected(28184);
+            using (host) using (partner)
+            {
+                // The host sets the zombie to work at the workbench and queues a plank: its crew is ordered to bring sticks.
+                partner.WaitFor("Join fix done");
+                host.Do("key A", "key A", "key A", "key S", "key S", "key S", "key Z", "wait 0.3", "click Work at the workbench", "key Z",
+                    "key D", "key D", "key D", "key D", "key D", "key J", "wait 0.3", "click queue plank", "key J");
+                partner.Do("wait 1", "key L");
+                Assert.Contains("workbench at (2.0, -2.0), orders: DeliveryOrder stick x2", Screen(partner, "workbench at (2.0, -2.0), orders: DeliveryOrder stick x2"));
+            }
+        }
+
+        // The look panel's line of how long the world's systems have run.
+        private static string SystemsRun(Game game)
+        {
+            var line = "";
+            for (var i = 0; i < 20 && line == ""; i++)
+            {
+                line = game.Show().FirstOrDefault(l => l.StartsWith("World systems have run: ")) ?? "";
+                if (line == "") game.Do("wait 0.5");
+            }
+            return line;
+        }
+
         // E until the chest window opens (a lock the other player just gave back may still be on its way).
         private static System.Collections.Generic.List<string> OpenChest(Game game)
         {

@@ -4,17 +4,21 @@
 //      (AttackComponent.HandleHit).
 //   K  shoots an arrow one step ahead: an ArrowProjectile from the pool, launched with the "arrow" settings.
 //   U  uses what is within 2.5 m: the battle camp starts its fight (FightingGameController.StartFight, level
-//      fight_camp); a flag or a zombie is used through its view's handler (the flag is taken up, the zombie picked
-//      up); the grave opens the grave window (Exhume); the resurrection table opens the resurrection window
-//      (Resurrect); the pulpit opens the prayer window (Hold a sermon; it lasts SermonSeconds, then its collection
-//      goes into the church's box).
-//   Z  opens and closes the worker window of the zombie within 2.5 m (Rename gives it a new name).
+//      fight_camp); a flag, a zombie or the pond (World/Pond.cs) is used through its view's handler (the flag is
+//      taken up, the zombie picked up); the grave opens the grave window (Exhume); the resurrection table opens the
+//      resurrection window (Resurrect); the autopsy table opens the autopsy window (World/Autopsy.cs); the pulpit
+//      opens the prayer window (Hold a sermon; it lasts SermonSeconds, then its collection goes into the church's
+//      box); the panic reduction machine opens its window: the days it has left and, per item in the bag,
+//      "load <item>" (UIPanicReductionMachineWindowData.OnResourcePicked), on the day of gluttony.
+//   Z  opens and closes the worker window of the zombie within 2.5 m (Rename gives it a new name; Work at the workbench
+//      makes it the workbench's worker).
 //   1  in build mode builds a barracks one step ahead, for the military base (MilitaryBaseBuildPointer).
-// While an enemy is within 5 m, the Fight window lists it with its hit points and pose. Enemies, flags and zombies
-// within 12 m have views (FightWorld.View).
+// While an enemy is within 5 m, the Fight window lists it with its hit points and pose. Enemies, flags, zombies and
+// the pond within 12 m have views (FightWorld.View).
 // FightWorld: the balance's weapons, armor, bodies, flag, barracks and sermon, the fight level, and a new game's
 // battle camp with its enemy and a flag, a worker zombie, a grave, a resurrection table with a body, the pulpit and
-// the church's box (south of the start), and its empty military base.
+// the church's box (south of the start), its empty military base, and the panic reduction machine (north-east of the
+// start, eating apples on the first day).
 using System.Collections.Generic;
 using System.Linq;
 using LazyBearTechnology;
@@ -29,6 +33,8 @@ public class FightControls : MonoBehaviour
     private UIResurrectionWindowData resurrectionData;
     private UIPrayWindowData prayer;
     private UIZombieWorkerWindow zombieWindow;
+    private UIPanicReductionMachineWindow machine;
+    private UIPanicReductionMachineWindowData machineData;
     private ZombieWgoData zombie;
     private MilitaryBaseBuildPointer pointer;
     private bool prayerOpen;
@@ -46,6 +52,9 @@ public class FightControls : MonoBehaviour
         zombieWindow = Child<UIZombieWorkerWindow>();
         zombieWindow.Init();
         zombieWindow.gameObject.SetActive(false);
+        machine = Child<UIPanicReductionMachineWindow>();
+        machine.Init();
+        machine.gameObject.SetActive(false);
         pointer = Child<MilitaryBaseBuildPointer>();
         if (LazySingleton<FightingGameController>.Instance == null)
             new GameObject("FightingGameController").AddComponent<FightingGameController>().transform.SetParent(transform, false);
@@ -112,6 +121,10 @@ public class FightControls : MonoBehaviour
             grave.Open(graveData = new UIGraveWindowData(FightWorld.View(near)));
         else if (near.id == FightWorld.Table)
             resurrection.Open(resurrectionData = new UIResurrectionWindowData(near) { ZombieName = "Grim", ZombieNameRandomed = true });
+        else if (near.id == AutopsyRoom.Table)
+            AutopsyRoom.Open(near);
+        else if (near.id == FightWorld.Machine)
+            machine.Open(machineData = new UIPanicReductionMachineWindowData(near, null));
         else if (near.id == FightWorld.Pulpit)
         {
             prayerOpen = true;
@@ -138,7 +151,21 @@ public class FightControls : MonoBehaviour
         {
             GUILayout.Label("Name: " + zombie.Name);
             if (GUILayout.Button("Rename")) zombie.SetName(zombie.Name + " the Second", false);
+            if (GUILayout.Button("Work at the workbench")) MainGame.WorldData.GetWgoData(WorldWorkshop.Workbench)?.TrySetWorker(zombie, null);
         }, "Zombie");
+        if (machine.IsShown && machineData != null) GUILayout.Window(73306, new Rect(230f, 520f, 200f, 80f), _ =>
+        {
+            GUILayout.Label("Days left: " + MainGame.PlayerData.GetResInt("pr_machine_left_active_days"));
+            foreach (var item in MainGame.PlayerData.inventory.Data.inventory.Where(i => i != null && !i.IsEmpty).ToList())
+                if (GUILayout.Button("load " + item.id))
+                {
+                    var cell = new GameObject("UIItemCell").AddComponent<UIItemCell>();
+                    cell.DisplayingItem = item;
+                    machineData.OnResourcePicked(cell, item.Count);
+                    Destroy(cell.gameObject);
+                }
+            if (GUILayout.Button("Close")) machine.Close();
+        }, "Panic reduction machine");
         if (prayerOpen && prayer != null) GUILayout.Window(73304, new Rect(230f, 520f, 200f, 80f), _ =>
         {
             if (prayer.IsPraying) GUILayout.Label("Preaching " + prayer.ChosenSermon?.id);
@@ -167,15 +194,15 @@ public static class FightWorld
     public const string Camp = "battle_camp", Enemy = "enemy_skeleton", Level = "fight_camp", Grave = "grave_old",
         Table = "resurrection_table", Pulpit = "church_pulpit", Box = "sermon_box", Sermon = "sermon_basic",
         Sword = "sword_0", Armor = "armor_0", Bow = "bow_0", Corpse = "body_corpse", Flag = "fight_flag", Barracks = "barracks",
-        BuildBarracks = "build_barracks", ZombieBody = "body_zombie";
+        BuildBarracks = "build_barracks", ZombieBody = "body_zombie", Machine = "pr_machine_1";
     public const int SwordDamage = 25, ArrowDamage = 15, EnemyDamage = 40, EnemyHp = 100;
-    public static readonly string[] Places = { Camp, Grave, Table, Pulpit };
+    public static readonly string[] Places = { Camp, Grave, Table, Pulpit, Machine, AutopsyRoom.Table };
     public static ProjectileStats ArrowStats;
 
     public static bool IsEnemy(WgoData data) => data?.id != null && data.id.StartsWith("enemy_");
 
-    // The objects whose views this stand-in makes: enemies, flags and zombies.
-    public static bool HasView(WgoData data) => IsEnemy(data) || data is ZombieWgoData || data?.id == Flag;
+    // The objects whose views this stand-in makes: enemies, flags, zombies and the pond.
+    public static bool HasView(WgoData data) => IsEnemy(data) || data is ZombieWgoData || data?.id == Flag || data?.id == Pond.Id;
 
     public static IEnumerable<WgoData> EnemiesNear(Vector3 position) => Near(position, 5f, w => IsEnemy(w) && w.HpComponent != null);
 
@@ -212,6 +239,7 @@ public static class FightWorld
         }
         if (data is ZombieWgoData) view.InteractionHandler = new ZombieInteractionHandler().Init(view);
         else if (data.id == Flag) view.InteractionHandler = new FlagInteractionHandler { AssignedWgo = view };
+        else if (data.id == Pond.Id) Pond.MakeView(view);
         scene.wgoViews[data.UniqueId] = view;
         return view;
     }
@@ -232,6 +260,13 @@ public static class FightWorld
         balance.data[Grave] = new WGODef { id = Grave, interactionType = WGODef.InteractionType.Grave };
         foreach (var id in new[] { Enemy, Table, Pulpit, Box, Flag, Barracks, "grave_exhume", "zombie" })
             balance.data[id] = new WGODef { id = id };
+        balance.data[Machine] = new WGODef { id = Machine, interactionType = WGODef.InteractionType.PanicReductionMachine };
+        var apples = new PrMachineDef { id = "pr_machine_load_apple", interactionType = PrMachineDef.PrMachineInteractionType.Load, itemId = "apple", dayIncreasePerItem = 2 };
+        balance.data[apples.id] = apples;
+        balance.prMachineDefs.Add(apples);
+        balance.data["day_gluttony"] = new ConstDef { id = "day_gluttony", IntValue = 1 };
+        Pond.AddDefs(balance);
+        AutopsyRoom.AddDefs(balance);
         ArrowStats = ScriptableObject.CreateInstance<ProjectileStats>();
         ArrowStats.name = "arrow";
     }
@@ -269,5 +304,8 @@ public static class FightWorld
         save.zombieSystemData.zombieOnSceneWgoIds.Add(zombie.UniqueId);
         world.AddWgoData(Pulpit, new Vector3(-8f, 0f, -4f), sceneId, "", out _, true);
         world.AddWgoData(Box, new Vector3(-9f, 0f, -4f), sceneId, "", out _, true);
+        Pond.FillWorld(world, sceneId);
+        AutopsyRoom.FillWorld(world, sceneId);
+        world.AddWgoData(Machine, new Vector3(2f, 0f, 3f), sceneId, "", out _, true);
     }
 }

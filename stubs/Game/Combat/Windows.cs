@@ -136,11 +136,19 @@ namespace LazyBearTechnology
     public class UIAutopsyWindowData : LazyWidgetDataBase
     {
         private Item bodyItem;
+        public WgoData Wgo;
 
         public UIAutopsyWindowData(Item body) { bodyItem = body; }
     }
 
-    public class UIAutopsyWindow : LazyWindow<UIAutopsyWindowData> { }
+    public class UIAutopsyWindow : LazyWindow<UIAutopsyWindowData>
+    {
+        private void OnGUI() => GUILayout.Window(73310, new Rect(230f, 520f, 200f, 80f), _ =>
+        {
+            GUILayout.Label("Body on the table: " + (data?.Wgo?.Inventory.GetItemByGroupId("body")?.id ?? "none"));
+            if (GUILayout.Button("Close")) Close();
+        }, "Autopsy");
+    }
 
     public class UIEmbalmWindow : LazyWindow<LazyWidgetDataBase> { }
 
@@ -231,11 +239,14 @@ public class UIPanicReductionMachineWindowData : LazyWidgetDataBase
         return removed != null && removed.Count > 0;
     }
 
+    // Loading: an item the machine takes (its load definition) leaves the bag and gives it days.
     public void OnResourcePicked(UIItemCell uiItemCell, int count)
     {
         var item = uiItemCell?.DisplayingItem;
-        if (item == null || !TryRemoveLoadedItem(item, count)) return;
+        var def = GameBalance.Me?.prMachineDefs.Find(d => d.interactionType == PrMachineDef.PrMachineInteractionType.Load && d.itemId == item?.id);
+        if (item == null || def == null || !TryRemoveLoadedItem(item, count)) return;
         loaded.Add(new Item(item.id, count));
+        MainGame.PlayerData.AddRes("pr_machine_left_active_days", count * def.dayIncreasePerItem);
         onUpdateDataAction?.Invoke();
     }
 

@@ -276,8 +276,11 @@ public class ZombieSystemData
 
 public class ZombieSystem : ICustomUpdatable
 {
+    public float time;
+
     public void CustomUpdate(float deltaTime)
     {
+        time += deltaTime;
         var zombies = MainGame.ZombieSystemData;
         if (zombies == null) return;
         foreach (var id in zombies.zombieOnSceneWgoIds.ToList())

@@ -144,7 +144,8 @@ public class GameBalance
     public static GameBalance Me;
 
     public Dictionary<string, object> data = new Dictionary<string, object>();
-    public List<ItemDef> itemDefs = new List<ItemDef>();
+    // The item definitions are those among the balance's data.
+    public List<ItemDef> itemDefs => data.Values.OfType<ItemDef>().ToList();
     public List<CraftDef> craftDefs = new List<CraftDef>();
     public List<QuestData> questDefs = new List<QuestData>();
     public List<SermonDef> sermonDefs = new List<SermonDef>();

@@ -4,8 +4,10 @@
 // CraftComponent.TryStartCraft) and "queue <output>" (AddToQueue), then the station's queue: a started craft with
 // its work done so far and "cancel <output>" (Cancel), a finished one as done, a waiting one as "take out <output>"
 // (RemoveFromQueue); and "work" ("stop working"): while the player stays at the station, each frame is one work
-// tick on its running craft (CraftComponent.UpdateManual); worked to its end, the craft finishes.
-// WorldWorkshop: the balance's workbench and its recipe, and a new game's workbench in the village's zone.
+// tick on its running craft (CraftComponent.UpdateManual); worked to its end, the craft finishes (one locked behind a
+// level of the bench's talent fails for a player below it, shown as failed).
+// WorldWorkshop: the balance's workbench and its recipe, and a new game's workbench in the village's zone (a zombie set
+// to work at it is ordered to deliver what a queued craft needs: AutoCrafterOrderPlacer).
 using System.Collections.Generic;
 using System.Linq;
 using LazyBearTechnology;
@@ -84,7 +86,7 @@ public class CraftControls : MonoBehaviour
         {
             var name = element?.Def?.output.FirstOrDefault()?.id ?? element?.CraftId;
             if (element == null) continue;
-            if (element.IsFinished) GUILayout.Label(name + ": done");
+            if (element.IsFinished) GUILayout.Label(name + (element.FailedProgressTicks > 0 ? ": failed" : ": done"));
             else if (element.IsStarted)
             {
                 GUILayout.Label(name + ": " + element.ProgressTicks + "/" + element.TotalProgressTicks);
@@ -110,7 +112,7 @@ public static class WorldWorkshop
         if (balance == null || balance.data.ContainsKey(Plank.id)) return;
         balance.data[Plank.id] = Plank;
         balance.craftDefs.Add(Plank);
-        balance.data[Workbench] = new WGODef { id = Workbench };
+        balance.data[Workbench] = new WGODef { id = Workbench, talent = WorldStory.Talent };
         balance.data["plank"] = new ItemDef { id = "plank", stackCount = 20 };
     }
 
@@ -123,6 +125,8 @@ public static class WorldWorkshop
         if (zone == null) scene.worldZones.Add(zone = new WorldZoneData { id = Village });
         bench.WorldZoneData = zone;
         bench.CraftComponent = new CraftComponent { craftableObject = bench };
+        bench.AutoCrafterOrderPlacer = new AutoCrafterOrderPlacer();
+        bench.AutoCrafterOrderPlacer.Init(bench);
     }
 
     public static IEnumerable<CraftDef> Recipes(WgoData station) =>

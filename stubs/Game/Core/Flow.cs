@@ -133,6 +133,9 @@ namespace GK2.FlowCanvasNodes
     public class Flow_PlaylistControl : FlowControlNode
     {
         public enum ControlType { Play, Pause, Unpause, Mute, Unmute, Stop, PlayNext, PlayTrack }
+        // A story script's music step.
+        internal static void Run(ControlType type, string playlist) =>
+            new Flow_PlaylistControl { controlType = type, playlistId = new ValueInput<string>(playlist) }.Control();
 
         public ControlType controlType;
         private ValueInput<string> playlistId = new ValueInput<string>();

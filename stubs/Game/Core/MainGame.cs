@@ -19,7 +19,7 @@ public class MainGame : MonoBehaviour
     public GameSave GameSave;
     public SaveSlotData SaveSlotData;
     public DropSystem dropSystem = new DropSystem();
-    public ConveyorSystem conveyorSystem;
+    public ConveyorSystem conveyorSystem = new ConveyorSystem();
     public RiverDropSystem riverDropSystem;
     public bool mainMenuInfoPanelEnabled = true;
     public bool completed;

@@ -222,8 +222,14 @@ public class PlayerView : MonoBehaviour
     private void Update()
     {
         var body = GetComponentInParent<PlayerPhysicalBody>();
-        if (body?.playerData != null && PlayerAnimation != null) PlayerAnimation.SetDirection(body.playerData.Direction.ConvertFromVector2());
+        if (body?.playerData != null && PlayerAnimation != null) UpdateAnimationDirection(body.playerData.Direction);
     }
+
+    // Each frame after the moves, every view (a partner's copy too) takes its place: its sprites sort by how far
+    // south it stands.
+    public float sortDepth;
+    public void UpdatePosition() { sortDepth = -transform.position.z; }
+    private void LateUpdate() => UpdatePosition();
 }
 
 public class PlayerPhysicalBody : MonoBehaviour, ICombatEntity
@@ -527,7 +533,9 @@ public class PlayerController : MonoBehaviour, IWorker
     private Item Weapon(ItemType type) =>
         PlayerData?.toolBeltInventory?.Data?.GetItemByType(type) ?? PlayerData?.equipped.Find(i => i?.Definition?.type == type);
 
-    public int GetMasteryLevelForTalentBranch(string talentId) => 0;
+    // The player's mastery in a talent branch: the branch's value in the save's talent tree.
+    public int GetMasteryLevelForTalentBranch(string talentId) =>
+        MainGame.Instance?.GameSave?.talentSystemData?.GetTalentBranch(talentId)?.curTalentValue ?? 0;
     public int GetPerksCraftMasteryBonusValue(CraftDefBase craftDef) => 0;
     public int GetPerksCraftStartTicksBonusValue(CraftDefBase craftDef) => 0;
     public int GetPerksCraftAddTotalProgressTicksValue(CraftDefBase craftDef) => 0;

@@ -1,5 +1,5 @@
 // Stand-in of the game's own assembly (not the real game): the player's own keys and bag window. In a world,
-// W/A/S/D walk the player's body one step (1 m) per press, R sits down to rest / gets up (EnergySystem), I opens
+// W/A/S/D walk the player's body one step (1 m) per press (they face that way), R sits down to rest / gets up (EnergySystem), I opens
 // and closes the bag window listing the bag's items as buttons; clicking one opens the game's item context menu
 // (PlayerInventoryUIItemOpHandler.FillContextPressData into UIContextMenuWindow), its options drawn as buttons
 // (a disabled one in brackets); its Drop puts the item at the player's feet. N turns build mode on and off
@@ -94,7 +94,10 @@ public class PlayerControls : MonoBehaviour
         if (Input.GetKeyDown(KeyCode.A)) step.x -= StepMeters;
         if (Input.GetKeyDown(KeyCode.D)) step.x += StepMeters;
         if ((step.x != 0f || step.z != 0f) && player.IsControlEnabledByType(TakenControlType.Movement))
+        {
             player.SetPosition(player.transform.position + step);
+            player.PlayerData.Direction = new Vector2(step.x, step.z).normalized;
+        }
     }
 
     private void OnGUI()

@@ -25,7 +25,7 @@ public class GameSave
     public MilitaryBaseData militaryBaseData;
     public WeatherData weatherData;
     public CraftSystemData craftSystemData;
-    public ConveyorSystemData conveyorSystemData;
+    public ConveyorSystemData conveyorSystemData = new ConveyorSystemData();
     public MovementSystemData movementSystemData = new MovementSystemData();
     public QuestCollection questCollection;
     public bool preorderRewardGiven;

@@ -99,7 +99,10 @@ public enum ChunkingIgnoreType { None = 0, Active = 1, NonInteractable = 2, Savi
 
 public enum CraftComponentStatus { Idle, InProgress, ConsumeIngredients, Finished, AutoCollectReady }
 public enum ConveyorConnectionType { Input, Output, Connected, Occupied }
-public enum ConveyorElementType { None, Workbench, CRAFTER, send }
+public enum ConveyorElementType { None, Workbench, CRAFTER, send, Cell }
 public enum CustomizablePartType { Head, Beard, Body, Hands, Arms }
-public enum QuestStatus { NONE, NOT_STARTED, NotStarted, WAITING, IN_PROGRESS, Active, DONE, Completed, Finished, Canceled, Removed }
+// A quest's state, read by the plugin under two sets of names: a started quest is IN_PROGRESS (Active), a done one DONE
+// (Completed, Finished), one not started NOT_STARTED (NotStarted).
+public enum QuestStatus { NONE, NOT_STARTED, NotStarted = NOT_STARTED, WAITING, IN_PROGRESS, Active = IN_PROGRESS, DONE, Completed = DONE,
+    Finished = DONE, Canceled, Removed }
 public enum TechTreeTab { None }

@@ -153,11 +153,53 @@ public class RemovePointer : BuildPointerObject
     public override bool TryDoBuildAction() => base.TryDoBuildAction();
 }
 
+// Lays a conveyor piece where it points, then links it with the pieces beside it (within 1 m): each gets the other
+// among its connectors, and the new piece feeds the one it was laid against (its child); the piece joins the conveyors.
 public class ConveyorBuildPointer : BuildPointerObject
 {
-    public static readonly List<Wgo> connected = new List<Wgo>();
-    public override bool TryDoBuildAction() => base.TryDoBuildAction();
-    public static void ConnectConveyorElement(Wgo builtWgo) { if (builtWgo != null) connected.Add(builtWgo); }
+    public const float Beside = 1.05f;
+
+    public void PointAt(BuildData build, Vector3 position)
+    {
+        buildData = build;
+        transform.position = position;
+    }
+
+    public override bool TryDoBuildAction()
+    {
+        var world = MainGame.WorldData;
+        if (!base.TryDoBuildAction() || buildData?.Definition == null || world == null
+            || !world.AddWgoData(buildData.Definition.wgoId, transform.position, MainGame.PlayerData.currentGameSceneId, "", out var piece, true)) return false;
+        var view = new GameObject(piece.id).AddComponent<Wgo>();
+        view.Data = piece;
+        MakeConnections(view);
+        Destroy(view.gameObject);
+        return true;
+    }
+
+    public static void ConnectConveyorElement(Wgo builtWgo)
+    {
+        if (!(builtWgo?.Data is ConveyorWgoData piece) || piece.ConveyorComponent == null) return;
+        var scene = MainGame.WorldData?.GetGameSceneDataById(piece.WorldId);
+        foreach (var other in scene?.wgoDataList.OfType<ConveyorWgoData>().Where(o => o != piece && o.ConveyorComponent != null
+                     && Vector3.Distance(o.Position, piece.Position) <= Beside).ToList() ?? new List<ConveyorWgoData>())
+        {
+            Connect(piece, other);
+            Connect(other, piece);
+            if (!piece.ConveyorComponent.childIds.Contains(other.UniqueId)) piece.ConveyorComponent.childIds.Add(other.UniqueId);
+            other.ConveyorComponent.parentsData[piece.UniqueId] = piece;
+        }
+        MainGame.Instance?.conveyorSystem?.AddConveyorObject(piece.ConveyorComponent);
+    }
+
+    private static void Connect(ConveyorWgoData from, ConveyorWgoData to)
+    {
+        if (from.ConveyorComponent.connectorsData.Any(c => c?.connectedUniqueId == to.UniqueId)) return;
+        var way = to.Position - from.Position;
+        var direction = Mathf.Abs(way.x) >= Mathf.Abs(way.z) ? (way.x > 0f ? Direction.Right : Direction.Left) : (way.z > 0f ? Direction.Up : Direction.Down);
+        from.ConveyorComponent.connectorsData.Add(new ConveyorConnectionData { connectedUniqueId = to.UniqueId, connectionDirection = direction });
+    }
+
     private static void MakeConnections(Wgo builtWgo) => ConnectConveyorElement(builtWgo);
     public static void TryMakeConnectionsOutsideBuildSystem(Wgo builtWgo) => ConnectConveyorElement(builtWgo);
 }

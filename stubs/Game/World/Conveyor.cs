@@ -1,4 +1,5 @@
-// Stand-in of the game's own assembly (not the real game): conveyor belts, their links and their steps.
+// Stand-in of the game's own assembly (not the real game): conveyor belts, their links and their steps. WorldBelts: the
+// balance's conveyor belt, which build mode lays (ConveyorBuildPointer, stubs/Game/World/Build.cs).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -90,7 +91,12 @@ public class ConveyorSystemData
 
 public class ConveyorSystem : ICustomUpdatable
 {
-    public void CustomUpdate(float deltaTime) => OnUpdated?.Invoke();
+    public float time;
+    public void CustomUpdate(float deltaTime)
+    {
+        time += deltaTime;
+        OnUpdated?.Invoke();
+    }
     public Action OnUpdated;
     public int cacheRebuilds;
     private List<ConveyorComponent> Components => MainGame.Instance?.GameSave?.conveyorSystemData?.conveyorComponents;
@@ -121,4 +127,20 @@ public class ConveyorAnimator : MonoBehaviour
 {
     public bool registered;
     public void TryRegister() => registered = true;
+}
+
+public static class WorldBelts
+{
+    public const string Belt = "conveyor_belt";
+    public static readonly BuildingDef BuildBelt = new BuildingDef { id = "build_conveyor_belt", wgoId = Belt };
+
+    internal static void AddDefs(GameBalance balance)
+    {
+        if (balance == null || balance.data.ContainsKey(Belt)) return;
+        var belt = new WGODef { id = Belt, conveyorType = ConveyorElementType.Cell };
+        balance.data[Belt] = belt;
+        balance.data[BuildBelt.id] = BuildBelt;
+        balance.buildableWgos[Belt] = belt;
+        balance.conveyorWgosCache[Belt] = belt;
+    }
 }

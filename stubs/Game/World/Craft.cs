@@ -160,6 +160,7 @@ public class CraftComponent
         else if (index >= 0 && index <= craftElementsQueue.Count) craftElementsQueue.Insert(index, craftElement);
         else craftElementsQueue.Add(craftElement);
         OnCraftAddedToQueue?.Invoke(craftElement);
+        (craftableObject as WgoData)?.AutoCrafterOrderPlacer?.EvaluateCurrentCraft();
         return craftElement;
     }
     public void RemoveFromQueue(CraftElementBase craftElement, bool dropItems)
@@ -191,8 +192,14 @@ public class CraftComponent
         if (element != null)
         {
             element.isFinished = true;
+            var station = craftableObject as WgoData;
+            // A craft locked behind a level of the station's talent (talentLock): the player making it below that level
+            // fails the work, and nothing comes out.
+            var locked = element.Def?.talentLock ?? 0;
+            if (locked > 0 && (MainGame.PlayerController?.GetMasteryLevelForTalentBranch(station?.Definition?.talent) ?? 0) < locked)
+                element.failedProgressTicks = element.totalProgressTicks;
             // What it makes drops at the station.
-            if (craftableObject is WgoData station) foreach (var item in element.MakeOutput()) station.MakeDrop(item);
+            else if (station != null) foreach (var item in element.MakeOutput()) station.MakeDrop(item);
         }
         Status = CraftComponentStatus.Finished;
     }
@@ -283,7 +290,16 @@ public class AutoCrafterOrderPlacer
     public int evaluations;
     public void Init(WgoData wgoData) => this.wgoData = wgoData;
     public static bool IsOperatedByZombie(WgoData wgoData) => wgoData?.Worker is ZombieWgoData;
-    public void EvaluateCurrentCraft() => evaluations++;
+    // A station a zombie works: its crew is ordered (in the station's zone) to deliver what its next craft needs.
+    public void EvaluateCurrentCraft()
+    {
+        evaluations++;
+        var zone = wgoData?.WorldZoneData;
+        var next = wgoData?.CraftComponent?.craftElementsQueue.FirstOrDefault(e => e != null && !e.isStarted);
+        if (zone == null || next == null || !IsOperatedByZombie(wgoData)) return;
+        foreach (var need in next.requirements.Where(n => !zone.FindOrdersByTarget(wgoData.UniqueId, typeof(DeliveryOrder)).Any(o => o.Item?.id == n.id)).ToList())
+            zone.PlaceNewOrder(new DeliveryOrder(wgoData.UniqueId, new Item(need.id, need.Count)));
+    }
     public void RemoveStaleOrders() => wgoData?.WorldZoneData?.RemoveOrdersByTarget(wgoData.UniqueId);
 }
 

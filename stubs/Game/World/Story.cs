@@ -3,14 +3,16 @@
 //   G  beside an NPC with a talk script (within 3 m) talks to him through his ScriptInteractionHandler, which fires
 //      his "interaction" event: the bishop's talk (BishopTalk) runs — his line (Bubble.Talk), then his answer menu
 //      (Bubble.ShowMultiAnswer, answers as buttons). "Bless me, father." gets a bat from him (Flow_AddItem); "Read the
-//      burial rite." plays a scene (cutscene control taken, cinematic bars, a text screen, about five seconds).
+//      burial rite." plays a scene (cutscene control taken, cinematic bars, its music, a text screen, about five seconds).
 //   T  opens and closes the talent tree with the tech tree: each level of the balance's talents not studied yet as a
 //      button "Study <level>" (TalentSystemData.PurchaseLevel with the talent's points).
 // Bag items that can be used show "Use" in the item menu (PlayerData.UseItem runs the item's use scripts, and the
 // item is used up). ScriptCalls: a script (LazyExpression) is one call, Name("text") or Name(number); the stand-in
 // knows the calls its own scripts use: SpawnWgo (an object one step ahead of the player, OBJECT_WAS_PLACED),
 // StartQuest, UnlockCraft, IncreaseInventorySize, AddPerk (a perk of the world's perks). WorldStory: the bishop 7 m
-// north of the start, the starting bag's book and grave kit, the balance's talent, perk, craft and quest.
+// north of the start, the starting bag's book and grave kit, the balance's talent, perk, crafts and quest; the workbench's
+// grave cross needs the burial talent's second level. With GK2COOP_GAME_INTRO=1 a new game starts in its guided intro:
+// the intro's first chapter (quest 1_intro_keeper) is open.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -52,6 +54,7 @@ public static class WorldStory
     public const string Bishop = "npc_bishop", TalkScript = "talk_bishop", Grave = "grave";
     public const string Book = "book_masonry", GraveKit = "grave_kit", Bat = "bat", GraveCraft = "craft_grave_stone";
     public const string TendQuest = "quest_tend_graves", Talent = "talent_burial", Perk = "perk_steady_hands";
+    public const string IntroQuest = "1_intro_keeper", CrossCraft = "craft_grave_cross", Cross = "grave_cross";
     public static readonly Vector3 BishopSpot = new Vector3(0f, 0f, 7f);
 
     private static LazyExpression Script(string raw) => LazyExpressionBase.ParseExpression<LazyExpression>(raw);
@@ -66,6 +69,11 @@ public static class WorldStory
             useExpressions = { Script("SpawnWgo(\"" + Grave + "\")"), Script("StartQuest(\"" + TendQuest + "\")") } };
         balance.data[Bat] = new ItemDef { id = Bat, type = ItemType.BaseballBat, isWeapon = true };
         balance.data[GraveCraft] = new CraftDef { id = GraveCraft };
+        var cross = new CraftDef { id = CrossCraft, needs = { new Item("stick", 2) }, output = { new Item(Cross, 1) },
+            craftsIn = { WorldWorkshop.Workbench }, talentLock = 1 };
+        balance.data[CrossCraft] = cross;
+        balance.craftDefs.Add(cross);
+        balance.data[Cross] = new ItemDef { id = Cross };
         // Tending the graves: not offered (NONE) until a grave kit starts it; done once a grave is placed.
         var quest = new QuestData { id = TendQuest, status = QuestStatus.NONE, startExpressions = { Script("IncreaseInventorySize(2)") },
             finishCheck = { hasTrigger = true, triggerType = GlobalEventsSystem.Event.Type.OBJECT_WAS_PLACED, triggerId = Grave } };
@@ -96,6 +104,7 @@ public static class WorldStory
     internal static void FillWorld(GameSave save, string sceneId)
     {
         save.worldData?.AddWgoData(Bishop, BishopSpot, sceneId, "", out _, true);
+        if (Environment.GetEnvironmentVariable("GK2COOP_GAME_INTRO") == "1") save.questSystemData?.StartQuest(IntroQuest);
         if (save.questSystemData?.questCollection.questsCache.TryGetValue(TendQuest, out var tend) == true) tend.status = QuestStatus.NONE;
         save.perkSystemData = save.perkSystemData ?? new PerkSystemData();
         if (save.talentSystemData != null) return;
@@ -130,6 +139,7 @@ public static class BishopTalk
     public const string Blessing = "bishop_blessing", Rite = "bishop_rite", Bye = "common_bye";
     public const string Hello = "Peace be with you, keeper.", GoodBye = "Go with God, and take this: the nights are dangerous.";
     public const string RiteLine = "Let us pray for the dead.", RiteText = "The bishop reads the rite over the old graves.";
+    public const string RiteMusic = "burial_rite";
     public const float TextAt = 2f, SceneEnd = 5f;
     private static Wgo npc;
     private static float sceneSince = -1f;
@@ -155,6 +165,7 @@ public static class BishopTalk
         {
             MainGame.PlayerController.SetControlTakenType(TakenControlType.GamePlayCutscene, false);
             LazyUI.Get<UICinematic>()?.EnableCinematic(null, false);
+            GK2.FlowCanvasNodes.Flow_PlaylistControl.Run(GK2.FlowCanvasNodes.Flow_PlaylistControl.ControlType.Play, RiteMusic);
             sceneSince = Time.time;
             textShown = false;
             Bubble.Talk(new PhraseData(false, npc.Data, RiteLine));
@@ -180,6 +191,7 @@ public static class BishopTalk
         if (Time.time - sceneSince < SceneEnd) return;
         sceneSince = -1f;
         LazyUI.Get<UICinematic>()?.DisableCinematic(null, false);
+        GK2.FlowCanvasNodes.Flow_PlaylistControl.Run(GK2.FlowCanvasNodes.Flow_PlaylistControl.ControlType.Stop, RiteMusic);
         MainGame.PlayerController?.SetControlTakenType(TakenControlType.GamePlayCutscene, true);
         End();
     }

@@ -191,7 +191,11 @@ public class ConveyorWgoData : WgoData
     public ConveyorWgoData() { }
     public ConveyorWgoData(ConveyorElementType type, string id, Vector3 position, string worldId) : base(id, position, worldId)
     {
-        conveyorComponent = new ConveyorComponent { elementType = type };
+        // A belt cell gets a cell's component; the component knows its piece.
+        conveyorComponent = type == ConveyorElementType.Cell ? new ConveyorCellComponent() : new ConveyorComponent();
+        conveyorComponent.elementType = type;
+        conveyorComponent.wgoDataUniqueId = UniqueId;
+        conveyorComponent.wgoData = this;
         CraftableType = CraftableType.CONVEYOR;
     }
     public ConveyorComponent ConveyorComponent => conveyorComponent;

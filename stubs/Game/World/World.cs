@@ -153,7 +153,10 @@ public class WorldData
     }
     public bool AddWgoData(string wgoId, Vector3 position, string gameSceneId, string customTag, out WgoData wgoData, bool addToScene)
     {
-        wgoData = new WgoData(wgoId, position, gameSceneId, customTag ?? "", false);
+        // A conveyor piece's id makes conveyor data.
+        wgoData = GameBalance.Me != null && GameBalance.Me.conveyorWgosCache.TryGetValue(wgoId ?? "", out var conveyor)
+            ? new ConveyorWgoData(conveyor.conveyorType, wgoId, position, gameSceneId) { CustomTag = customTag ?? "" }
+            : new WgoData(wgoId, position, gameSceneId, customTag ?? "", false);
         AddWgoData(wgoData, addToScene);
         return true;
     }

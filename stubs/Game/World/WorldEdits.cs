@@ -5,13 +5,16 @@
 //      whose work event (PlayerView) hits the object (PlayerHPActivity): one HP off; at none left it dies.
 //   Y  repairs the house beside the player (within 5 m) by one stage (TownUtils.RepairHouse).
 //   L  opens and closes the look-around panel: the objects, houses and other characters within 6 m, with what
-//      can be seen of them (place, turn, HP, repair stage, what a character carries), and the sounds last heard
-//      (each of the last twelve once).
+//      can be seen of them (place, turn, HP, repair stage, belt links, orders for it, what a character carries), the
+//      sounds last heard (each of the last twelve once), and the music playing.
 //   In build mode, for what stands one step ahead: P upgrades it (a fence to a stone fence, WorldData.
 //   ReplaceWgoData), Y turns it (its part's state), C lifts it (BuildMoveHelper.TryLift) and C again sets it down
-//   one step ahead of the player (BuildMoveHelper.TryPlace).
-// The world's scheduled systems (the NPC life simulator) run every frame in a world; it brings the
-// merchant, within 6 m of the player, over to stand 2 m west of them. WorldYard: a new game's log, rock and house.
+//   one step ahead of the player (BuildMoveHelper.TryPlace); 5 lays a conveyor belt piece one step ahead
+//   (ConveyorBuildPointer; the look panel shows a piece's belt links).
+//   F11 rings the village bell: the world counts the rings in its own values (WorldData.worldGameRes, bell_rings).
+// The world's scheduled systems (the NPC life simulator, the zombie system, the delayed spawns and the conveyors) run
+// every frame in a world (the look panel shows how long each has run); the first brings the merchant, within 6 m of
+// the player, over to stand 2 m west of them. WorldYard: a new game's log, rock and house.
 using System.Collections.Generic;
 using System.Linq;
 using LazyBearTechnology;
@@ -23,11 +26,18 @@ public class WorldEditControls : MonoBehaviour
     private bool lookOpen;
     private float swingEnds = -1f;
     private readonly ScheduledUpdate worldSystems = new ScheduledUpdate();
+    private ConveyorBuildPointer beltPointer;
 
     private void Awake()
     {
         worldSystems.customUpdatables.Add(new NPCLifeSimulator());
+        worldSystems.customUpdatables.Add(new ZombieSystem());
+        worldSystems.customUpdatables.Add(new WgoDelayedSpawnSystem());
+        worldSystems.customUpdatables.Add(MainGame.Instance.conveyorSystem);
         WorldYard.AddDefs(GameBalance.Me);
+        WorldBelts.AddDefs(GameBalance.Me);
+        beltPointer = new GameObject("ConveyorBuildPointer").AddComponent<ConveyorBuildPointer>();
+        beltPointer.transform.SetParent(transform, false);
     }
 
     private void Update()
@@ -46,10 +56,20 @@ public class WorldEditControls : MonoBehaviour
         var here = player.transform.position;
         var ahead = Ahead(here);
         if (Input.GetKeyDown(KeyCode.L)) lookOpen = !lookOpen;
+        if (Input.GetKeyDown(KeyCode.F11) && MainGame.WorldData != null)
+        {
+            MainGame.WorldData.worldGameRes.Add(WorldYard.BellRings, 1f);
+            LazyAudio.PlayAndForget("bell_ring");
+        }
         var build = BuildController.Instance;
         if (build != null && build.IsBuildModeActive)
         {
             if (MainGame.WorldData != null) BuildModeKeys(here, ahead);
+            if (Input.GetKeyDown(KeyCode.Alpha5) && MainGame.WorldData != null)
+            {
+                beltPointer.PointAt(new BuildData(WorldBelts.BuildBelt), here + new Vector3(0f, 0f, PlayerControls.StepMeters));
+                beltPointer.TryDoBuildAction();
+            }
             return;
         }
         if (Input.GetKeyDown(KeyCode.C)) Carry(data, here);
@@ -86,6 +106,15 @@ public class WorldEditControls : MonoBehaviour
             }
         }
     }
+
+    private static string SystemTime(ICustomUpdatable system) => system switch
+    {
+        NPCLifeSimulator npcs => "npcs " + Meters(npcs.simulatedTime),
+        ZombieSystem zombies => "zombies " + Meters(zombies.time),
+        WgoDelayedSpawnSystem spawns => "spawns " + Meters(spawns.time),
+        ConveyorSystem conveyors => "conveyors " + Meters(conveyors.time),
+        _ => system.GetType().Name
+    } + " s";
 
     // What stands one step ahead of the player.
     private static WgoData Ahead(Vector3 here)
@@ -133,6 +162,9 @@ public class WorldEditControls : MonoBehaviour
             if (data.MainWgoPartData != null && data.MainWgoPartData.rotationIndex != 0) line += ", turned " + data.MainWgoPartData.rotationIndex;
             if (data.HpComponent != null) line += ", HP " + data.HpComponent.Hp + "/" + data.HpComponent.MaxHpValue;
             if (data.isDead) line += ", dead";
+            if (data is ConveyorWgoData piece && piece.ConveyorComponent != null) line += ", belt links " + piece.ConveyorComponent.connectorsData.Count;
+            var orders = data.WorldZoneData?.FindOrdersByTarget(data.UniqueId, null) ?? new List<OrderBase>();
+            if (orders.Count > 0) line += ", orders: " + string.Join(", ", orders.Select(o => o.GetType().Name + (o.Item == null || o.Item.IsEmpty ? "" : " " + o.Item.id + " x" + o.Item.Count)));
             GUILayout.Label(line);
         }
         foreach (var house in world?.wsoDataList.Where(w => w != null && Vector3.Distance(w.Position, here) <= LookMeters).ToList() ?? new List<WsoData>())
@@ -142,6 +174,8 @@ public class WorldEditControls : MonoBehaviour
                             (other.overheadItems.Count > 0 ? ", carrying " + string.Join(", ", other.overheadItems.Select(i => i.id)) : ""));
         var heard = LazyAudio.played.Skip(Mathf.Max(0, LazyAudio.played.Count - 12)).Distinct().ToList();
         if (heard.Count > 0) GUILayout.Label("Heard: " + string.Join(", ", heard));
+        GUILayout.Label("World systems have run: " + string.Join(", ", worldSystems.customUpdatables.Select(SystemTime)));
+        if (LazyAudio.playingPlaylists.Count > 0) GUILayout.Label("Music: " + string.Join(", ", LazyAudio.playingPlaylists));
     }
 }
 
@@ -172,7 +206,7 @@ public static class NpcLife
 // upgrades to.
 public static class WorldYard
 {
-    public const string Wood = "wood", Rock = "rock", House = "house", StoneFence = "fence_stone";
+    public const string Wood = "wood", Rock = "rock", House = "house", StoneFence = "fence_stone", BellRings = "bell_rings";
 
     internal static void AddDefs(GameBalance balance)
     {
