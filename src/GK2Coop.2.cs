@@ -30,6 +30,17 @@ namespace GK2Coop
         }
     }
 
+    // A slot item chosen on a conveyor chest is sent on.
+    [HarmonyPatch(typeof(ConveyorChestSlotData), "SetItemSlotId")]
+    internal static class ConveyorSlotChosen
+    {
+        private static void Postfix(ConveyorChestSlotData __instance)
+        {
+            try { ConveyorLinks.OnSlotChosen(__instance); }
+            catch (Exception e) { CoopLog.Debug("Sending a conveyor chest's slot choice failed: " + e.Message); }
+        }
+    }
+
     // When a conveyor piece's data is removed, its links are cleaned up afterwards.
     [HarmonyPatch(typeof(GameSceneData), "RemoveWgoData")]
     internal static class ConveyorPieceGone

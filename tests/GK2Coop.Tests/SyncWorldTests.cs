@@ -375,6 +375,53 @@ namespace GK2Coop.Tests
             return screen;
         }
 
+        [Fact]
+        public void ASlotItemChosenOnAConveyorChestIsChosenOnTheOtherPlayersChestToo()
+        {
+            var (host, partner) = Connected(28220, "[Player]\nNewPartnerStartsWith = StarterKit\n");
+            using (host) using (partner)
+            {
+                // The partner lays a conveyor chest ahead and chooses their apple for its first slot; the host then the
+                // host's apple for the next one, beside it.
+                partner.WaitFor("Join fix done");
+                partner.Do("key N", "wait 0.1", "key F6", "key N");
+                host.WaitFor("Client 1 sent world Add for conveyor_chest ");
+                partner.Do("wait 1", "key F7");
+                host.WaitFor("Joiny chose [apple] for a slot of conveyor_chest (");
+                host.Do("key L");
+                Assert.Contains("slots: Up apple, Down -,", LookLine(host, "slots: Up apple"));
+                host.Do("key F7");
+                partner.Do("key L");
+                Assert.Contains("slots: Up apple, Down apple, Left -", LookLine(partner, "Down apple"));
+            }
+        }
+
+        [Fact]
+        public void AStackSizeAModRaisesInTheHostsGameIsThePartnersToo()
+        {
+            // The host's game has Bigger Stacks (a made-up mod, stubs/Mods/BiggerStacks): a stack of sticks holds 50, not 20.
+            var host = new Game(ModLangLogTests.WithPlugins("BiggerStacks"), Config("Hosty", 28221, "[Hosting]\nAskFirst = Nobody\n"));
+            var partner = new Game(config: Config("Joiny", 28221));
+            using (host) using (partner)
+            {
+                HostThisWorld(host, 28221);
+                Join(partner);
+                Logged(partner, "Stack sizes follow the host's: 1 items changed here (stick 20 -> 50).");
+            }
+        }
+
+        // The look panel's line that has the text (or the chest's line after ten seconds).
+        private static string LookLine(Game game, string text)
+        {
+            var line = "";
+            for (var i = 0; i < 20 && !line.Contains(text); i++)
+            {
+                if (i > 0) game.Do("wait 0.5");
+                line = game.Show().FirstOrDefault(l => l.Contains("conveyor_chest at ")) ?? "";
+            }
+            return line;
+        }
+
         // The screen once it shows the line (or after ten seconds).
         private static System.Collections.Generic.List<string> Screen(Game game, string line)
         {

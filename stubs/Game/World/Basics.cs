@@ -99,7 +99,7 @@ public enum ChunkingIgnoreType { None = 0, Active = 1, NonInteractable = 2, Savi
 
 public enum CraftComponentStatus { Idle, InProgress, ConsumeIngredients, Finished, AutoCollectReady }
 public enum ConveyorConnectionType { Input, Output, Connected, Occupied }
-public enum ConveyorElementType { None, Workbench, CRAFTER, send, Cell }
+public enum ConveyorElementType { None, Workbench, CRAFTER, send, Cell, Chest }
 public enum CustomizablePartType { Head, Beard, Body, Hands, Arms }
 // A quest's state, read by the plugin under two sets of names: a started quest is IN_PROGRESS (Active), a done one DONE
 // (Completed, Finished), one not started NOT_STARTED (NotStarted).

@@ -1,5 +1,6 @@
 // Stand-in of the game's own assembly (not the real game): conveyor belts, their links and their steps. WorldBelts: the
-// balance's conveyor belt, which build mode lays (ConveyorBuildPointer, stubs/Game/World/Build.cs).
+// balance's conveyor belt and conveyor chest, which build mode lays (ConveyorBuildPointer, stubs/Game/World/Build.cs), and
+// the chest's slot window (ChooseSlot: the player picks an item for one of the chest's slots).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -80,7 +81,18 @@ public class ConveyorComponent
 [Serializable] public class ConveyorCellStationComponent : ConveyorComponent { }
 [Serializable] public class ConveyorSplitterComponent : ConveyorComponent { }
 [Serializable] public class ConveyorWorkbenchComponent : ConveyorComponent { }
-[Serializable] public class ConveyorChestComponent : ConveyorComponent { public List<ConveyorChestSlotData> SlotsData = new List<ConveyorChestSlotData>(); }
+[Serializable]
+public class ConveyorChestComponent : ConveyorComponent
+{
+    public List<ConveyorChestSlotData> SlotsData = new List<ConveyorChestSlotData>();
+    internal static ConveyorChestComponent WithSlots()
+    {
+        var chest = new ConveyorChestComponent();
+        foreach (var side in new[] { Direction.Up, Direction.Down, Direction.Left, Direction.Right })
+            chest.SlotsData.Add(new ConveyorChestSlotData { slotPosDirection = side });
+        return chest;
+    }
+}
 [Serializable] public class ConveyorChestOutComponent : ConveyorComponent { public List<ConveyorChestSlotData> SlotsData = new List<ConveyorChestSlotData>(); }
 
 [Serializable]
@@ -131,8 +143,9 @@ public class ConveyorAnimator : MonoBehaviour
 
 public static class WorldBelts
 {
-    public const string Belt = "conveyor_belt";
+    public const string Belt = "conveyor_belt", Chest = "conveyor_chest";
     public static readonly BuildingDef BuildBelt = new BuildingDef { id = "build_conveyor_belt", wgoId = Belt };
+    public static readonly BuildingDef BuildChest = new BuildingDef { id = "build_conveyor_chest", wgoId = Chest };
 
     internal static void AddDefs(GameBalance balance)
     {
@@ -142,5 +155,22 @@ public static class WorldBelts
         balance.data[BuildBelt.id] = BuildBelt;
         balance.buildableWgos[Belt] = belt;
         balance.conveyorWgosCache[Belt] = belt;
+        var chest = new WGODef { id = Chest, conveyorType = ConveyorElementType.Chest };
+        balance.data[Chest] = chest;
+        balance.data[BuildChest.id] = BuildChest;
+        balance.buildableWgos[Chest] = chest;
+        balance.conveyorWgosCache[Chest] = chest;
+    }
+
+    // The chest's slot window: the nearest conveyor chest within 2 m gets the first item of the player's bag in its first
+    // slot that has none.
+    internal static void ChooseSlot(PlayerData player, Vector3 here)
+    {
+        var item = player?.inventory?.Data?.inventory.FirstOrDefault(i => i != null && !i.IsEmpty)?.id;
+        var chest = MainGame.WorldData?.GetGameSceneDataById(player?.currentGameSceneId)?.wgoDataList.OfType<ConveyorWgoData>()
+            .Where(c => c.ConveyorComponent is ConveyorChestComponent && Vector3.Distance(c.Position, here) <= 2f)
+            .OrderBy(c => Vector3.Distance(c.Position, here)).FirstOrDefault();
+        var slot = (chest?.ConveyorComponent as ConveyorChestComponent)?.SlotsData.FirstOrDefault(s => string.IsNullOrEmpty(s.slotItemId));
+        if (item != null) slot?.SetItemSlotId(item);
     }
 }

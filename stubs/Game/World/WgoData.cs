@@ -191,8 +191,9 @@ public class ConveyorWgoData : WgoData
     public ConveyorWgoData() { }
     public ConveyorWgoData(ConveyorElementType type, string id, Vector3 position, string worldId) : base(id, position, worldId)
     {
-        // A belt cell gets a cell's component; the component knows its piece.
-        conveyorComponent = type == ConveyorElementType.Cell ? new ConveyorCellComponent() : new ConveyorComponent();
+        // A belt cell gets a cell's component, a chest a chest's with one empty slot on each side; the component knows its piece.
+        conveyorComponent = type == ConveyorElementType.Cell ? new ConveyorCellComponent()
+            : type == ConveyorElementType.Chest ? ConveyorChestComponent.WithSlots() : new ConveyorComponent();
         conveyorComponent.elementType = type;
         conveyorComponent.wgoDataUniqueId = UniqueId;
         conveyorComponent.wgoData = this;

@@ -10,7 +10,8 @@
 //   In build mode, for what stands one step ahead: P upgrades it (a fence to a stone fence, WorldData.
 //   ReplaceWgoData), Y turns it (its part's state), C lifts it (BuildMoveHelper.TryLift) and C again sets it down
 //   one step ahead of the player (BuildMoveHelper.TryPlace); 5 lays a conveyor belt piece one step ahead
-//   (ConveyorBuildPointer; the look panel shows a piece's belt links).
+//   (ConveyorBuildPointer; the look panel shows a piece's belt links), F6 a conveyor chest (the look panel shows its slots).
+//   F7 beside a conveyor chest (within 2 m) chooses the first item of the bag for its first empty slot (WorldBelts.ChooseSlot).
 //   F11 rings the village bell: the world counts the rings in its own values (WorldData.worldGameRes, bell_rings).
 // The world's scheduled systems (the NPC life simulator, the zombie system, the delayed spawns and the conveyors) run
 // every frame in a world (the look panel shows how long each has run); the first brings the merchant, within 6 m of
@@ -70,9 +71,15 @@ public class WorldEditControls : MonoBehaviour
                 beltPointer.PointAt(new BuildData(WorldBelts.BuildBelt), here + new Vector3(0f, 0f, PlayerControls.StepMeters));
                 beltPointer.TryDoBuildAction();
             }
+            if (Input.GetKeyDown(KeyCode.F6) && MainGame.WorldData != null)
+            {
+                beltPointer.PointAt(new BuildData(WorldBelts.BuildChest), here + new Vector3(0f, 0f, PlayerControls.StepMeters));
+                beltPointer.TryDoBuildAction();
+            }
             return;
         }
         if (Input.GetKeyDown(KeyCode.C)) Carry(data, here);
+        if (Input.GetKeyDown(KeyCode.F7)) WorldBelts.ChooseSlot(data, here);
         if (Input.GetKeyDown(KeyCode.P) && animation != null && swingEnds < 0f)
         {
             if (player.PlayerWorkComponent != null) player.PlayerWorkComponent.Activity = new PlayerHPActivity { WgoData = ahead };
@@ -163,6 +170,8 @@ public class WorldEditControls : MonoBehaviour
             if (data.HpComponent != null) line += ", HP " + data.HpComponent.Hp + "/" + data.HpComponent.MaxHpValue;
             if (data.isDead) line += ", dead";
             if (data is ConveyorWgoData piece && piece.ConveyorComponent != null) line += ", belt links " + piece.ConveyorComponent.connectorsData.Count;
+            if (data is ConveyorWgoData { ConveyorComponent: ConveyorChestComponent chest })
+                line += ", slots: " + string.Join(", ", chest.SlotsData.Select(s => s.slotPosDirection + " " + (s.slotItemId ?? "-")));
             var orders = data.WorldZoneData?.FindOrdersByTarget(data.UniqueId, null) ?? new List<OrderBase>();
             if (orders.Count > 0) line += ", orders: " + string.Join(", ", orders.Select(o => o.GetType().Name + (o.Item == null || o.Item.IsEmpty ? "" : " " + o.Item.id + " x" + o.Item.Count)));
             GUILayout.Label(line);
