@@ -92,6 +92,43 @@ namespace GK2Coop.Tests
 
         public string Output { get { lock (lines) return string.Join("\n", lines); } }
 
+        /// <summary>The screen once it shows the line (or after ten seconds).</summary>
+        public List<string> Screen(string line)
+        {
+            var screen = Show();
+            for (var i = 0; i < 20 && !screen.Contains(line); i++)
+            {
+                Do("wait 0.5");
+                screen = Show();
+            }
+            return screen;
+        }
+
+        /// <summary>Waits until a printed line holds the text, wherever it is.</summary>
+        public void Printed(string text, int seconds = 20)
+        {
+            for (var i = 0; i < seconds * 10 && !Output.Contains(text); i++) Thread.Sleep(100);
+            Xunit.Assert.Contains(text, Output);
+        }
+
+        /// <summary>The co-op log (BepInEx/GK2Coop-logs) with its debug lines, as written so far.</summary>
+        public string Log
+        {
+            get
+            {
+                var file = Directory.GetFiles(Path.Combine(Dir, "BepInEx", "GK2Coop-logs"), "coop_*.log").Single();
+                using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+                return reader.ReadToEnd();
+            }
+        }
+
+        /// <summary>Waits until the co-op log holds the text.</summary>
+        public void Logged(string text, int seconds = 20)
+        {
+            for (var i = 0; i < seconds * 10 && !Log.Contains(text); i++) Thread.Sleep(100);
+            Xunit.Assert.Contains(text, Log);
+        }
+
         public void Quit(int seconds = 20)
         {
             Do("quit");

@@ -177,7 +177,7 @@ namespace GK2Coop.Tests
                 Assert.Contains("Pin My Recipe 1.6.0 is here: a partner's crafts count for its pins.", partner.Output);
                 partner.Do("click pin plank", "key J", "wait 0.3", "click make plank");
                 host.WaitFor("Joiny queued craft_plank x1 at workbench (1 paid).");
-                Assert.Contains("plank pinned: made 1", Screen(partner, "plank pinned: made 1"));
+                Assert.Contains("plank pinned: made 1", partner.Screen("plank pinned: made 1"));
             }
         }
 
@@ -190,12 +190,12 @@ namespace GK2Coop.Tests
                 Assert.Contains("GK2 Move Buildings 0.7.5 is here: upgrades in place go through the host.", partner.Output);
                 host.Do("key N", "wait 0.1", "key Space", "key N");
                 partner.Do("key A", "key L");
-                Screen(partner, "fence at (0.0, 1.0)");
+                partner.Screen("fence at (0.0, 1.0)");
                 // Outside build mode, where the partner's own upgrade would stay in their game.
                 partner.Do("key F2");
                 host.WaitFor("Client 1 sent world Replace for fence_stone ");
                 host.Do("key L");
-                Assert.Contains("fence_stone at (0.0, 1.0)", Screen(host, "fence_stone at (0.0, 1.0)"));
+                Assert.Contains("fence_stone at (0.0, 1.0)", host.Screen("fence_stone at (0.0, 1.0)"));
             }
         }
 
@@ -259,18 +259,6 @@ namespace GK2Coop.Tests
             Join(partner);
             partner.WaitFor("Join fix done");
             return (host, partner);
-        }
-
-        // The screen once it shows the line (or after ten seconds).
-        private static System.Collections.Generic.List<string> Screen(Game game, string line)
-        {
-            var screen = game.Show();
-            for (var i = 0; i < 20 && !screen.Contains(line); i++)
-            {
-                game.Do("wait 0.5");
-                screen = game.Show();
-            }
-            return screen;
         }
 
         private static string Read(string file)

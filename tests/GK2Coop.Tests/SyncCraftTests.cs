@@ -17,14 +17,14 @@ namespace GK2Coop.Tests
             {
                 partner.WaitFor("Join fix done");
                 host.Do("key I", "wait 0.3", "click keeper_letter", "wait 0.3", "click Drop");
-                Logged(partner, "Mirrored drop keeper_letter x1 (");
+                partner.Logged("Mirrored drop keeper_letter x1 (");
                 // It lies on the partner's ground too, but their pickup is refused (said at most every 3 s of the game's
                 // clock, counted from its start), and the host's goes ahead.
                 partner.Do("wait 1.5", "key F");
-                Assert.Contains("That's for Hosty to pick up (it's part of the story).", Screen(partner, "That's for Hosty to pick up (it's part of the story)."));
+                Assert.Contains("That's for Hosty to pick up (it's part of the story).", partner.Screen("That's for Hosty to pick up (it's part of the story)."));
                 host.Do("key F");
-                Logged(partner, "Mirrored pickup of keeper_letter (");
-                Assert.DoesNotContain("Mirrored pickup of keeper_letter (", LogOf(host));
+                partner.Logged("Mirrored pickup of keeper_letter (");
+                Assert.DoesNotContain("Mirrored pickup of keeper_letter (", host.Log);
             }
         }
 
@@ -38,12 +38,12 @@ namespace GK2Coop.Tests
                 partner.Do("key J", "wait 0.3", "click make plank");
                 host.WaitFor("Joiny queued craft_plank x1 at workbench (1 paid).");
                 // The host's craft shows at the partner's workbench; they work at it until it's done.
-                Screen(partner, "plank: 0/30");
+                partner.Screen("plank: 0/30");
                 partner.Do("click work");
                 host.WaitFor("Joiny made plank x1 at workbench: sent to their bag.");
                 partner.WaitFor("Got plank x1 from workbench in the host's game: into our bag.");
                 partner.Do("key J", "key I");
-                var bag = Screen(partner, "[plank]");
+                var bag = partner.Screen("[plank]");
                 Assert.Contains("[stick x3]", bag);
             }
         }
@@ -57,12 +57,12 @@ namespace GK2Coop.Tests
                 partner.WaitFor("Join fix done");
                 partner.Do("key J", "wait 0.3", "click queue plank");
                 host.WaitFor("Joiny queued craft_plank x1 at workbench (1 paid).");
-                Screen(partner, "[take out plank]");
+                partner.Screen("[take out plank]");
                 partner.Do("click take out plank");
                 host.WaitFor("Joiny removed craft_plank from workbench's queue.");
                 partner.WaitFor("Got 1 stacks back from the host.");
                 partner.Do("key J", "key I");
-                var bag = Screen(partner, "[stick x2]");
+                var bag = partner.Screen("[stick x2]");
                 Assert.Contains("[stick x3]", bag);
             }
         }
@@ -76,7 +76,7 @@ namespace GK2Coop.Tests
                 partner.WaitFor("Join fix done");
                 partner.Do("key J", "wait 0.3", "click make plank");
                 host.WaitFor("Joiny queued craft_plank x1 at workbench (1 paid).");
-                Screen(partner, "[cancel plank]");
+                partner.Screen("[cancel plank]");
                 partner.Do("click cancel plank");
                 host.WaitFor("Refunded 1 stacks to Joiny.");
                 host.WaitFor("Joiny cancelled the craft at workbench.");
@@ -95,7 +95,7 @@ namespace GK2Coop.Tests
                 partner.Do("key A", "key A", "wait 0.3", "key F");
                 host.WaitFor("Joiny changed shared currencies: money=5");
                 host.Do("key I");
-                Assert.Contains("money 15", Screen(host, "money 15"));
+                Assert.Contains("money 15", host.Screen("money 15"));
             }
         }
 
@@ -115,31 +115,5 @@ namespace GK2Coop.Tests
 
         // A player new to the host's save starts with a new game's bag.
         private const string StarterKit = "[Player]\nNewPartnerStartsWith = StarterKit\n";
-
-        // The co-op log (BepInEx/GK2Coop-logs) with its debug lines, written as it happens.
-        private static string LogOf(Game game)
-        {
-            var file = Directory.GetFiles(Path.Combine(game.Dir, "BepInEx", "GK2Coop-logs"), "coop_*.log").Single();
-            using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-            return reader.ReadToEnd();
-        }
-
-        private static void Logged(Game game, string text, int seconds = 20)
-        {
-            for (var i = 0; i < seconds * 10 && !LogOf(game).Contains(text); i++) System.Threading.Thread.Sleep(100);
-            Assert.Contains(text, LogOf(game));
-        }
-
-        // The screen once it shows the line (or after ten seconds).
-        private static List<string> Screen(Game game, string line)
-        {
-            var screen = game.Show();
-            for (var i = 0; i < 20 && !screen.Contains(line); i++)
-            {
-                game.Do("wait 0.5");
-                screen = game.Show();
-            }
-            return screen;
-        }
     }
 }

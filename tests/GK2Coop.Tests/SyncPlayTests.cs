@@ -21,19 +21,6 @@ namespace GK2Coop.Tests
             for (var i = 0; i < steps; i++) game.Do("key " + key, "wait 0.1");
         }
 
-        // The co-op log (BepInEx/GK2Coop-logs) with its debug lines.
-        private static void Logged(Game game, string text, int seconds = 20)
-        {
-            string Log()
-            {
-                var file = System.IO.Directory.GetFiles(System.IO.Path.Combine(game.Dir, "BepInEx", "GK2Coop-logs"), "coop_*.log").Single();
-                using var reader = new System.IO.StreamReader(new System.IO.FileStream(file, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite));
-                return reader.ReadToEnd();
-            }
-            for (var i = 0; i < seconds * 10 && !Log().Contains(text); i++) System.Threading.Thread.Sleep(100);
-            Assert.Contains(text, Log());
-        }
-
         [Fact]
         public void APartnersTradeWithAVendorIsSettledOnTheHost()
         {
@@ -47,7 +34,7 @@ namespace GK2Coop.Tests
                 partner.Do("key V", "wait 0.3", "click Sell stick", "wait 0.2", "click Close shop");
                 partner.WaitFor("Closed vendor_butcher's shop; sent the vendor's stock and money to the host.");
                 host.WaitFor("Joiny traded with vendor_butcher.");
-                Logged(host, "Vendor vendor_butcher updated from client 1: money 98, 1 stacks.");
+                host.Logged("Vendor vendor_butcher updated from client 1: money 98, 1 stacks.");
             }
         }
 
@@ -61,7 +48,7 @@ namespace GK2Coop.Tests
                 // The enemy stands eight steps south of where the partner comes in.
                 Walk(partner, "S", 8);
                 partner.Do("key H");
-                Logged(host, "Joiny hit enemy_skeleton for 25 (HP 75/100).");
+                host.Logged("Joiny hit enemy_skeleton for 25 (HP 75/100).");
                 // The host's HP comes back to the partner's fight window.
                 partner.Do("wait 0.5");
                 Assert.Contains("enemy_skeleton: HP 75/100, None", partner.Show());

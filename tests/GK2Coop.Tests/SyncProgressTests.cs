@@ -19,20 +19,6 @@ namespace GK2Coop.Tests
 
         private const string StarterKit = "[Player]\nNewPartnerStartsWith = StarterKit\n";
 
-        // The co-op log (with its debug lines), read until it holds the text.
-        private static void Logged(Game game, string text, int seconds = 20)
-        {
-            string log = "";
-            for (var i = 0; i < seconds * 10 && !log.Contains(text); i++)
-            {
-                System.Threading.Thread.Sleep(100);
-                var file = Directory.GetFiles(Path.Combine(game.Dir, "BepInEx", "GK2Coop-logs"), "coop_*.log").Single();
-                using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-                log = reader.ReadToEnd();
-            }
-            Assert.Contains(text, log);
-        }
-
         // Five steps north from the start: beside the bishop (7 m north).
         private static void ToTheBishop(Game game)
         {
@@ -143,7 +129,7 @@ namespace GK2Coop.Tests
                 partner.Do("key T", "wait 0.3", "click Study burial_2");
                 host.WaitFor("Joiny: talent PurchaseLevel 'burial_2' 0.");
                 // Bought in the host's game, it comes back, and the partner's own talents reach the host.
-                Logged(host, "Joiny's talents: burial 1/2 0p, 1 talent perks.");
+                host.Logged("Joiny's talents: burial 1/2 0p, 1 talent perks.");
             }
         }
 
@@ -158,7 +144,7 @@ namespace GK2Coop.Tests
                 partner.WaitFor("Using grave_kit: 2 script call(s) that change the shared world sent to the host's game");
                 host.WaitFor("Ran Joiny's 'SpawnWgo(\"grave\")' (Using grave_kit) here.");
                 // The grave stands in the partner's world too, and the quest it started grew the story's bag.
-                Logged(partner, "Created grave (");
+                partner.Logged("Created grave (");
                 host.WaitFor("A quest script changed the bag by +2: the story's bag slots are now 2, for the partners too.");
                 partner.WaitFor("The host's story changed the bag by +2: ours now has 22 slots.");
                 // The grave was placed before its quest opened: the host counts it once things are quiet.
@@ -271,7 +257,7 @@ namespace GK2Coop.Tests
                 host.Do("key G", "wait 0.3", "click Bless me, father.");
                 host.WaitFor("Tutorial: the story gave bat x1; partners get theirs too.");
                 partner.WaitFor("Tutorial item bat x1 added to our inventory.");
-                Logged(host, "The intro is under way (chapter 1): everyone gets its items.");
+                host.Logged("The intro is under way (chapter 1): everyone gets its items.");
             }
         }
 
@@ -289,7 +275,7 @@ namespace GK2Coop.Tests
             Join(partner);
             host.Do("click Close");
             // New here, the partner has none of the host's levels.
-            Logged(host, "Joiny's talents: burial 1/1 1p, 0 talent perks.");
+            host.Logged("Joiny's talents: burial 1/1 1p, 0 talent perks.");
             host.Do("key J", "wait 0.3", "click make grave_cross", "wait 0.2", "click work");
             host.WaitFor("Made grave_cross x1 at workbench: into our bag.");
             host.Do("click stop working", "key J");

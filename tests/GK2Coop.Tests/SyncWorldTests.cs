@@ -17,27 +17,6 @@ namespace GK2Coop.Tests
             host.WaitFor("Spawned Joiny's character");
             return (host, partner);
         }
-
-        private static void Printed(Game game, string text, int seconds = 20)
-        {
-            for (var i = 0; i < seconds * 10 && !game.Output.Contains(text); i++) System.Threading.Thread.Sleep(100);
-            Assert.Contains(text, game.Output);
-        }
-
-        // The co-op log (BepInEx/GK2Coop-logs) with its debug lines, written as it happens.
-        private static string LogOf(Game game)
-        {
-            var file = Directory.GetFiles(Path.Combine(game.Dir, "BepInEx", "GK2Coop-logs"), "coop_*.log").Single();
-            using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-            return reader.ReadToEnd();
-        }
-
-        private static void Logged(Game game, string text, int seconds = 20)
-        {
-            for (var i = 0; i < seconds * 10 && !LogOf(game).Contains(text); i++) System.Threading.Thread.Sleep(100);
-            Assert.Contains(text, LogOf(game));
-        }
-
         [Fact]
         public void TheHostSeesThePartnerWalkAway()
         {
@@ -64,7 +43,7 @@ namespace GK2Coop.Tests
             using (host) using (partner)
             {
                 // The host's clock reaches the partner from its first second in the world, before or after the spawn.
-                Printed(partner, "A day lasts 48 minutes in the host's game (24 here): the same here.");
+                partner.Printed("A day lasts 48 minutes in the host's game (24 here): the same here.");
             }
         }
 
@@ -75,10 +54,10 @@ namespace GK2Coop.Tests
             using (host) using (partner)
             {
                 host.Do("key I", "wait 0.3", "click stick x5", "wait 0.3", "click Drop");
-                Logged(partner, "Mirrored drop stick x5 (");
+                partner.Logged("Mirrored drop stick x5 (");
                 // The partner, next to the host, picks it up: it's gone from the host's ground too.
                 partner.Do("key F");
-                Logged(host, "Mirrored pickup of stick (");
+                host.Logged("Mirrored pickup of stick (");
             }
         }
 
@@ -90,11 +69,11 @@ namespace GK2Coop.Tests
             {
                 partner.WaitFor("Join fix done");
                 host.Do("key N", "wait 0.1", "key Space", "key N");
-                Logged(partner, "Created fence (");
+                partner.Logged("Created fence (");
                 partner.Do("key N", "wait 0.1", "key Space");
                 partner.WaitFor("Sent our build-mode Add of fence to the host.");
                 host.WaitFor("Client 1 sent world Add for fence ");
-                Logged(host, "Created fence (");
+                host.Logged("Created fence (");
             }
         }
 
@@ -107,7 +86,7 @@ namespace GK2Coop.Tests
                 partner.WaitFor("Join fix done");
                 partner.Do("key N", "wait 0.1", "key Space");
                 host.WaitFor("Joiny built, which the host lets only friends do: refused.");
-                Assert.DoesNotContain("Created fence (", LogOf(host));
+                Assert.DoesNotContain("Created fence (", host.Log);
             }
         }
 
@@ -120,7 +99,7 @@ namespace GK2Coop.Tests
                 partner.WaitFor("Join fix done");
                 Assert.Contains("[take apple x3]", OpenChest(host));
                 partner.Do("key E");
-                Assert.Contains("Hosty is using this chest.", Screen(partner, "Hosty is using this chest."));
+                Assert.Contains("Hosty is using this chest.", partner.Screen("Hosty is using this chest."));
 
                 host.Do("key E");
                 Assert.Contains("[take apple x3]", OpenChest(partner));
@@ -135,7 +114,7 @@ namespace GK2Coop.Tests
             {
                 partner.WaitFor("Join fix done");
                 partner.Do("key E");
-                Assert.Contains("[take apple x3]", Screen(partner, "[take apple x3]"));
+                Assert.Contains("[take apple x3]", partner.Screen("[take apple x3]"));
                 partner.Do("click take apple x3", "wait 0.5", "key E");
                 host.WaitFor("Joiny took 3 apples from a chest.");
                 var chest = OpenChest(host);
@@ -152,7 +131,7 @@ namespace GK2Coop.Tests
             {
                 partner.WaitFor("Join fix done");
                 partner.Do("key E");
-                Assert.Contains("[take apple x3]", Screen(partner, "[take apple x3]"));
+                Assert.Contains("[take apple x3]", partner.Screen("[take apple x3]"));
                 partner.Do("click take apple x3", "wait 0.5", "key E");
                 host.WaitFor("Joiny took from a chest, which the host lets only friends do: refused.");
                 Assert.Contains("[take apple x3]", OpenChest(host));
@@ -168,9 +147,9 @@ namespace GK2Coop.Tests
                 // The partner swings the tool, walks to the log, carries it and builds a fence.
                 partner.WaitFor("Join fix done");
                 partner.Do("key P", "wait 0.6", "key S", "key S", "key S", "wait 0.2", "key C", "key N", "wait 0.1", "key Space", "key N");
-                Logged(host, "Joiny's carried items changed (");
+                host.Logged("Joiny's carried items changed (");
                 host.Do("wait 0.5", "key L");
-                var look = Screen(host, "someone at (1.2, -3.4), carrying wood");
+                var look = host.Screen("someone at (1.2, -3.4), carrying wood");
                 Assert.Contains("someone at (1.2, -3.4), carrying wood", look);
                 var heard = look.FirstOrDefault(l => l.StartsWith("Heard: ")) ?? "";
                 Assert.Contains("tool_any", heard);
@@ -188,8 +167,8 @@ namespace GK2Coop.Tests
                 partner.WaitFor("Join fix done");
                 // The host's bed sleeps everyone; the morning's weather is rolled by the host's game only.
                 host.Do("key B");
-                Logged(host, "Weather on host: rain");
-                Logged(partner, "Weather clear -> rain (host).");
+                host.Logged("Weather on host: rain");
+                partner.Logged("Weather clear -> rain (host).");
             }
         }
 
@@ -204,7 +183,7 @@ namespace GK2Coop.Tests
                 partner.WaitFor("Join fix done");
                 host.Do("key W", "wait 0.1", "key W", "wait 0.1", "key W");
                 partner.Do("wait 1", "key L");
-                Assert.Contains("npc_merchant at (-2.0, 3.0)", Screen(partner, "npc_merchant at (-2.0, 3.0)"));
+                Assert.Contains("npc_merchant at (-2.0, 3.0)", partner.Screen("npc_merchant at (-2.0, 3.0)"));
             }
         }
 
@@ -216,13 +195,13 @@ namespace GK2Coop.Tests
             {
                 partner.WaitFor("Join fix done");
                 host.Do("key N", "wait 0.1", "key Space");
-                Logged(partner, "Created fence (");
+                partner.Logged("Created fence (");
                 // The partner, in front of the host's fence, upgrades it to stone; the host takes that down.
                 partner.Do("key A", "key N", "wait 0.1", "key P");
                 host.WaitFor("Client 1 sent world Replace for fence_stone ");
-                Logged(host, "Applied world Replace to fence (");
+                host.Logged("Applied world Replace to fence (");
                 host.Do("key X");
-                Logged(partner, "Applied world Remove to fence_stone (");
+                partner.Logged("Applied world Remove to fence_stone (");
             }
         }
 
@@ -234,13 +213,13 @@ namespace GK2Coop.Tests
             {
                 partner.WaitFor("Join fix done");
                 host.Do("key N", "wait 0.1", "key Space", "wait 0.3", "key Y");
-                Logged(partner, "default/1,");
+                partner.Logged("default/1,");
                 host.Do("key C", "key D", "key D", "key C");
-                Logged(partner, "Moved fence to ");
+                partner.Logged("Moved fence to ");
                 partner.Do("key D", "key L");
-                Assert.Contains("fence at (2.0, 1.0), turned 1", Screen(partner, "fence at (2.0, 1.0), turned 1"));
+                Assert.Contains("fence at (2.0, 1.0), turned 1", partner.Screen("fence at (2.0, 1.0), turned 1"));
                 partner.Do("key N", "wait 0.1", "key C");
-                Assert.Contains(Screen(partner, "Only the host can move things for now."), l => l.Contains("Only the host can move things for now."));
+                Assert.Contains(partner.Screen("Only the host can move things for now."), l => l.Contains("Only the host can move things for now."));
             }
         }
 
@@ -253,9 +232,9 @@ namespace GK2Coop.Tests
                 partner.WaitFor("Join fix done");
                 partner.Do("key D", "key D", "key P", "wait 0.6", "key P", "wait 0.6", "key P");
                 partner.WaitFor("Destroyed rock (");
-                Logged(host, "Ran the death of rock (");
+                host.Logged("Ran the death of rock (");
                 host.Do("key L");
-                Assert.Contains(Screen(host, "rock at (3.0, 1.0)"), l => l.StartsWith("rock at (3.0, 1.0)") && l.EndsWith(", dead"));
+                Assert.Contains(host.Screen("rock at (3.0, 1.0)"), l => l.StartsWith("rock at (3.0, 1.0)") && l.EndsWith(", dead"));
             }
         }
 
@@ -268,7 +247,7 @@ namespace GK2Coop.Tests
                 partner.WaitFor("Join fix done");
                 host.Do("key Y");
                 partner.Do("wait 1", "key L");
-                Assert.Contains("house at (-3.0, -3.0), repair stage 1", Screen(partner, "house at (-3.0, -3.0), repair stage 1"));
+                Assert.Contains("house at (-3.0, -3.0), repair stage 1", partner.Screen("house at (-3.0, -3.0), repair stage 1"));
             }
         }
 
@@ -283,7 +262,7 @@ namespace GK2Coop.Tests
                 partner.Do("key N", "wait 0.1", "key Alpha5", "key D", "key Alpha5", "key N");
                 host.WaitFor("Client 1 sent world Add for conveyor_belt ");
                 host.Do("key L");
-                var look = Screen(host, "conveyor_belt at (2.2, 0.6), belt links 1");
+                var look = host.Screen("conveyor_belt at (2.2, 0.6), belt links 1");
                 Assert.Contains("conveyor_belt at (2.2, 0.6), belt links 1", look);
                 Assert.Contains("conveyor_belt at (1.2, 0.6), belt links 1", look);
             }
@@ -318,7 +297,7 @@ namespace GK2Coop.Tests
             {
                 partner.WaitFor("Join fix done");
                 host.Do("key F11");
-                Logged(partner, "World values from the host: bell_rings 0 -> 1.");
+                partner.Logged("World values from the host: bell_rings 0 -> 1.");
             }
         }
 
@@ -332,7 +311,7 @@ namespace GK2Coop.Tests
                 partner.WaitFor("Join fix done");
                 partner.Do("key W", "key W", "key U", "wait 0.3", "click load apple");
                 host.WaitFor("Joiny loaded the panic reduction machine with apple x1: 2 day(s) more, 2 left.");
-                Assert.Contains("Days left: 2", Screen(partner, "Days left: 2"));
+                Assert.Contains("Days left: 2", partner.Screen("Days left: 2"));
             }
         }
 
@@ -347,7 +326,7 @@ namespace GK2Coop.Tests
                 host.Do("key A", "key A", "key A", "key S", "key S", "key S", "key Z", "wait 0.3", "click Work at the workbench", "key Z",
                     "key D", "key D", "key D", "key D", "key D", "key J", "wait 0.3", "click queue plank", "key J");
                 partner.Do("wait 1", "key L");
-                Assert.Contains("workbench at (2.0, -2.0), orders: DeliveryOrder stick x2", Screen(partner, "workbench at (2.0, -2.0), orders: DeliveryOrder stick x2"));
+                Assert.Contains("workbench at (2.0, -2.0), orders: DeliveryOrder stick x2", partner.Screen("workbench at (2.0, -2.0), orders: DeliveryOrder stick x2"));
             }
         }
 
@@ -406,7 +385,7 @@ namespace GK2Coop.Tests
             {
                 HostThisWorld(host, 28221);
                 Join(partner);
-                Logged(partner, "Stack sizes follow the host's: 1 items changed here (stick 20 -> 50).");
+                partner.Logged("Stack sizes follow the host's: 1 items changed here (stick 20 -> 50).");
             }
         }
 
@@ -422,16 +401,5 @@ namespace GK2Coop.Tests
             return line;
         }
 
-        // The screen once it shows the line (or after ten seconds).
-        private static System.Collections.Generic.List<string> Screen(Game game, string line)
-        {
-            var screen = game.Show();
-            for (var i = 0; i < 20 && !screen.Contains(line); i++)
-            {
-                game.Do("wait 0.5");
-                screen = game.Show();
-            }
-            return screen;
-        }
     }
 }
