@@ -389,6 +389,24 @@ namespace GK2Coop.Tests
             }
         }
 
+        [Fact]
+        public void AnItemMovingAlongTheHostsBeltsMovesTheSameOnThePartnersBelts()
+        {
+            var (host, partner) = Connected(28230);
+            using (host) using (partner)
+            {
+                // The host lays a conveyor chest and two belt pieces north of it and chooses the apple for the chest's Up slot:
+                // the host's conveyor steps carry apples up the belts, and each step is played on the partner's belts.
+                partner.WaitFor("Join fix done");
+                host.Do("key N", "wait 0.1", "key F6", "key W", "key Alpha5", "key W", "key Alpha5", "key N", "key F7");
+                partner.Do("key W", "key W", "key L");
+                var far = "";
+                for (var i = 0; i < 20 && far == ""; i++, partner.Do("wait 0.5"))
+                    far = partner.Show().FirstOrDefault(l => l.Contains("conveyor_belt at ") && l.EndsWith(", belt links 1, carries apple")) ?? "";
+                Assert.NotEqual("", far);
+            }
+        }
+
         // The look panel's line that has the text (or the chest's line after ten seconds).
         private static string LookLine(Game game, string text)
         {

@@ -195,6 +195,7 @@ public static class GameStandIn
         root.AddComponent<WorldEditControls>();
         root.AddComponent<WeatherSystem>().states.AddRange(WorldWeather.States);
         root.AddComponent<CraftControls>();
+        root.AddComponent<ConveyorSystemAnimationOrchestrator>(); root.AddComponent<ConveyorSoundSystem>();
         root.AddComponent<SteamManager>();   // the game starts Steam (Steamworks.NET's SteamManager) at boot
 
         var cameraGo = new GameObject("CameraSystem");

@@ -106,8 +106,35 @@ public class ConveyorSystem : ICustomUpdatable
     public float time;
     public void CustomUpdate(float deltaTime)
     {
+        var before = time;
         time += deltaTime;
         OnUpdated?.Invoke();
+        if (Mathf.Floor(time) > Mathf.Floor(before)) Step();
+    }
+
+    // Once a second: each item moves on to the piece linked on its way (if that one is free), a chest with a slot item puts
+    // one out on that slot's side, and the belts play the step ("Out").
+    private void Step()
+    {
+        var list = Components;
+        if (list == null) return;
+        var moved = new HashSet<ConveyorComponent>();
+        foreach (var piece in list.Where(c => c?.InItem != null).ToList())
+        {
+            if (moved.Contains(piece)) continue;
+            var link = piece.connectorsData.FirstOrDefault(l => l.connectionDirection == piece.InItem.direction);
+            var next = link == null ? null : (MainGame.WorldData?.GetWgoData(link.connectedUniqueId) as ConveyorWgoData)?.ConveyorComponent;
+            if (next == null || next.InItem != null) continue;
+            next.InItem = piece.InItem;
+            piece.InItem = null;
+            moved.Add(next);
+        }
+        foreach (var chest in list.OfType<ConveyorChestComponent>().Where(c => c.InItem == null))
+        {
+            var slot = chest.SlotsData.FirstOrDefault(s => !string.IsNullOrEmpty(s.slotItemId));
+            if (slot != null) chest.InItem = new ConveyorMovableItemData(slot.slotItemId, slot.slotPosDirection, true);
+        }
+        LazyBearTechnology.LazySingleton<ConveyorSystemAnimationOrchestrator>.Instance?.SetState("Out");
     }
     public Action OnUpdated;
     public int cacheRebuilds;

@@ -10,7 +10,7 @@
 //   In build mode, for what stands one step ahead: P upgrades it (a fence to a stone fence, WorldData.
 //   ReplaceWgoData), Y turns it (its part's state), C lifts it (BuildMoveHelper.TryLift) and C again sets it down
 //   one step ahead of the player (BuildMoveHelper.TryPlace); 5 lays a conveyor belt piece one step ahead
-//   (ConveyorBuildPointer; the look panel shows a piece's belt links), F6 a conveyor chest (the look panel shows its slots).
+//   (ConveyorBuildPointer; the look panel shows a piece's belt links and what it carries), F6 a conveyor chest (the look panel shows its slots).
 //   F7 beside a conveyor chest (within 2 m) chooses the first item of the bag for its first empty slot (WorldBelts.ChooseSlot).
 //   F11 rings the village bell: the world counts the rings in its own values (WorldData.worldGameRes, bell_rings).
 // The world's scheduled systems (the NPC life simulator, the zombie system, the delayed spawns and the conveyors) run
@@ -169,7 +169,8 @@ public class WorldEditControls : MonoBehaviour
             if (data.MainWgoPartData != null && data.MainWgoPartData.rotationIndex != 0) line += ", turned " + data.MainWgoPartData.rotationIndex;
             if (data.HpComponent != null) line += ", HP " + data.HpComponent.Hp + "/" + data.HpComponent.MaxHpValue;
             if (data.isDead) line += ", dead";
-            if (data is ConveyorWgoData piece && piece.ConveyorComponent != null) line += ", belt links " + piece.ConveyorComponent.connectorsData.Count;
+            if (data is ConveyorWgoData piece && piece.ConveyorComponent != null) line += ", belt links " + piece.ConveyorComponent.connectorsData.Count
+                + (piece.ConveyorComponent.InItem != null ? ", carries " + piece.ConveyorComponent.InItem.itemId : "");
             if (data is ConveyorWgoData { ConveyorComponent: ConveyorChestComponent chest })
                 line += ", slots: " + string.Join(", ", chest.SlotsData.Select(s => s.slotPosDirection + " " + (s.slotItemId ?? "-")));
             var orders = data.WorldZoneData?.FindOrdersByTarget(data.UniqueId, null) ?? new List<OrderBase>();
