@@ -11,17 +11,6 @@ namespace GK2Coop.Tests
     // game's BepInEx/plugins: the co-op finds and hooks them, and their work runs through their own code.
     public class ModCompatTests
     {
-        /// <summary>Host and partner in one world by IP, each with their own folder.</summary>
-        private static (Game host, Game partner) Connected(int port, string hostDir, string partnerDir)
-        {
-            var host = new Game(hostDir, Config("Hosty", port, "[Hosting]\nAskFirst = Nobody\n"));
-            var partner = new Game(partnerDir, Config("Joiny", port));
-            HostThisWorld(host, port);
-            Join(partner);
-            host.WaitFor("Spawned Joiny's character");
-            return (host, partner);
-        }
-
         // Steps with a W/A/S/D key, one metre each.
         private static void Walk(Game game, string key, int steps)
         {
@@ -31,7 +20,7 @@ namespace GK2Coop.Tests
         [Fact]
         public void BabyPetsAPartnersPetFollowsThePartnerAndTheHostsTheHost()
         {
-            var (host, partner) = Connected(28160, ModLangLogTests.WithPlugins("BabyPets"), ModLangLogTests.WithPlugins("BabyPets"));
+            var (host, partner) = SyncWorldTests.Connected(28160, hostDir: ModLangLogTests.WithPlugins("BabyPets"), partnerDir: ModLangLogTests.WithPlugins("BabyPets"));
             using (host) using (partner)
             {
                 Assert.Contains("GK2 Baby Pets Companion Mod 1.2.0 is here: your pet follows you, not the other players.", host.Output);
@@ -56,7 +45,7 @@ namespace GK2Coop.Tests
         [Fact]
         public void ZombieChoresAZombieAPartnerPutsDownToFishStaysInTheHostsWorldAndFishesForBoth()
         {
-            var (host, partner) = Connected(28162, ModLangLogTests.WithPlugins("ZombieChores"), ModLangLogTests.WithPlugins("ZombieChores"));
+            var (host, partner) = SyncWorldTests.Connected(28162, hostDir: ModLangLogTests.WithPlugins("ZombieChores"), partnerDir: ModLangLogTests.WithPlugins("ZombieChores"));
             using (host) using (partner)
             {
                 Assert.Contains("Zombie Chores 1.2.10 is here: zombies a partner puts down to fish stay in the world, and fishers show for everyone.", host.Output);
@@ -83,7 +72,7 @@ namespace GK2Coop.Tests
         [Fact]
         public void AutopsyAssistantAPartnersBatchGoesOnPastTheFirstStepInTheHostsGame()
         {
-            var (host, partner) = Connected(28163, ModLangLogTests.WithPlugins("AutopsyAssistant"), ModLangLogTests.WithPlugins("AutopsyAssistant"));
+            var (host, partner) = SyncWorldTests.Connected(28163, hostDir: ModLangLogTests.WithPlugins("AutopsyAssistant"), partnerDir: ModLangLogTests.WithPlugins("AutopsyAssistant"));
             using (host) using (partner)
             {
                 Assert.Contains("Autopsy Assistant 1.3.5 is here: a partner's autopsy batches go on past the first step.", partner.Output);
@@ -103,7 +92,7 @@ namespace GK2Coop.Tests
         {
             var hostDir = ModLangLogTests.WithPlugins("LongerDays");
             File.WriteAllText(Path.Combine(hostDir, "BepInEx", "config", "gk2.longerdays.cfg"), "[Day]\nDayMinutes = 60\n");
-            var (host, partner) = Connected(28161, hostDir, ModLangLogTests.WithPlugins("LongerDays"));
+            var (host, partner) = SyncWorldTests.Connected(28161, hostDir: hostDir, partnerDir: ModLangLogTests.WithPlugins("LongerDays"));
             using (host) using (partner)
             {
                 Assert.Contains("GK2 Longer Days 1.6.0 is here: a joiner's day is as long as the host's.", partner.Output);

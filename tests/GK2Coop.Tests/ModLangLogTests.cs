@@ -253,10 +253,7 @@ namespace GK2Coop.Tests
         // Host and partner in one world by IP, the partner with the mod.
         private static (Game host, Game partner) PartnerWith(string mod, int port, string hostMore = "")
         {
-            var host = new Game(config: Config("Hosty", port, "[Hosting]\nAskFirst = Nobody\n" + hostMore));
-            var partner = new Game(WithPlugins(mod), Config("Joiny", port));
-            HostThisWorld(host, port);
-            Join(partner);
+            var (host, partner) = SyncWorldTests.Connected(port, hostMore, partnerDir: WithPlugins(mod));
             partner.WaitFor("Join fix done");
             return (host, partner);
         }

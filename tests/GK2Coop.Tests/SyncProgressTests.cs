@@ -10,9 +10,9 @@ namespace GK2Coop.Tests
     /// <summary>Sync, part 2: progress shared between host and partner.</summary>
     public class SyncProgressTests
     {
-        private static (Game host, Game partner) Connect(int port, string hostMore = "")
+        private static (Game host, Game partner) Connect(int port, string hostMore = "", string partnerMore = "", Dictionary<string, string> hostEnv = null)
         {
-            var (host, partner) = SyncWorldTests.Connected(port, hostMore);
+            var (host, partner) = SyncWorldTests.Connected(port, hostMore, partnerMore, hostEnv: hostEnv);
             host.Do("click Close");
             return (host, partner);
         }
@@ -226,18 +226,6 @@ namespace GK2Coop.Tests
             }
         }
 
-        // Host and partner by IP, the partner with settings of their own, the host's game with settings of its own.
-        private static (Game host, Game partner) ConnectWith(int port, string partnerMore = "", Dictionary<string, string> hostEnv = null)
-        {
-            var host = new Game(config: Config("Hosty", port, "[Hosting]\nAskFirst = Nobody\n"), env: hostEnv);
-            var partner = new Game(config: Config("Joiny", port, partnerMore));
-            HostThisWorld(host, port);
-            Join(partner);
-            host.WaitFor("Spawned Joiny's character");
-            host.Do("click Close");
-            return (host, partner);
-        }
-
         // The screen, read until a line holds the text.
         private static void OnScreen(Game game, string text)
         {
@@ -249,7 +237,7 @@ namespace GK2Coop.Tests
         public void TheStorysItemInTheHostsIntroReachesThePartner()
         {
             // The host's new game starts in its guided intro.
-            var (host, partner) = ConnectWith(28200, hostEnv: new Dictionary<string, string> { ["GK2COOP_GAME_INTRO"] = "1" });
+            var (host, partner) = Connect(28200, hostEnv: new Dictionary<string, string> { ["GK2COOP_GAME_INTRO"] = "1" });
             using (host) using (partner)
             {
                 partner.WaitFor("Join fix done");
@@ -287,7 +275,7 @@ namespace GK2Coop.Tests
         [Fact]
         public void AFarPartnerIsBroughtToTheHostsSceneAndHearsItsMusic()
         {
-            var (host, partner) = ConnectWith(28202, "[Story]\nStandInForHost = false\n");
+            var (host, partner) = Connect(28202, partnerMore: "[Story]\nStandInForHost = false\n");
             using (host) using (partner)
             {
                 // The partner walks 15 m east (past the 12 m TeleportDistance) and looks around; the host goes to the bishop.

@@ -7,11 +7,13 @@ namespace GK2Coop.Tests
 {
     public class SyncWorldTests
     {
-        /// <summary>Host and partner in one world by IP (the partner a guest, over an IP address).</summary>
-        internal static (Game host, Game partner) Connected(int port, string hostMore = "")
+        /// <summary>Host and partner in one world by IP (the partner a guest, over an IP address), each
+        /// with settings, a folder and the host with an environment of its own where given.</summary>
+        internal static (Game host, Game partner) Connected(int port, string hostMore = "", string partnerMore = "",
+            string hostDir = null, string partnerDir = null, System.Collections.Generic.Dictionary<string, string> hostEnv = null)
         {
-            var host = new Game(config: Config("Hosty", port, "[Hosting]\nAskFirst = Nobody\n" + hostMore));
-            var partner = new Game(config: Config("Joiny", port));
+            var host = new Game(hostDir, Config("Hosty", port, "[Hosting]\nAskFirst = Nobody\n" + hostMore), env: hostEnv);
+            var partner = new Game(partnerDir, Config("Joiny", port, partnerMore));
             HostThisWorld(host, port);
             Join(partner);
             host.WaitFor("Spawned Joiny's character");
