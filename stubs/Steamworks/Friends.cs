@@ -1,5 +1,5 @@
-// Stand-in of Steamworks.NET and the Steam client (not Steam): the signed-in user, friends (none),
-// rich presence, the overlay and the gamepad keyboards.
+// Stand-in of Steamworks.NET and the Steam client (not Steam): the signed-in user, friends (the users of the
+// shared folder who name each other, Shared.cs), rich presence, the overlay and the gamepad keyboards.
 using System;
 using System.Text;
 
@@ -26,34 +26,53 @@ namespace Steamworks
             lock (Client.Gate) { Client.Check(); return steamIDFriend.m_SteamID == Client.User ? Client.Name : Shared.Find(steamIDFriend.m_SteamID)?.Name ?? "[unknown]"; }
         }
 
-        // The user has no friends.
+        // Friends are the users signed in to the shared folder whom the user names and who name the user (Shared.Friends).
         public static int GetFriendCount(EFriendFlags iFriendFlags)
         {
-            lock (Client.Gate) { Client.Check(); return 0; }
+            lock (Client.Gate) { Client.Check(); return Shared.Friends().Count; }
         }
 
         public static CSteamID GetFriendByIndex(int iFriend, EFriendFlags iFriendFlags)
         {
-            lock (Client.Gate) { Client.Check(); return CSteamID.Nil; }
+            lock (Client.Gate)
+            {
+                Client.Check();
+                var friends = Shared.Friends();
+                return iFriend >= 0 && iFriend < friends.Count ? new CSteamID(friends[iFriend]) : CSteamID.Nil;
+            }
         }
 
         public static bool HasFriend(CSteamID steamIDFriend, EFriendFlags iFriendFlags)
         {
-            lock (Client.Gate) { Client.Check(); return false; }
+            lock (Client.Gate) { Client.Check(); return Shared.Friends().Contains(steamIDFriend.m_SteamID); }
         }
 
+        // A friend plays the game their Steam runs, in the lobby of theirs that friends may see (not a private one).
         public static bool GetFriendGamePlayed(CSteamID steamIDFriend, out FriendGameInfo_t pFriendGameInfo)
         {
-            lock (Client.Gate) { Client.Check(); pFriendGameInfo = default(FriendGameInfo_t); return false; }
+            lock (Client.Gate)
+            {
+                Client.Check();
+                using var shared = Shared.Open();
+                pFriendGameInfo = default(FriendGameInfo_t);
+                if (!Shared.Friends().Contains(steamIDFriend.m_SteamID)) return false;
+                pFriendGameInfo.m_gameID.m_GameID = Shared.Users[steamIDFriend.m_SteamID].AppId;
+                foreach (var lobby in Lobbies.All.Values)
+                    if (lobby.Type != ELobbyType.k_ELobbyTypePrivate && lobby.Members.Contains(steamIDFriend.m_SteamID)) { pFriendGameInfo.m_steamIDLobby = new CSteamID(lobby.Id); break; }
+                return true;
+            }
         }
 
-        // Only the user's own rich presence is known.
+        // The user's own rich presence, and a friend's as that friend set it.
         public static string GetFriendRichPresence(CSteamID steamIDFriend, string pchKey)
         {
             lock (Client.Gate)
             {
                 Client.Check();
-                return steamIDFriend.m_SteamID == Client.User && pchKey != null && Client.RichPresence.TryGetValue(pchKey, out var v) ? v : "";
+                using var shared = Shared.Open();
+                var presence = steamIDFriend.m_SteamID == Client.User ? Client.RichPresence
+                    : Shared.Friends().Contains(steamIDFriend.m_SteamID) ? Shared.Users[steamIDFriend.m_SteamID].RichPresence : null;
+                return presence != null && pchKey != null && presence.TryGetValue(pchKey, out var v) ? v : "";
             }
         }
 
@@ -69,10 +88,11 @@ namespace Steamworks
             {
                 Client.Check();
                 if (string.IsNullOrEmpty(pchKey) || pchKey.Length >= 64) return false;
-                if (string.IsNullOrEmpty(pchValue)) { Client.RichPresence.Remove(pchKey); return true; }
+                if (string.IsNullOrEmpty(pchValue)) { Client.RichPresence.Remove(pchKey); Shared.Publish(); return true; }
                 if (pchValue.Length >= 256) return false;
                 if (!Client.RichPresence.ContainsKey(pchKey) && Client.RichPresence.Count >= 30) return false;
                 Client.RichPresence[pchKey] = pchValue;
+                Shared.Publish();
                 return true;
             }
         }

@@ -1,6 +1,7 @@
 // Stand-in of Steam's servers (not Steam): with GK2COOP_STEAM_DIR set, the processes on this machine that
-// name the same folder meet on one Steam. Who is signed in (id, name, process, P2P port) and the lobbies
-// (owner, type, limit, members, data) live in <dir>/steam.json, read and written under <dir>/steam.lock.
+// name the same folder meet on one Steam. Who is signed in (id, name, process, P2P port, game, the friends they
+// name, rich presence) and the lobbies (owner, type, limit, members, data) live in <dir>/steam.json, read and
+// written under <dir>/steam.lock. Two users are friends when each names the other.
 // A user whose process is gone is signed out, and leaves their lobbies, at the next read.
 // Without the setting everything stays in this process, as before.
 using System;
@@ -19,6 +20,9 @@ namespace Steamworks
             public string Name;
             public int Pid;
             public int Port;
+            public uint AppId;
+            public List<ulong> Friends = new List<ulong>();
+            public Dictionary<string, string> RichPresence = new Dictionary<string, string>();
         }
 
         private class State
@@ -99,7 +103,7 @@ namespace Steamworks
             Directory.CreateDirectory(Dir);
             using (Open())
             {
-                if (on) Users[Client.User] = new User { Name = Client.Name, Pid = Environment.ProcessId };
+                if (on) Users[Client.User] = new User { Name = Client.Name, Pid = Environment.ProcessId, AppId = Client.AppId, Friends = Client.Friends };
                 else Users.Remove(Client.User);
             }
         }
@@ -107,6 +111,23 @@ namespace Steamworks
         internal static User Find(ulong id)
         {
             using (Open()) return Users.TryGetValue(id, out var user) ? user : null;
+        }
+
+        // The users signed in who name this user as a friend and whom this user names, in this user's order.
+        internal static List<ulong> Friends()
+        {
+            var friends = new List<ulong>();
+            using (Open())
+                foreach (var id in Client.Friends)
+                    if (Users.TryGetValue(id, out var user) && user.Friends.Contains(Client.User)) friends.Add(id);
+            return friends;
+        }
+
+        // Puts this user's rich presence where their friends read it.
+        internal static void Publish()
+        {
+            using (Open())
+                if (Users.TryGetValue(Client.User, out var me)) me.RichPresence = new Dictionary<string, string>(Client.RichPresence);
         }
     }
 }

@@ -1,11 +1,13 @@
 // Stand-in of Steamworks.NET and a running Steam client (not Steam): the API entry points, callbacks and
-// call results. One signed-in user per process, no friends. Lobbies and P2P sockets are of this process
-// only, unless GK2COOP_STEAM_DIR names a folder that other processes on this machine share (Shared.cs):
-// then lobbies are kept there and P2P connections to their users go over TCP on 127.0.0.1 (Wire.cs).
+// call results. One signed-in user per process. Lobbies and P2P sockets are of this process only, unless
+// GK2COOP_STEAM_DIR names a folder that other processes on this machine share (Shared.cs): then lobbies are
+// kept there, the users there who name each other are friends, and P2P connections to their users go over
+// TCP on 127.0.0.1 (Wire.cs).
 //
 // Environment settings, read on SteamAPI.Init():
 //   GK2COOP_STEAM_ID       the signed-in user's Steam id (default 76561198000000001)
 //   GK2COOP_STEAM_NAME     the user's persona name (default "Player")
+//   GK2COOP_STEAM_FRIENDS  the Steam ids of the user's friends, comma-separated (default: none)
 //   GK2COOP_STEAM_APPID    the running game's app id (default 480)
 //   GK2COOP_STEAM_RUNNING  "0": Steam is not running, SteamAPI.Init() fails (default: running)
 //   GK2COOP_STEAM_OVERLAY  "0": the overlay is switched off (default: on)
@@ -31,6 +33,9 @@ namespace Steamworks
                 if (Env("GK2COOP_STEAM_RUNNING", "1") == "0") return false;
                 Client.User = ulong.TryParse(Env("GK2COOP_STEAM_ID", ""), out var id) ? id : 76561198000000001UL;
                 Client.Name = Env("GK2COOP_STEAM_NAME", "Player");
+                Client.Friends = new List<ulong>();
+                foreach (var friend in Env("GK2COOP_STEAM_FRIENDS", "").Split(','))
+                    if (ulong.TryParse(friend, out var f)) Client.Friends.Add(f);
                 Client.AppId = uint.TryParse(Env("GK2COOP_STEAM_APPID", ""), out var app) ? app : 480u;
                 SteamStandIn.OverlayEnabled = Env("GK2COOP_STEAM_OVERLAY", "1") != "0";
                 SteamStandIn.OnSteamDeck = Env("GK2COOP_STEAM_DECK", "0") == "1";
@@ -229,6 +234,7 @@ namespace Steamworks
         internal static bool Initialized;
         internal static ulong User;
         internal static string Name;
+        internal static List<ulong> Friends = new List<ulong>();
         internal static uint AppId;
         internal static readonly Dictionary<string, string> RichPresence = new Dictionary<string, string>();
         internal static readonly List<Queued> Queue = new List<Queued>();
