@@ -251,6 +251,50 @@ namespace GK2Coop.Tests
             }
         }
 
+        // Friends on one Steam: Ann hosts friends only (the default) and names Bob as her friend; the other player names Ann.
+        private const ulong AnnId = 76561198000000011, BobId = 76561198000000012, CidId = 76561198000000013;
+
+        private static (Game ann, Game other) AnnHostsForFriends(int port, string name, ulong id)
+        {
+            var steam = Path.Combine(Path.GetTempPath(), "gk2coop-tests", Guid.NewGuid().ToString("N"));
+            var ann = new Game(config: "[Player]\nName = Ann\n", env: new Dictionary<string, string>
+                { ["GK2COOP_STEAM_DIR"] = steam, ["GK2COOP_STEAM_ID"] = AnnId.ToString(), ["GK2COOP_STEAM_NAME"] = "Ann", ["GK2COOP_STEAM_PORT"] = port.ToString(), ["GK2COOP_STEAM_FRIENDS"] = BobId.ToString() });
+            var other = new Game(config: $"[Player]\nName = {name}\n", env: new Dictionary<string, string>
+                { ["GK2COOP_STEAM_DIR"] = steam, ["GK2COOP_STEAM_ID"] = id.ToString(), ["GK2COOP_STEAM_NAME"] = name, ["GK2COOP_STEAM_FRIENDS"] = AnnId.ToString() });
+            ann.WaitFor("loaded.");
+            ann.Do("click New game", "wait 0.5", "key F8", "wait 0.3", "click Host this world on Steam");
+            ann.WaitFor("Steam: lobby open (friends only");
+            other.WaitFor("loaded.");
+            other.Do("key F8", "wait 0.3");
+            return (ann, other);
+        }
+
+        [Fact]
+        public void AFriendJoinsAFriendsOnlyGameFromFriendsHostingWithoutBeingAskedAbout()
+        {
+            var (ann, bob) = AnnHostsForFriends(28360, "Bob", BobId);
+            using (ann) using (bob)
+            {
+                bob.WaitFor("Steam: 1 friend(s) in the game, 1 hosting");
+                Assert.Contains("[Join Ann's world (Day 1, 1/4 players)]", bob.Screen("[Join Ann's world (Day 1, 1/4 players)]"));
+                bob.Do("click Join Ann's world (Day 1, 1/4 players)");
+                bob.WaitFor("In the host's world. Saving is off on this side.");
+                ann.WaitFor("Spawned Bob's character");
+                Assert.DoesNotContain("asks to join", ann.Output);
+            }
+        }
+
+        [Fact]
+        public void SomeoneWhoNamesTheHostButIsNotHerFriendDoesNotSeeHerFriendsOnlyGame()
+        {
+            var (ann, cid) = AnnHostsForFriends(28361, "Cid", CidId);
+            using (ann) using (cid)
+            {
+                cid.WaitFor("Steam: 0 friend(s) in the game, 0 hosting");
+                Assert.Contains("No one right now. Steam friends show up here once they host.", cid.Show());
+            }
+        }
+
         private static void JoinFromTheList(Game host, Game partner)
         {
             partner.WaitFor("Steam: 1 public game(s) listed.");
