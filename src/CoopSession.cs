@@ -409,6 +409,7 @@ namespace GK2Coop
             Run("profiles", PartnerProfiles.Tick);
             Run("containers", ContainerSync.Tick);
             Run("drops", DropSync.Tick);
+            Run("queued drops", QueuedDrops.Tick);
             Run("sleep", SleepSync.Tick);
             Run("rest", RestSync.Tick);
             Run("world state", WorldStateSync.Tick);

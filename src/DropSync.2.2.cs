@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
@@ -127,6 +128,134 @@ namespace GK2Coop {
             // While standing in for the host, nothing is pulled towards this character.
             if (DropSync.StandingInForHost) return false;
             return !(linker?.Component is DropView drop) || !DropSync.ReservedForAnother(drop.Data);
+        }
+    }
+
+    /// <summary>Place the drops the game held back, once someone is actually there to see them.</summary>
+    internal static class QueuedDrops
+    {
+        /// <summary>
+        /// Tick scans at most once every 0.5 s of unscaled time, and a partner within 40 units
+        /// places a drop.
+        /// </summary>
+        private const float Interval = 0.5f;
+        private const float Reach = 40f;
+
+        private static float nextTick;
+
+        public static void Tick()
+        {
+            // Only the host places queued drops, and only with partners in the world and a game
+            // running; PartnerLeavesHostsQueue blocks placement on a partner's game.
+            if (CoopSession.Role != CoopRole.Host || !CoopSession.HasWorldClients || !CoopSession.IsInGame)
+                return;
+            if (Time.unscaledTime < nextTick)
+                return;
+            nextTick = Time.unscaledTime + Interval;
+
+            var scenes = MainGame.WorldData?.gameSceneDataList;
+            if (scenes == null)
+                return;
+
+            // A queued drop is placed once a partner is within reach of it.
+            var players = CoopSession.ReadyClients.Select(PlayerSync.Get).Where(r => r != null).Select(r => r.Target).ToList();
+            // Partners without a PlayerSync record are ignored; if none are left, there is nothing
+            // to measure distance against.
+            if (players.Count == 0)
+                return;
+
+            int placed = 0;
+            foreach (var scene in scenes)
+            {
+                if (scene?.queuedDrops == null || scene.queuedDrops.Count == 0)
+                    continue;
+                // A copy is walked, so the scene's queuedDrops can change during PlaceQueuedDrop
+                // without breaking the loop.
+                foreach (var drop in scene.queuedDrops.ToList())
+                {
+                    if (drop == null || drop.IsRemoving)
+                        continue;
+                    // Squared distances avoid a square root. 40 squared is 1600, so a partner 39
+                    // units away (1521) places the drop and one 41 units away (1681) does not. The
+                    // distance is measured in 3D.
+                    if (!players.Any(p => (p - drop.Position).sqrMagnitude < Reach * Reach))
+                        continue;
+                    // A failing drop is logged and skipped, and the rest of the queue is still
+                    // tried on this tick.
+                    try { if (scene.PlaceQueuedDrop(drop)) placed++; }
+                    catch (Exception ex) { CoopLog.Debug($"Placing queued drop {drop.Id} failed: {ex.Message}"); }
+                }
+            }
+            if (placed > 0)
+                CoopLog.Debug($"Placed {placed} queued drop(s) near partners.");
+        }
+
+        /// Removes a queued drop by its id.
+        public static void ForgetQueued(GameSceneData scene, string uid)
+        {
+            if (scene == null) return;
+            // Every entry with a matching id is removed. Entries without a UniqueId are kept, and
+            // a missing list is ignored.
+            scene.queuedDrops?.RemoveAll(d => d?.UniqueId != null && d.UniqueId.Id == uid);
+        }
+
+        /// <summary>
+        /// Reflected once; if the game has no such method this is null and BeforeDrop always leaves
+        /// the drop to the game.
+        /// </summary>
+        private static readonly MethodInfo IntoWorld = AccessTools.Method(typeof(DropSystem), "DropItemIntoWorld");
+
+        /// <summary>
+        /// On a partner's game, a drop whose scene is ready goes straight into the
+        /// world instead of the game's queue.
+        /// </summary>
+        public static bool BeforeDrop(DropSystem system, Item item, string worldId, Vector3 pos)
+        {
+            if (CoopSession.Role != CoopRole.Client || IntoWorld == null)
+                return true;
+            // A scene that isn't ready for drops keeps the game's queue, on a partner's game too.
+            if (!DropSystem.IsSceneReadyForDrops(worldId))
+                return true;
+
+            // The arguments must follow DropItemIntoWorld's order: item, worldId, pos. Returning
+            // false makes the patch skip DropItemInternal, so the item is not also queued.
+            IntoWorld.Invoke(system, new object[] { item, worldId, pos });
+            return false;
+        }
+    }
+
+    /// On a partner's game, drops skip the game's queue where their scene is ready.
+    [HarmonyPatch(typeof(DropSystem), nameof(DropSystem.DropItemInternal))]
+    internal static class PartnerDropsGoIntoTheWorld
+    {
+        private static bool Prefix(DropSystem __instance, Item droppableItem, string worldId, Vector3 pos)
+        {
+            try
+            {
+                return QueuedDrops.BeforeDrop(__instance, droppableItem, worldId, pos);
+            }
+            catch (Exception ex)
+            {
+                CoopLog.Debug($"Dropping {droppableItem?.id} into the world failed, the game queues it: {ex.Message}");
+                // If the reflected call throws, the original DropItemInternal still runs and the
+                // drop takes the game's usual path.
+                return true;
+            }
+        }
+    }
+
+    /// <summary>The game's own queue is left alone on a partner's game.</summary>
+    [HarmonyPatch(typeof(GameSceneData), nameof(GameSceneData.PlaceQueuedDrop))]
+    internal static class PartnerLeavesHostsQueue
+    {
+        private static bool Prefix(ref bool __result)
+        {
+            if (CoopSession.Role != CoopRole.Client)
+                return true;
+            // With the original skipped and false reported, nothing is ever placed from the queue
+            // on a partner's game, and callers see a failed placement.
+            __result = false;
+            return false;
         }
     }
 

@@ -64,6 +64,23 @@ namespace GK2Coop.Tests
         }
 
         [Fact]
+        public void ADropQueuedInTheHostsGameIsPlacedOnceThePartnerComesWithinReachAndReachesThem()
+        {
+            var (host, partner) = Connected(28380);
+            using (host) using (partner)
+            {
+                // The host sends the bag's apple to the field 45 m south, a scene no one has loaded: the game queues it.
+                partner.WaitFor("Join fix done");
+                host.Do("key F12", "wait 1.5");
+                Assert.DoesNotContain("queued drop", host.Log);
+                // Six steps south the partner is within 40 m of it: the host's game places it, and it reaches the partner.
+                for (var i = 0; i < 6; i++) partner.Do("key S", "wait 0.1");
+                host.Logged("Placed 1 queued drop(s) near partners.");
+                partner.Logged("Mirrored drop apple x1 (");
+            }
+        }
+
+        [Fact]
         public void BuildsGoBothWays()
         {
             var (host, partner) = Connected(27923);

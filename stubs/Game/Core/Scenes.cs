@@ -31,10 +31,12 @@ public class GameSceneData
         OnDropRemoved?.Invoke(drop);
     }
 
-    public void PlaceQueuedDrop(DropData drop)
+    // A queued drop goes into the world; false when it wasn't queued here.
+    public bool PlaceQueuedDrop(DropData drop)
     {
-        queuedDrops.Remove(drop);
+        if (!queuedDrops.Remove(drop)) return false;
         AddDrop(drop);
+        return true;
     }
 
     public void AddWgoData(WgoData wgoData, bool initialize)

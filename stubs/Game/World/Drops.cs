@@ -1,7 +1,9 @@
-// Stand-in of the game's own assembly (not the real game): items lying on the ground and their pickup.
+// Stand-in of the game's own assembly (not the real game): items lying on the ground (or held in their scene's queue
+// while the scene isn't loaded) and their pickup.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using LazyBearTechnology;
 using UnityEngine;
 
 [Serializable]
@@ -75,11 +77,28 @@ public class DropSystem : ICustomUpdatable
     public bool DropItem(Item droppableItem, string worldId, Vector3 pos, Action<DropData> onDropped = null)
     {
         if (droppableItem == null) return false;
-        var drop = new DropData(droppableItem, pos, worldId);
-        MainGame.WorldData?.GetGameSceneDataById(worldId)?.AddDrop(drop);
-        onDropped?.Invoke(drop);
+        DropItemInternal(droppableItem, worldId, pos, onDropped);
         return true;
     }
+    // A drop whose scene isn't ready waits in that scene's queue; else it goes into the world.
+    public void DropItemInternal(Item droppableItem, string worldId, Vector3 pos, Action<DropData> onDropped = null)
+    {
+        if (!IsSceneReadyForDrops(worldId))
+        {
+            MainGame.WorldData?.GetGameSceneDataById(worldId)?.queuedDrops.Add(new DropData(droppableItem, pos, worldId));
+            return;
+        }
+        onDropped?.Invoke(DropItemIntoWorld(droppableItem, worldId, pos));
+    }
+    private DropData DropItemIntoWorld(Item droppableItem, string worldId, Vector3 pos)
+    {
+        var drop = new DropData(droppableItem, pos, worldId);
+        MainGame.WorldData?.GetGameSceneDataById(worldId)?.AddDrop(drop);
+        return drop;
+    }
+    // A scene is ready for drops while it is loaded in this game.
+    public static bool IsSceneReadyForDrops(string worldId) =>
+        LazySingleton<GameSceneManager>.Instance?.LoadedGameScenes.Exists(s => s != null && s.Id == worldId) == true;
     public void RemoveDrop(DropData drop, string worldId)
     {
         MainGame.WorldData?.GetGameSceneDataById(worldId)?.RemoveDrop(drop);

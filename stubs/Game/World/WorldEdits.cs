@@ -13,9 +13,10 @@
 //   (ConveyorBuildPointer; the look panel shows a piece's belt links and what it carries), F6 a conveyor chest (the look panel shows its slots).
 //   F7 beside a conveyor chest (within 2 m) chooses the first item of the bag for its first empty slot (WorldBelts.ChooseSlot).
 //   F11 rings the village bell: the world counts the rings in its own values (WorldData.worldGameRes, bell_rings).
+//   F12 sends the bag's first item to the field (WorldYard.SendToField).
 // The world's scheduled systems (the NPC life simulator, the zombie system, the delayed spawns and the conveyors) run
 // every frame in a world (the look panel shows how long each has run); the first brings the merchant, within 6 m of
-// the player, over to stand 2 m west of them. WorldYard: a new game's log, rock and house.
+// the player, over to stand 2 m west of them. WorldYard: a new game's log, rock, house and field.
 using System.Collections.Generic;
 using System.Linq;
 using LazyBearTechnology;
@@ -62,6 +63,7 @@ public class WorldEditControls : MonoBehaviour
             MainGame.WorldData.worldGameRes.Add(WorldYard.BellRings, 1f);
             LazyAudio.PlayAndForget("bell_ring");
         }
+        if (Input.GetKeyDown(KeyCode.F12)) WorldYard.SendToField(data);
         var build = BuildController.Instance;
         if (build != null && build.IsBuildModeActive)
         {
@@ -212,11 +214,13 @@ public static class NpcLife
     }
 }
 
-// A new game's yard: a log to carry, a rock to break and a town house to repair; and the stone fence a fence
-// upgrades to.
+// A new game's yard: a log to carry, a rock to break and a town house to repair; the field 45 m south of the start,
+// a scene of its own that no one has loaded; and the stone fence a fence upgrades to.
 public static class WorldYard
 {
     public const string Wood = "wood", Rock = "rock", House = "house", StoneFence = "fence_stone", BellRings = "bell_rings";
+    public const string Field = "field";
+    public static readonly Vector3 FieldSpot = new Vector3(0f, 0f, -45f);
 
     internal static void AddDefs(GameBalance balance)
     {
@@ -236,6 +240,16 @@ public static class WorldYard
         scene.AddDrop(new DropData(new Item(Wood, 1), new Vector3(1f, 0f, -3f), sceneId));
         if (world.AddWgoData(Rock, new Vector3(3f, 0f, 1f), sceneId, "", out var rock, true)) rock.HpComponent = new HPComponent(3);
         world.AddWsoData(new WsoData(new WSODef { id = House }, new SGuid(), new Vector3(-3f, 0f, -3f), sceneId));
+        world.gameSceneDataList.Add(new GameSceneData { id = Field });
+    }
+
+    // The bag's first item is dropped at the field's spot (DropSystem.DropItem); the field isn't loaded, so its scene
+    // holds the drop in its queue.
+    internal static void SendToField(PlayerData player)
+    {
+        var item = player?.inventory?.Data?.inventory.FirstOrDefault(i => i != null && !i.IsEmpty);
+        if (item != null && player.inventory.RemoveItemFromInventoryByUID(item))
+            MainGame.Instance.dropSystem.DropItem(item, Field, FieldSpot);
     }
 }
 
