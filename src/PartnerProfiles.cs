@@ -225,6 +225,8 @@ namespace GK2Coop
 
                 //  Our achievement records travel with the character.
                 AchievementSync.WriteOurRecords(character.res);
+                //  And so do our talents.
+                OwnTalents.WriteChunks(character.res, OwnTalents.OurText());
 
                 byte[] bytes = SerializationUtility.SerializeValue(character, DataFormat.Binary);
 

@@ -134,6 +134,28 @@ namespace GK2Coop.Tests
         }
 
         [Fact]
+        public void APartnerWhoStudiedATalentLevelHasItWhenTheyRejoinTheHostsSavedWorld()
+        {
+            var (host, partner) = Connect(28381);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                partner.Do("key T", "wait 0.3", "click Study burial_2", "wait 0.3", "key T");
+                host.Logged("Joiny's talents: burial 1/2 0p, 1 talent perks.");
+                partner.Do("key F8", "wait 0.3", "click Leave");
+                host.WaitFor("Partner characters kept for the host's next save (Joiny left): Joiny.");
+                // The host saves the world with the partner's character, loads it again and hosts it.
+                host.Do("key F8", "wait 0.3", "click Stop hosting", "wait 0.2", "click btn_ok", "wait 0.3", "click Close", "wait 0.2",
+                    "key Escape", "wait 0.3", "click Main menu");
+                host.WaitFor("Saved 1 partner(s) in the save: Joiny.");
+                host.Do("wait 0.5", "click Continue", "wait 0.5", "key F8", "wait 0.3", "click Host this world");
+                host.WaitFor("Hosting on port 28381");
+                partner.Do("wait 0.5", "click Close", "click Co-op", "wait 0.3", "click Join");
+                partner.WaitFor("Our talents here: our own levels (burial 1/2 0p");
+            }
+        }
+
+        [Fact]
         public void APartnersGraveKitRunsItsWorldScriptsOnTheHost()
         {
             var (host, partner) = Connect(28061, StarterKit);
