@@ -606,7 +606,7 @@ namespace GK2Coop
                 ChestLocks.OnPlayerLeft(id);
                 ContainerSync.OnPartnerLeft(id);
                 SleepSync.OnPlayersChanged();
-            RestSync.OnPlayersChanged();
+                RestSync.OnPlayersChanged();
                 Status = who + " left. Still hosting.";
                 CoopLog.Info(Status);
                 SessionTools.Notice(who + " left.");

@@ -13,12 +13,6 @@ namespace GK2Coop
     /// are kept by the host. A client's change goes to the host, which makes it through the game's own
     /// methods. The host sends the lists to its clients whenever they change, and to a partner that is ready.
     /// </summary>
-    /// <summary>Op bytes of the World messages MilitarySync sends; WorldSync.OnWorld routes them back to it.</summary>
-    internal static class Msg
-    {
-        public const byte MilitaryChange = WorldSync.OpMilitary, MilitaryList = WorldSync.OpMilitaryLists;
-    }
-
     internal static class MilitarySync
     {
         private const byte AddBase = 1, RemoveBase = 2, AddFight = 3, RemoveFight = 4;
@@ -194,6 +188,12 @@ namespace GK2Coop
             var b = Base;
             return b == null ? "none" : $"base={b.baseBuildings?.Count ?? 0} fight={b.fightBuildings?.Count ?? 0}";
         }
+    }
+
+    /// <summary>Op bytes of the World messages MilitarySync sends; WorldSync.OnWorld routes them back to it.</summary>
+    internal static class Msg
+    {
+        public const byte MilitaryChange = WorldSync.OpMilitary, MilitaryList = WorldSync.OpMilitaryLists;
     }
 
     // ----- the military base's changes, caught at the methods that make them -----
