@@ -409,6 +409,7 @@ namespace GK2Coop
             Run("profiles", PartnerProfiles.Tick);
             Run("containers", ContainerSync.Tick);
             Run("drops", DropSync.Tick);
+            Run("queued drops", QueuedDrops.Tick);
             Run("sleep", SleepSync.Tick);
             Run("rest", RestSync.Tick);
             Run("world state", WorldStateSync.Tick);
@@ -605,7 +606,7 @@ namespace GK2Coop
                 ChestLocks.OnPlayerLeft(id);
                 ContainerSync.OnPartnerLeft(id);
                 SleepSync.OnPlayersChanged();
-            RestSync.OnPlayersChanged();
+                RestSync.OnPlayersChanged();
                 Status = who + " left. Still hosting.";
                 CoopLog.Info(Status);
                 SessionTools.Notice(who + " left.");
