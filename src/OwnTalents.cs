@@ -207,6 +207,11 @@ namespace GK2Coop
         public static void WriteChunks(GameRes res, string text)
         {
             if (res == null || string.IsNullOrEmpty(text)) return;
+            // The chunks written before go first, so a changed text leaves none of its old keys behind.
+            List<GameResAtom> atoms = res.List;
+            List<string> types = res.TypesList;
+            for (int i = atoms.Count - 1; i >= 0; i--)
+                if (types[i] != null && types[i].StartsWith(ChunkMarker, StringComparison.Ordinal)) { atoms.RemoveAt(i); types.RemoveAt(i); }
             string flat = text.Replace('\n', ';');
             int n = 0;
             for (int i = 0; i < flat.Length; i += ChunkLength, n++)
