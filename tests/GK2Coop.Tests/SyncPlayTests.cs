@@ -322,5 +322,52 @@ namespace GK2Coop.Tests
                 Assert.DoesNotContain(partner.Show(), line => line.Contains("Joiny built a fence."));
             }
         }
+
+        [Fact]
+        public void APartnersUseOfTheBattleCampStartsTheHostsFight()
+        {
+            var (host, partner) = Connect(28301);
+            using (host) using (partner)
+            {
+                // The battle camp stands within reach of where the partner comes in.
+                partner.WaitFor("Join fix done");
+                partner.Do("key U");
+                host.WaitFor("Running Joiny's talk with battle_camp on the host.");
+                host.WaitFor("Host fight state: Start (level 'fight_camp', area 'main').");
+            }
+        }
+
+        [Fact]
+        public void APartnersOrderDeliveredOnTheCrateIsCountedOnceOnTheHost()
+        {
+            var (host, partner) = Connect(28302);
+            using (host) using (partner)
+            {
+                partner.Do("key O", "wait 0.3", "click Put order_meat on the board", "wait 0.2", "key O");
+                host.WaitFor("Joiny set board slot 0 to ");
+                // The meat lies four steps west and two north of where the partner comes in, a step south of the order crate.
+                Walk(partner, "A", 4);
+                Walk(partner, "W", 2);
+                partner.Do("key C", "wait 0.3", "key U", "wait 0.5", "key U");
+                host.WaitFor("Ran Joiny's delivery onto town_palette; they carry [] (was [meat]).");
+                host.Do("key O", "wait 0.5");
+                Assert.Contains("order_meat: Completed, delivered 1", host.Show());
+            }
+        }
+
+        [Fact]
+        public void APartnersArrowHitsTheHostsEnemy()
+        {
+            var (host, partner) = Connect(28303);
+            using (host) using (partner)
+            {
+                // Twelve steps south of the start, the enemy (nine south) stands ahead of the partner.
+                partner.WaitFor("Join fix done");
+                Walk(partner, "A", 1);
+                Walk(partner, "S", 12);
+                partner.Do("key K");
+                host.Logged("Joiny hit enemy_skeleton for 15 (HP 85/100).");
+            }
+        }
     }
 }

@@ -94,7 +94,12 @@ namespace GK2Coop.Tests
             var (host, partner) = Connect(27954);
             using (host) using (partner)
             {
-                partner.Do("key O", "wait 0.3", "click Put order_meat on the board", "wait 0.2", "click Deliver order_meat", "wait 0.2", "key O");
+                // The partner delivers the meat onto the order crate, then collects the done order's reward on the board.
+                partner.Do("key O", "wait 0.3", "click Put order_meat on the board", "wait 0.2", "key O");
+                for (var i = 0; i < 6; i++) partner.Do(i < 4 ? "key A" : "key W", "wait 0.1");
+                partner.Do("key C", "wait 0.3", "key U");
+                host.WaitFor("Ran Joiny's delivery onto town_palette");
+                partner.Do("wait 3", "key O", "wait 0.3", "click Collect order_meat", "wait 0.2", "key O");
                 partner.WaitFor("Achievement progress 'order_done' +1 here: counting it for the other players too.");
                 host.WaitFor("Achievement ach_first_town_order unlocked here: unlocking it for the partners too.");
                 partner.WaitFor("Achievement ach_first_town_order unlocked for us (the host's game unlocked it).");

@@ -421,5 +421,21 @@ namespace GK2Coop.Tests
             return line;
         }
 
+        [Fact]
+        public void APartnersHouseRepairAndBellRingAreDoneInTheHostsWorld()
+        {
+            var (host, partner) = Connected(28300);
+            using (host) using (partner)
+            {
+                // A step west of where the partner comes in: the house's repair spot and the bell are within 5 m.
+                partner.WaitFor("Join fix done");
+                partner.Do("key A", "wait 0.1", "key Y", "wait 0.1", "key F11");
+                host.WaitFor("Ran Joiny's action on village_bell");
+                host.Do("key L");
+                var look = host.Screen("village_bell at (-1.0, 3.0), rung 1");
+                Assert.Contains("village_bell at (-1.0, 3.0), rung 1", look);
+                Assert.Contains("house at (-3.0, -3.0), repair stage 1", look);
+            }
+        }
     }
 }

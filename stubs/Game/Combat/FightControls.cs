@@ -2,10 +2,12 @@
 // In a world:
 //   H  swings the sword (sword_0, SwordDamage) at the nearest object with hit points within 2 m
 //      (AttackComponent.HandleHit).
-//   K  shoots an arrow one step ahead: an ArrowProjectile from the pool, launched with the "arrow" settings.
-//   U  uses what is within 2.5 m: the battle camp starts its fight (FightingGameController.StartFight, level
-//      fight_camp); a flag, a zombie or the pond (World/Pond.cs) is used through its view's handler (the flag is
-//      taken up, the zombie picked up); the grave opens the grave window (Exhume); the resurrection table opens the
+//   K  shoots an arrow ahead (north): an ArrowProjectile from the pool, launched with the "arrow" settings; it flies
+//      and hits the first object with hit points in its way (Combat/Projectiles.cs).
+//   U  uses what is within 2.5 m: the battle camp, a flag, a zombie, the pond (World/Pond.cs) or the order crate
+//      (Core/WorldControls.cs) is used through its view's handler (the camp's script starts its fight, level fight_camp;
+//      the flag is taken up, the zombie picked up, what the player carries put on the crate); the grave opens the
+//      grave window (Exhume); the resurrection table opens the
 //      resurrection window (Resurrect); the autopsy table opens the autopsy window (World/Autopsy.cs); the pulpit
 //      opens the prayer window (Hold a sermon; it lasts SermonSeconds, then its collection goes into the church's
 //      box); the panic reduction machine opens its window: the days it has left and, per item in the bag,
@@ -13,8 +15,8 @@
 //   Z  opens and closes the worker window of the zombie within 2.5 m (Rename gives it a new name; Work at the workbench
 //      makes it the workbench's worker).
 //   1  in build mode builds a barracks one step ahead, for the military base (MilitaryBaseBuildPointer).
-// While an enemy is within 5 m, the Fight window lists it with its hit points and pose. Enemies, flags, zombies and
-// the pond within 12 m have views (FightWorld.View).
+// While an enemy is within 5 m, the Fight window lists it with its hit points and pose. Enemies, the camp, flags,
+// zombies, the pond and the order crate within 12 m have views (FightWorld.View).
 // FightWorld: the balance's weapons, armor, bodies, flag, barracks and sermon, the fight level, and a new game's
 // battle camp with its enemy and a flag, a worker zombie, a grave, a resurrection table with a body, the pulpit and
 // the church's box (south of the start), its empty military base, and the panic reduction machine (north-east of the
@@ -115,8 +117,6 @@ public class FightControls : MonoBehaviour
         if (near == null) return;
         if (FightWorld.HasView(near))
             FightWorld.View(near)?.InteractionHandler?.Interact(player);
-        else if (near.id == FightWorld.Camp)
-            LazySingleton<FightingGameController>.Instance.StartFight(MainGame.GetFightingLevel(FightWorld.Level));
         else if (near.id == FightWorld.Grave)
             grave.Open(graveData = new UIGraveWindowData(FightWorld.View(near)));
         else if (near.id == FightWorld.Table)
@@ -194,15 +194,16 @@ public static class FightWorld
     public const string Camp = "battle_camp", Enemy = "enemy_skeleton", Level = "fight_camp", Grave = "grave_old",
         Table = "resurrection_table", Pulpit = "church_pulpit", Box = "sermon_box", Sermon = "sermon_basic",
         Sword = "sword_0", Armor = "armor_0", Bow = "bow_0", Corpse = "body_corpse", Flag = "fight_flag", Barracks = "barracks",
-        BuildBarracks = "build_barracks", ZombieBody = "body_zombie", Machine = "pr_machine_1";
+        BuildBarracks = "build_barracks", ZombieBody = "body_zombie", Machine = "pr_machine_1", CampScript = "battle_camp_" + Level;
     public const int SwordDamage = 25, ArrowDamage = 15, EnemyDamage = 40, EnemyHp = 100;
-    public static readonly string[] Places = { Camp, Grave, Table, Pulpit, Machine, AutopsyRoom.Table };
+    public static readonly string[] Places = { Grave, Table, Pulpit, Machine, AutopsyRoom.Table };
     public static ProjectileStats ArrowStats;
 
     public static bool IsEnemy(WgoData data) => data?.id != null && data.id.StartsWith("enemy_");
 
-    // The objects whose views this stand-in makes: enemies, flags, zombies and the pond.
-    public static bool HasView(WgoData data) => IsEnemy(data) || data is ZombieWgoData || data?.id == Flag || data?.id == Pond.Id;
+    // The objects whose views this stand-in makes: enemies, the camp, flags, zombies, the pond and the order crate.
+    public static bool HasView(WgoData data) => IsEnemy(data) || data is ZombieWgoData || data?.id == Camp || data?.id == Flag || data?.id == Pond.Id
+        || data?.id == WorldTown.Crate;
 
     public static IEnumerable<WgoData> EnemiesNear(Vector3 position) => Near(position, 5f, w => IsEnemy(w) && w.HpComponent != null);
 
@@ -240,6 +241,9 @@ public static class FightWorld
         if (data is ZombieWgoData) view.InteractionHandler = new ZombieInteractionHandler().Init(view);
         else if (data.id == Flag) view.InteractionHandler = new FlagInteractionHandler { AssignedWgo = view };
         else if (data.id == Pond.Id) Pond.MakeView(view);
+        else if (data.id == Camp) view.InteractionHandler = new ScriptInteractionHandler { AssignedWgo = view };
+        else if (data.id == WorldTown.Crate) view.InteractionHandler = new TownPaletteInteractionHandler { AssignedWgo = view };
+        else if (data.Definition?.customInteraction != null) view.InteractionHandler = new CustomInteractionHandler { AssignedWgo = view };
         scene.wgoViews[data.UniqueId] = view;
         return view;
     }
@@ -256,7 +260,7 @@ public static class FightWorld
         balance.data["exhume_certificate"] = new ItemDef { id = "exhume_certificate" };
         balance.data[Sermon] = new SermonDef { id = Sermon };
         balance.data[Level] = new FightDef { id = Level };
-        balance.data[Camp] = new WGODef { id = Camp, attachedScript = "battle_camp_" + Level };
+        balance.data[Camp] = new WGODef { id = Camp, attachedScript = CampScript };
         balance.data[Grave] = new WGODef { id = Grave, interactionType = WGODef.InteractionType.Grave };
         foreach (var id in new[] { Enemy, Table, Pulpit, Box, Flag, Barracks, "grave_exhume", "zombie" })
             balance.data[id] = new WGODef { id = id };

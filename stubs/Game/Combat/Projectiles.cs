@@ -1,6 +1,9 @@
 // Stand-in of the game's own assembly (not the real game): projectiles — arrows and spit, their settings
-// and the pool that hands them out and takes them back.
+// and the pool that hands them out and takes them back. An arrow flies on each frame and hits the first object with
+// hit points of another team that it reaches (within HitMeters on the ground) through its shooter's attack
+// (AttackComponent.HandleHit); past RangeMeters it is gone.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public class ProjectileStats : ScriptableObject
@@ -34,9 +37,29 @@ public abstract class Projectile : MonoBehaviour
 
 public class ArrowProjectile : Projectile
 {
+    public const float HitMeters = 0.75f, RangeMeters = 20f;
     private AttackContext attackContext;
 
     public void Activate(AttackContext context) { attackContext = context; }
+
+    private void Update()
+    {
+        if (!isSpawned || wasHit || attackContext == null) return;
+        transform.position += direction * ((stats != null ? stats.speed : 0f) * Time.deltaTime);
+        var here = transform.position;
+        var target = FindObjectsOfType<Wgo>().FirstOrDefault(w => w.TeamType != attackContext.teamType && w.CombatEntityHpComponent?.Hp > 0
+            && Vector2.Distance(new Vector2(w.transform.position.x, w.transform.position.z), new Vector2(here.x, here.z)) <= HitMeters);
+        if (target != null) FinalizeHit(target, here);
+        else if (Vector3.Distance(here, attackContext.origin) > RangeMeters) Despawn();
+    }
+
+    private void FinalizeHit(ICombatEntity target, Vector3 hitPoint)
+    {
+        wasHit = true;
+        attackContext.hitPosition = hitPoint;
+        (attackContext.attacker as Component)?.GetComponent<AttackComponent>()?.HandleHit(target, attackContext);
+        Despawn();
+    }
 }
 
 public class SpitProjectile : Projectile

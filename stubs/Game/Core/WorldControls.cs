@@ -7,14 +7,17 @@
 //      (TechDef.Unlock), an unlocked one marked so; the first time, the game shows its tutorial page
 //      (UITutorialWindow).
 //   Q  takes the quest offered beside the player (WorldQuests), as its giver's talk does: the QuestStart event.
-//   O  opens and closes the town board beside the player (UIVendorOrdersWindow): its slots; a button per active
-//      order not on the board that puts it in the first free slot; a button per active order on the board that
-//      hands in its goods: the order is done and the game counts it (AchievementsSystem.TriggerCountable).
+//   O  opens and closes the town board beside the player (UIVendorOrdersWindow): its slots with their orders' state
+//      and deliveries; a button per active order not on the board that puts it in the first free slot; a button per
+//      done order on the board not collected yet that collects its reward: the game counts it (AchievementsSystem.
+//      TriggerCountable). An order's goods are delivered onto the order crate (U beside it, Combat/FightControls.cs:
+//      TownPaletteInteractionHandler); the town's orders are then settled (VendorSystem.TryResolveOrders).
 //   G  greets and talks to the NPC beside the player (within 3 m): the merchant says his line in a bubble (Bubble.Talk);
 //      an NPC with a talk script (the bishop) runs it (StoryControls, stubs/Game/World/Story.cs, with its keys).
 // Wherever the player stands is one of the world's zones (WorldZones): entering one makes it the current zone and,
 // the first time, a visited one (KnowledgeSystem.visitedWorldZones). WorldTown: a new game's vendors, orders,
-// town board, merchant and the player's house bed (point RT_home_player).
+// town board, order crate with the meat (C carries it) beside it, merchant and the player's house bed (point
+// RT_home_player).
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
@@ -42,7 +45,7 @@ public class WorldControls : MonoBehaviour
     {
         WorldTechs.AddDefs(GameBalance.Me);
         WorldQuests.AddDefs(GameBalance.Me);
-        if (GameBalance.Me != null) GameBalance.Me.data[WorldTown.Merchant] = new WGODef { id = WorldTown.Merchant };
+        WorldTown.AddDefs(GameBalance.Me);
     }
 
     private void Update()
@@ -113,10 +116,10 @@ public class WorldControls : MonoBehaviour
             var slot = system.currentOrders[i];
             var order = orders.FirstOrDefault(o => slot != null && !slot.IsEmpty && o.Guid == slot);
             GUILayout.Label("Slot " + i + ": " + (order != null ? order.id : "empty"));
-            if (order != null && order.State == VendorOrderState.Active && GUILayout.Button("Deliver " + order.id))
+            if (order != null) GUILayout.Label(order.id + ": " + order.State + ", delivered " + order.Count);
+            if (order != null && order.State == VendorOrderState.Completed && !order.IsFinishedThisWeek && GUILayout.Button("Collect " + order.id))
             {
-                order.State = VendorOrderState.Completed;
-                order.Count++;
+                order.MarkFinishedThisWeek();
                 AchievementsSystem.Instance?.TriggerCountable("order_done", 1);
             }
         }
@@ -201,14 +204,27 @@ public static class WorldQuests
     }
 }
 
-// A new game's town: one vendor with one order to take, and one free slot on the town board.
+// A new game's town: one vendor with one order to take (meat), one free slot on the town board, and the order crate
+// (3 m west and 3 m north of the start) with the meat lying a step south of it.
 public static class WorldTown
 {
-    public const string Merchant = "npc_merchant", MerchantLine = "Good day, keeper.";
+    public const string Merchant = "npc_merchant", MerchantLine = "Good day, keeper.", Order = "order_meat", Meat = "meat",
+        Crate = "town_palette";
+
+    internal static void AddDefs(GameBalance balance)
+    {
+        if (balance == null) return;
+        balance.data[Merchant] = new WGODef { id = Merchant };
+        balance.data[Crate] = new WGODef { id = Crate };
+        balance.data[Meat] = new ItemDef { id = Meat, stackCount = 1 };
+        balance.data[Order] = new VendorOrderDef { id = Order, itemId = Meat };
+    }
 
     internal static void FillWorld(WorldData world, string sceneId)
     {
         world?.AddWgoData(Merchant, new Vector3(-2f, 0f, 0f), sceneId, "", out _, true);
+        world?.AddWgoData(Crate, new Vector3(-3f, 0f, 3f), sceneId, "", out _, true);
+        world?.GetGameSceneDataById(sceneId)?.AddDrop(new DropData(new Item(Meat, 1), new Vector3(-3f, 0f, 2f), sceneId));
         // The bed in the player's house, where the game takes a player home.
         world?.gdPointsData.points.Add(new GDPointData { Id = "RT_home_player", GameSceneDataId = sceneId, Position = new Vector3(4f, 0f, 6f) });
     }
@@ -216,7 +232,7 @@ public static class WorldTown
     internal static VendorSystem NewVendorSystem()
     {
         var vendor = new Vendor { id = "vendor_butcher" };
-        vendor.Orders.Add(new VendorOrderData { id = "order_meat", State = VendorOrderState.Active });
+        vendor.Orders.Add(new VendorOrderData { id = Order, State = VendorOrderState.Active });
         var system = new VendorSystem();
         system.vendors.Add(vendor);
         system.currentOrders.Add(SGuid.Empty);

@@ -69,13 +69,38 @@ public class ScriptInteractionHandler : WGOInteractionHandlerBase
         return true;
     }
 }
-public class CustomInteractionHandler : WGOInteractionHandlerBase { public override bool Interact(PlayerController interactor) => base.Interact(interactor); }
+// Using an object with a custom action runs the action's scripts on the object.
+public class CustomInteractionHandler : WGOInteractionHandlerBase
+{
+    public override bool Interact(PlayerController interactor)
+    {
+        base.Interact(interactor);
+        var data = assignedWgo?.Data;
+        var custom = data?.Definition?.customInteraction;
+        if (custom == null || !custom.IsInteractable(data)) return false;
+        foreach (var script in custom.execution) script?.EvaluateBool(data);
+        return true;
+    }
+}
 public class StationInteractionHandler : WGOInteractionHandlerBase { public override bool Interact(PlayerController interactor) => base.Interact(interactor); }
 public class PorterStationInteractionHandler : WGOInteractionHandlerBase { public override bool Interact(PlayerController interactor) => base.Interact(interactor); }
 public class GardenStationInteractionHandler : WGOInteractionHandlerBase { public override bool Interact(PlayerController interactor) => base.Interact(interactor); }
 public class ConveyorTransporterStationInteractionHandler : WGOInteractionHandlerBase { public override bool Interact(PlayerController interactor) => base.Interact(interactor); }
 public class PowerSourceInteractionHandler : WGOInteractionHandlerBase { public override bool Interact(PlayerController interactor) => base.Interact(interactor); }
-public class TownPaletteInteractionHandler : WGOInteractionHandlerBase { public override bool Interact(PlayerController interactor) => base.Interact(interactor); }
+// Using an order crate puts what the player carries (what the crate can take) onto it; then the town's orders are settled.
+public class TownPaletteInteractionHandler : WGOInteractionHandlerBase
+{
+    public override bool Interact(PlayerController interactor)
+    {
+        base.Interact(interactor);
+        var crate = assignedWgo?.Data;
+        var data = interactor?.PlayerData;
+        if (crate?.Inventory == null || data == null || !data.TryGetOverheadItem(i => crate.Inventory.CanAddItemToInventory(i), out var goods)) return false;
+        data.InsertOverheadItemTo(crate, goods);
+        MainGame.Instance?.GameSave?.vendorSystem?.TryResolveOrders();
+        return true;
+    }
+}
 public class ConveyorCellInteractionHandler : WGOInteractionHandlerBase { public override bool Interact(PlayerController interactor) => base.Interact(interactor); }
 public class ReservoirInteractionHandler : WGOInteractionHandlerBase { public override bool Interact(PlayerController interactor) => base.Interact(interactor); }
 

@@ -7,9 +7,12 @@
 //   T  opens and closes the talent tree with the tech tree: each level of the balance's talents not studied yet as a
 //      button "Study <level>" (TalentSystemData.PurchaseLevel with the talent's points).
 // Bag items that can be used show "Use" in the item menu (PlayerData.UseItem runs the item's use scripts, and the
-// item is used up). ScriptCalls: a script (LazyExpression) is one call, Name("text") or Name(number); the stand-in
-// knows the calls its own scripts use: SpawnWgo (an object one step ahead of the player, OBJECT_WAS_PLACED),
-// StartQuest, UnlockCraft, IncreaseInventorySize, AddPerk (a perk of the world's perks). WorldStory: the bishop 7 m
+// item is used up). ScriptCalls: a script (LazyExpression) is one call, Name("text"), Name(number) or Name("text",
+// number); the stand-in knows the calls its own scripts use: SpawnWgo (an object one step ahead of the player,
+// OBJECT_WAS_PLACED), StartQuest, UnlockCraft, IncreaseInventorySize, AddPerk (a perk of the world's perks),
+// RepairHouses (each house of that id one repair stage up, TownUtils.RepairHouse), AddWorldPar (adds to a world
+// value, WorldData.worldGameRes). An object's "interaction" event runs its attached script: the bishop's talk, and the
+// battle camp's, which starts the camp's fight (FightingGameController.StartFight). WorldStory: the bishop 7 m
 // north of the start, the starting bag's book and grave kit, the balance's talent, perk, crafts and quest; the workbench's
 // grave cross needs the burial talent's second level. With GK2COOP_GAME_INTRO=1 a new game starts in its guided intro:
 // the intro's first chapter (quest 1_intro_keeper) is open.
@@ -23,7 +26,7 @@ using UnityEngine;
 
 public static class ScriptCalls
 {
-    private static readonly Regex Call = new Regex(@"^\s*(\w+)\s*\(\s*(?:""([^""]*)""|(-?\d+))?\s*\)\s*;?\s*$");
+    private static readonly Regex Call = new Regex(@"^\s*(\w+)\s*\(\s*(?:""([^""]*)""\s*,?\s*)?(-?\d+)?\s*\)\s*;?\s*$");
 
     public static void Run(string raw, Item item, WgoData wgo)
     {
@@ -45,6 +48,11 @@ public static class ScriptCalls
             case "UnlockCraft": save?.knowledgeSystem?.UnlockCraft(text); break;
             case "IncreaseInventorySize": data?.IncreaseInventorySize(number); break;
             case "AddPerk": save?.perkSystemData?.AddPerk(text); break;
+            case "RepairHouses":
+                foreach (var house in MainGame.WorldData?.wsoDataList.Where(w => w?.id == text).ToList() ?? new List<WsoData>())
+                    TownUtils.RepairHouse(house, house.repairStage + 1);
+                break;
+            case "AddWorldPar": MainGame.WorldData?.worldGameRes.Add(text, number); break;
         }
     }
 }
@@ -129,7 +137,10 @@ public static class WorldStory
     // An object's event runs its attached script.
     public static void OnEvent(Wgo wgo, string eventName)
     {
-        if (eventName == "interaction" && wgo?.Definition?.attachedScript == TalkScript) BishopTalk.Begin(wgo);
+        if (eventName != "interaction") return;
+        if (wgo?.Definition?.attachedScript == TalkScript) BishopTalk.Begin(wgo);
+        else if (wgo?.Definition?.attachedScript == FightWorld.CampScript)
+            LazySingleton<FightingGameController>.Instance?.StartFight(MainGame.GetFightingLevel(FightWorld.Level));
     }
 }
 

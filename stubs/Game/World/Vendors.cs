@@ -17,6 +17,7 @@ public class VendorOrderDef
 {
     public string id;
     public bool isRenewable;
+    public string itemId;
 }
 
 [Serializable]
@@ -68,7 +69,23 @@ public class VendorSystem
     public List<SGuid> currentOrders = new List<SGuid>();
     public int daysEnded, resolves;
 
-    public void TryResolveOrders() => resolves++;
+    // The active orders on the board whose goods lie on an order crate are done: one of their goods is taken off the
+    // crate and counts as a delivery.
+    public void TryResolveOrders()
+    {
+        resolves++;
+        var crates = MainGame.WorldData?.gameSceneDataList.Where(s => s?.wgoDataList != null).SelectMany(s => s.wgoDataList)
+            .Where(w => w?.id == WorldTown.Crate && w.Inventory != null).ToList() ?? new List<WgoData>();
+        foreach (var order in vendors.SelectMany(v => v.Orders).Where(o => o.State == VendorOrderState.Active && currentOrders.Contains(o.Guid)).ToList())
+        {
+            var goods = order.Definition?.itemId;
+            var crate = crates.FirstOrDefault(c => c.Inventory.Data.inventory.Any(i => i != null && i.id == goods));
+            if (crate == null) continue;
+            crate.Inventory.RemoveItemById(goods, 1);
+            order.State = VendorOrderState.Completed;
+            order.Count++;
+        }
+    }
     public void UpdateSystemAtTheEndOfDay() => daysEnded++;
 }
 

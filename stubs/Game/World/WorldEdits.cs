@@ -1,9 +1,10 @@
 // Stand-in of the game's own assembly (not the real game): more of the player's keys for the yard and the
 // world's own life.
-//   C  picks up the log (wood) lying beside the player and carries it over the head; C again drops it.
+//   C  picks up the log (wood) or the meat lying beside the player and carries it over the head; C again drops it.
 //   P  strokes with the pickaxe at what stands one step ahead: the player's animation takes the tool-use state,
 //      whose work event (PlayerView) hits the object (PlayerHPActivity): one HP off; at none left it dies.
-//   Y  repairs the house beside the player (within 5 m) by one stage (TownUtils.RepairHouse).
+//   Y  repairs the house beside the player: the house's repair spot within 5 m is used through its view's handler
+//      (CustomInteractionHandler), whose script (RepairHouses) takes the house up one stage (TownUtils.RepairHouse).
 //   L  opens and closes the look-around panel: the objects, houses and other characters within 6 m, with what
 //      can be seen of them (place, turn, HP, repair stage, belt links, orders for it, what a character carries), the
 //      sounds last heard (each of the last twelve once), and the music playing.
@@ -12,10 +13,12 @@
 //   one step ahead of the player (BuildMoveHelper.TryPlace); 5 lays a conveyor belt piece one step ahead
 //   (ConveyorBuildPointer; the look panel shows a piece's belt links and what it carries), F6 a conveyor chest (the look panel shows its slots).
 //   F7 beside a conveyor chest (within 2 m) chooses the first item of the bag for its first empty slot (WorldBelts.ChooseSlot).
-//   F11 rings the village bell: the world counts the rings in its own values (WorldData.worldGameRes, bell_rings).
+//   F11 rings the village bell within 5 m, through its view's handler (CustomInteractionHandler): its script
+//      (AddWorldPar) counts the rings in the world's own values (WorldData.worldGameRes, bell_rings).
 // The world's scheduled systems (the NPC life simulator, the zombie system, the delayed spawns and the conveyors) run
 // every frame in a world (the look panel shows how long each has run); the first brings the merchant, within 6 m of
-// the player, over to stand 2 m west of them. WorldYard: a new game's log, rock and house.
+// the player, over to stand 2 m west of them. WorldYard: a new game's log, rock, house (with its repair spot) and
+// village bell.
 using System.Collections.Generic;
 using System.Linq;
 using LazyBearTechnology;
@@ -57,11 +60,7 @@ public class WorldEditControls : MonoBehaviour
         var here = player.transform.position;
         var ahead = Ahead(here);
         if (Input.GetKeyDown(KeyCode.L)) lookOpen = !lookOpen;
-        if (Input.GetKeyDown(KeyCode.F11) && MainGame.WorldData != null)
-        {
-            MainGame.WorldData.worldGameRes.Add(WorldYard.BellRings, 1f);
-            LazyAudio.PlayAndForget("bell_ring");
-        }
+        if (Input.GetKeyDown(KeyCode.F11) && UseNear(player, here, WorldYard.Bell)) LazyAudio.PlayAndForget("bell_ring");
         var build = BuildController.Instance;
         if (build != null && build.IsBuildModeActive)
         {
@@ -86,11 +85,16 @@ public class WorldEditControls : MonoBehaviour
             animation.SetState(AnimationState.ToolUse);
             swingEnds = Time.time + SwingSeconds;
         }
-        if (Input.GetKeyDown(KeyCode.Y))
-        {
-            var house = MainGame.WorldData?.wsoDataList.FirstOrDefault(w => w != null && Vector3.Distance(w.Position, here) <= 5f);
-            if (house != null) TownUtils.RepairHouse(house, house.repairStage + 1);
-        }
+        if (Input.GetKeyDown(KeyCode.Y)) UseNear(player, here, WorldYard.HouseRepair);
+    }
+
+    // Uses the object of that id within 5 m through its view's handler; false when there is none.
+    private static bool UseNear(PlayerController player, Vector3 here, string id)
+    {
+        var near = FightWorld.Nearest(here, 5f, w => w.id == id);
+        if (near == null) return false;
+        FightWorld.View(near)?.InteractionHandler?.Interact(player);
+        return true;
     }
 
     private static void BuildModeKeys(Vector3 here, WgoData ahead)
@@ -136,7 +140,7 @@ public class WorldEditControls : MonoBehaviour
         if (data == null) return;
         if (data.HasOverheadItem) { data.DropOverheadItem(data.OverheadItems[0]); return; }
         var scene = MainGame.WorldData?.GetGameSceneDataById(data.currentGameSceneId);
-        var log = scene?.droppedItems.Where(d => d?.Item != null && d.Item.id == WorldYard.Wood && Vector3.Distance(d.Position, here) <= 2f)
+        var log = scene?.droppedItems.Where(d => d?.Item != null && (d.Item.id == WorldYard.Wood || d.Item.id == WorldTown.Meat) && Vector3.Distance(d.Position, here) <= 2f)
             .OrderBy(d => Vector3.Distance(d.Position, here)).FirstOrDefault();
         if (log == null) return;
         scene.RemoveDrop(log);
@@ -167,6 +171,7 @@ public class WorldEditControls : MonoBehaviour
         {
             var line = data.id + " at " + At(data.Position);
             if (data.MainWgoPartData != null && data.MainWgoPartData.rotationIndex != 0) line += ", turned " + data.MainWgoPartData.rotationIndex;
+            if (data.id == WorldYard.Bell) line += ", rung " + world.worldGameRes.GetInt(WorldYard.BellRings);
             if (data.HpComponent != null) line += ", HP " + data.HpComponent.Hp + "/" + data.HpComponent.MaxHpValue;
             if (data.isDead) line += ", dead";
             if (data is ConveyorWgoData piece && piece.ConveyorComponent != null) line += ", belt links " + piece.ConveyorComponent.connectorsData.Count
@@ -212,11 +217,12 @@ public static class NpcLife
     }
 }
 
-// A new game's yard: a log to carry, a rock to break and a town house to repair; and the stone fence a fence
-// upgrades to.
+// A new game's yard: a log to carry, a rock to break, a town house to repair (its repair spot's custom action runs
+// RepairHouses) and the village bell (its custom action runs AddWorldPar); and the stone fence a fence upgrades to.
 public static class WorldYard
 {
     public const string Wood = "wood", Rock = "rock", House = "house", StoneFence = "fence_stone", BellRings = "bell_rings";
+    public const string HouseRepair = "house_repair", Bell = "village_bell";
 
     internal static void AddDefs(GameBalance balance)
     {
@@ -224,6 +230,8 @@ public static class WorldYard
         balance.data[Wood] = new ItemDef { id = Wood, stackCount = 1 };
         balance.data[Rock] = new WGODef { id = Rock };
         balance.data[House] = new WSODef { id = House };
+        balance.data[HouseRepair] = new WGODef { id = HouseRepair, customInteraction = Action("RepairHouses(\"" + House + "\")") };
+        balance.data[Bell] = new WGODef { id = Bell, customInteraction = Action("AddWorldPar(\"" + BellRings + "\", 1)") };
         var stone = new WGODef { id = StoneFence };
         balance.data[StoneFence] = stone;
         balance.buildableWgos[StoneFence] = stone;
@@ -236,7 +244,12 @@ public static class WorldYard
         scene.AddDrop(new DropData(new Item(Wood, 1), new Vector3(1f, 0f, -3f), sceneId));
         if (world.AddWgoData(Rock, new Vector3(3f, 0f, 1f), sceneId, "", out var rock, true)) rock.HpComponent = new HPComponent(3);
         world.AddWsoData(new WsoData(new WSODef { id = House }, new SGuid(), new Vector3(-3f, 0f, -3f), sceneId));
+        world.AddWgoData(HouseRepair, new Vector3(-3f, 0f, -3f), sceneId, "", out _, true);
+        world.AddWgoData(Bell, new Vector3(-1f, 0f, 3f), sceneId, "", out _, true);
     }
+
+    private static CustomInteraction Action(string script) =>
+        new CustomInteraction { execution = { LazyExpressionBase.ParseExpression<LazyExpression>(script) } };
 }
 
 // The world's weather states, in the order the weather system rolls them (a new one each morning).
