@@ -15,10 +15,10 @@
 //   1  in build mode builds a barracks one step ahead, for the military base (MilitaryBaseBuildPointer).
 // While an enemy is within 5 m, the Fight window lists it with its hit points and pose. Enemies, flags, zombies and
 // the pond within 12 m have views (FightWorld.View).
-// FightWorld: the balance's weapons, armor, bodies, flag, barracks and sermon, the fight level, and a new game's
-// battle camp with its enemy and a flag, a worker zombie, a grave, a resurrection table with a body, the pulpit and
-// the church's box (south of the start), its empty military base, and the panic reduction machine (north-east of the
-// start, eating apples on the first day).
+// FightWorld: the balance's weapons, armor, bodies, flag, barracks and sermon, the fight level (its start point at the
+// battle camp), and a new game's battle camp with its enemy and a flag, a worker zombie, a grave, a resurrection table
+// with a body, the pulpit and the church's box (south of the start), its empty military base, and the panic reduction
+// machine (north-east of the start, eating apples on the first day).
 using System.Collections.Generic;
 using System.Linq;
 using LazyBearTechnology;
@@ -56,6 +56,16 @@ public class FightControls : MonoBehaviour
         machine.Init();
         machine.gameObject.SetActive(false);
         pointer = Child<MilitaryBaseBuildPointer>();
+        // The fight's end windows and its capture banners.
+        var win = Child<FightWinWindow>();
+        win.Init();
+        win.gameObject.SetActive(false);
+        var lose = Child<FightLoseWindow>();
+        lose.Init();
+        lose.gameObject.SetActive(false);
+        var overlay = Child<UIFightingOverlay>();
+        overlay.Init();
+        overlay.gameObject.SetActive(false);
         if (LazySingleton<FightingGameController>.Instance == null)
             new GameObject("FightingGameController").AddComponent<FightingGameController>().transform.SetParent(transform, false);
         FightWorld.AddLevel(transform);
@@ -194,7 +204,7 @@ public static class FightWorld
     public const string Camp = "battle_camp", Enemy = "enemy_skeleton", Level = "fight_camp", Grave = "grave_old",
         Table = "resurrection_table", Pulpit = "church_pulpit", Box = "sermon_box", Sermon = "sermon_basic",
         Sword = "sword_0", Armor = "armor_0", Bow = "bow_0", Corpse = "body_corpse", Flag = "fight_flag", Barracks = "barracks",
-        BuildBarracks = "build_barracks", ZombieBody = "body_zombie", Machine = "pr_machine_1";
+        BuildBarracks = "build_barracks", ZombieBody = "body_zombie", Machine = "pr_machine_1", LevelStart = "fight_camp_start";
     public const int SwordDamage = 25, ArrowDamage = 15, EnemyDamage = 40, EnemyHp = 100;
     public static readonly string[] Places = { Camp, Grave, Table, Pulpit, Machine, AutopsyRoom.Table };
     public static ProjectileStats ArrowStats;
@@ -280,6 +290,7 @@ public static class FightWorld
         var level = go.AddComponent<FightingLevel>();
         level.id = Level;
         level.WorldId = "main";
+        level.LevelGdPointId = LevelStart;
         level.LevelBounds = new Bounds(new Vector3(0f, 0f, -9f), new Vector3(10f, 4f, 10f));
         MainGame.fightingLevels[Level] = level;
     }
@@ -292,6 +303,7 @@ public static class FightWorld
         save.militaryBaseData ??= new MilitaryBaseData();
         world.GetGameSceneDataById(sceneId)?.AddFightingLevelData(Level);
         world.AddWgoData(Camp, new Vector3(0f, 0f, -2f), sceneId, "", out _, true);
+        world.gdPointsData.points.Add(new GDPointData { Id = LevelStart, GameSceneDataId = sceneId, Position = new Vector3(0f, 0f, -2f) });
         if (world.AddWgoData(Enemy, new Vector3(0f, 0f, -9f), sceneId, "", out var enemy, true)) enemy.HpComponent = new HPComponent(EnemyHp);
         if (world.AddWgoData(Grave, new Vector3(4f, 0f, -4f), sceneId, "", out var grave, true)) grave.Inventory.AddItemToInventory(new Item(Corpse, 1));
         if (world.AddWgoData(Table, new Vector3(-4f, 0f, -8f), sceneId, "", out var table, true)) table.Inventory.AddItemToInventory(new Item(Corpse, 1));
