@@ -44,5 +44,20 @@ namespace GK2Coop.Tests
                 Assert.Contains("[(Give to Joiny)]", host.Show());
             }
         }
+
+        [Fact]
+        public void AGiftOfPartOfAStackGivesTheCountChosenInTheCountWindow()
+        {
+            var (host, partner) = Connected(28341);
+            using (host) using (partner)
+            {
+                // The count window opens on the whole stack of five sticks; the host gives two.
+                host.Do("key I", "wait 0.3", "click stick x5", "wait 0.3", "click Give to Joiny", "wait 0.3", "click 5", "type 2", "click btn_ok");
+                partner.WaitFor("Hosty gave us stick x2.");
+                partner.Do("key I", "wait 0.3");
+                Assert.Contains("[stick x2]", partner.Show());
+                Assert.Contains("[stick x3]", host.Show());
+            }
+        }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in of the game's own assembly (not the real game): the game's windows (main menu, pause, bug report,
-// settings, dialog, save slots, loading overlay, customization, notes, tutorial, character) and the builder
+// settings, dialog, item count, save slots, loading overlay, customization, notes, tutorial, character) and the builder
 // that makes them from uGUI/TMP objects of the Unity stand-in.
 using System;
 using System.Collections.Generic;
@@ -532,6 +532,16 @@ internal static class StandInUI
         Set(dialog, "backButton", DialogButton("BackButton", dialogButtons, "Cancel"));
         Set(dialog, "isModalWindow", true);
 
+        var count = Window<UIItemCountWindow>("UIItemCountWindow", t);
+        Set(count, "headerLabel", Text("Header", count.transform, ""));
+        var countInput = Input("Count", count.transform);
+        countInput.contentType = TMP_InputField.ContentType.IntegerNumber;
+        Set(count, "countInput", countInput);
+        var countButtons = Make("Buttons", count.transform, true).transform;
+        Set(count, "okButton", DialogButton("OkButton", countButtons, "OK"));
+        Set(count, "backButton", DialogButton("BackButton", countButtons, "Cancel"));
+        Set(count, "isModalWindow", true);
+
         var look = Window<UICustomizationWindow>("UICustomizationWindow", t);
         Set(look, "nextBodyButton", Button("NextBodyButton", look.transform, "Next body"));
         Set(look, "applyButton", Button("ApplyButton", look.transform, "Apply"));
@@ -568,6 +578,7 @@ internal static class StandInUI
         bug?.Init();
         settings.Init();
         dialog.Init();
+        count.Init();
         look.Init();
         loading.Init();
         Make("UITutorialArrow", t).AddComponent<UITutorialArrow>();

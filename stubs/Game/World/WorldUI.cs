@@ -1,7 +1,9 @@
-// Stand-in of the game's own assembly (not the real game): the windows and widgets of chests, crafting, items and the tech tree.
+// Stand-in of the game's own assembly (not the real game): the windows and widgets of chests, crafting, items (the
+// item count window) and the tech tree.
 using System;
 using System.Collections.Generic;
 using LazyBearTechnology;
+using TMPro;
 using UnityEngine;
 
 public class UIChestWindow : LazyWindow<WgoData> { }
@@ -87,7 +89,37 @@ public class UIItemCountWindowData : LazyWidgetDataBase
     public UIDialogWindowData.ButtonData BackBtnData;
 }
 
-public class UIItemCountWindow : LazyWindow<UIItemCountWindowData> { }
+// The count window: the item, a field for the count (the most to begin with), OK and back. OK hands the count, kept
+// between the least and the most, to OnConfirm.
+public class UIItemCountWindow : LazyWindow<UIItemCountWindowData>
+{
+    [SerializeField] private TMP_Text headerLabel;
+    [SerializeField] private TMP_InputField countInput;
+    [SerializeField] private UIDialogWindowButton okButton;
+    [SerializeField] private UIDialogWindowButton backButton;
+
+    public override void Draw(UIItemCountWindowData data)
+    {
+        base.Draw(data);
+        if (headerLabel != null) headerLabel.text = data?.Item?.id ?? "";
+        if (countInput != null) countInput.text = (data?.Max ?? 0).ToString();
+        okButton?.Draw(Wrap(data?.OkBtnData, Confirm));
+        backButton?.Draw(Wrap(data?.BackBtnData, Close));
+    }
+
+    private static UIDialogWindowData.ButtonData Wrap(UIDialogWindowData.ButtonData b, Action action)
+    {
+        if (b == null) return null;
+        return new UIDialogWindowData.ButtonData(() => { action(); b.onClick?.Invoke(); }, b.text, b.icon, b.closeOnClick, b.gameKey, b.id);
+    }
+
+    private void Confirm()
+    {
+        int.TryParse(countInput?.text, out var count);
+        Close();
+        data?.OnConfirm?.Invoke(Mathf.Clamp(count, data.Min, data.Max));
+    }
+}
 
 public class UIItemCell : MonoBehaviour
 {
