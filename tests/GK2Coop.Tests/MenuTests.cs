@@ -239,6 +239,29 @@ namespace GK2Coop.Tests
         }
 
         [Fact]
+        public void ABroughtPartnerLandsBesideTheHostAndInTheIntroUnstuckTakesTheHostWhereItLastStood()
+        {
+            var intro = new System.Collections.Generic.Dictionary<string, string> { ["GK2COOP_GAME_INTRO"] = "1" };
+            var (host, partner) = SyncWorldTests.Connected(28342, hostEnv: intro);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                for (var i = 0; i < 3; i++) partner.Do("key D", "wait 0.1");
+                host.Do("wait 0.6", "click Bring here");
+                // The host stands at the start: the partner comes down on the ground a step to its side.
+                partner.WaitFor("Teleporting to 'main' at (0.90, 0.00, 0.00) (light 'outdoor'), brought by the host.");
+
+                // Two steps west the host stood on the ground last: in the intro Unstuck takes it back there.
+                host.Do("click Close", "key A", "wait 0.1", "key A", "wait 1", "key Escape", "wait 0.3", "click Unstuck", "wait 0.3");
+                Assert.Contains("Go back where you last stood? Use it if you're stuck or fell through the map.", host.Show());
+                host.Do("click btn_ok", "wait 0.3", "key M", "wait 0.3");
+                var screen = host.Show();
+                Assert.DoesNotContain("There's nowhere to take you back to yet.", screen);
+                Assert.Contains(screen, l => l.StartsWith("PlayerIcon at (-2.00, 0.00)"));
+            }
+        }
+
+        [Fact]
         public void ChangeMyLookReachesTheOtherPlayer()
         {
             using var host = new Game(config: Config("Hosty", 27846, NoAsking));

@@ -1,4 +1,5 @@
-// Stand-in of the game's own assembly (not the real game): scenes, teleports, cinematics, camera and audio.
+// Stand-in of the game's own assembly (not the real game): scenes (each loaded one with its ground), teleports,
+// cinematics, camera and audio.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -107,6 +108,7 @@ public class GameScene : MonoBehaviour
 
 public class GameSceneManager : LazySingleton<GameSceneManager>
 {
+    public const int GroundLayer = 11;
     public List<GameScene> LoadedGameScenes = new List<GameScene>();
 
     public void LoadScene(string sceneId, Action onSceneLoaded)
@@ -118,6 +120,12 @@ public class GameSceneManager : LazySingleton<GameSceneManager>
             scene = go.AddComponent<GameScene>();
             scene.Id = sceneId;
             scene.GameSceneData = MainGame.WorldData?.GetGameSceneDataById(sceneId);
+            // The scene's ground: flat at height 0, on the ground layer, so a ray cast down onto it hits it.
+            var ground = new GameObject("Ground") { layer = GroundLayer };
+            ground.transform.SetParent(go.transform, false);
+            var floor = ground.AddComponent<BoxCollider>();
+            floor.center = new Vector3(0f, -0.5f, 0f);
+            floor.size = new Vector3(1000f, 1f, 1000f);
             LoadedGameScenes.Add(scene);
         }
         onSceneLoaded?.Invoke();
