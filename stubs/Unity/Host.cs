@@ -1,7 +1,8 @@
 // Stand-in of the Unity engine (not Unity): what the host's part feeds in and reads back through StandIn —
 // clicks on labelled controls, typing, keys reaching the focused TMP_InputField, and the text on screen.
 // A click on a label goes, in this order, to: an active uGUI control (any component with an onClick
-// UnityEvent, Button, Toggle) whose own texts include the label, an active TMP_InputField showing that text or
+// UnityEvent, Button, Toggle) whose own texts include the label (it takes the EventSystem's selection first, as
+// a press does, so a focused field loses the keyboard), an active TMP_InputField showing that text or
 // placeholder (it gets selected and focused), an active TMP_InputField near a plain text with that label (in
 // the text's parent, up to three levels), then an IMGUI control drawn in the last OnGUI pass.
 using System;
@@ -77,6 +78,10 @@ namespace UnityEngine
                 if (c is Selectable s && !s.IsInteractable()) continue;
                 bool clickable = c is Toggle || (c is Button) || OnClickOf(c) != null;
                 if (!clickable || !TextsOf(c).Any(t => Matches(t, label))) continue;
+                // As Unity's event system does on a press: a selectable control takes the selection (anything else
+                // clears it), so a text field that had it loses the keyboard.
+                var es = EventSystem.current;
+                if (es != null) es.SetSelectedGameObject(c is Selectable ? c.gameObject : null);
                 if (c is IPointerClickHandler h) h.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, clickCount = 1 });
                 else OnClickOf(c).Invoke();
                 return true;

@@ -71,6 +71,22 @@ namespace GK2Coop.Tests
         }
 
         [Fact]
+        public void AfterAWrongPasswordASecondTryByClickingJoinGetsIn()
+        {
+            using var host = new Game(config: Config("Hosty", 28340, NoAsking + "Password = rose\n"));
+            using var partner = new Game(config: Config("Joiny", 28340));
+            HostThisWorld(host, 28340);
+            ClickJoin(partner, "tulip");
+            partner.WaitFor("The host turned you away: wrong password");
+
+            // Clicking Join took the keyboard off the password field, so the menu is drawn again and the field,
+            // clicked again, takes the new password in place of the old.
+            partner.Screen("[Join]");
+            partner.Do("click Password (only if the host has one)", "type rose", "click Join");
+            partner.WaitFor("Received the host's world");
+        }
+
+        [Fact]
         public void AskingFirstTheHostTurnsAPlayerAwayThenLetsThemIn()
         {
             using var host = new Game(config: Config("Hosty", 27823, "[Hosting]\nAskFirst = Everyone\n"));

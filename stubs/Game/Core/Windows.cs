@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using LazyBearTechnology;
 
@@ -463,6 +464,8 @@ internal static class StandInUI
 
     internal static void BuildUI(Transform root)
     {
+        // The scene's event system: what is pressed takes its selection.
+        new GameObject("EventSystem").AddComponent<EventSystem>().transform.SetParent(root, false);
         var ui = Make("LazyUI", root);
         ui.AddComponent<Canvas>();
         ui.AddComponent<LazyUI>();
