@@ -271,9 +271,9 @@ namespace GK2Coop.Tests
                 partner.WaitFor("Found on the map: areas zone_forest; sent to the host.");
                 host.WaitFor("Joiny found on the map: areas zone_forest.");
                 host.Do("wait 0.5");
-                Assert.DoesNotContain("Joiny", host.Show());
+                Assert.DoesNotContain(host.Show(), l => l.StartsWith("Joiny at "));
                 host.Do("key M", "wait 0.5");
-                Assert.Contains("Joiny", host.Show());
+                Assert.Contains(host.Show(), l => l.StartsWith("Joiny at "));
             }
         }
 

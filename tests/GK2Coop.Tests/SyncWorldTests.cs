@@ -39,6 +39,19 @@ namespace GK2Coop.Tests
         }
 
         [Fact]
+        public void TheHostSeesThePartnersNameOverThePartner()
+        {
+            var (host, partner) = Connected(28320);
+            using (host) using (partner)
+            {
+                // The partner stands a little south of the host, in front of the host's camera.
+                partner.WaitFor("Join fix done");
+                host.Do("click Close");
+                Assert.Contains("Joiny", host.Screen("Joiny"));
+            }
+        }
+
+        [Fact]
         public void ThePartnersClockFollowsTheHostsDayLength()
         {
             var (host, partner) = Connected(27921, "[World]\nDayLength = 2\n");

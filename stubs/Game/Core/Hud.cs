@@ -126,19 +126,18 @@ public class UIFadeWithText : UIBasicFade
         ScreenTextFade(ids, fadeIn, fadeIn, delayTime, stay, null, null, null);
 }
 
+// The cinematic bars: their object is active only while a cinematic plays.
 public class UICinematic : MonoBehaviour
 {
-    public bool IsCinematicEnabled;
-
     public void EnableCinematic(Action onFinished, bool instant)
     {
-        IsCinematicEnabled = true;
+        gameObject.SetActive(true);
         onFinished?.Invoke();
     }
 
     public void DisableCinematic(Action onFinished, bool instant)
     {
-        IsCinematicEnabled = false;
+        gameObject.SetActive(false);
         onFinished?.Invoke();
     }
 }

@@ -90,6 +90,7 @@ public class MainGame : MonoBehaviour
         scenes?.LoadScene(sceneId, null);
         playerController.CurrentGameScene = scenes?.LoadedGameScenes.Find(s => s != null && s.Id == sceneId);
         player.SetActive(true);
+        CameraSystem.Instance?.ActiveCameraController?.SetTargetInstant(playerController.View.transform);
         gameState = GameState.InGame;
         paused = false;
         LazyUI.Get<HUD>()?.gameObject.SetActive(true);
@@ -204,6 +205,7 @@ public static class GameStandIn
         var mainCam = new GameObject("MainCamera");
         mainCam.transform.SetParent(cameraGo.transform, false);
         cameras.camera = mainCam.AddComponent<Camera>();
+        mainCam.transform.rotation = Quaternion.Euler(45f, 0f, 0f);
         cameras.MainCamera = mainCam.AddComponent<MainCamera>();
         foreach (CameraType type in Enum.GetValues(typeof(CameraType)))
         {
@@ -212,7 +214,7 @@ public static class GameStandIn
             controller.CameraType = type;
             cameras.controllers.Add(controller);
         }
-        cameras.ActiveCameraController = cameras.GetCameraController(CameraType.Main);
+        cameras.ActiveCameraController = cameras.GetCameraController(CameraType.CameraTarget);
 
         var network = new GameObject("LazyNetwork");
         network.SetActive(false);

@@ -229,8 +229,11 @@ public class MainCamera : MonoBehaviour
     public void ResetPostProcessProfile() { postProcessProfile = null; }
 }
 
+// The main camera follows the active camera controller's target: each frame it stands 10 m above and 10 m south
+// of it, looking down at it (tilted 45 degrees, set at boot).
 public class CameraSystem : MonoBehaviour
 {
+    public static readonly Vector3 Offset = new Vector3(0f, 10f, -10f);
     public static CameraSystem Instance;
     public List<CameraController> controllers = new List<CameraController>();
     public CameraController ActiveCameraController;
@@ -238,6 +241,12 @@ public class CameraSystem : MonoBehaviour
     public Camera camera;
 
     private void Awake() { Instance = this; }
+
+    private void LateUpdate()
+    {
+        var target = ActiveCameraController != null ? ActiveCameraController.Target : null;
+        if (camera != null && target != null) camera.transform.position = target.position + Offset;
+    }
 
     public CameraController GetCameraController(CameraType type) => controllers.Find(c => c != null && c.CameraType == type);
 

@@ -557,6 +557,7 @@ internal static class StandInUI
         var sleepFade = Make("UISleepFade", fades).AddComponent<UISleepFade>();
         var textFade = Make("UIFadeWithText", fades).AddComponent<UIFadeWithText>();
         var cinematic = Make("UICinematic", fades).AddComponent<UICinematic>();
+        cinematic.gameObject.SetActive(false);
 
         var bubbles = Make("Bubble", t).AddComponent<Bubble>();
         var presets = new List<SpeechBubblePreset>();
