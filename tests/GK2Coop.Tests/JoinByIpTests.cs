@@ -52,6 +52,26 @@ namespace GK2Coop.Tests
         }
 
         [Fact]
+        public void TheHostsTypingBubbleLeavesThePartnersScreenWhenTheHostStopsTyping()
+        {
+            var (host, partner) = SyncWorldTests.Connected(28321);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                host.Do("click Close", "key Return");
+                Assert.Contains("...", partner.Screen("..."));
+                host.Do("key Escape");
+                var screen = partner.Show();
+                for (var i = 0; i < 20 && screen.Contains("..."); i++)
+                {
+                    partner.Do("wait 0.5");
+                    screen = partner.Show();
+                }
+                Assert.DoesNotContain("...", screen);
+            }
+        }
+
+        [Fact]
         public void ThePartnerSeesTheHostStop()
         {
             using var host = new Game(config: Config("Hosty", 27802, "[Hosting]\nAskFirst = Nobody\n"));

@@ -372,6 +372,8 @@ public class UIBasicBubble : MonoBehaviour
 
 public class UISpeechBubble : UIBasicBubble
 {
+    // A line without a fixed show time stays up this long.
+    public const float DefaultShowSeconds = 4f;
     public static List<UISpeechBubble> shown = new List<UISpeechBubble>();
 
     [SerializeField] private TextMeshProUGUI textField;
@@ -382,6 +384,7 @@ public class UISpeechBubble : UIBasicBubble
     public Func<bool> isCancelled;
     public Action onFinished;
     public float showTime;
+    private float shownAt;
     protected string voiceOverLocalKey;
 
     public RectTransform RootTransform => (RectTransform)transform;
@@ -413,13 +416,15 @@ public class UISpeechBubble : UIBasicBubble
         bubble.textField = label.AddComponent<TextMeshProUGUI>();
         bubble.textField.text = text;
         bubble.textLayout = label.AddComponent<LayoutElement>();
+        bubble.shownAt = Time.time;
         shown.Add(bubble);
         return bubble;
     }
 
+    // The player skips the line with a click.
     private void CheckSkip()
     {
-        if (isCancelled != null && isCancelled()) DisableBubble();
+        if (Input.GetMouseButtonDown(0)) DisableBubble();
     }
 
     private void DisableBubble()
@@ -433,10 +438,12 @@ public class UISpeechBubble : UIBasicBubble
 
     private void ForceHide() { DisableBubble(); }
 
+    // Each frame the bubble follows its point and closes once its caller calls it off or its time is up.
     private void Update()
     {
         if (getPosition != null) UpdatePositionAndCorner(getPosition(), corner);
-        CheckSkip();
+        if (isCancelled != null && isCancelled() || Time.time - shownAt >= (showTime > 0f ? showTime : DefaultShowSeconds)) DisableBubble();
+        else CheckSkip();
     }
 }
 
