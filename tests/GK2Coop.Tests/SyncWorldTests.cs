@@ -63,6 +63,26 @@ namespace GK2Coop.Tests
         }
 
         [Fact]
+        public void ThePartnersDayAndTimeFollowTheHostsAfterANight()
+        {
+            var (host, partner) = Connected(28322);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                // The host's bed sleeps everyone; the host's game wakes on the next morning and the partner's day follows.
+                host.Do("key B");
+                partner.Do("key L");
+                var day = "";
+                for (var i = 0; i < 30 && !day.StartsWith("Day 2, 06:"); i++)
+                {
+                    partner.Do("wait 0.5");
+                    day = partner.Show().FirstOrDefault(l => l.StartsWith("Day ")) ?? "";
+                }
+                Assert.StartsWith("Day 2, 06:", day);
+            }
+        }
+
+        [Fact]
         public void AnItemTheHostDropsIsOnThePartnersGroundAndTheirPickupOnTheHosts()
         {
             var (host, partner) = Connected(27922);

@@ -1,4 +1,4 @@
-// Stand-in of the game's own assembly (not the real game): MainGame (game state, loading a world, menu,
+// Stand-in of the game's own assembly (not the real game): MainGame (game state, loading a world, its clock, menu,
 // pause) and GameStandIn.Boot, the entry the host's part calls to start the game stand-in.
 using System;
 using System.Collections.Generic;
@@ -76,6 +76,7 @@ public class MainGame : MonoBehaviour
         // The pre-order check: the stand-in's player has no pre-order (unpaid), so a reward in the world is taken away.
         save.TryRemovePreorderReward();
         PlayerData = save.playerData;
+        if (save.environmentData != null) EnvironmentEngine.Instance.SetTimeOfDay(save.environmentData.timeOfDay);
         if (playerController != null) Destroy(playerController.gameObject);
         var player = Instantiate(playerPrefab);
         player.name = "Player";
@@ -146,6 +147,8 @@ public class MainGame : MonoBehaviour
 
     private void Update()
     {
+        // The world's clock runs each frame in a world.
+        if (gameState == GameState.InGame) EnvironmentEngine.Instance?.CustomUpdate(Time.deltaTime);
         if (gameState != GameState.InGame || !LazyInput.IsInputActive()) return;
         if (LazyWindowsStackController.BackHandledFrame == Time.frameCount) return;
         if (LazyWindowsStackController.ActiveWindow == null && Input.GetKeyDown(KeyCode.Escape))

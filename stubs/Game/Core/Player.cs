@@ -370,7 +370,8 @@ public class EnergySystem
     }
 
     // Energy comes back while asleep (time runs GetSleepTimeMultiplier times faster); the sleep lasts its
-    // duration in real seconds, then the player wakes up, the sleep screen fades out and the new day's weather rolls.
+    // duration in real seconds, then the night has passed (the clock runs on to the next morning), the player wakes
+    // up, the sleep screen fades out and the new day's weather rolls.
     internal void RestoreEnergyWhileSleeping(float deltaTime)
     {
         var data = MainGame.PlayerData;
@@ -380,6 +381,8 @@ public class EnergySystem
         prevFrameTime = Time.time;
         if (IsSleeping && remainingSleepTime <= 0f)
         {
+            var clock = EnvironmentEngine.Instance;
+            clock?.CustomUpdate(clock.SecondsToMorning());
             IsSleeping = false;
             LazyUI.Get<UISleepFade>()?.FadeOut(null, false);
             WeatherSystem.Instance?.RollNextWeatherState();   // the new day's weather

@@ -1,6 +1,6 @@
 // Stand-in of the game's own assembly (not the real game): more of the player's own keys in a world.
 //   B  goes to bed (EnergySystem.StartSleeping, as the bed beside the player does); while asleep the game's sleep
-//      ticks (EnergySystem.RestoreEnergyWhileSleeping).
+//      ticks (EnergySystem.RestoreEnergyWhileSleeping); the night ends on the next morning.
 //   M  opens and closes the map page (MapPageWidget: the player's icon on a map calibrated by GUIElements.
 //      WorldMin/WorldMax).
 //   T  opens and closes the tech tree: each tech of the balance (WorldTechs) as a button that unlocks it

@@ -119,7 +119,7 @@ public class GK2GameResSystem
 public class EnvironmentData
 {
     public int day = 1;
-    public float timeOfDay;
+    public float timeOfDay = EnvironmentEngine.Morning;
     public string timeOfDayPresetName = "outdoor";
     public int Day => day;
     public int CurrentDayNumber => day;
@@ -127,8 +127,11 @@ public class EnvironmentData
     public void SetTimeOfDay(float value) => timeOfDay = value;
 }
 
+// The world's clock: a day runs from 0 (midnight) to 1; a new game starts in the morning (0.25). MainGame runs it each
+// frame in a world; crossing midnight starts the next day, and a night's sleep runs it on to the next morning.
 public class EnvironmentEngine
 {
+    public const float Morning = 0.25f;
     public static EnvironmentEngine Instance { get; set; } = new EnvironmentEngine();
     public float timeOfDay;
     public float gameplayDayInMinutes = 24f;
@@ -158,9 +161,16 @@ public class EnvironmentEngine
     {
         if (IsPaused) return;
         timeOfDay += ConvertDeltaTimeToGameplayTime01(deltaTime);
-        if (timeOfDay >= 1f) timeOfDay -= 1f;
+        if (timeOfDay >= 1f)
+        {
+            timeOfDay -= 1f;
+            if (Data != null) Data.day++;
+        }
         Data?.SetTimeOfDay(timeOfDay);
     }
+
+    // The seconds of play from now to the next morning.
+    public float SecondsToMorning() => ((Morning - timeOfDay + 1f) % 1f) * gameplayDayInMinutes * 60f;
 }
 
 public class TownSystem

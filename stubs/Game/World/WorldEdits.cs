@@ -162,6 +162,8 @@ public class WorldEditControls : MonoBehaviour
         var player = MainGame.PlayerController;
         var here = player.transform.position;
         var world = MainGame.WorldData;
+        var clock = EnvironmentEngine.Instance;
+        if (clock.Data != null) GUILayout.Label("Day " + clock.Data.Day + ", " + System.TimeSpan.FromDays(clock.timeOfDay).ToString(@"hh\:mm"));
         foreach (var data in world?.gameSceneDataList.Where(s => s?.wgoDataList != null).SelectMany(s => s.wgoDataList)
                      .Where(w => w != null && Vector3.Distance(w.Position, here) <= LookMeters).ToList() ?? new List<WgoData>())
         {
