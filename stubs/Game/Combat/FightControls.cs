@@ -215,7 +215,8 @@ public static class FightWorld
 
     private static GameSceneData Scene() => MainGame.WorldData?.GetGameSceneDataById(MainGame.PlayerData?.currentGameSceneId);
 
-    // The object's view in its loaded scene, made the first time it is needed (an enemy's view fights).
+    // The object's view in its loaded scene, made the first time it is needed (drawn by its main part's sprite; an
+    // enemy's view fights).
     public static Wgo View(WgoData data)
     {
         var view = GameScene.GetWgoViewGlobal(data?.UniqueId);
@@ -232,6 +233,7 @@ public static class FightWorld
         view.MainWgoPart = part.AddComponent<WgoPart>();
         view.MainWgoPart.Wgo = view;
         view.MainWgoPart.AnimationComponent = part.AddComponent<AnimationComponent>();
+        part.AddComponent<SpriteRenderer>().sprite = new Sprite();
         if (IsEnemy(data))
         {
             view.TeamType = LazyConsts.Fighting.TeamType.Enemy;
