@@ -184,8 +184,8 @@ namespace GK2Coop.Tests
                 partner.Do("key P", "wait 0.6", "key S", "key S", "key S", "wait 0.2", "key C", "key N", "wait 0.1", "key Space", "key N");
                 host.Logged("Joiny's carried items changed (");
                 host.Do("wait 0.5", "key L");
-                var look = host.Screen("someone at (1.2, -3.4), carrying wood");
-                Assert.Contains("someone at (1.2, -3.4), carrying wood", look);
+                var look = host.Screen("someone at (1.2, -3.4), facing south, carrying wood");
+                Assert.Contains("someone at (1.2, -3.4), facing south, carrying wood", look);
                 var heard = look.FirstOrDefault(l => l.StartsWith("Heard: ")) ?? "";
                 Assert.Contains("tool_any", heard);
                 Assert.Contains("oh_wood_grab", heard);

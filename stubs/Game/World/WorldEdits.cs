@@ -4,9 +4,9 @@
 //   P  strokes with the pickaxe at what stands one step ahead: the player's animation takes the tool-use state,
 //      whose work event (PlayerView) hits the object (PlayerHPActivity): one HP off; at none left it dies.
 //   Y  repairs the house beside the player (within 5 m) by one stage (TownUtils.RepairHouse).
-//   L  opens and closes the look-around panel: the objects, houses and other characters within 6 m, with what
-//      can be seen of them (place, turn, HP, repair stage, belt links, orders for it, what a character carries), the
-//      sounds last heard (each of the last twelve once), and the music playing.
+//   L  opens and closes the look-around panel: the day and time, the objects, houses and other characters within 6 m,
+//      with what can be seen of them (place, turn, HP, repair stage, belt links, orders for it, which way a character
+//      faces and what it carries), the sounds last heard (each of the last twelve once), and the music playing.
 //   In build mode, for what stands one step ahead: P upgrades it (a fence to a stone fence, WorldData.
 //   ReplaceWgoData), Y turns it (its part's state), C lifts it (BuildMoveHelper.TryLift) and C again sets it down
 //   one step ahead of the player (BuildMoveHelper.TryPlace); 5 lays a conveyor belt piece one step ahead
@@ -151,6 +151,11 @@ public class WorldEditControls : MonoBehaviour
 
     private static string At(Vector3 p) => "(" + Meters(p.x) + ", " + Meters(p.z) + ")";
 
+    private static string Facing(Vector2 direction) => direction.ConvertFromVector2() switch
+    {
+        Direction.Up => "north", Direction.Down => "south", Direction.Left => "west", Direction.Right => "east", _ => "nowhere"
+    };
+
     private static string Meters(float v)
     {
         var tenths = System.Math.Round(v, 1);
@@ -182,7 +187,7 @@ public class WorldEditControls : MonoBehaviour
         foreach (var house in world?.wsoDataList.Where(w => w != null && Vector3.Distance(w.Position, here) <= LookMeters).ToList() ?? new List<WsoData>())
             GUILayout.Label(house.id + " at " + At(house.Position) + ", repair stage " + house.repairStage);
         foreach (var other in FindObjectsOfType<PlayerController>().Where(c => c != player && Vector3.Distance(c.transform.position, here) <= LookMeters))
-            GUILayout.Label("someone at " + At(other.transform.position) +
+            GUILayout.Label("someone at " + At(other.transform.position) + ", facing " + Facing(other.View.PlayerAnimation.GetDirection()) +
                             (other.overheadItems.Count > 0 ? ", carrying " + string.Join(", ", other.overheadItems.Select(i => i.id)) : ""));
         var heard = LazyAudio.played.Skip(Mathf.Max(0, LazyAudio.played.Count - 12)).Distinct().ToList();
         if (heard.Count > 0) GUILayout.Label("Heard: " + string.Join(", ", heard));
