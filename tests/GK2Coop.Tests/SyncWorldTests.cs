@@ -39,6 +39,19 @@ namespace GK2Coop.Tests
         }
 
         [Fact]
+        public void TheHostSeesThePartnersNameOverThePartner()
+        {
+            var (host, partner) = Connected(28320);
+            using (host) using (partner)
+            {
+                // The partner stands a little south of the host, in front of the host's camera.
+                partner.WaitFor("Join fix done");
+                host.Do("click Close");
+                Assert.Contains("Joiny", host.Screen("Joiny"));
+            }
+        }
+
+        [Fact]
         public void ThePartnersClockFollowsTheHostsDayLength()
         {
             var (host, partner) = Connected(27921, "[World]\nDayLength = 2\n");
@@ -46,6 +59,26 @@ namespace GK2Coop.Tests
             {
                 // The host's clock reaches the partner from its first second in the world, before or after the spawn.
                 partner.Printed("A day lasts 48 minutes in the host's game (24 here): the same here.");
+            }
+        }
+
+        [Fact]
+        public void ThePartnersDayAndTimeFollowTheHostsAfterANight()
+        {
+            var (host, partner) = Connected(28322);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                // The host's bed sleeps everyone; the host's game wakes on the next morning and the partner's day follows.
+                host.Do("key B");
+                partner.Do("key L");
+                var day = "";
+                for (var i = 0; i < 30 && !day.StartsWith("Day 2, 06:"); i++)
+                {
+                    partner.Do("wait 0.5");
+                    day = partner.Show().FirstOrDefault(l => l.StartsWith("Day ")) ?? "";
+                }
+                Assert.StartsWith("Day 2, 06:", day);
             }
         }
 
@@ -168,8 +201,8 @@ namespace GK2Coop.Tests
                 partner.Do("key P", "wait 0.6", "key S", "key S", "key S", "wait 0.2", "key C", "key N", "wait 0.1", "key Space", "key N");
                 host.Logged("Joiny's carried items changed (");
                 host.Do("wait 0.5", "key L");
-                var look = host.Screen("someone at (1.2, -3.4), carrying wood");
-                Assert.Contains("someone at (1.2, -3.4), carrying wood", look);
+                var look = host.Screen("someone at (1.2, -3.4), facing south, carrying wood");
+                Assert.Contains("someone at (1.2, -3.4), facing south, carrying wood", look);
                 var heard = look.FirstOrDefault(l => l.StartsWith("Heard: ")) ?? "";
                 Assert.Contains("tool_any", heard);
                 Assert.Contains("oh_wood_grab", heard);

@@ -1,4 +1,4 @@
-// Stand-in of the game's own assembly (not the real game): MainGame (game state, loading a world, menu,
+// Stand-in of the game's own assembly (not the real game): MainGame (game state, loading a world, its clock, menu,
 // pause) and GameStandIn.Boot, the entry the host's part calls to start the game stand-in.
 using System;
 using System.Collections.Generic;
@@ -76,6 +76,7 @@ public class MainGame : MonoBehaviour
         // The pre-order check: the stand-in's player has no pre-order (unpaid), so a reward in the world is taken away.
         save.TryRemovePreorderReward();
         PlayerData = save.playerData;
+        if (save.environmentData != null) EnvironmentEngine.Instance.SetTimeOfDay(save.environmentData.timeOfDay);
         if (playerController != null) Destroy(playerController.gameObject);
         var player = Instantiate(playerPrefab);
         player.name = "Player";
@@ -90,6 +91,7 @@ public class MainGame : MonoBehaviour
         scenes?.LoadScene(sceneId, null);
         playerController.CurrentGameScene = scenes?.LoadedGameScenes.Find(s => s != null && s.Id == sceneId);
         player.SetActive(true);
+        CameraSystem.Instance?.ActiveCameraController?.SetTargetInstant(playerController.View.transform);
         gameState = GameState.InGame;
         paused = false;
         LazyUI.Get<HUD>()?.gameObject.SetActive(true);
@@ -145,6 +147,8 @@ public class MainGame : MonoBehaviour
 
     private void Update()
     {
+        // The world's clock runs each frame in a world.
+        if (gameState == GameState.InGame) EnvironmentEngine.Instance?.CustomUpdate(Time.deltaTime);
         if (gameState != GameState.InGame || !LazyInput.IsInputActive()) return;
         if (LazyWindowsStackController.BackHandledFrame == Time.frameCount) return;
         if (LazyWindowsStackController.ActiveWindow == null && Input.GetKeyDown(KeyCode.Escape))
@@ -204,6 +208,7 @@ public static class GameStandIn
         var mainCam = new GameObject("MainCamera");
         mainCam.transform.SetParent(cameraGo.transform, false);
         cameras.camera = mainCam.AddComponent<Camera>();
+        mainCam.transform.rotation = Quaternion.Euler(45f, 0f, 0f);
         cameras.MainCamera = mainCam.AddComponent<MainCamera>();
         foreach (CameraType type in Enum.GetValues(typeof(CameraType)))
         {
@@ -212,7 +217,7 @@ public static class GameStandIn
             controller.CameraType = type;
             cameras.controllers.Add(controller);
         }
-        cameras.ActiveCameraController = cameras.GetCameraController(CameraType.Main);
+        cameras.ActiveCameraController = cameras.GetCameraController(CameraType.CameraTarget);
 
         var network = new GameObject("LazyNetwork");
         network.SetActive(false);
