@@ -369,5 +369,28 @@ namespace GK2Coop.Tests
                 host.Logged("Joiny hit enemy_skeleton for 15 (HP 85/100).");
             }
         }
+
+        [Fact]
+        public void APartnersWonFightStaysOnItsWinWindowUntilTheHostClosesHers()
+        {
+            var (host, partner) = Connect(28400);
+            using (host) using (partner)
+            {
+                partner.WaitFor("Join fix done");
+                partner.Do("key U");
+                partner.WaitFor("Joined Hosty's fight with sword_0.");
+                // The enemy (100 HP) stands eight steps south; four sword hits of 25 bring it down.
+                Walk(partner, "S", 8);
+                for (var i = 0; i < 4; i++) partner.Do("key H", "wait 0.1");
+                Assert.Contains("Fight won", partner.Screen("Fight won"));
+                partner.Do("wait 1");
+                Assert.Contains("Fight won", partner.Show());
+                host.Do("click Close");
+                host.WaitFor("Host fight state: None");
+                partner.WaitFor("Host fight state None");
+                partner.Do("wait 0.2");
+                Assert.DoesNotContain("Fight won", partner.Show());
+            }
+        }
     }
 }

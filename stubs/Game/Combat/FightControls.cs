@@ -5,7 +5,8 @@
 //   K  shoots an arrow ahead (north): an ArrowProjectile from the pool, launched with the "arrow" settings; it flies
 //      and hits the first object with hit points in its way (Combat/Projectiles.cs).
 //   U  uses what is within 2.5 m: the battle camp, a flag, a zombie, the pond (World/Pond.cs) or the order crate
-//      (Core/WorldControls.cs) is used through its view's handler (the camp's script starts its fight, level fight_camp;
+//      (Core/WorldControls.cs) is used through its view's handler (the camp's script starts its fight, level fight_camp, which
+//      stays on its "Fight won" window until Close;
 //      the flag is taken up, the zombie picked up, what the player carries put on the crate); the grave opens the
 //      grave window (Exhume); the resurrection table opens the
 //      resurrection window (Resurrect); the autopsy table opens the autopsy window (World/Autopsy.cs); the pulpit
@@ -59,18 +60,25 @@ public class FightControls : MonoBehaviour
         machine.gameObject.SetActive(false);
         pointer = Child<MilitaryBaseBuildPointer>();
         // The fight's end windows and its capture banners.
-        var win = Child<FightWinWindow>();
-        win.Init();
-        win.gameObject.SetActive(false);
-        var lose = Child<FightLoseWindow>();
-        lose.Init();
-        lose.gameObject.SetActive(false);
+        EndWindow<FightWinWindow>("Fight won");
+        EndWindow<FightLoseWindow>("Fight lost");
         var overlay = Child<UIFightingOverlay>();
         overlay.Init();
         overlay.gameObject.SetActive(false);
         if (LazySingleton<FightingGameController>.Instance == null)
             new GameObject("FightingGameController").AddComponent<FightingGameController>().transform.SetParent(transform, false);
         FightWorld.AddLevel(transform);
+    }
+
+    // An end window: its title and a Close button that closes it.
+    private void EndWindow<T>(string title) where T : LazyWindow<FightEndWindowData>
+    {
+        var window = Child<T>();
+        StandInUI.Text("Title", window.transform, title);
+        typeof(LazyWindow<FightEndWindowData>).GetField("closeButton", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+            .SetValue(window, StandInUI.Button("CloseButton", window.transform, "Close"));
+        window.Init();
+        window.gameObject.SetActive(false);
     }
 
     private T Child<T>() where T : MonoBehaviour

@@ -92,19 +92,29 @@ public class FightingGameController : LazySingleton<FightingGameController>
     }
 
     // While the fight runs, every BlowSeconds each enemy strikes the nearest target (the player or a registered
-    // one) within its reach, in its attack pose; the fight is won when no enemy stands.
+    // one) within its reach, in its attack pose; the fight is won when no enemy stands: its win window opens, and
+    // the fight keeps its state, with no more blows, until that window is closed.
     public const float BlowSeconds = 1f, Reach = 2f;
     private float nextBlow;
+    private FightWinWindow winWindow;
 
     private void Update()
     {
+        if (winWindow != null)
+        {
+            if (winWindow.IsShown) return;
+            winWindow = null;
+            Stop();
+            return;
+        }
         if (CurrentFightState != FightState.Start || Time.time < nextBlow) return;
         nextBlow = Time.time + BlowSeconds;
         var standing = combatants.Where(c => c != null && c.Data?.HpComponent != null && c.Data.HpComponent.Hp > 0).ToList();
         if (standing.Count == 0)
         {
             LazyAudio.PlayAndForget("fight_win");
-            Stop();
+            winWindow = LazyUI.GetWindow<FightWinWindow>();
+            winWindow.Open(new FightEndWindowData(GameBalance.Me.GetData<FightDef>(CurrentLevel?.id)));
             return;
         }
         var all = new List<ICombatEntity>(targets);
