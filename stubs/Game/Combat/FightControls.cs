@@ -75,8 +75,7 @@ public class FightControls : MonoBehaviour
     {
         var window = Child<T>();
         StandInUI.Text("Title", window.transform, title);
-        typeof(LazyWindow<FightEndWindowData>).GetField("closeButton", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-            .SetValue(window, StandInUI.Button("CloseButton", window.transform, "Close"));
+        StandInUI.Set(window, "closeButton", StandInUI.Button("CloseButton", window.transform, "Close"));
         window.Init();
         window.gameObject.SetActive(false);
     }

@@ -450,7 +450,7 @@ internal static class StandInUI
         return go.AddComponent<T>();
     }
 
-    private static void Set(object target, string field, object value)
+    internal static void Set(object target, string field, object value)
     {
         var type = target.GetType();
         while (type != null)
