@@ -529,11 +529,11 @@ namespace GK2Coop
         private void OnDestroy()
         {
             if (Instance == this) Instance = null;
-            if (open)
+            if (open || releaseInputFrame >= 0)
             {
-                CoopChat.SetLocalTyping(false);
-                // If the box is destroyed while it is open, the keys are given back at once,
-                // because there will be no next Update to do it.
+                if (open) CoopChat.SetLocalTyping(false);
+                // If the box is destroyed while it is open or still waiting to give the keys back,
+                // the keys are given back at once, because there will be no next Update to do it.
                 SessionTools.SetChatTyping(false); // the box is gone, so the keys go back now
             }
         }
