@@ -946,9 +946,8 @@ namespace GK2Coop
                     LazySingleton<FightingGameController>.Instance.UnregisterTarget(body);
                     StopAgentsOn(body);
                 }
-                // This sets IsActiveCombatant to true, not false, after the body is removed from
-                // the targets.
-                if (body != null) body.IsActiveCombatant = true;
+                // This sets IsActiveCombatant to false after the body is removed from the targets.
+                if (body != null) body.IsActiveCombatant = false;
             }
             catch (Exception ex) { CoopLog.Warn($"Removing a partner from the fight targets failed: {ex.Message}"); }
         }
