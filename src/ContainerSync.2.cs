@@ -240,12 +240,14 @@ namespace GK2Coop
                 foreach (var slot in new[] { Slot.Inventory, Slot.CraftInventory })
                 {
                     var items = Items(data, slot);
-                    // Empty slots are skipped, and their signature is left unrecorded, so a first
-                    // later change to them is not sent by the scan.
-                    if (items == null || items.Count == 0) continue;
+                    // Empty slots are sent too, so the client clears whatever it still holds there.
+                    if (items == null) continue;
                     // Recording the signature first keeps the next scan from sending the same
-                    // contents again.
-                    signatures[Key(data, slot)] = Signature(items);
+                    // contents again, unless they changed since last seen; the scan then sends them
+                    // to every client.
+                    string key = Key(data, slot);
+                    int sig = Signature(items);
+                    if (!signatures.TryGetValue(key, out var seen) || seen == sig) signatures[key] = sig;
                     Send(data, slot, items, clientId);
                     sent++;
                 }
