@@ -312,8 +312,11 @@ internal static class ContainerSync
         {
             List<Item> items = Items(data, slot);
             if (items == null) continue;
-            // Recorded as seen, so the next poll does not send these contents a second time.
-            signatures[Key(data, slot)] = Signature(items);
+            // Recorded as seen, so the next poll does not send these contents a second time,
+            // unless they changed since last seen; the poll then sends them to every client.
+            string key = Key(data, slot);
+            int signature = Signature(items);
+            if (!signatures.TryGetValue(key, out int previous) || previous == signature) signatures[key] = signature;
             Send(data, slot, items, onlyTo: clientId);
         }
     }
@@ -391,8 +394,9 @@ internal static class ContainerSync
                 bool sentFull = full != null && full.Remove(key);
                 // A container whose contents differ from the last signature is sent even when it
                 // is now empty, so the partner's copy is cleared too.
+                // Its signature is left as it was, so SendChanged still sends it to the other partners.
                 if (signatures.TryGetValue(key, out int seen) && seen != signature) sentFull = true;
-                signatures[key] = signature;
+                else signatures[key] = signature;
                 // An empty container that was empty in the packed world and has not changed since
                 // needs no message.
                 if (items.Count == 0 && !sentFull) continue;
