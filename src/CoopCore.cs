@@ -42,9 +42,9 @@ namespace GK2Coop
     {
         /// <summary>
         /// Movement for the copied characters comes from the network, so the game's move command is
-        /// always ignored.
+        /// ignored while a session is shared.
         /// </summary>
-        private static bool Prefix() => false;
+        private static bool Prefix() => CoopSession.Role == CoopRole.None;
     }
 
     [HarmonyPatch(typeof(Microphone), "SetTarget")]
