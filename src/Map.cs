@@ -613,7 +613,7 @@ namespace GK2Coop
 				var maxX = Mathf.Max(worldMin.position.x, worldMax.position.x);
 				var minZ = Mathf.Min(worldMin.position.z, worldMax.position.z);
 				var maxZ = Mathf.Max(worldMin.position.z, worldMax.position.z);
-				var rad = Mathf.Deg2Rad * worldMin.rotation.x;
+				var rad = Mathf.Deg2Rad * worldMin.eulerAngles.x;
 				// The height is moved onto the ground plane by the tilt. For example, y = 10 with
 				// a 30° tilt adds about 5.77 to z.
 				var z = position.z + position.y * Mathf.Tan(rad);
