@@ -1636,6 +1636,7 @@ namespace GK2Coop
 
         private static void Spawn(RemotePlayer remote)
         {
+            GameObject avatar = null;
             try
             {
                 var playerData = PlayerData.CreatePlayerData();
@@ -1647,7 +1648,7 @@ namespace GK2Coop
                 var networkPlayer = new NetworkPlayer((int)remote.ClientId, playerData);
 
                 var prefab = PlayerPrefabField(MainGame.Instance);
-                var avatar = prefab != null ? UnityEngine.Object.Instantiate(prefab) : CloneLocalPlayer();
+                avatar = prefab != null ? UnityEngine.Object.Instantiate(prefab) : CloneLocalPlayer();
                 avatar.name = $"{AvatarPrefix} {remote.ClientId}";
                 UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(avatar, MainGame.Instance.gameObject.scene);
 
@@ -1697,10 +1698,14 @@ namespace GK2Coop
             catch (Exception e)
             {
                 CoopLog.Error($"Spawning {remote.Label}'s character failed", e);
-                // A body left half set up is destroyed, so the next attempt starts over.
+                // A body or avatar left half set up is destroyed, so the next attempt starts over.
                 if (remote.Body != null)
                 {
                     UnityEngine.Object.Destroy(remote.Body.gameObject);
+                }
+                if (avatar != null)
+                {
+                    UnityEngine.Object.Destroy(avatar);
                 }
                 remote.Body = null;
             }
