@@ -76,7 +76,7 @@ namespace GK2Coop
 
             Vector3 from = body.transform.position;
             float walk = new Vector2(point.Position.x - from.x, point.Position.z - from.z).magnitude;
-            if (navigation != MovementType.ByTeleport
+            if (navigation == MovementType.ByTeleport
                 || (!sceneChange && walk <= FarWalk))
                 return false;                                                // let it walk its little way
 
