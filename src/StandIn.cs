@@ -1781,6 +1781,7 @@ internal static class StandIn
             // ApplyStoryEffect; ApplyEffect knows only ops 2 to 6.
             if (effect.Op == HudEffect || effect.Op == CinematicEffect || effect.Op == SleepFadeEffect)
             {
+                effectsUsed = true;
                 ApplyingRemote = true;
                 try
                 {
