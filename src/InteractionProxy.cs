@@ -622,7 +622,7 @@ internal static class InteractionProxy
         if (handler == null && handlerType == "ZombieInteractionHandler"
             && wgo.Data is ZombieWgoData && wgo.Data.IsInteractable)
         {
-            handler = (WGOInteractionHandlerBase)new ZombieInteractionHandler().Init(wgo);
+            handler = new ZombieInteractionHandler().Init(wgo);
         }
         if (handler == null && handlerType == "ReservoirInteractionHandler")
         {

@@ -52,7 +52,7 @@ internal static class SupplierRoom
     /// </summary>
     internal static bool HasRoom(OrderBase order, ZombieWgoData supplier, System.Collections.Generic.IEnumerable<Item> items)
     {
-        var zone = ((WgoData)supplier).WorldZoneData;
+        var zone = supplier.WorldZoneData;
         // With no zone, the supplier is let through as before.
         if (zone == null) return true;    // Nothing around it to ask.
 
