@@ -462,8 +462,7 @@ internal static class InteractionProxy
                 made.AddItemToInventory(carried, false);
             body.Inventory.RemoveItemFromInventoryByUID(corpse, -1);
             body.Inventory.AddItemToInventory(made, null, false);
-            var zombieSystem = MainGame.ZombieSystemData;
-            var zombie = zombieSystem.CreateZombieDrop("zombie",
+            var zombie = MainGame.ZombieSystemData.CreateZombieDrop("zombie",
                 remote?.Position ?? body.Position, remote?.Scene ?? body.WorldId,
                 body.Inventory.GetItemByGroupId("body"),
                 collarId, null, false);
