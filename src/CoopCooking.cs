@@ -157,7 +157,7 @@ namespace GK2Coop
         static void Prefix(UICraftQueueElementWidgetData __instance)
         {
             // int.MinValue stands for the infinite count rather than a delta.
-            if (CraftSync.ClientForwards) CraftSync.ClientCount(__instance.WgoData, __instance.CraftQueueElement, int.MinValue);
+            if (CraftSync.ClientForwards) CraftSync.ClientCount(__instance.WgoData, __instance.CraftQueueElement, CraftSync.InfiniteToggle);
         }
     }
 
@@ -210,7 +210,7 @@ namespace GK2Coop
             if (CraftSync.ClientSuppresses) return false;
             // Code 11 is the same collect request the station press below sends; a false result
             // from ClientSimple skips the game's collect.
-            return !CraftSync.ClientForwards || CraftSync.ClientSimple(__instance, 11, 0, "");
+            return !CraftSync.ClientForwards || CraftSync.ClientSimple(__instance, CraftSync.OpFinishAuto, 0, "");
         }
     }
 
@@ -245,7 +245,7 @@ namespace GK2Coop
             GlobalEventsSystem.FireTrigger(GlobalEventsSystem.Event.Type.CraftCollect, wgo.Id ?? "");
             // A true result means the host had nothing to collect, and the game's own collect runs
             // instead.
-            if (CraftSync.ClientSimple(c, 11, 0, "")) return true; // host has none: vanilla
+            if (CraftSync.ClientSimple(c, CraftSync.OpFinishAuto, 0, "")) return true; // host has none: vanilla
             interactor?.PlayerInteractionComponent?.ResetInteractionState();
             __result = true;
             return false; // no pickup here: the finished stock lands through the host's events

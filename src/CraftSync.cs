@@ -473,7 +473,7 @@ namespace GK2Coop
             // Only a crematorium that exists here, and only for a player standing at it.
             var station = MainGame.WorldData?.GetWgoData(SGuid.Parse(crematoriumUid));
             if (station == null || station.Definition?.interactionType != WGODef.InteractionType.crematorium ||
-                !HostGuard.Near(sender, station.Position, station.id, 30f)) return;
+                !HostGuard.Near(sender, station.Position, station.id, HostGuard.DefaultRange)) return;
             var zombie = workerZombie && !string.IsNullOrEmpty(bodyId) ? ZombieStore.Stored(SGuid.Parse(bodyId)) : null;
             CrematoriumCremation.ReleaseBodyLimit(workerZombie, zombie?.UniqueId);
             var who = PartnerProfiles.NameOf(sender) ?? $"Player {sender}";
@@ -1205,7 +1205,7 @@ namespace GK2Coop
                 RefundTurnedAway(sender, op, ref reader);
                 return;
             }
-            var reach = op == OpDestroyCraft || op == OpRemoveDestroyCraft ? 100f : 30f;
+            var reach = op == OpDestroyCraft || op == OpRemoveDestroyCraft ? 100f : HostGuard.DefaultRange;
             if (op != OpContinue && !HostGuard.Near(sender, station.Position, station.id, reach))
             {
                 RefuseOp(sender, station, op, ref reader);

@@ -443,7 +443,7 @@ internal static class InteractionProxy
         string who = remote?.Label ?? $"Player {senderClientId}";
 
         WgoData body = MainGame.WorldData?.GetWgoData(SGuid.Parse(bodyUid));
-        if (body != null && !HostGuard.Near(senderClientId, body.Position, body.id, 30f, null))
+        if (body != null && !HostGuard.Near(senderClientId, body.Position, body.id, HostGuard.DefaultRange, null))
             return;
         Item corpse = body?.Inventory?.GetItemByGroupId("body");
         if (body == null || corpse == null || corpse.IsEmpty)
@@ -566,7 +566,7 @@ internal static class InteractionProxy
         }
         if (grave.id == null || !grave.id.StartsWith("grave", StringComparison.Ordinal)
             || grave.id == "grave_exhume"
-            || !HostGuard.Near(senderClientId, grave.Position, grave.id, 30f, null))
+            || !HostGuard.Near(senderClientId, grave.Position, grave.id, HostGuard.DefaultRange, null))
         {
             CoopLog.Warn($"{who} asked to exhume {grave.id} ({uid}), which isn't a grave near them: refused.");
             return;
@@ -936,7 +936,7 @@ internal static class InteractionProxy
                     string handlerType = CoopMessages.ReadString(ref reader);
                     string uid = CoopMessages.ReadString(ref reader);
                     WgoData wgo = MainGame.WorldData?.GetWgoData(SGuid.Parse(uid));
-                    float range = handlerType == "ReservoirInteractionHandler" ? 100f : 30f;
+                    float range = handlerType == "ReservoirInteractionHandler" ? 100f : HostGuard.DefaultRange;
                     if (wgo != null && !HostGuard.Near(sender, wgo.Position, wgo.id, range, null))
                         return;
                     RunFor(sender, handlerType, uid);
@@ -970,7 +970,7 @@ internal static class InteractionProxy
                 {
                     string uid = CoopMessages.ReadString(ref reader);
                     WgoData wgo = MainGame.WorldData?.GetWgoData(SGuid.Parse(uid));
-                    if (wgo != null && !HostGuard.Near(sender, wgo.Position, wgo.id, 30f, null))
+                    if (wgo != null && !HostGuard.Near(sender, wgo.Position, wgo.id, HostGuard.DefaultRange, null))
                         return;
                     RunCustomFor(sender, uid);
                 }
@@ -987,28 +987,28 @@ internal static class InteractionProxy
                 if (CoopSession.Role == CoopRole.Client)
                     ApplyCarry(ref reader);
                 return;
-            case 8:
+            case ZombieSheets.OpSheet:
                 ZombieSheets.OnSheet(sender, ref reader);
                 return;
-            case 9:
+            case ZombieSheets.OpTalent:
                 if (CoopSession.Role == CoopRole.Host)
                     ZombieSheets.OnTalent(sender, ref reader);
                 return;
-            case 10:
+            case ZombieStore.OpStored:
                 if (CoopSession.Role == CoopRole.Client)
                     ZombieStore.OnStored(ref reader);
                 return;
-            case 11:
-            case 12:
-            case 13:
-            case 14:
+            case StationOrders.OpOrders:
+            case StationOrders.OpHandOver:
+            case StationOrders.OpHandedOver:
+            case StationOrders.OpOperatedOrders:
                 StationOrders.OnMessage(op, sender, ref reader);
                 return;
             case OpWorkState:
                 if (CoopSession.Role == CoopRole.Client)
                     ApplyWorkState(ref reader);
                 return;
-            case 16:
+            case FisherView.OpFishers:
                 if (CoopSession.Role == CoopRole.Client)
                     FisherView.OnMessage(ref reader);
                 return;

@@ -542,7 +542,7 @@ internal static class TroopSync
                 var reqData = MainGame.WorldData?.GetWgoData(SGuid.Parse(reqFlag));
                 // Requests for an object the host has no data for skip the distance check and go
                 // on to RunFor, which then refuses them as not loaded.
-                if (reqData == null || HostGuard.Near(sender, reqData.Position, reqData.id, 30f, null))
+                if (reqData == null || HostGuard.Near(sender, reqData.Position, reqData.id, HostGuard.DefaultRange, null))
                 {
                     RunFor(sender, reqType, reqFlag);
                 }
