@@ -69,7 +69,7 @@ namespace GK2Coop
 
         // Studies started within one frame are counted; past the limit the rest wait for the next press.
         static int frame = -1;
-        static int thisFrame;
+        static int studiesThisFrame;
 
         static bool Prefix(UIResourceBasedCraftWindowData __instance)
         {
@@ -81,14 +81,14 @@ namespace GK2Coop
                 if (!CraftSync.ClientForwards || survey == null || !survey.isScienceFuelCraft
                     || element == null || wgo?.CraftComponent == null)
                     return true;
-                if (Time.frameCount != frame) { frame = Time.frameCount; thisFrame = 0; }
+                if (Time.frameCount != frame) { frame = Time.frameCount; studiesThisFrame = 0; }
                 // The counter restarts on each new frame. With 45 presses in one frame, the first
                 // 40 go through, the 41st logs once and the 41st to 45th are refused.
-                if (++thisFrame > MostAFrame)
+                if (++studiesThisFrame > MostAFrame)
                 {
                     // Logged only on the first study past the limit, so a long burst writes one
                     // line per frame.
-                    if (thisFrame == MostAFrame + 1) CoopLog.Info("More than " + MostAFrame
+                    if (studiesThisFrame == MostAFrame + 1) CoopLog.Info("More than " + MostAFrame
                         + " studies at once: the rest wait for the next press.");
                     // Returning false also skips the game's own study for the refused press.
                     return false;

@@ -72,30 +72,30 @@ namespace GK2Coop
             var bepInExAssemblies = new HashSet<Assembly>(from p in Chainloader.PluginInfos.Values
                                                           where p?.Instance != null
                                                           select p.Instance.GetType().Assembly);
-            var list2 = new List<ModCheck.Mod>();
+            var mods = new List<ModCheck.Mod>();
             foreach (var item in list)
             {
-                var type2 = item?.GetType();
-                var value = type2?.GetProperty("Metadata")?.GetValue(item);
-                var value2 = type2?.GetField("Instance", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(item);
-                if (value == null || value2 == null)
+                var entryType = item?.GetType();
+                var metadata = entryType?.GetProperty("Metadata")?.GetValue(item);
+                var modInstance = entryType?.GetField("Instance", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(item);
+                if (metadata == null || modInstance == null)
                     return null;
 
-                var type3 = value.GetType();
-                var text = type3.GetProperty("Id")?.GetValue(value) as string;
-                if (string.IsNullOrEmpty(text) || text == FrameworkId || text.StartsWith(ImportedPrefix, System.StringComparison.Ordinal) || Chainloader.PluginInfos.ContainsKey(text) || value2.GetType().Name == "ImportedSettingsMod" || bepInExAssemblies.Contains(value2.GetType().Assembly))
+                var metadataType = metadata.GetType();
+                var id = metadataType.GetProperty("Id")?.GetValue(metadata) as string;
+                if (string.IsNullOrEmpty(id) || id == FrameworkId || id.StartsWith(ImportedPrefix, System.StringComparison.Ordinal) || Chainloader.PluginInfos.ContainsKey(id) || modInstance.GetType().Name == "ImportedSettingsMod" || bepInExAssemblies.Contains(modInstance.GetType().Assembly))
                     continue;
 
-                var text2 = type3.GetProperty("Name")?.GetValue(value) as string;
-                Assemblies.Add(value2.GetType().Assembly);
-                list2.Add(new ModCheck.Mod
+                var name = metadataType.GetProperty("Name")?.GetValue(metadata) as string;
+                Assemblies.Add(modInstance.GetType().Assembly);
+                mods.Add(new ModCheck.Mod
                 {
-                    Guid = Prefix + text,
-                    Name = string.IsNullOrEmpty(text2) ? text : text2,
-                    Version = type3.GetProperty("Version")?.GetValue(value)?.ToString() ?? ""
+                    Guid = Prefix + id,
+                    Name = string.IsNullOrEmpty(name) ? id : name,
+                    Version = metadataType.GetProperty("Version")?.GetValue(metadata)?.ToString() ?? ""
                 });
             }
-            return list2;
+            return mods;
         }
 
         private static void Announce(List<ModCheck.Mod> mods)
@@ -167,23 +167,23 @@ namespace GK2Coop
                     return;
 
                 stream.Seek(readTo, SeekOrigin.Begin);
-                var array = new byte[length - readTo];
-                var num = 0;
-                while (num < array.Length)
+                var buffer = new byte[length - readTo];
+                var filled = 0;
+                while (filled < buffer.Length)
                 {
-                    var num2 = stream.Read(array, num, array.Length - num);
-                    if (num2 <= 0)
+                    var justRead = stream.Read(buffer, filled, buffer.Length - filled);
+                    if (justRead <= 0)
                         break;
 
-                    num += num2;
+                    filled += justRead;
                 }
-                var num3 = (num > 0) ? System.Array.LastIndexOf(array, (byte)10, num - 1) : (-1);
-                if (num3 < 0)
+                var lastNewline = (filled > 0) ? System.Array.LastIndexOf(buffer, (byte)10, filled - 1) : (-1);
+                if (lastNewline < 0)
                     return;
 
-                readTo += num3 + 1;
-                var array2 = System.Text.Encoding.UTF8.GetString(array, 0, num3 + 1).Split('\n');
-                foreach (var line in array2)
+                readTo += lastNewline + 1;
+                var lines = System.Text.Encoding.UTF8.GetString(buffer, 0, lastNewline + 1).Split('\n');
+                foreach (var line in lines)
                 {
                     Parse(line.TrimEnd('\r'));
                 }
@@ -207,28 +207,28 @@ namespace GK2Coop
             if (!match.Success)
                 return;
 
-            var text = match.Groups[1].Value;
-            var text2 = match.Groups[2].Value;
-            var text3 = match.Groups[3].Value;
-            var text4 = match.Groups[4].Value.Trim();
-            if (text2 == FrameworkId || text2.StartsWith(ImportedPrefix, System.StringComparison.Ordinal) || Chainloader.PluginInfos.ContainsKey(text2))
+            var source = match.Groups[1].Value;
+            var id = match.Groups[2].Value;
+            var version = match.Groups[3].Value;
+            var author = match.Groups[4].Value.Trim();
+            if (id == FrameworkId || id.StartsWith(ImportedPrefix, System.StringComparison.Ordinal) || Chainloader.PluginInfos.ContainsKey(id))
                 return;
-            if (loading != null && loading != text && !loading.StartsWith(text + " ", System.StringComparison.Ordinal))
+            if (loading != null && loading != source && !loading.StartsWith(source + " ", System.StringComparison.Ordinal))
                 return;
 
-            var guid = Prefix + text2;
+            var guid = Prefix + id;
             if (found.Any((ModCheck.Mod m) => m.Guid == guid))
                 return;
 
             found.Add(new ModCheck.Mod
             {
                 Guid = guid,
-                Name = text2,
-                Version = text3
+                Name = id,
+                Version = version
             });
             if (announced.Add(guid))
             {
-                CoopLog.Info(text2 + " " + text3 + " by " + text4 + " is a mod only the GK2 Mod Framework loads (no BepInEx plugin): it counts as one of our mods.");
+                CoopLog.Info(id + " " + version + " by " + author + " is a mod only the GK2 Mod Framework loads (no BepInEx plugin): it counts as one of our mods.");
             }
         }
     }

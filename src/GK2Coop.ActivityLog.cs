@@ -141,8 +141,8 @@ namespace GK2Coop
                 string was = A(NameOf(parts[0])), now = A(NameOf(parts[1]));
                 return line.Count <= 1 ? $"{actor} rebuilt {was} into {now}." : $"{actor} rebuilt {was} into {now} ({line.Count} times).";
             }
-            string what2 = Counted(line.Count, line.What);
-            return line.Verb == "built" ? $"{actor} built {what2}." : (line.Verb == "took down" ? $"{actor} took down {what2}." : $"{actor} {line.Verb} {what2}.");
+            string thing = Counted(line.Count, line.What);
+            return line.Verb == "built" ? $"{actor} built {thing}." : (line.Verb == "took down" ? $"{actor} took down {thing}." : $"{actor} {line.Verb} {thing}.");
         }
 
         private static bool English => Lang.Code == "en";

@@ -445,9 +445,9 @@ namespace GK2Coop
         {
             // Applies is looked up by name alone, with no parameter types. ZombieGoesFishing
             // passes it three arguments.
-            var repair = mod.GetType("ZombieChores.FishPutDownPatch");
-            choresApplies = repair != null
-                ? AccessTools.Method(repair, "Applies")
+            var putDownPatch = mod.GetType("ZombieChores.FishPutDownPatch");
+            choresApplies = putDownPatch != null
+                ? AccessTools.Method(putDownPatch, "Applies")
                 : null;
             // The fisher view is hooked only once Applies has been found, because && stops at the
             // first false.

@@ -150,9 +150,9 @@ namespace GK2Coop {
                 return;
             }
             if (!SteamLobby.MayJoin(remote)) {
-                bool separate = Plugin.Visibility.Value == GameVisibility.InviteOnly;
+                bool inviteOnly = Plugin.Visibility.Value == GameVisibility.InviteOnly;
                 CoopLog.Warn("Steam: turned away " + name + " (not a Steam friend and not in your lobby).");
-                SteamNetworkingSockets.CloseConnection(conn, RefusedReason, separate ? "Only people the host invited can join." : "Only the host's Steam friends can join.", false);
+                SteamNetworkingSockets.CloseConnection(conn, RefusedReason, inviteOnly ? "Only people the host invited can join." : "Only the host's Steam friends can join.", false);
                 return;
             }
 
@@ -173,9 +173,9 @@ namespace GK2Coop {
             }
             // This is the only path that records a connection in accepted, so PeerOf on the host
             // never gives an id to a connection it didn't let in.
-            EResult accepted_ = SteamNetworkingSockets.AcceptConnection(conn);
-            if (accepted_ != EResult.k_EResultOK) {
-                CoopLog.Warn(string.Format("Steam: couldn't accept {0} ({1}).", name, accepted_));
+            EResult acceptResult = SteamNetworkingSockets.AcceptConnection(conn);
+            if (acceptResult != EResult.k_EResultOK) {
+                CoopLog.Warn(string.Format("Steam: couldn't accept {0} ({1}).", name, acceptResult));
                 SteamNetworkingSockets.CloseConnection(conn, 0, null, false);
                 return;
             }

@@ -438,7 +438,7 @@ internal static class TroopSync
                 var item = pendingStands[standUid];
                 // Removed on success or once past the deadline, whichever comes first; keys are
                 // copied to a list because the dictionary changes during the loop.
-                if (TryHangFlag(standUid, item.Other) || Time.unscaledTime > item.Until) pendingStands.Remove(standUid);
+                if (TryHangFlag(standUid, item.FlagUid) || Time.unscaledTime > item.Until) pendingStands.Remove(standUid);
             }
         }
         if (pendingLooks.Count > 0)
@@ -570,12 +570,12 @@ internal static class TroopSync
                 break;
             case OpStandFlag when CoopSession.Role == CoopRole.Client:
                 var standUid = CoopMessages.ReadString(ref reader);
-                var other = CoopMessages.ReadString(ref reader);
-                if (!TryHangFlag(standUid, other))
+                var flagUid = CoopMessages.ReadString(ref reader);
+                if (!TryHangFlag(standUid, flagUid))
                 {
                     // The stand or flag may not have a view yet; the pairing is retried each frame
                     // in Tick for up to 6 seconds of unscaled time, then dropped.
-                    pendingStands[standUid] = new Pending { Other = other, Until = Time.unscaledTime + 6f };
+                    pendingStands[standUid] = new Pending { FlagUid = flagUid, Until = Time.unscaledTime + 6f };
                 }
                 break;
             case OpFighterLook when CoopSession.Role == CoopRole.Client:
@@ -594,7 +594,7 @@ internal static class TroopSync
 
     private struct Pending
     {
-        public string Other;
+        public string FlagUid;
         public float Until;
     }
 }

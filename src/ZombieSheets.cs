@@ -309,9 +309,9 @@ namespace GK2Coop
             return null;
         }
 
-        private static DropData Lying(List<DropData> drops, System.Guid zombie)
+        private static DropData Lying(List<DropData> drops, System.Guid zombieGuid)
         {
-            return drops?.FirstOrDefault(d => d?.Item?.UniqueId != null && !d.Item.IsEmpty && d.Item.UniqueId.Guid == zombie);
+            return drops?.FirstOrDefault(d => d?.Item?.UniqueId != null && !d.Item.IsEmpty && d.Item.UniqueId.Guid == zombieGuid);
         }
 
         /// <summary>All the items lying for the zombies, in one pass over the drops.</summary>
