@@ -212,7 +212,7 @@ namespace GK2Coop
 		/// When onlyTo is set, only that client gets the message. Otherwise the host sends to every
 		/// ready client except the one in except, and a client sends to the host.
 		/// </summary>
-		private static void SendZone(ulong source, string zone, ulong? onlyTo, ulong? except = (ulong?)null)
+		private static void SendZone(ulong source, string zone, ulong? onlyTo, ulong? except = null)
 		{
 			using (var buffer = CoopMessages.NewWriter())
 			{
