@@ -15,12 +15,10 @@ namespace GK2Coop
 
                 foreach (var (id, name, near) in GiveItems.Others())
                 {
-                    var to = id;
-                    var who = name;
-                    contextMenuWindowData.Options.Add(new UIContextMenuWindowWidgetData(Lang.T("Give to " + who), delegate
+                    contextMenuWindowData.Options.Add(new UIContextMenuWindowWidgetData(Lang.T("Give to " + name), delegate
                     {
                         LazyUI.GetWindow<UIContextMenuWindow>().Close();
-                        GiveItems.Pick(to, who, item);
+                        GiveItems.Pick(id, name, item);
                     }, near));
                 }
             }

@@ -223,8 +223,7 @@ namespace GK2Coop
         {
             try
             {
-                var pc = MainGame.PlayerController;
-                var work = pc?.PlayerWorkComponent;
+                var work = MainGame.PlayerController?.PlayerWorkComponent;
                 // Nothing to stop when there is no target, no work going and no tool holding
                 // control. The method returns without logging.
                 if (work == null || (work.Wgo == null && !work.WorkInProgress && !work.WorkIsTookControl))

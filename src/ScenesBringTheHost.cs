@@ -42,10 +42,7 @@ static class ScenesBringTheHost
                 ? PointField(__instance)?.value
                 : MainGame.Instance.GameSave.worldData.gdPointsData.GetGDPointDataById(PointIdField(__instance)?.value);
             var navigation = NavigationField(__instance)?.value ?? MovementType.WalkAndRunNavMesh;
-            var node = __instance;
-            var held = flow;
-
-            return !Bring(point, navigation, () => Resume(node, held));
+            return !Bring(point, navigation, () => Resume(__instance, flow));
         }
         catch (System.Exception ex)
         {

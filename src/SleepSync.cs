@@ -364,8 +364,7 @@ namespace GK2Coop
             float energy = 0f, max = 1f;
             try
             {
-                var resSystem = PlayerEnergyGameResSystem.GetSystem();
-                max = Mathf.Max(1f, resSystem.Max);
+                max = Mathf.Max(1f, PlayerEnergyGameResSystem.GetSystem().Max);
                 energy = MainGame.PlayerController.PlayerData.GetRes("energy", 0f);
             }
             catch { }

@@ -248,11 +248,9 @@ internal partial class UICoopWindow
                         "You both need the same version.");
                 continue;
             }
-            // A copy per row, so each button joins the world it was drawn with.
-            var joining = world;     // loop variable per row
             var details = world.Details;
             AddButtons(($"Join {world.Host}'s world" + (details.Length > 0 ? $" ({details})" : ""),
-                () => JoinWorld(joining)));
+                () => JoinWorld(world)));
         }
         AddButtons(("Browse public games", () => ShowPage(Page.Browse)));
         AddSection("Host");
@@ -330,8 +328,6 @@ internal partial class UICoopWindow
         AddButtons(("Refresh", () => SteamLobby.PublicGames(true)));
         foreach (var world in SteamLobby.PublicGames(false))
         {
-            // Captured per row: the button below holds the world it was drawn with.
-            var joining = world;
             // Without a title, the game is named after its host.
             var name = world.Title ?? world.Host + "'s world";
             var details = world.Details;
@@ -344,7 +340,7 @@ internal partial class UICoopWindow
             else if (world.Full)
                 AddText("Full right now.");
             else
-                AddButtons(($"Join {name}", () => JoinWorld(joining)));
+                AddButtons(($"Join {name}", () => JoinWorld(world)));
         }
         AddText("Public games are hosted by players you may not know: you play in their save. " +
                 "Friends' games are on the first page.");
@@ -473,9 +469,7 @@ internal partial class UICoopWindow
                     "the list below once they've played with you.");
         foreach (var (id, name) in bans)
         {
-            // A copy per row for the Unban button.
-            var steamId = id;
-            AddListRow(name, "", ("Unban", () => HostRules.Unban(steamId)));
+            AddListRow(name, "", ("Unban", () => HostRules.Unban(id)));
         }
 
         // Already-banned players are listed only above.
@@ -483,9 +477,8 @@ internal partial class UICoopWindow
         AddSection("Played with you since the game started");
         if (seen.Count == 0)
             AddText("No one over Steam yet.");
-        foreach (var people in seen)
+        foreach (var target in seen)
         {
-            var target = people;
             // Whether they are in the world now decides between banning with kicking and banning
             // only.
             var here = target.ClientId != null &&
@@ -565,11 +558,9 @@ internal partial class UICoopWindow
             button.SetActive(true);
             IgnoreLocalization(button);
             var lazyButton = button.GetComponent<UIDialogWindowButton>();
-            // A copy for the lambda, per button.
-            var click = action;
             // List row buttons get their text as given, without Lang.T, unlike AddButtons.
             lazyButton.Draw(new UIDialogWindowData.ButtonData(
-                () => click(), text, null, false, GameKey.Select, ""));
+                () => action(), text, null, false, GameKey.Select, ""));
             // The total width of the buttons and the gaps between them, taken from the details'
             // width below.
             right += FitButtonWidth(button, text) + group.spacing;
@@ -845,21 +836,20 @@ internal partial class UICoopWindow
         // The host (client id 0) first; OrderBy puts false before true.
         foreach (var remote in remotes.OrderBy(r => r.ClientId != 0))
         {
-            var target = remote;     // loop variable per button below
             var buttons = new List<(string, System.Action)>();
             if (asHost)
             {
                 // Trusting only matters for non-friends while their rights are limited.
-                if (Plugin.GuestsMay.Value != GuestRights.Everything && !HostGuard.IsFriend(target.ClientId))
+                if (Plugin.GuestsMay.Value != GuestRights.Everything && !HostGuard.IsFriend(remote.ClientId))
                 {
-                    var trustedNow = HostGuard.IsTrusted(target.ClientId);
+                    var trustedNow = HostGuard.IsTrusted(remote.ClientId);
                     buttons.Add((trustedNow ? "Untrust" : "Trust",
-                        () => HostGuard.SetTrusted(target.ClientId, !trustedNow)));
+                        () => HostGuard.SetTrusted(remote.ClientId, !trustedNow)));
                 }
-                buttons.Add(("Remove", () => ConfirmRemove(target.ClientId, target.Label)));
+                buttons.Add(("Remove", () => ConfirmRemove(remote.ClientId, remote.Label)));
                 // Bans go by Steam account, so over IP there's no Ban button.
                 if (CoopNetwork.UsingSteam)
-                    buttons.Add(("Ban", () => ConfirmBan(target.ClientId, target.Label)));
+                    buttons.Add(("Ban", () => ConfirmBan(remote.ClientId, remote.Label)));
             }
             var isHost = remote.ClientId == 0;
             // Its details label is rewritten by UpdateLive with distance and ping.
@@ -892,14 +882,13 @@ internal partial class UICoopWindow
 
         foreach (var partner in lobby)
         {
-            var target = partner;     // loop variable per button below
             var name = PartnerProfiles.NameOf(partner) ?? $"Player {partner}";
             var buttons = new List<(string, System.Action)>
             {
-                ("Remove", () => ConfirmRemove(target, name))
+                ("Remove", () => ConfirmRemove(partner, name))
             };
             if (CoopNetwork.UsingSteam)
-                buttons.Add(("Ban", () => ConfirmBan(target, name)));
+                buttons.Add(("Ban", () => ConfirmBan(partner, name)));
             AddListRow(name, "in your lobby", buttons.ToArray());
         }
 
