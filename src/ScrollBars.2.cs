@@ -41,7 +41,7 @@ namespace GK2Coop
             // Only beside the rows, not into their panel: the groove sits in the
             // middle of the space the rows leave on each side.
             float space = (rows.rect.width - rowsWidth) / 2f;
-            float overlap = space >= Width + 1f ? -(space - Width) / 2f : Width + 3f;
+            float overlap = space >= Width + 1f ? -(space - Width) / 2f : Width + Gap;
 
             GameObject groveGo = new GameObject("GK2Coop rows bar",
                 typeof(RectTransform), typeof(Image), typeof(Scrollbar));
