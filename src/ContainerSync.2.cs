@@ -88,9 +88,9 @@ namespace GK2Coop
                 int sig = Signature(items);
                 // A container seen for the first time only records its signature and is not sent,
                 // so the first sighting never overwrites the host.
-                bool pristine = signatures.TryGetValue(key, out var before);
+                bool known = signatures.TryGetValue(key, out var before);
                 signatures[key] = sig;
-                if (pristine && before != sig) Send(data, where.Value, items, null);
+                if (known && before != sig) Send(data, where.Value, items, null);
             }
             announced.Clear();
         }

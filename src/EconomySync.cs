@@ -252,12 +252,12 @@ namespace GK2Coop
         private static void SettleOnHost(string key)
         {
             PlayerData data = MainGame.PlayerController?.PlayerData;
-            if (data == null || !hostValues.TryGetValue(key, out float Host)) return;
+            if (data == null || !hostValues.TryGetValue(key, out float hostValue)) return;
             // A key changed here within the last two seconds is left alone, so a fresh local
             // change is not overwritten before its delta reaches the host.
             if (ownChangeUntil.TryGetValue(key, out float until) && Time.unscaledTime < until) return;
             GameRes res = ResField(data);
-            float expected = Host + Unsent(key, res);
+            float expected = hostValue + Unsent(key, res);
             if (!Mathf.Approximately(res.GetWithoutSystemsCheck(key, 0f), expected))
             {
                 try { data.SetRes(key, expected); } catch { res.SetWithoutSystemsCheck(key, expected); }
@@ -265,7 +265,7 @@ namespace GK2Coop
             }
             // After settling, the account agrees with the host, so that figure becomes the base
             // for further changes.
-            lastKnown[key] = Host;
+            lastKnown[key] = hostValue;
         }
 
         /// <summary>What has changed here in a shared currency and not been reported to the peer yet.</summary>
@@ -543,7 +543,7 @@ namespace GK2Coop
                     if (IsPersonal(p.Key)) continue;
                     // An orb key the client handled is shown as changed only when its value moved;
                     // keys it did not handle go on to the plain replacement below.
-                    if (ClientOrbs(p.Key, p.Value, data, res, out bool ch)) { if (ch) landable.Add(p); continue; }
+                    if (ClientOrbs(p.Key, p.Value, data, res, out bool changed)) { if (changed) landable.Add(p); continue; }
 
                     float unsent = Unsent(p.Key, res);
                     // The host's figure becomes the base, so the unsent local change stays pending

@@ -105,9 +105,9 @@ namespace GK2Coop
 			sharedMapZones.Clear();
 			sharedVisited.Clear();
 			baselined = false;
-			foreach (var windows in markers.Values)
+			foreach (var pageMarkers in markers.Values)
 			{
-				foreach (var marker in windows.Values)
+				foreach (var marker in pageMarkers.Values)
 				{
 					if (marker.Icon != null)
 					{

@@ -339,22 +339,22 @@ namespace GK2Coop
                 var wanted = (spot != null ? spot.position : remote.Body.transform.position + Vector3.up * 1.5f)
                              + (offset != null ? offset.localPosition : Vector3.zero);
 
-                var wT = remote.Wisp.transform;
+                var wispTransform = remote.Wisp.transform;
                 if (!remote.Wisp.activeSelf)
                 {
                     // A freshly shown wisp starts where it should be.
-                    wT.position = wanted;
+                    wispTransform.position = wanted;
                     remote.Wisp.SetActive(true);
                 }
-                else if ((wT.position - wanted).sqrMagnitude > WispJumpDistance * WispJumpDistance)
+                else if ((wispTransform.position - wanted).sqrMagnitude > WispJumpDistance * WispJumpDistance)
                 {
-                    wT.position = wanted;
+                    wispTransform.position = wanted;
                 }
                 else
                 {
                     // This is frame-rate independent smoothing: each frame closes 1 - e^(-4·dt) of
                     // the gap. At 60 fps that is about 6.4% of the gap per frame.
-                    wT.position = Vector3.Lerp(wT.position, wanted, 1f - Mathf.Exp(-WispFollowRate * Time.deltaTime));
+                    wispTransform.position = Vector3.Lerp(wispTransform.position, wanted, 1f - Mathf.Exp(-WispFollowRate * Time.deltaTime));
                 }
                 if (controller == null)
                 {
@@ -370,11 +370,11 @@ namespace GK2Coop
                 // This wisp type is flipped towards where it moves.
                 if (type != WispType.Four)
                 {
-                    wT.localScale = Vector3.one;
+                    wispTransform.localScale = Vector3.one;
                 }
-                else if (Mathf.Abs(wT.position.x - wanted.x) > 0.1f)
+                else if (Mathf.Abs(wispTransform.position.x - wanted.x) > 0.1f)
                 {
-                    wT.localScale = wT.position.x <= wanted.x ? new Vector3(-1, 1, 1) : Vector3.one;
+                    wispTransform.localScale = wispTransform.position.x <= wanted.x ? new Vector3(-1, 1, 1) : Vector3.one;
                 }
             }
             catch (Exception e)
@@ -546,7 +546,7 @@ namespace GK2Coop
                 return;
             }
             var preset = SkinPresetOf(animation);
-            int seat = 0, seatHits = 0, hair = 0, hairHits = 0, beard = 0, beardHits = 0;
+            int arms = 0, armHits = 0, hair = 0, hairHits = 0, beard = 0, beardHits = 0;
             // Renderers are counted by exact object name across the whole body, inactive ones
             // included. One body can have several "arm", "brd" or "hrs" renderers.
             foreach (var part in remote.Body.GetComponentsInChildren<SpriteRenderer>(true))
@@ -558,8 +558,8 @@ namespace GK2Coop
                 bool drawn = part.gameObject.activeInHierarchy && part.enabled && part.sprite != null;
                 if (part.name == "arm")
                 {
-                    seat++;
-                    if (drawn) seatHits++;
+                    arms++;
+                    if (drawn) armHits++;
                 }
                 else if (part.name == "brd")
                 {
@@ -574,7 +574,7 @@ namespace GK2Coop
             }
             // With no "arm" renderer, missing parts cannot be judged. The part list is logged once
             // for each remote and then the check gives up for good.
-            if (seat == 0)
+            if (arms == 0)
             {
                 // No part called 'arm' on the body: describe the parts once.
                 if (!remote.PartsDescribed)
@@ -586,15 +586,15 @@ namespace GK2Coop
             }
             // Beard and hair count as lost only when the preset has a part with an id above 0 and
             // there are renderers to look at. A character without a beard never sets off a repair.
-            bool beardHas = preset?.beard != null && preset.beard.id > 0;
+            bool hasBeard = preset?.beard != null && preset.beard.id > 0;
             // Arms have no preset condition: if no "arm" renderer is drawn, the arms count as
             // lost.
-            bool seatLost = seatHits == 0;
-            bool beardLost = beardHas && beard > 0 && beardHits == 0;
+            bool armsLost = armHits == 0;
+            bool beardLost = hasBeard && beard > 0 && beardHits == 0;
             bool hairLost =
                 preset?.hairstyle != null && preset.hairstyle.id > 0 && hair > 0 && hairHits == 0;
 
-            if (!seatLost && !beardLost && !hairLost)
+            if (!armsLost && !beardLost && !hairLost)
             {
                 remote.PartsGoneSince = -1f;
                 // When the parts come back, the repair budget is reset to zero. It is reset only
@@ -605,7 +605,7 @@ namespace GK2Coop
                     remote.PartFixes = 0;
                     CoopLog.Info(
                         $"{remote.Label}'s character draws its arms, hair and beard again " +
-                        $"({seatHits}/{seat} arm parts, {hairHits}/{hair} hair parts, " +
+                        $"({armHits}/{arms} arm parts, {hairHits}/{hair} hair parts, " +
                         $"{beardHits}/{beard} beard parts).");
                 }
                 return;
@@ -631,7 +631,7 @@ namespace GK2Coop
             remote.PartFixes++;
             remote.PartsMissingLogged = true;
             string which = string.Join(" or ", new[]
-                { seatLost ? "arms" : null, hairLost ? "hair" : null, beardLost ? "beard" : null }
+                { armsLost ? "arms" : null, hairLost ? "hair" : null, beardLost ? "beard" : null }
                 .Where(s => s != null));
             bool restoreSwitches = false;
             foreach (var name in SwitchedParts)
@@ -640,11 +640,11 @@ namespace GK2Coop
                 // A switched-off "gfx/brd" object counts only when the preset has a beard, since
                 // without one that object can be off on purpose.
                 restoreSwitches |= part != null && !part.gameObject.activeSelf
-                    && (name != "gfx/brd" || beardHas);
+                    && (name != "gfx/brd" || hasBeard);
             }
             CoopLog.Info(
                 $"{remote.Label}'s character draws no {which} " +
-                $"({seatHits}/{seat} arm parts, {hairHits}/{hair} hair parts, " +
+                $"({armHits}/{arms} arm parts, {hairHits}/{hair} hair parts, " +
                 $"{beardHits}/{beard} beard parts) in pose " +
                 $"{remote.Anim}, gear {remote.Gear}, carrying {remote.CarryCount}, scene '{remote.Scene}'" +
                 $": {(restoreSwitches ? "its animator had them switched off; switching them on and binding it again, " : "")}" +
@@ -1281,10 +1281,10 @@ namespace GK2Coop
                     // number leaves 0, and the clamp keeps it from 0 to 15 to fit four bits. For
                     // example, an id ending in "_3" with the helmet and a sword gives 1|2|4|(3<<4)
                     // = 0x37.
-                    int slash = id != null ? id.LastIndexOf('_') : -1;
-                    if (slash >= 0)
+                    int underscore = id != null ? id.LastIndexOf('_') : -1;
+                    if (underscore >= 0)
                     {
-                        int.TryParse(id.Substring(slash + 1), out armor);
+                        int.TryParse(id.Substring(underscore + 1), out armor);
                     }
                 }
                 bool helmet = ArmorHelmetField(controller);
@@ -1930,11 +1930,10 @@ namespace GK2Coop
                     view.PlayerAnimation.ResetArmorLayers();
                     return;
                 }
-                // The variable named robe holds bit 2, the helmet bit.
-                bool robe = (gear & 2) != 0;
+                bool helmet = (gear & 2) != 0;
                 int armor = (gear >> 4) & 0xF;
                 SkinPresetGK2 skin;
-                if (robe)
+                if (helmet)
                 {
                     skin = UnityEngine.Object.Instantiate(PlayerSkinHelper.ArmorPreset);
                 }
@@ -1952,7 +1951,7 @@ namespace GK2Coop
                 }
                 view.SetPlayerPreset(skin);
                 var data = PlayerSkinHelper.CharacterCustomizationData.armorPresetData;
-                var types = robe
+                var types = helmet
                     ? data.affectedPartTypes
                     : data.affectedPartTypes.FindAll(t => t == CustomizablePartType.Body || t == CustomizablePartType.Arms);
                 view.PlayerAnimation.ApplyPlayerColors(data.GetColorReplacePalette(armor).palette, types, skin);

@@ -85,7 +85,7 @@ internal static class SaveMend
         // store is not in a scene as well.
         var taken = new HashSet<Guid>();
         // Only zombies that stay on a scene end up here.
-        var body = new HashSet<Guid>();
+        var placed = new HashSet<Guid>();
         foreach (var scene in world.gameSceneDataList)
         {
             var list = scene?.wgoDataList;
@@ -106,19 +106,19 @@ internal static class SaveMend
                     mended++;
                 }
                 else if (wgo is ZombieWgoData)
-                    body.Add(wgo.UniqueId.Guid);
+                    placed.Add(wgo.UniqueId.Guid);
             }
         }
 
         // The ids on the scene must name a zombie that is in a scene, once.
-        var indexes = zombies.zombieOnSceneWgoIds;
+        var onSceneIds = zombies.zombieOnSceneWgoIds;
         var shown = new HashSet<Guid>();
         // Entries that are null, name no placed zombie, or repeat an id are dropped; the first one
         // stays.
-        for (var i = 0; i < indexes.Count; i++)
-            if (indexes[i] == null || !body.Contains(indexes[i].Guid) || !shown.Add(indexes[i].Guid))
+        for (var i = 0; i < onSceneIds.Count; i++)
+            if (onSceneIds[i] == null || !placed.Contains(onSceneIds[i].Guid) || !shown.Add(onSceneIds[i].Guid))
             {
-                indexes.RemoveAt(i--);
+                onSceneIds.RemoveAt(i--);
                 mended++;
             }
 
@@ -265,7 +265,7 @@ internal static class CarriedOnce
             return true;
 
         // Only items linked to a wgo, and bodies, are told apart by their id.
-        var wgo = item.UniqueId != null && !item.UniqueId.IsEmpty &&
+        var byId = item.UniqueId != null && !item.UniqueId.IsEmpty &&
             item.Definition != null &&
             (item.Definition.isLinkedToWgo || BodyCopies.IsBody(item));
 
@@ -274,7 +274,7 @@ internal static class CarriedOnce
         var same = false;
         foreach (var other in __instance.OverheadItems)
             if (other == item ||
-                wgo && other?.UniqueId != null &&
+                byId && other?.UniqueId != null &&
                 other.UniqueId.Guid == item.UniqueId.Guid)
             {
                 same = true;
@@ -384,7 +384,7 @@ internal static class BodyCopies
                         items[i] = item;
                     }
 
-                    var wasWas = item.UniqueId.Id;
+                    var oldId = item.UniqueId.Id;
                     GiveOwnId(item);
                     // The fresh id and the copy are recorded, so a later duplicate of either is
                     // caught.
@@ -392,7 +392,7 @@ internal static class BodyCopies
                     objects.Add(item);
                     mended++;
                     CoopLog.Info(
-                        $"A second copy of {item.id} {wasWas} ({where}) is a body of its own now: {item.UniqueId.Id}.");
+                        $"A second copy of {item.id} {oldId} ({where}) is a body of its own now: {item.UniqueId.Id}.");
                 }
             }
         }

@@ -87,12 +87,12 @@ namespace GK2Coop
 
             // Comparing with the host's current scene separates a door within one scene from
             // travel to another.
-            string hostHas = MainGame.PlayerData?.currentGameSceneId;
+            string hostScene = MainGame.PlayerData?.currentGameSceneId;
             string goingTo = data.GetDestinationSceneData()?.id;
             if (string.IsNullOrEmpty(goingTo)) return;
 
             // A door in the very same scene.
-            if (goingTo == hostHas) { OnHostDoor(data, goingTo); return; }
+            if (goingTo == hostScene) { OnHostDoor(data, goingTo); return; }
 
             bool intro = TutorialSync.GuidedIntro;
             // In the guided intro, every ready partner is sent along, whether or not they are
@@ -457,12 +457,12 @@ namespace GK2Coop
                 if (notComing.Contains(id) || r == null || !r.HasState) continue;
                 // A partner counts as just asked for 2 s after the ask, until they answer. For
                 // example, asked at 10.0 s, they hold a line at 11.5 s but not at 12.0 s.
-                bool wasAsked = !coming.Contains(id) && askedAt.TryGetValue(id, out float at) && now - at < AskWait;
+                bool unanswered = !coming.Contains(id) && askedAt.TryGetValue(id, out float at) && now - at < AskWait;
                 // A partner who is coming or standing in holds the line until they stand in, in
                 // the host's scene and not mid-transition. Standing in elsewhere still holds.
-                bool cameraHold = (coming.Contains(id) || r.StandingIn)
+                bool onTheWay = (coming.Contains(id) || r.StandingIn)
                                   && (!r.StandingIn || r.Scene != hostScene || r.Transitioning);
-                if (wasAsked || cameraHold) missing.Add(id);
+                if (unanswered || onTheWay) missing.Add(id);
             }
             return missing;
         }
@@ -672,17 +672,17 @@ namespace GK2Coop
         /// <summary>The host's scene is starting: tell her whether we are coming to watch it.</summary>
         private static void OnFetch()
         {
-            bool coming = CoopSession.ClientInWorld && Plugin.WatchHostScenes.Value && StandIn.Enabled;
+            bool come = CoopSession.ClientInWorld && Plugin.WatchHostScenes.Value && StandIn.Enabled;
             // Saying yes marks this client as fetched for the next 20 s.
-            if (coming) fetchedUntil = Time.unscaledTime + 20f;
+            if (come) fetchedUntil = Time.unscaledTime + 20f;
             using (var message = CoopMessages.NewWriter())
             {
                 var writer = message;
                 writer.WriteValueSafe(OpComing);
-                writer.WriteValueSafe(coming ? (byte)1 : (byte)0);
+                writer.WriteValueSafe(come ? (byte)1 : (byte)0);
                 CoopMessages.SendToHost("GK2Coop.Travel", writer, NetworkDelivery.ReliableSequenced);
             }
-            CoopLog.Debug($"The host's scene is starting; {(coming ? "coming to watch" : "not watching")}.");
+            CoopLog.Debug($"The host's scene is starting; {(come ? "coming to watch" : "not watching")}.");
         }
 
         /// <summary>

@@ -156,10 +156,10 @@ namespace GK2Coop
             // Partners standing in with us go along; during the guided intro every ready partner does.
             var intro = TutorialSync.GuidedIntro;
             // During the guided intro every ready partner goes, whether standing in or not.
-            var traveller = PlayerSync.Remotes.Where(r => (r.StandingIn || intro) && CoopSession.ReadyClients.Contains(r.ClientId)).ToList();
+            var travellers = PlayerSync.Remotes.Where(r => (r.StandingIn || intro) && CoopSession.ReadyClients.Contains(r.ClientId)).ToList();
             // With no travellers or no destination nothing is armed, and any earlier wait stays as
             // it was.
-            if (traveller.Count == 0 || string.IsNullOrEmpty(to))
+            if (travellers.Count == 0 || string.IsNullOrEmpty(to))
             {
                 return;
             }
@@ -169,7 +169,7 @@ namespace GK2Coop
             ReleaseArrival("another teleport");
             waitScene = to;
             armedAt = Time.unscaledTime;
-            waitFor = traveller.Select(r => r.ClientId).ToList();
+            waitFor = travellers.Select(r => r.ClientId).ToList();
 
             var position = data.GetPosition();
             // An empty preset is sent as "outdoor", so the partner always receives a name.
@@ -198,9 +198,9 @@ namespace GK2Coop
             {
                 return;
             }
-            var traveller = PlayerSync.Remotes.Where(r => !r.StandingIn && r.Scene == scene
+            var travellers = PlayerSync.Remotes.Where(r => !r.StandingIn && r.Scene == scene
                 && CoopSession.ReadyClients.Contains(r.ClientId)).ToList();
-            if (traveller.Count == 0)
+            if (travellers.Count == 0)
             {
                 return;
             }
@@ -213,12 +213,12 @@ namespace GK2Coop
             CoopMessages.WriteString(ref writer, scene);
             CoopMessages.WriteVector3(ref writer, position);
             CoopMessages.WriteString(ref writer, preset);
-            foreach (var id in traveller)
+            foreach (var remote in travellers)
             {
-                CoopMessages.SendTo("GK2Coop.Travel", id.ClientId, writer, NetworkDelivery.ReliableSequenced);
+                CoopMessages.SendTo("GK2Coop.Travel", remote.ClientId, writer, NetworkDelivery.ReliableSequenced);
             }
 
-            CoopLog.Info($"Through a door to {position} in '{scene}' (the intro): {traveller.Count} partner(s) come along.");
+            CoopLog.Info($"Through a door to {position} in '{scene}' (the intro): {travellers.Count} partner(s) come along.");
         }
 
         /// <summary>

@@ -43,20 +43,20 @@ namespace GK2Coop
             float space = (rows.rect.width - rowsWidth) / 2f;
             float overlap = space >= Width + 1f ? -(space - Width) / 2f : Width + Gap;
 
-            GameObject groveGo = new GameObject("GK2Coop rows bar",
+            GameObject trackGo = new GameObject("GK2Coop rows bar",
                 typeof(RectTransform), typeof(Image), typeof(Scrollbar));
-            groveGo.layer = layer;
-            RectTransform grove = (RectTransform)groveGo.transform;
-            grove.SetParent(rows, false);
-            grove.anchorMin = new Vector2(1f, 0f);
-            grove.anchorMax = new Vector2(1f, 1f);
-            grove.pivot = new Vector2(1f, 0.5f);
-            grove.sizeDelta = new Vector2(Width, 0f);
-            grove.anchoredPosition = new Vector2(overlap, 0f);
-            CopyLook(groveGo.GetComponent<Image>(), groove, new Color(0.08f, 0.07f, 0.07f, 0.85f));
+            trackGo.layer = layer;
+            RectTransform track = (RectTransform)trackGo.transform;
+            track.SetParent(rows, false);
+            track.anchorMin = new Vector2(1f, 0f);
+            track.anchorMax = new Vector2(1f, 1f);
+            track.pivot = new Vector2(1f, 0.5f);
+            track.sizeDelta = new Vector2(Width, 0f);
+            track.anchoredPosition = new Vector2(overlap, 0f);
+            CopyLook(trackGo.GetComponent<Image>(), groove, new Color(0.08f, 0.07f, 0.07f, 0.85f));
 
             RectTransform slide = (RectTransform)new GameObject("Sliding Area", typeof(RectTransform)) { layer = layer }.transform;
-            slide.SetParent(grove, false);
+            slide.SetParent(track, false);
             slide.anchorMin = Vector2.zero;
             slide.anchorMax = Vector2.one;
             slide.offsetMin = new Vector2(0f, 1f);
@@ -70,7 +70,7 @@ namespace GK2Coop
             Image knobImage = knobGo.GetComponent<Image>();
             CopyLook(knobImage, fill, new Color(0.66f, 0.54f, 0.23f, 1f));
 
-            Scrollbar bar = groveGo.GetComponent<Scrollbar>();
+            Scrollbar bar = trackGo.GetComponent<Scrollbar>();
             bar.handleRect = knob;
             bar.targetGraphic = knobImage;
             bar.direction = Scrollbar.Direction.BottomToTop;

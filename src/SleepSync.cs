@@ -487,9 +487,9 @@ namespace GK2Coop
                 case OpNotice:
                     if (CoopSession.Role == CoopRole.Client)
                     {
-                        var notice = CoopMessages.ReadString(ref reader);
+                        var who = CoopMessages.ReadString(ref reader);
                         if (CoopSession.ClientInWorld)
-                            CoopRunner.Toast($"{notice} is trying to sleep.", 5f);
+                            CoopRunner.Toast($"{who} is trying to sleep.", 5f);
                     }
                     break;
 

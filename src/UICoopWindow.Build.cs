@@ -716,12 +716,12 @@ internal partial class UICoopWindow
         if (asking.Count == 0)
             return;
         AddSection("Asking to join");
-        foreach (var people in asking)
+        foreach (var asker in asking)
         {
             // A copy for the buttons.
-            var clientId = people.ClientId;
-            AddListRow(people.Name, people.Friend ? "your Steam friend"
-                    : people.SteamId != 0 ? "not your Steam friend" : "by IP address",
+            var clientId = asker.ClientId;
+            AddListRow(asker.Name, asker.Friend ? "your Steam friend"
+                    : asker.SteamId != 0 ? "not your Steam friend" : "by IP address",
                 ("Let in", () => HostRules.LetIn(clientId)),
                 ("Turn away", () => HostRules.TurnAway(clientId, "the host said no")));
         }

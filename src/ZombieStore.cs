@@ -129,10 +129,10 @@ namespace GK2Coop
 
         private static int Relink(IEnumerable<Item> items)
         {
-            var moved = 0;
+            var relinked = 0;
             foreach (var item in items ?? Enumerable.Empty<Item>())
-                if (item?.UniqueId != null && repaired.TryGetValue(item.UniqueId.Guid, out var own)) { item.UniqueId.SetGuid(own); moved++; }
-            return moved;
+                if (item?.UniqueId != null && repaired.TryGetValue(item.UniqueId.Guid, out var own)) { item.UniqueId.SetGuid(own); relinked++; }
+            return relinked;
         }
 
         // Zombies made on the host since the last Tick.
