@@ -364,8 +364,7 @@ namespace GK2Coop
             float energy = 0f, max = 1f;
             try
             {
-                var resSystem = PlayerEnergyGameResSystem.GetSystem();
-                max = Mathf.Max(1f, resSystem.Max);
+                max = Mathf.Max(1f, PlayerEnergyGameResSystem.GetSystem().Max);
                 energy = MainGame.PlayerController.PlayerData.GetRes("energy", 0f);
             }
             catch { }
@@ -488,9 +487,9 @@ namespace GK2Coop
                 case OpNotice:
                     if (CoopSession.Role == CoopRole.Client)
                     {
-                        var notice = CoopMessages.ReadString(ref reader);
+                        var who = CoopMessages.ReadString(ref reader);
                         if (CoopSession.ClientInWorld)
-                            CoopRunner.Toast($"{notice} is trying to sleep.", 5f);
+                            CoopRunner.Toast($"{who} is trying to sleep.", 5f);
                     }
                     break;
 
