@@ -986,7 +986,7 @@ namespace GK2Coop
         public static Vector3? SpitStart(SpitProjectile spit)
         {
             if (CoopSession.Role != CoopRole.Host || registered.Count == 0 || spit == null
-                || !SpitHasFromField(spit) || ProjectileHitField((Projectile)spit)) return null;
+                || !SpitHasFromField(spit) || ProjectileHitField(spit)) return null;
             return SpitFromField(spit);
         }
 
@@ -994,7 +994,7 @@ namespace GK2Coop
         public static void CheckSpit(SpitProjectile spit, Vector3 from)
         {
             // A spit not yet spawned or already hit is skipped.
-            if (!ProjectileSpawnedField((Projectile)spit) || ProjectileHitField((Projectile)spit) || SpitFinalizeHit == null) return;
+            if (!ProjectileSpawnedField(spit) || ProjectileHitField(spit) || SpitFinalizeHit == null) return;
             var to = SpitFromField(spit);
             foreach (var kv in registered.ToList())
             {

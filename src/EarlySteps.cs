@@ -337,7 +337,7 @@ namespace GK2Coop
 
         private static void SetNote(GlobalEventsSystem.Event.Type type, string id, bool on)
         {
-            var resource = ItemScripts.ResField.Invoke(MainGame.PlayerData) as GameRes;
+            var resource = ItemScripts.ResField.Invoke(MainGame.PlayerData);
             // Turning a note off writes 0 instead of removing the key; Noted treats 0 as absent.
             resource?.SetWithoutSystemsCheck(NoteMarker + ((int)type) + "|" + id, on ? 1f : 0f);
         }
