@@ -231,9 +231,8 @@ namespace GK2Coop
 
         private static string OwnerName(ulong owner)
         {
-            string label = owner == CoopNetwork.LocalClientId ? "our" : PlayerSync.Get(owner)?.Label
+            return owner == CoopNetwork.LocalClientId ? "our" : PlayerSync.Get(owner)?.Label
                 ?? PartnerProfiles.NameOf(owner) ?? $"player {owner}";
-            return label;
         }
 
         public static bool StandingInForHost => CoopSession.Role == CoopRole.Client && StandIn.HidesOwnCharacter;
@@ -336,8 +335,7 @@ namespace GK2Coop
             // Flights and claims tick in every role. Sending needs a host with guests in the
             // world, or a guest that can forward.
             bool server = CoopSession.Role == CoopRole.Host && CoopSession.HasWorldClients && CoopSession.IsInGame;
-            bool tunnel = ClientCanForward;
-            if (!server && !tunnel) return;
+            if (!server && !ClientCanForward) return;
             GlideDrops();
             if (Time.unscaledTime < nextMoveCheck) return;
             nextMoveCheck = Time.unscaledTime + MoveCheckInterval;

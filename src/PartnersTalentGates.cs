@@ -53,9 +53,7 @@ namespace GK2Coop
         {
             // The game's own level is always computed first and the delta is added to it, so a
             // zero delta leaves the level unchanged.
-            var v = __result + OwnTalents.MasteryDelta(__instance, talentId);
-
-            __result = v;
+            __result += OwnTalents.MasteryDelta(__instance, talentId);
         }
     }
 

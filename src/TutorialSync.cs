@@ -466,8 +466,7 @@ namespace GK2Coop
         /// <summary>Looks into the toolbelt, then the carried inventory and the bags in it.</summary>
         private static Item Find(PlayerData data, ItemType kind)
         {
-            var found = FindIn(data.toolBeltInventory?.Data, kind);
-            return found ?? FindIn(data.inventory?.Data, kind);
+            return FindIn(data.toolBeltInventory?.Data, kind) ?? FindIn(data.inventory?.Data, kind);
         }
 
         public static bool Has(PlayerData data, ItemType kind) => data != null && Find(data, kind) != null;

@@ -494,9 +494,8 @@ internal partial class UICoopWindow
             button.SetActive(true);
             IgnoreLocalization(button);
             var lazyButton = button.GetComponent<UIDialogWindowButton>();
-            var click = action;
             var label = Lang.T(text);
-            lazyButton.Draw(new UIDialogWindowData.ButtonData(() => click(), label, null, false, GameKey.Select, ""));
+            lazyButton.Draw(new UIDialogWindowData.ButtonData(() => action(), label, null, false, GameKey.Select, ""));
             var buttonWidth = FitButtonWidth(button, label);
             // A button that would pass the width starts a new row; a first button always stays,
             // however wide.
