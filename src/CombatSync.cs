@@ -379,7 +379,7 @@ namespace GK2Coop
                     SendHitFx(w.Data.UniqueId.Id, 0, weapon, context.Damage > 0, context.hitPosition, context.direction, null);
             }
             else if (target is PlayerPhysicalBody p && p == MainGame.PlayerController?.PhysicalBody)
-                SendHitFx(null, 0, weapon, context.Damage > 0, context.hitPosition, context.direction, null);
+                SendHitFx(null, NetworkManager.ServerClientId, weapon, context.Damage > 0, context.hitPosition, context.direction, null);
         }
 
         /// <summary>
@@ -395,7 +395,7 @@ namespace GK2Coop
                     SendHitFx(w.Data.UniqueId.Id, 0, -1, false, Vector3.zero, Vector3.zero, null);
             }
             else if (target is PlayerPhysicalBody p && p == MainGame.PlayerController?.PhysicalBody)
-                SendHitFx(null, 0, 0, true, Vector3.zero, Vector3.zero, null);
+                SendHitFx(null, NetworkManager.ServerClientId, 0, true, Vector3.zero, Vector3.zero, null);
         }
 
         /// <summary>The host's OP_HITFX: an object's uid, or else a player's id (0 for the host).</summary>
@@ -1064,7 +1064,7 @@ namespace GK2Coop
             var data = MainGame.WorldData?.GetWgoData(SGuid.Parse(uid));
 
             // The partner has to be near what he hit.
-            if (data != null && !HostGuard.Near(sender, data.Position, data.id, 30f)) return;
+            if (data != null && !HostGuard.Near(sender, data.Position, data.id, HostGuard.DefaultRange)) return;
 
             // Damage is limited per partner and object before the harvest note and the apply.
             damage = HostGuard.LimitDamage(sender, uid, damage);
@@ -1856,7 +1856,7 @@ namespace GK2Coop
 
                 // Op 10 belongs to ProjectileSync and shares this channel, which is why the op
                 // list skips 10.
-                case 10: // a shot, handled by ProjectileSync
+                case ProjectileSync.OpShot: // a shot, handled by ProjectileSync
                     ProjectileSync.OnShot(sender, reader);
                     break;
 

@@ -370,9 +370,9 @@ namespace GK2Coop
                 ApplyStep(ref reader);
             else if (operation == OpDump)
                 ApplyDump(sender, ref reader);
-            else if (operation == 3)
+            else if (operation == ConveyorLinks.OpLinks)
                 ConveyorLinks.OnLinks(sender, ref reader);
-            else if (operation == 4 && CoopSession.Role == CoopRole.Client)
+            else if (operation == ConveyorLinks.OpHostLinks && CoopSession.Role == CoopRole.Client)
                 ConveyorLinks.OnHostLinks(ref reader);
             else if (operation == ConveyorLinks.OpLinkHere)
                 ConveyorLinks.OnLinkHere(ref reader);

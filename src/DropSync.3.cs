@@ -717,7 +717,7 @@ namespace GK2Coop
                     // Zero is the host's client id in Netcode, so this runs only when the host
                     // itself picked the item up during the intro, and each guest then gets its own
                     // copy.
-                    if (collector == 0 && client && CoopSession.Role == CoopRole.Client
+                    if (collector == NetworkManager.ServerClientId && client && CoopSession.Role == CoopRole.Client
                         && TutorialSync.Active && existing.Item != null && !existing.IsResDrop
                         && TutorialSync.SharedInIntro(existing.Item))
                     {
