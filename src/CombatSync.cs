@@ -1235,9 +1235,9 @@ namespace GK2Coop
                 MainGame.PlayerData.staminaSystem.SetMax();
                 controller.View.UpdateStaminaBarState();
                 ShowTimeline();
-                string fighting = PlayerSync.Host?.Label ?? "the host";
-                CoopRunner.Toast("Fight! Help " + fighting + ": attack the enemies.", 6f);
-                CoopLog.Info($"Joined {fighting}'s fight with {(weapon != null ? weapon.id : "the default sword")}.");
+                string hostName = PlayerSync.Host?.Label ?? "the host";
+                CoopRunner.Toast("Fight! Help " + hostName + ": attack the enemies.", 6f);
+                CoopLog.Info($"Joined {hostName}'s fight with {(weapon != null ? weapon.id : "the default sword")}.");
                 ShowOverlay();
             }
             catch (Exception ex) { CoopLog.Error("Getting the weapon out failed", ex); }
@@ -1824,10 +1824,10 @@ namespace GK2Coop
                 case OpPlayerHit:
                     if (CoopSession.Role == CoopRole.Client)
                     {
-                        reader.ReadValueSafe(out int hp);
+                        reader.ReadValueSafe(out int damage);
                         // The host's hit arrives without armor taken off; our armor is taken off
                         // here and the result is clamped so it never heals.
-                        int incoming = hp - (MainGame.PlayerController?.PhysicalBody?.ArmorValue ?? 0);
+                        int incoming = damage - (MainGame.PlayerController?.PhysicalBody?.ArmorValue ?? 0);
                         OnPlayerHit(Mathf.Clamp(incoming, 0, int.MaxValue));
                     }
                     break;

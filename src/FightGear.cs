@@ -117,10 +117,10 @@ namespace GK2Coop
         /// </summary>
         public static bool DrawWeapon(PlayerController controller)
         {
-            Item carried = controller.Sword;
+            Item sword = controller.Sword;
             Item bow = controller.Bow;
             // The sword wins over the bow; a placeholder with id "empty" counts as no weapon.
-            ItemDef weapon = carried != null && carried.id != "empty" ? carried.Definition
+            ItemDef weapon = sword != null && sword.id != "empty" ? sword.Definition
                              : bow != null && bow.id != "empty" ? bow.Definition : null;
             // Returns false without equipping, because an empty definition would break attacking.
             if (weapon == null)

@@ -1007,7 +1007,7 @@ namespace GK2Coop
         /// Removes from every partner's carried items those that match,
         /// and returns how many went.
         /// </summary>
-        public static int MendCarried(Func<Item, bool> second)
+        public static int MendCarried(Func<Item, bool> isLeftover)
         {
             int mended = 0;
 
@@ -1017,7 +1017,7 @@ namespace GK2Coop
                 try
                 {
                     PartnerCharacter character = SafeOdin.Deserialize<PartnerCharacter>(latest[key]);
-                    int removed = character?.overheadItems?.RemoveAll(item => second(item)) ?? 0;
+                    int removed = character?.overheadItems?.RemoveAll(item => isLeftover(item)) ?? 0;
 
                     if (removed > 0)
                     {

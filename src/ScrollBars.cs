@@ -73,18 +73,18 @@ internal static class ScrollBars
         var knobImage = knob.GetComponent<Image>();
         CopyLook(knobImage, fill, new Color(0.66f, 0.54f, 0.23f, 1f));
 
-        var bar2 = bar.GetComponent<Scrollbar>();
-        bar2.handleRect = knobRect;
-        bar2.targetGraphic = knobImage;
-        bar2.direction = Scrollbar.Direction.BottomToTop;
+        var scrollbar = bar.GetComponent<Scrollbar>();
+        scrollbar.handleRect = knobRect;
+        scrollbar.targetGraphic = knobImage;
+        scrollbar.direction = Scrollbar.Direction.BottomToTop;
         // Keys move the area themselves; arrows here would fight the two.
-        bar2.navigation = new Navigation { mode = Navigation.Mode.None };
-        var colors = bar2.colors;
+        scrollbar.navigation = new Navigation { mode = Navigation.Mode.None };
+        var colors = scrollbar.colors;
         colors.highlightedColor = new Color(1.15f, 1.15f, 1.1f, 1f);
         colors.pressedColor = new Color(0.85f, 0.85f, 0.8f, 1f);
-        bar2.colors = colors;
+        scrollbar.colors = colors;
 
-        scroll.verticalScrollbar = bar2;
+        scroll.verticalScrollbar = scrollbar;
         scroll.verticalScrollbarVisibility = ScrollRect.ScrollbarVisibility.AutoHide;
         scroll.verticalScrollbarSpacing = 0f;
     }

@@ -111,13 +111,13 @@ namespace GK2Coop
             ReadIntro();
             // A started quest with an id starting "8_" or "9_" ends intro sharing, even when an
             // intro chapter is still open.
-            var v = introChapter >= 1 && introChapterOpen && !afterIntro;
+            var activeNow = introChapter >= 1 && introChapterOpen && !afterIntro;
             // Logs only on a change, because this is evaluated every time Active is read.
-            if (v != introActive)
-                CoopLog.Info(v ? $"The intro is under way (chapter {introChapter}): everyone gets its items."
+            if (activeNow != introActive)
+                CoopLog.Info(activeNow ? $"The intro is under way (chapter {introChapter}): everyone gets its items."
                     : "The intro is over: items aren't shared any more.");
-            introActive = v;
-            return v;
+            introActive = activeNow;
+            return activeNow;
         }
 
         // ---- the mode flag + the excluded-object list ----------------------------------------

@@ -178,7 +178,7 @@ internal partial class UICoopWindow
             // On the main page, Settings; on a sub-page, back where it came from; elsewhere, back
             // to main.
             leftButton.Draw(new UIDialogWindowData.ButtonData(
-                () => ShowPage(IsSubPage ? bansBack : page == Page.Main ? Page.Settings : Page.Main), page == Page.Main ? "Settings" : "Back", null, false, GameKey.Select, ""));
+                () => ShowPage(IsSubPage ? subPageBack : page == Page.Main ? Page.Settings : Page.Main), page == Page.Main ? "Settings" : "Back", null, false, GameKey.Select, ""));
         }
 
         if (rightButton != null)
@@ -382,10 +382,10 @@ internal partial class UICoopWindow
         AddTipIcon(row, settings, headerLabel, header, tip);
 
         // The entry box takes the space from one arrow to the other, where the value used to be.
-        var between = LocalRect(middle, (RectTransform)arrow.transform);
-        var beside = LocalRect(middle, (RectTransform)arrowOther.transform);
-        var left = Mathf.Min(between.xMin, beside.xMin);
-        var right = Mathf.Max(between.xMax, beside.xMax);
+        var decreaseRect = LocalRect(middle, (RectTransform)arrow.transform);
+        var increaseRect = LocalRect(middle, (RectTransform)arrowOther.transform);
+        var left = Mathf.Min(decreaseRect.xMin, increaseRect.xMin);
+        var right = Mathf.Max(decreaseRect.xMax, increaseRect.xMax);
         // The switch component is off, so its arrows and keys change nothing.
         settings.enabled = false;
         arrow.gameObject.SetActive(false);
@@ -628,19 +628,19 @@ internal partial class UICoopWindow
     /// A ? beside the setting's name, made from a copy of the row's arrow with a ? drawn in the
     /// value label's text; the tip shows over it.
     /// </summary>
-    private void AddTipIcon(GameObject rowObject, UISwitchButton row, TMP_Text name, string header, string tip)
+    private void AddTipIcon(GameObject rowObject, UISwitchButton switchButton, TMP_Text name, string header, string tip)
     {
         try
         {
-            var arrow = SwitchDecreaseField(row);
-            var amount = SwitchValueField(row);
+            var arrow = SwitchDecreaseField(switchButton);
+            var amount = SwitchValueField(switchButton);
             if (arrow == null || amount == null || name == null)
                 return;
 
             var icon = UnityEngine.Object.Instantiate(arrow.gameObject, rowObject.transform, false);
             icon.name = "GK2Coop tip";
             // Whether the arrow is drawn by separate images, not the icon's own.
-            var movement = false;
+            var arrowHasOwnImages = false;
             // An inert ? must not be reachable by gamepad, so the navigation items go.
             foreach (var item in icon.GetComponentsInChildren<GamepadNavigationItem>(true))
                 UnityEngine.Object.DestroyImmediate(item);
@@ -653,13 +653,13 @@ internal partial class UICoopWindow
                     if (transition?.targetImage != null && transition.targetImage.gameObject != icon)
                     {
                         transition.targetImage.gameObject.SetActive(false);   // the arrow's own images
-                        movement = true;
+                        arrowHasOwnImages = true;
                     }
                 UnityEngine.Object.DestroyImmediate(button);                   // no sound, no hover/press states
             }
             // Without separate arrow images, the arrow is drawn by the icon's own image: hidden.
             var background = icon.GetComponent<Image>();
-            if (!movement && background != null)
+            if (!arrowHasOwnImages && background != null)
                 background.enabled = false;
 
             var mark = UnityEngine.Object.Instantiate(amount.gameObject, icon.transform, false);

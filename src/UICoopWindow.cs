@@ -155,7 +155,7 @@ internal partial class UICoopWindow : LazyWindow<LazyWidgetDataBase>
     /// The page a sub-page (bans, mods) returns to; set only when entering a sub-page from a page
     /// that isn't one.
     /// </summary>
-    private Page bansBack;
+    private Page subPageBack;
     /// <summary>
     /// Set while one of this window's confirmations is open, so Close() can also close that dialog.
     /// </summary>
@@ -387,11 +387,11 @@ internal partial class UICoopWindow : LazyWindow<LazyWidgetDataBase>
             var outer = vsync.transform.parent;
             // The outer part is copied only when it holds exactly one switch and no slider;
             // otherwise the copy would carry another setting's controls.
-            var loadedAlone = !otherHeaderParts &&
+            var outerHoldsOnlySwitch = !otherHeaderParts &&
                 outer != null && outer.GetComponentsInChildren<UISwitchButton>(true).Length == 1 &&
                 outer.GetComponentsInChildren<UISlider>(true).Length == 0;
             var switchRow = UnityEngine.Object.Instantiate(
-                loadedAlone ? outer.gameObject : vsync.gameObject, templates, false);
+                outerHoldsOnlySwitch ? outer.gameObject : vsync.gameObject, templates, false);
             switchRow.name = "GK2Coop switch template";
             switchTemplate = switchRow;
         }
@@ -441,7 +441,7 @@ internal partial class UICoopWindow : LazyWindow<LazyWidgetDataBase>
     protected override bool OnPressedBack()
     {
         if (page != Page.Main)
-            ShowPage(IsSubPage ? bansBack : Page.Main);
+            ShowPage(IsSubPage ? subPageBack : Page.Main);
         else
             Close();
         // True: the back press was handled here and goes no further.
@@ -536,10 +536,10 @@ internal partial class UICoopWindow : LazyWindow<LazyWidgetDataBase>
         // Leaving the browse page ends the search; Close ends it too.
         if (page == Page.Browse && next != Page.Browse)
             SteamLobby.StopBrowsing();
-        // bansBack only remembers a page that isn't a sub-page, so going from Mods to Bans still
+        // subPageBack only remembers a page that isn't a sub-page, so going from Mods to Bans still
         // returns to the page before both.
         if (next is Page.Bans or Page.Mods && page is not (Page.Bans or Page.Mods))
-            bansBack = page;
+            subPageBack = page;
         page = next;
         if (next == Page.Browse)
             SteamLobby.PublicGames(true);
