@@ -30,10 +30,9 @@ namespace GK2Coop
         }
 
         /// <summary>
-        /// Putting OUR piece on = from the belt bag to the belt. We never ADD here: the old
-        /// version took what the mine had already put on us and gave a second one on top -
-        /// TWO swords in the pickup popup. Now: we have it -> it goes onto the belt (or does
-        /// what the game does with a duplicate), we don't -> the intro's own piece is added.
+        /// Putting OUR piece on = from the belt bag to the belt. Nothing is ADDED here, so a
+        /// piece we already carry is never given twice: we have it -> it goes onto the belt (or
+        /// does what the game does with a duplicate), we don't -> the intro's own piece is added.
         /// </summary>
         private static void EquipFromBag(PlayerData data, Item item)
         {
