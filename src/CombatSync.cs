@@ -379,7 +379,7 @@ namespace GK2Coop
                     SendHitFx(w.Data.UniqueId.Id, 0, weapon, context.Damage > 0, context.hitPosition, context.direction, null);
             }
             else if (target is PlayerPhysicalBody p && p == MainGame.PlayerController?.PhysicalBody)
-                SendHitFx(null, 0, weapon, context.Damage > 0, context.hitPosition, context.direction, null);
+                SendHitFx(null, NetworkManager.ServerClientId, weapon, context.Damage > 0, context.hitPosition, context.direction, null);
         }
 
         /// <summary>
@@ -395,7 +395,7 @@ namespace GK2Coop
                     SendHitFx(w.Data.UniqueId.Id, 0, -1, false, Vector3.zero, Vector3.zero, null);
             }
             else if (target is PlayerPhysicalBody p && p == MainGame.PlayerController?.PhysicalBody)
-                SendHitFx(null, 0, 0, true, Vector3.zero, Vector3.zero, null);
+                SendHitFx(null, NetworkManager.ServerClientId, 0, true, Vector3.zero, Vector3.zero, null);
         }
 
         /// <summary>The host's OP_HITFX: an object's uid, or else a player's id (0 for the host).</summary>
@@ -986,7 +986,7 @@ namespace GK2Coop
         public static Vector3? SpitStart(SpitProjectile spit)
         {
             if (CoopSession.Role != CoopRole.Host || registered.Count == 0 || spit == null
-                || !SpitHasFromField(spit) || ProjectileHitField((Projectile)spit)) return null;
+                || !SpitHasFromField(spit) || ProjectileHitField(spit)) return null;
             return SpitFromField(spit);
         }
 
@@ -994,7 +994,7 @@ namespace GK2Coop
         public static void CheckSpit(SpitProjectile spit, Vector3 from)
         {
             // A spit not yet spawned or already hit is skipped.
-            if (!ProjectileSpawnedField((Projectile)spit) || ProjectileHitField((Projectile)spit) || SpitFinalizeHit == null) return;
+            if (!ProjectileSpawnedField(spit) || ProjectileHitField(spit) || SpitFinalizeHit == null) return;
             var to = SpitFromField(spit);
             foreach (var kv in registered.ToList())
             {
@@ -1064,7 +1064,7 @@ namespace GK2Coop
             var data = MainGame.WorldData?.GetWgoData(SGuid.Parse(uid));
 
             // The partner has to be near what he hit.
-            if (data != null && !HostGuard.Near(sender, data.Position, data.id, 30f)) return;
+            if (data != null && !HostGuard.Near(sender, data.Position, data.id, HostGuard.DefaultRange)) return;
 
             // Damage is limited per partner and object before the harvest note and the apply.
             damage = HostGuard.LimitDamage(sender, uid, damage);
@@ -1235,9 +1235,9 @@ namespace GK2Coop
                 MainGame.PlayerData.staminaSystem.SetMax();
                 controller.View.UpdateStaminaBarState();
                 ShowTimeline();
-                string fighting = PlayerSync.Host?.Label ?? "the host";
-                CoopRunner.Toast("Fight! Help " + fighting + ": attack the enemies.", 6f);
-                CoopLog.Info($"Joined {fighting}'s fight with {(weapon != null ? weapon.id : "the default sword")}.");
+                string hostName = PlayerSync.Host?.Label ?? "the host";
+                CoopRunner.Toast("Fight! Help " + hostName + ": attack the enemies.", 6f);
+                CoopLog.Info($"Joined {hostName}'s fight with {(weapon != null ? weapon.id : "the default sword")}.");
                 ShowOverlay();
             }
             catch (Exception ex) { CoopLog.Error("Getting the weapon out failed", ex); }
@@ -1824,10 +1824,10 @@ namespace GK2Coop
                 case OpPlayerHit:
                     if (CoopSession.Role == CoopRole.Client)
                     {
-                        reader.ReadValueSafe(out int hp);
+                        reader.ReadValueSafe(out int damage);
                         // The host's hit arrives without armor taken off; our armor is taken off
                         // here and the result is clamped so it never heals.
-                        int incoming = hp - (MainGame.PlayerController?.PhysicalBody?.ArmorValue ?? 0);
+                        int incoming = damage - (MainGame.PlayerController?.PhysicalBody?.ArmorValue ?? 0);
                         OnPlayerHit(Mathf.Clamp(incoming, 0, int.MaxValue));
                     }
                     break;
@@ -1856,7 +1856,7 @@ namespace GK2Coop
 
                 // Op 10 belongs to ProjectileSync and shares this channel, which is why the op
                 // list skips 10.
-                case 10: // a shot, handled by ProjectileSync
+                case ProjectileSync.OpShot: // a shot, handled by ProjectileSync
                     ProjectileSync.OnShot(sender, reader);
                     break;
 

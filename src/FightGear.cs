@@ -30,10 +30,9 @@ namespace GK2Coop
         }
 
         /// <summary>
-        /// Putting OUR piece on = from the belt bag to the belt. We never ADD here: the old
-        /// version took what the mine had already put on us and gave a second one on top -
-        /// TWO swords in the pickup popup. Now: we have it -> it goes onto the belt (or does
-        /// what the game does with a duplicate), we don't -> the intro's own piece is added.
+        /// Putting OUR piece on = from the belt bag to the belt. Nothing is ADDED here, so a
+        /// piece we already carry is never given twice: we have it -> it goes onto the belt (or
+        /// does what the game does with a duplicate), we don't -> the intro's own piece is added.
         /// </summary>
         private static void EquipFromBag(PlayerData data, Item item)
         {
@@ -117,10 +116,10 @@ namespace GK2Coop
         /// </summary>
         public static bool DrawWeapon(PlayerController controller)
         {
-            Item carried = controller.Sword;
+            Item sword = controller.Sword;
             Item bow = controller.Bow;
             // The sword wins over the bow; a placeholder with id "empty" counts as no weapon.
-            ItemDef weapon = carried != null && carried.id != "empty" ? carried.Definition
+            ItemDef weapon = sword != null && sword.id != "empty" ? sword.Definition
                              : bow != null && bow.id != "empty" ? bow.Definition : null;
             // Returns false without equipping, because an empty definition would break attacking.
             if (weapon == null)
