@@ -10,7 +10,7 @@ namespace GK2Coop
         /// <summary>
         /// Client id 0 without a name is labelled "Host", assuming the host has client id 0.
         /// </summary>
-        public string Label => !string.IsNullOrEmpty(Name) ? Name : ClientId != 0 ? $"Player {ClientId}" : "Host";
+        public string Label => !string.IsNullOrEmpty(Name) ? Name : ClientId != Unity.Netcode.NetworkManager.ServerClientId ? $"Player {ClientId}" : "Host";
         public string Scene = "";
         public byte[] Customization;
 

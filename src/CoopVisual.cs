@@ -98,7 +98,7 @@ namespace GK2Coop
             if (CoopSession.Role != CoopRole.Host || id != Rummage || at == null || !CoopSession.HasReadyClients) return;
             Wgo wgo = at.GetComponentInParent<Wgo>();
             if (wgo?.Data?.UniqueId != null)
-                Send(0, id, AtObject, Vector3.zero, wgo.Data.UniqueId.Id, 0, null);
+                Send(NetworkManager.ServerClientId, id, AtObject, Vector3.zero, wgo.Data.UniqueId.Id, 0, null);
         }
 
         /// <summary>

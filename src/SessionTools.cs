@@ -356,7 +356,7 @@ internal static class SessionTools
                     var shown = host ? PartnerProfiles.NameOf(source)
                         : !string.IsNullOrEmpty(name) ? Clean(name) : null;
                     // The host itself, whose own game has no session player.
-                    if (shown == null && source == 0) shown = PartnerProfiles.LobbyHostName;
+                    if (shown == null && source == NetworkManager.ServerClientId) shown = PartnerProfiles.LobbyHostName;
                     Show(source, shown ?? PlayerSync.Get(source)?.Label ?? $"Player {source}", text);
                 }
                 break;
@@ -385,17 +385,17 @@ internal static class SessionTools
                 removedBy = CoopMessages.ReadString(ref reader);
                 break;
 
-            case 13 when !host:
+            case StackSizes.Op when !host:
                 StackSizes.OnMessage(ref reader);
                 break;
 
             // Anywhere in the world, lobby peer or player: somebody can open the teleport window
             // without having joined yet.
-            case 8:
-            case 9:
-            case 10:
-            case 11:
-            case 12:
+            case PlayerTeleports.OpBring:
+            case PlayerTeleports.OpWhere:
+            case PlayerTeleports.OpHere:
+            case PlayerTeleports.OpCantCome:
+            case PlayerTeleports.OpGoRequest:
                 PlayerTeleports.OnMessage(op, sender, ref reader);
                 break;
 

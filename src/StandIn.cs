@@ -582,7 +582,7 @@ internal static class StandIn
     /// <summary>The host's avatar is hidden while our own character stands in for it.</summary>
     public static bool HidesAvatarOf(RemotePlayer remote)
         => CoopSession.Role == CoopRole.Client && Active && !inPlace && remote != null
-           && remote.ClientId == 0;
+           && remote.ClientId == NetworkManager.ServerClientId;
 
     /// <summary>We're being moved: joining, or a teleport is running.</summary>
     public static bool Moving => joinFixPending || joinArriving || IsTeleporting();
