@@ -170,11 +170,11 @@ namespace GK2Coop
                 t.inspirationsProgression = new List<InspirationProgressData>();
                 foreach (string entry in f[7].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    string[] i = entry.Split(':');
+                    string[] parts = entry.Split(':');
                     // An inspiration is kept only if it has exactly three parts and its id is in
                     // the inspiration cache.
-                    if (i.Length == 3 && GameBalance.Me.inspirationLevelsCache != null && GameBalance.Me.inspirationLevelsCache.ContainsKey(i[0]))
-                        t.inspirationsProgression.Add(new InspirationProgressData(i[0], Int(i[1]), Int(i[2])));
+                    if (parts.Length == 3 && GameBalance.Me.inspirationLevelsCache != null && GameBalance.Me.inspirationLevelsCache.ContainsKey(parts[0]))
+                        t.inspirationsProgression.Add(new InspirationProgressData(parts[0], Int(parts[1]), Int(parts[2])));
                 }
             }
             return data;

@@ -49,7 +49,7 @@ namespace GK2Coop
             var known = new HashSet<Guid>();
             // Ends up holding exactly the scene zombies that survived: placed once in the scenes
             // and absent from the store.
-            var stored = new HashSet<Guid>();
+            var sceneZombies = new HashSet<Guid>();
             // The order of gameSceneDataList decides which duplicate survives, since the first
             // scene met keeps it.
             foreach (var scene in world.gameSceneDataList)
@@ -69,17 +69,17 @@ namespace GK2Coop
                         continue;
                     }
                     // Only the single surviving scene copy of a zombie reaches this line.
-                    if (wgo is ZombieWgoData) stored.Add(wgo.UniqueId.Guid);
+                    if (wgo is ZombieWgoData) sceneZombies.Add(wgo.UniqueId.Guid);
                 }
             }
 
-            // An on-scene id is kept only if it is non-null, names a zombie in stored, and is met
-            // for the first time. With ids [A, null, A, C] and only A stored, [A] remains and
+            // An on-scene id is kept only if it is non-null, names a zombie in sceneZombies, and is met
+            // for the first time. With ids [A, null, A, C] and only A in sceneZombies, [A] remains and
             // taken grows by 3.
             var onScene = zombies.zombieOnSceneWgoIds;
-            var emptied = new HashSet<Guid>();
+            var keptOnScene = new HashSet<Guid>();
             for (int i = 0; i < onScene.Count; i++)
-                if (onScene[i] == null || !stored.Contains(onScene[i].Guid) || !emptied.Add(onScene[i].Guid))
+                if (onScene[i] == null || !sceneZombies.Contains(onScene[i].Guid) || !keptOnScene.Add(onScene[i].Guid))
                 {
                     onScene.RemoveAt(i--);
                     taken++;
@@ -156,18 +156,18 @@ namespace GK2Coop
             {
                 // Becomes true if the locked id or any definition reached through its lvlUpId
                 // chain stands active.
-                bool held_ = false;
+                bool chainActive = false;
                 // Stops the walk at a definition met twice, so a chain A to B to A ends after B.
                 var seen = new HashSet<string>();
                 // Walks the upgrade chain. For locked A with A to B to C, where only C is active,
-                // held_ turns true at C and A stays locked.
+                // chainActive turns true at C and A stays locked.
                 for (var step = GameBalance.Me.GetDataOrNull<TownBuildingDef>(id);
-                     step != null && seen.Add(step.id) && !held_;
+                     step != null && seen.Add(step.id) && !chainActive;
                      step = string.IsNullOrEmpty(step.lvlUpId) ? null : GameBalance.Me.GetDataOrNull<TownBuildingDef>(step.lvlUpId))
-                    held_ = held.Contains(step.id);
+                    chainActive = held.Contains(step.id);
                 // seen stays empty when the id has no definition in GameBalance, so such locks are
                 // left alone.
-                if (!held_ && seen.Count > 0)
+                if (!chainActive && seen.Count > 0)
                 {
                     knowledge.lockedTownBuildings.Remove(id);
                     cleared.Add(id);
@@ -270,13 +270,13 @@ namespace GK2Coop
         static bool Prefix(PlayerData __instance, Item item)
         {
             if (item == null || __instance.OverheadItems == null) return true;
-            bool alive = item.UniqueId != null && !item.UniqueId.IsEmpty
+            bool byUid = item.UniqueId != null && !item.UniqueId.IsEmpty
                          && item.Definition != null && (item.Definition.isLinkedToWgo || BodyCopies.IsBody(item));
             foreach (var held in __instance.OverheadItems)
             {
                 // Skips a held item that is a different object and either is not compared by uid
                 // or has another uid.
-                if (held != item && (!alive || held?.UniqueId == null || held.UniqueId.Guid != item.UniqueId.Guid)) continue;
+                if (held != item && (!byUid || held?.UniqueId == null || held.UniqueId.Guid != item.UniqueId.Guid)) continue;
                 CoopLog.Warn($"{item.id} ({item.UniqueId?.Id}) is already in these hands: left out.");
                 return false;
             }

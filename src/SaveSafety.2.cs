@@ -83,11 +83,11 @@ internal sealed class SafeBinder : DefaultSerializationBinder
             }
         }
         string ns = type.Namespace ?? "";
-        foreach (string bar in RefusedNamespaces)
+        foreach (string refused in RefusedNamespaces)
         {
             // Matching the whole namespace or a dotted child means "System.IO" blocks
             // "System.IO.Pipes" but not a namespace such as "System.IOX".
-            if (ns == bar || ns.StartsWith(bar + ".", StringComparison.Ordinal))
+            if (ns == refused || ns.StartsWith(refused + ".", StringComparison.Ordinal))
             {
                 return false;
             }

@@ -1891,12 +1891,12 @@ internal static class StandIn
             reader.ReadValueSafe(out hostWispScale);
             reader.ReadValueSafe(out int wispType);
             hostPreset = CoopMessages.ReadString(ref reader);
-            var prev = PlayerSync.Host;
+            var host = PlayerSync.Host;
             // The preset is filed under the host's scene only while that scene is settled, so a
             // preset sent during a transition isn't filed under the scene being left.
-            if (prev != null && !prev.Transitioning && !string.IsNullOrEmpty(prev.Scene)
+            if (host != null && !host.Transitioning && !string.IsNullOrEmpty(host.Scene)
                 && !string.IsNullOrEmpty(hostPreset))
-                hostPresetIn[prev.Scene] = hostPreset;
+                hostPresetIn[host.Scene] = hostPreset;
             hostWispActive = active != 0;
             hostWispType = (WispType)wispType;
             haveDirector = true;

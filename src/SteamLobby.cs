@@ -420,13 +420,13 @@ namespace GK2Coop
                 if (!CoopRunner.AnyMenuShown) CoopRunner.ShowWindow();
                 return;
             }
-            var their2 = SteamMatchmaking.GetLobbyData(id, KeyVersion);
+            var hostRelease = SteamMatchmaking.GetLobbyData(id, KeyVersion);
             // A different release with the same protocol still joins, so this only warns; an empty
             // version key skips the warning.
-            if (!string.IsNullOrEmpty(their2) && their2 != Plugin.Release)
+            if (!string.IsNullOrEmpty(hostRelease) && hostRelease != Plugin.Release)
             {
-                CoopLog.Warn(name + " has GK2 Co-op " + their2 + "; we have " + Plugin.Release + ".");
-                CoopRunner.Toast(name + " has GK2 Co-op " + their2 + ", you have " + Plugin.Release +
+                CoopLog.Warn(name + " has GK2 Co-op " + hostRelease + "; we have " + Plugin.Release + ".");
+                CoopRunner.Toast(name + " has GK2 Co-op " + hostRelease + ", you have " + Plugin.Release +
                                  ". You can play together, but update to the same build.", 8f);
             }
             // The proof is salted with the host's own lobby salt, so it matches only the salt
@@ -653,7 +653,7 @@ namespace GK2Coop
             max = max > 0 ? max : SteamMatchmaking.GetLobbyMemberLimit(id);
             var title = Clean(SteamMatchmaking.GetLobbyData(id, KeyTitle));
             // The host's own name, used when no name is given.
-            var host2 = Clean(SteamMatchmaking.GetLobbyData(id, KeyName));
+            var hostName = Clean(SteamMatchmaking.GetLobbyData(id, KeyName));
             // Host falls back from the caller's name to the host's own name key, then to "Someone"
             // when both are empty.
             return new HostedWorld
@@ -661,7 +661,7 @@ namespace GK2Coop
                 Lobby = id.m_SteamID,
                 Host = !string.IsNullOrEmpty(host)
                     ? host
-                    : string.IsNullOrEmpty(host2) ? "Someone" : host2,
+                    : string.IsNullOrEmpty(hostName) ? "Someone" : hostName,
                 Version = Clean(SteamMatchmaking.GetLobbyData(id, KeyVersion)),
                 SameVersion = string.IsNullOrEmpty(protocol) || protocol == 42.ToString(),
                 Title = string.IsNullOrEmpty(title) ? null : title,
@@ -761,10 +761,10 @@ namespace GK2Coop
                 }
                 var persona = SteamFriends.GetFriendPersonaName(friend);
                 // The lobby's host may not be the friend seen in it: name the host instead.
-                var own = SteamMatchmaking.GetLobbyData(wherever, KeyHost);
+                var hostIdText = SteamMatchmaking.GetLobbyData(wherever, KeyHost);
                 // When the host key names someone other than this friend, the host's name is
                 // shown; if Steam does not know that name, the name key from the lobby is used.
-                if (ulong.TryParse(own, out var hostSteamId) && hostSteamId != friend.m_SteamID)
+                if (ulong.TryParse(hostIdText, out var hostSteamId) && hostSteamId != friend.m_SteamID)
                 {
                     var named = Describe(new CSteamID(hostSteamId));
                     persona = named == "a Steam user"
