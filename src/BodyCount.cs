@@ -178,7 +178,7 @@ namespace GK2Coop
                     // The host's overhead items are added to the world count, since carried bodies
                     // are not in the world data.
                     inWorld += (int)CountInItems.Invoke(null, new object[] { gameSave.playerData.OverheadItems }) + carried;
-                    var recorded = (int)gameSave.playerData.GetResInt(Key);
+                    var recorded = gameSave.playerData.GetResInt(Key);
                     CoopLog.Debug("Bodies in the world: " + Describe(gameSave) + "; " + carried + " carried by partners");
                     if (inWorld == recorded)
                     {

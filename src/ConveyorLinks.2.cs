@@ -99,7 +99,7 @@ namespace GK2Coop
         public static void OnLinked(Wgo built)
         {
             // Temporary pieces and pieces with no id are never synced.
-            if (!(built?.Data is ConveyorWgoData piece) || piece.UniqueId == (SGuid)null || piece.isTempObject) return;
+            if (!(built?.Data is ConveyorWgoData piece) || piece.UniqueId == null || piece.isTempObject) return;
 
             // The host's own -- the tick does it, at a delay.
             if (CoopSession.Role == CoopRole.Host) { hostPlaced[piece.UniqueId.Id] = Time.unscaledTime + SendAfterSeconds; return; }
@@ -456,7 +456,7 @@ namespace GK2Coop
         {
             // The seen set stops cycles through extensions and hard links, which can point back at
             // the root.
-            if (data?.UniqueId == (SGuid)null || !seen.Add(data.UniqueId.Id)) return;
+            if (data?.UniqueId == null || !seen.Add(data.UniqueId.Id)) return;
 
             foreach (var id in data.AttachedWorkbenchExtensions)
                 NoteNeighbours(MainGame.WorldData.GetWgoData(id), seen);
@@ -581,7 +581,7 @@ namespace GK2Coop
         /// <summary>Why a conveyor piece on the host should be cleaned up, or null when it shouldn't.</summary>
         public static string DescribeCleanUp(WgoData data)
         {
-            if (CoopSession.Role != CoopRole.Host || !(data is ConveyorWgoData) || data.UniqueId == (SGuid)null) return null;
+            if (CoopSession.Role != CoopRole.Host || !(data is ConveyorWgoData) || data.UniqueId == null) return null;
 
             var view = GameScene.GetWgoViewGlobal(data.UniqueId);
             if (view == null || view.MainWgoPart == null) return "with no view here";
@@ -636,7 +636,7 @@ namespace GK2Coop
         /// <summary>A piece that can't be removed on its own, with no workbench that holds it or stands beside it.</summary>
         public static bool Orphaned(WgoData data)
         {
-            if (!(data is ConveyorWgoData piece) || piece.UniqueId == (SGuid)null
+            if (!(data is ConveyorWgoData piece) || piece.UniqueId == null
                 || piece.GetGameResInt(NotRemovable) <= 0 || piece.GetGameResInt("lock_building_removal") > 0) return false;
 
             if (orphanChecked.TryGetValue(piece.UniqueId.Id, out var checkedBefore) && Time.unscaledTime < checkedBefore.Value)
@@ -659,7 +659,7 @@ namespace GK2Coop
             {
                 if (ReferenceEquals(other, piece)) continue;
                 // The piece is not orphaned if any piece holds it by a hard link, of any kind.
-                if (other.HardConnectedWGOs.Any(g => g != (SGuid)null && g.Guid == piece.UniqueId.Guid)) return false;
+                if (other.HardConnectedWGOs.Any(g => g != null && g.Guid == piece.UniqueId.Guid)) return false;
                 if (other.Definition?.conveyorType == ConveyorElementType.Workbench
                     && (other.Position - piece.Position).sqrMagnitude <= BesideWorkbench * BesideWorkbench) return false;
             }
