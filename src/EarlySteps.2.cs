@@ -117,8 +117,7 @@ namespace GK2Coop {
             // An unnoted step is still taken up when the quest has a known spot and its object is
             // already gone.
             if (!noted && !(KnownSpots.ContainsKey(quest.id) && AlreadyDone(type, id))) return;
-            var pc = MainGame.PlayerController;
-            var body = pc?.PhysicalBody;
+            var body = MainGame.PlayerController?.PhysicalBody;
             if (body == null) return;
             // The host's current position marks where the quest opened; the host must be within
             // OpenedHereRadius of it.
@@ -151,8 +150,7 @@ namespace GK2Coop {
                         CoopLog.Warn($"Quest '{quest.id}' waits for {type} '{id}', which is done, but GD point '{token}' isn't in this world: left as it is.");
                     continue;
                 }
-                var pc = MainGame.PlayerController;
-                var body = pc?.PhysicalBody;
+                var body = MainGame.PlayerController?.PhysicalBody;
                 if (spot == null && body == null) continue; // can't tell where it happened
                 pending[quest.id] = new Pending {
                     Type = type, Id = id, Noted = noted,

@@ -791,10 +791,9 @@ namespace GK2Coop
             if (c.inventory != null) data.inventory = c.inventory;
             if (c.toolBeltInventory != null) data.toolBeltInventory = c.toolBeltInventory;
             OverheadItemsField(data) = c.overheadItems ?? new List<Item>();
-            var cRes = c.res;
             // Any marker already in the resources is dropped before the current ones are written,
             // so each saved partner carries exactly one of each.
-            var res = new GameRes(cRes?.List?.Where(a => a != null && a.type != null && !a.type.StartsWith(NameMarker) && !a.type.StartsWith(SteamMarker))
+            var res = new GameRes(c.res?.List?.Where(a => a != null && a.type != null && !a.type.StartsWith(NameMarker) && !a.type.StartsWith(SteamMarker))
                 .Select(a => new GameResAtom(a)).ToList() ?? new List<GameResAtom>());
             // The name marker is what TryReadPartner finds; without a stored name the shown name
             // stands in.

@@ -807,8 +807,7 @@ namespace GK2Coop
             // Out-of-range indexes, from keys past the end or a panel already cleared, are
             // ignored.
             if (index < 0 || index >= answerIds.Count) return;
-            string id = answerIds[index];
-            SendAnswerId(id);
+            SendAnswerId(answerIds[index]);
             // The panel clears right after sending so a second click can't send another pick.
             ClearAnswers();
         }
