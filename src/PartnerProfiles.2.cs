@@ -214,7 +214,7 @@ namespace GK2Coop
         public static void Tick()
         {
             // During a shared sleep the interval is 5 seconds rather than UploadInterval.
-            var interval = SleepSync.InSharedSleep ? 5f : UploadInterval;
+            var interval = SleepSync.InSharedSleep ? SleepUploadInterval : UploadInterval;
             // lastUpload starts at -100, so the first tick in the world uploads at once.
             if (CoopSession.Role == CoopRole.Client && CoopSession.ClientInWorld && Time.unscaledTime - lastUpload >= interval) UploadCharacter();
         }
