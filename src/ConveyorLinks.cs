@@ -1021,8 +1021,8 @@ namespace GK2Coop
                 CoopMessages.WriteString(ref writer, chest.UniqueId.Id);
                 // The direction goes over the wire as an int. OnSlot compares it the same way, so
                 // the enum values must match on both sides.
-                var slotIndex = (int) slot.slotPosDirection;
-                writer.WriteValueSafe(slotIndex);
+                var direction = (int) slot.slotPosDirection;
+                writer.WriteValueSafe(direction);
                 writer.WriteValueSafe(slot.slotIndex);
                 // A null item is sent as an empty string, and the receiver applies that string as
                 // it is.

@@ -245,10 +245,10 @@ namespace GK2Coop {
             if (craft == null) return false;
             if (craft.isOneTimeCraft && (MainGame.Instance.GameSave.knowledgeSystem?.IsOneTimeCraftCompleted(craft) ?? false))
                 return true;
-            var hunts = craft.craftsIn?.Where(s => !string.IsNullOrEmpty(s)).ToList();
+            var madeIn = craft.craftsIn?.Where(s => !string.IsNullOrEmpty(s)).ToList();
             // An empty or missing craftsIn list counts as not done; otherwise every listed object
             // must be defined and gone.
-            return hunts != null && hunts.Count > 0 && hunts.All(s => balance.GetDataOrNull<WGODef>(s) != null && world.GetWgoData(s) == null);
+            return madeIn != null && madeIn.Count > 0 && madeIn.All(s => balance.GetDataOrNull<WGODef>(s) != null && world.GetWgoData(s) == null);
         }
 
         // Whether the host's character is in the step's scene and within its radius (Pending.Spot/Radius).

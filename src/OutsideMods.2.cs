@@ -58,7 +58,7 @@ namespace GK2Coop
         {
             string root = Full(Paths.GameRootPath);
             string data = Full(Paths.ManagedPath);
-            string coop = Full(Paths.BepInExRootPath);
+            string bepInEx = Full(Paths.BepInExRootPath);
             // Unlike the other roots this is not made absolute, so it only matches if the game
             // root already is.
             string kebo = System.IO.Path.Combine(root, "Kebo") + System.IO.Path.DirectorySeparatorChar;
@@ -86,7 +86,7 @@ namespace GK2Coop
                 // Names are matched by prefix, so any assembly whose name starts with "System" or
                 // "Unity" is dropped too.
                 if (Libraries.Any(l => name.Name.StartsWith(l, StringComparison.OrdinalIgnoreCase)) ||
-                    location.StartsWith(coop, StringComparison.OrdinalIgnoreCase) ||
+                    location.StartsWith(bepInEx, StringComparison.OrdinalIgnoreCase) ||
                     FrameworkMods.Assemblies.Contains(assembly))
                 {
                     continue;

@@ -249,9 +249,9 @@ namespace GK2Coop
       foreach (var g in going.Where(g => Time.unscaledTime > g.at).ToList())
       {
         going.Remove(g);
-        var who = NameOf(g.target) + " didn't say where they are: not going.";
-        if (g.asker == 0) CoopRunner.Notify(who);
-        else SessionTools.NoticeTo(g.asker, who);
+        var notice = NameOf(g.target) + " didn't say where they are: not going.";
+        if (g.asker == 0) CoopRunner.Notify(notice);
+        else SessionTools.NoticeTo(g.asker, notice);
       }
 
       var pc = MainGame.PlayerController;

@@ -49,16 +49,16 @@ internal static class ScrollBars
             CoopLog.Debug("The Settings window's slider wasn't there to copy the scroll bar's look from: " + ex.Message);
         }
 
-        var item = (RectTransform)scroll.transform;
+        var view = (RectTransform)scroll.transform;
         var layer = scroll.gameObject.layer;
-        var width = item.rect.width;
+        var width = view.rect.width;
         var gap = (width - rowsWidth) / 2f;
         var inset = gap >= 5f ? -(gap - Width) / 2f : Gap + Width;
 
         var barGo = new GameObject("GK2Coop rows bar", typeof(RectTransform), typeof(Image), typeof(Scrollbar));
         barGo.layer = layer;
         var bar = (RectTransform)barGo.transform;
-        bar.SetParent(item, false);
+        bar.SetParent(view, false);
         bar.anchorMin = new Vector2(1f, 0f);
         bar.anchorMax = new Vector2(1f, 1f);
         bar.pivot = new Vector2(1f, 0.5f);
@@ -83,18 +83,18 @@ internal static class ScrollBars
         var knob = handleGo.GetComponent<Image>();
         CopyLook(knob, fill, new Color(0.66f, 0.54f, 0.23f, 1f));
 
-        var bar2 = barGo.GetComponent<Scrollbar>();
-        bar2.handleRect = handle;
-        bar2.targetGraphic = knob;
-        bar2.direction = Scrollbar.Direction.BottomToTop;
-        bar2.navigation = new Navigation { mode = Navigation.Mode.None };
+        var scrollbar = barGo.GetComponent<Scrollbar>();
+        scrollbar.handleRect = handle;
+        scrollbar.targetGraphic = knob;
+        scrollbar.direction = Scrollbar.Direction.BottomToTop;
+        scrollbar.navigation = new Navigation { mode = Navigation.Mode.None };
         // Only a slight tint on highlight and press, so that the handle keeps its own color.
-        var stripe = bar2.colors;
-        stripe.highlightedColor = new Color(1.15f, 1.15f, 1.10f, 1f);
-        stripe.pressedColor = new Color(0.85f, 0.85f, 0.80f, 1f);
-        bar2.colors = stripe;
+        var colors = scrollbar.colors;
+        colors.highlightedColor = new Color(1.15f, 1.15f, 1.10f, 1f);
+        colors.pressedColor = new Color(0.85f, 0.85f, 0.80f, 1f);
+        scrollbar.colors = colors;
 
-        scroll.verticalScrollbar = bar2;
+        scroll.verticalScrollbar = scrollbar;
         scroll.verticalScrollbarVisibility = ScrollRect.ScrollbarVisibility.AutoHide;
         scroll.verticalScrollbarSpacing = 0f;
     }
