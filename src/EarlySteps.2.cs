@@ -117,8 +117,7 @@ namespace GK2Coop {
             // An unnoted step is still taken up when the quest has a known spot and its object is
             // already gone.
             if (!noted && !(KnownSpots.ContainsKey(quest.id) && AlreadyDone(type, id))) return;
-            var pc = MainGame.PlayerController;
-            var body = pc?.PhysicalBody;
+            var body = MainGame.PlayerController?.PhysicalBody;
             if (body == null) return;
             // The host's current position marks where the quest opened; the host must be within
             // OpenedHereRadius of it.
@@ -151,8 +150,7 @@ namespace GK2Coop {
                         CoopLog.Warn($"Quest '{quest.id}' waits for {type} '{id}', which is done, but GD point '{token}' isn't in this world: left as it is.");
                     continue;
                 }
-                var pc = MainGame.PlayerController;
-                var body = pc?.PhysicalBody;
+                var body = MainGame.PlayerController?.PhysicalBody;
                 if (spot == null && body == null) continue; // can't tell where it happened
                 pending[quest.id] = new Pending {
                     Type = type, Id = id, Noted = noted,
@@ -247,10 +245,10 @@ namespace GK2Coop {
             if (craft == null) return false;
             if (craft.isOneTimeCraft && (MainGame.Instance.GameSave.knowledgeSystem?.IsOneTimeCraftCompleted(craft) ?? false))
                 return true;
-            var hunts = craft.craftsIn?.Where(s => !string.IsNullOrEmpty(s)).ToList();
+            var madeIn = craft.craftsIn?.Where(s => !string.IsNullOrEmpty(s)).ToList();
             // An empty or missing craftsIn list counts as not done; otherwise every listed object
             // must be defined and gone.
-            return hunts != null && hunts.Count > 0 && hunts.All(s => balance.GetDataOrNull<WGODef>(s) != null && world.GetWgoData(s) == null);
+            return madeIn != null && madeIn.Count > 0 && madeIn.All(s => balance.GetDataOrNull<WGODef>(s) != null && world.GetWgoData(s) == null);
         }
 
         // Whether the host's character is in the step's scene and within its radius (Pending.Spot/Radius).
