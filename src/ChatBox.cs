@@ -801,7 +801,6 @@ namespace GK2Coop
 
         private void Page(int direction)
         {
-            var content = (RectTransform)this.content;
             var extra = content.rect.height - scroll.viewport.rect.height;
             // When the content fits inside the viewport there is nothing to scroll, and dividing
             // by extra would give infinity or a negative value.

@@ -200,7 +200,7 @@ namespace GK2Coop
             if (!HostSends || string.IsNullOrEmpty(trigger)) return;
             Send(null, w =>
             {
-                w.WriteValueSafe((byte)OpPlayerTrigger);
+                w.WriteValueSafe(OpPlayerTrigger);
                 CoopMessages.WriteString(ref w, "");
                 CoopMessages.WriteString(ref w, trigger);
             });
@@ -213,7 +213,7 @@ namespace GK2Coop
             if (!HostSends) return;
             Send(null, w =>
             {
-                w.WriteValueSafe((byte)OpPlayerState);
+                w.WriteValueSafe(OpPlayerState);
                 CoopMessages.WriteString(ref w, "");
                 w.WriteValueSafe((int)state);
             });
@@ -229,7 +229,7 @@ namespace GK2Coop
             var path = PathOf(target.transform);
             Send(null, w =>
             {
-                w.WriteValueSafe((byte)OpObjectTrigger);
+                w.WriteValueSafe(OpObjectTrigger);
                 CoopMessages.WriteString(ref w, path);
                 CoopMessages.WriteString(ref w, trigger);
             });
@@ -301,7 +301,7 @@ namespace GK2Coop
             var events = data.Events?.Where(e => e != null).ToList() ?? new List<InteractionEvent>();
             Send(null, w =>
             {
-                w.WriteValueSafe((byte)OpInteractionEventList);
+                w.WriteValueSafe(OpInteractionEventList);
                 CoopMessages.WriteString(ref w, data.UniqueId.Id);
                 w.WriteValueSafe(events.Count);
                 foreach (var e in events)
@@ -318,7 +318,7 @@ namespace GK2Coop
             if (!HostSends || data?.UniqueId == null) return;
             Send(null, w =>
             {
-                w.WriteValueSafe((byte)OpAnimController);
+                w.WriteValueSafe(OpAnimController);
                 CoopMessages.WriteString(ref w, data.UniqueId.Id);
                 w.WriteValueSafe((byte)(enable ? 1 : 0));
             });
@@ -332,7 +332,7 @@ namespace GK2Coop
             if (!HostSends || data?.UniqueId == null) return;
             Send(null, w =>
             {
-                w.WriteValueSafe((byte)OpDirectorPlay);
+                w.WriteValueSafe(OpDirectorPlay);
                 CoopMessages.WriteString(ref w, data.UniqueId.Id);
             });
             CoopLog.Debug($"Timeline of {data.id} started: sent.");
@@ -346,7 +346,7 @@ namespace GK2Coop
             var ids = (targets ?? new List<WgoData>()).Where(t => t?.UniqueId != null).Select(t => t.UniqueId.Id).ToList();
             Send(null, w =>
             {
-                w.WriteValueSafe((byte)OpAttackEmulation);
+                w.WriteValueSafe(OpAttackEmulation);
                 CoopMessages.WriteString(ref w, attacker.UniqueId.Id);
                 w.WriteValueSafe((byte)(sword ? 1 : 0));
                 w.WriteValueSafe(action);

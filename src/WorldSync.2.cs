@@ -571,7 +571,7 @@ namespace GK2Coop
 			for (int i = 0; i < count; i++)
 			{
 				CoopMessages.WriteString(ref w, entries[i].type ?? "");
-				w.WriteValueSafe((float)entries[i].value);
+				w.WriteValueSafe(entries[i].value);
 			}
 			var texts = data.GameResStr;
 			int textCount = texts?.Keys.Count ?? 0;
@@ -633,7 +633,7 @@ namespace GK2Coop
 			{
 				foreach (var atom in new List<LazyBearTechnology.GameResAtom>(current))
 				{
-					if (!wanted.ContainsKey(atom.type) && Mathf.Abs((float)atom.value) > 0.0001f)
+					if (!wanted.ContainsKey(atom.type) && Mathf.Abs(atom.value) > 0.0001f)
 					{
 						data.SetGameRes(atom.type, 0f);
 					}
