@@ -100,7 +100,7 @@ namespace GK2Coop
             nextBuildAttempt = Time.unscaledTime + (menu ? 1f : 5f);
             try
             {
-                var made = menu ? BuildForMenu() : Build();
+                if (menu) BuildForMenu(); else Build();
             }
             catch (Exception e)
             {

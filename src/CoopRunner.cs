@@ -512,8 +512,7 @@ namespace GK2Coop
             {
                 // The remotes are copied first, because removing a player inside the loop may
                 // change the collection.
-                var remotes = PlayerSync.Remotes.ToList();
-                foreach (var remote in remotes)
+                foreach (var remote in PlayerSync.Remotes.ToList())
                 {
                     string where;
                     if (!remote.HasState)

@@ -600,8 +600,7 @@ internal static class DropSync
 		claims.Remove(drop.UniqueId.Id);
 		// Removals from another machine, or of drops that weren't on the ground, aren't sent.
 		if (WorldSync.ApplyingRemote || !wasOnGround) return;
-		bool sending; sending = (CoopSession.Role == CoopRole.Host && CoopSession.HasWorldClients) || ClientCanForward;
-		if (!sending) return;
+		if (!((CoopSession.Role == CoopRole.Host && CoopSession.HasWorldClients) || ClientCanForward)) return;
 
 		// Every player has their own copy of the intro's drops.
 		if (localCollecting > 0 && forwardedCollector == null && TutorialSync.Active && CoopSession.Role == CoopRole.Client && TutorialSync.SharedInIntro(drop.Item))

@@ -207,8 +207,7 @@ internal static class TimeSync
 
     private static bool HasLackOfSleep()
     {
-        bool? has = MainGame.Instance?.GameSave?.perkSystemData?.HasPerk(LackOfSleep);
-        return has == true;
+        return MainGame.Instance?.GameSave?.perkSystemData?.HasPerk(LackOfSleep) == true;
     }
 
     /// <summary>A client's clock may not run more than a moment ahead of the host's,
