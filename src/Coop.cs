@@ -14,14 +14,14 @@ namespace GK2Coop
     internal static class MirrorCinematicBarsOn
     {
         [HarmonyPrefix]
-        private static void Prefix(bool instant) => StandIn.HostEffect(15, "", instant ? 1f : 0f, 0f, 0f, 1);
+        private static void Prefix(bool instant) => StandIn.HostEffect(StandIn.CinematicEffect, "", instant ? 1f : 0f, 0f, 0f, 1);
     }
 
     [HarmonyPatch(typeof(UICinematic), "DisableCinematic")]
     internal static class MirrorCinematicBarsOff
     {
         [HarmonyPrefix]
-        private static void Prefix(bool instant) => StandIn.HostEffect(15, "", instant ? 1f : 0f, 0f, 0f, 0);
+        private static void Prefix(bool instant) => StandIn.HostEffect(StandIn.CinematicEffect, "", instant ? 1f : 0f, 0f, 0f, 0);
     }
 
     // Screen fades; only the main fade with the story's flag is mirrored.
@@ -33,7 +33,7 @@ namespace GK2Coop
         {
             // Fades on other fade objects or with other flags are local and stay unmirrored. Fade
             // in sends 0, fade out 1, instant in 2 and instant out 3.
-            if (__instance is UIFade && fadeFlag == FadeFlag.Default) StandIn.HostEffect(2, "", fadeTime, 0f, 0f, 0);
+            if (__instance is UIFade && fadeFlag == FadeFlag.Default) StandIn.HostEffect(StandIn.FadeEffect, "", fadeTime, 0f, 0f, 0);
         }
     }
 
@@ -43,7 +43,7 @@ namespace GK2Coop
         [HarmonyPrefix]
         private static void Prefix(UIBasicFade __instance, float fadeTime, FadeFlag fadeFlag)
         {
-            if (__instance is UIFade && fadeFlag == FadeFlag.Default) StandIn.HostEffect(2, "", fadeTime, 0f, 0f, 1);
+            if (__instance is UIFade && fadeFlag == FadeFlag.Default) StandIn.HostEffect(StandIn.FadeEffect, "", fadeTime, 0f, 0f, 1);
         }
     }
 
@@ -53,7 +53,7 @@ namespace GK2Coop
         [HarmonyPrefix]
         private static void Prefix(UIBasicFade __instance, FadeFlag fadeFlag)
         {
-            if (__instance is UIFade && fadeFlag == FadeFlag.Default) StandIn.HostEffect(2, "", 0f, 0f, 0f, 2);
+            if (__instance is UIFade && fadeFlag == FadeFlag.Default) StandIn.HostEffect(StandIn.FadeEffect, "", 0f, 0f, 0f, 2);
         }
     }
 
@@ -63,7 +63,7 @@ namespace GK2Coop
         [HarmonyPrefix]
         private static void Prefix(UIBasicFade __instance, FadeFlag fadeFlag)
         {
-            if (__instance is UIFade && fadeFlag == FadeFlag.Default) StandIn.HostEffect(2, "", 0f, 0f, 0f, 3);
+            if (__instance is UIFade && fadeFlag == FadeFlag.Default) StandIn.HostEffect(StandIn.FadeEffect, "", 0f, 0f, 0f, 3);
         }
     }
 
@@ -84,7 +84,7 @@ namespace GK2Coop
             bool fadeIn = __instance.fadeType == Flow_SleepFade.FadeType.FadeIn;
             // The last argument packs two flags: bit 0 is set for a fade out, bit 1 for instant.
             // An instant fade out sends 1 + 2 = 3, a timed fade in sends 0.
-            StandIn.HostEffect(16, "", (int)__instance.animType, 0f, 0f, (fadeIn ? 0 : 1) + (instant ? 2 : 0));
+            StandIn.HostEffect(StandIn.SleepFadeEffect, "", (int)__instance.animType, 0f, 0f, (fadeIn ? 0 : 1) + (instant ? 2 : 0));
         }
     }
 
@@ -97,7 +97,7 @@ namespace GK2Coop
         {
             // The hold time goes in the integer slot, so it is rounded down to whole milliseconds:
             // 2.5 seconds becomes 2500, and 0.0004 seconds becomes 0.
-            StandIn.HostEffect(17, text ?? "", screenFadeTime, textFadeTime, pauseTime, (int)(textHoldTime * 1000f));
+            StandIn.HostEffect(StandIn.TextFadeEffect, text ?? "", screenFadeTime, textFadeTime, pauseTime, (int)(textHoldTime * 1000f));
         }
     }
 
@@ -110,7 +110,7 @@ namespace GK2Coop
             if (ids == null || ids.Count == 0) return;
             // The lines are joined with the unit separator character so the receiver can split
             // them apart again; an empty or null list sends nothing.
-            StandIn.HostEffect(17, string.Join("\u001F", ids), screenFadeTime, textFadeTime, pauseTime, (int)(textHoldTime * 1000f));
+            StandIn.HostEffect(StandIn.TextFadeEffect, string.Join("\u001F", ids), screenFadeTime, textFadeTime, pauseTime, (int)(textHoldTime * 1000f));
         }
     }
 
@@ -121,7 +121,7 @@ namespace GK2Coop
         private static void Prefix(bool shouldGoToMenuOnReturn)
         {
             // Only the host reports game completion; the flag goes as 1 or 0 in the integer slot.
-            if (CoopSession.Role == CoopRole.Host) StandIn.HostEffect(18, "", 0f, 0f, 0f, shouldGoToMenuOnReturn ? 1 : 0);
+            if (CoopSession.Role == CoopRole.Host) StandIn.HostEffect(StandIn.EndGameEffect, "", 0f, 0f, 0f, shouldGoToMenuOnReturn ? 1 : 0);
         }
     }
 
@@ -147,7 +147,7 @@ namespace GK2Coop
                 WgoData wgo = Target(node);
                 // The effect name is fixed for scripted moves and uses the same code 9 as story
                 // effects, so clients handle both alike.
-                if (wgo != null) StandIn.HostEffect(9, "puff_npc", wgo.Position.x, wgo.Position.y, wgo.Position.z, 0);
+                if (wgo != null) StandIn.HostEffect(StandIn.FxEffect, "puff_npc", wgo.Position.x, wgo.Position.y, wgo.Position.z, 0);
             }
             catch (Exception e)
             {
@@ -170,14 +170,14 @@ namespace GK2Coop
     internal static class MirrorCameraAnimation
     {
         [HarmonyPrefix]
-        private static void Prefix(string animationName) => StandIn.HostEffect(3, animationName, 0f, 0f, 0f, 0);
+        private static void Prefix(string animationName) => StandIn.HostEffect(StandIn.CameraAnimEffect, animationName, 0f, 0f, 0f, 0);
     }
 
     [HarmonyPatch(typeof(MainCamera), "SetPostProcessProfile")]
     internal static class MirrorPostProcess
     {
         [HarmonyPrefix]
-        private static void Prefix(string profileName) => StandIn.HostEffect(4, profileName, 0f, 0f, 0f, 0);
+        private static void Prefix(string profileName) => StandIn.HostEffect(StandIn.PostProcessEffect, profileName, 0f, 0f, 0f, 0);
     }
 
     [HarmonyPatch(typeof(MainCamera), "ResetPostProcessProfile")]
@@ -187,14 +187,14 @@ namespace GK2Coop
         /// An empty profile name is the reset signal for code 4.
         /// </summary>
         [HarmonyPrefix]
-        private static void Prefix() => StandIn.HostEffect(4, "", 0f, 0f, 0f, 0);
+        private static void Prefix() => StandIn.HostEffect(StandIn.PostProcessEffect, "", 0f, 0f, 0f, 0);
     }
 
     [HarmonyPatch(typeof(EnvironmentEngine), "ApplyOverridePreset", new[] { typeof(string), typeof(float) })]
     internal static class MirrorLightOverride
     {
         [HarmonyPrefix]
-        private static void Prefix(string presetName, float intensity) => StandIn.HostEffect(5, presetName, intensity, 0f, 0f, 0);
+        private static void Prefix(string presetName, float intensity) => StandIn.HostEffect(StandIn.LightOverrideEffect, presetName, intensity, 0f, 0f, 0);
     }
 
     [HarmonyPatch(typeof(EnvironmentEngine), "ApplyOverridePreset", new[] { typeof(LightEnvironmentPreset), typeof(float) })]
@@ -205,7 +205,7 @@ namespace GK2Coop
         {
             // Only a null preset is treated as clearing the override; a named preset object sends
             // nothing here, since the string overload already covers named presets.
-            if (preset == null) StandIn.HostEffect(5, "", 0f, 0f, 0f, 0);
+            if (preset == null) StandIn.HostEffect(StandIn.LightOverrideEffect, "", 0f, 0f, 0f, 0);
         }
     }
 
@@ -218,7 +218,7 @@ namespace GK2Coop
         {
             // Cameras other than the main one are skipped. The noise type travels as its enum
             // number.
-            if (__instance.CameraType == CameraType.Main) StandIn.HostEffect(6, "", duration, fadeDuration, amplitude, (int)type);
+            if (__instance.CameraType == CameraType.Main) StandIn.HostEffect(StandIn.ShakeEffect, "", duration, fadeDuration, amplitude, (int)type);
         }
     }
 
@@ -229,7 +229,7 @@ namespace GK2Coop
         private static void Prefix(CameraController __instance, float duration, float fadeDuration, float amplitude)
         {
             // The simple overload has no noise type, so -1 marks it apart from any real type.
-            if (__instance.CameraType == CameraType.Main) StandIn.HostEffect(6, "", duration, fadeDuration, amplitude, -1);
+            if (__instance.CameraType == CameraType.Main) StandIn.HostEffect(StandIn.ShakeEffect, "", duration, fadeDuration, amplitude, -1);
         }
     }
 
@@ -247,7 +247,7 @@ namespace GK2Coop
                 string soundId = SoundIdField(__instance)?.value;
                 // An empty sound id sends nothing; the stop flag goes as 1 so clients can stop
                 // instead of play.
-                if (!string.IsNullOrEmpty(soundId)) StandIn.HostEffect(7, soundId, 0f, 0f, 0f, __instance.stop ? 1 : 0);
+                if (!string.IsNullOrEmpty(soundId)) StandIn.HostEffect(StandIn.SoundEffect, soundId, 0f, 0f, 0f, __instance.stop ? 1 : 0);
             }
             catch (Exception e)
             {
@@ -282,7 +282,7 @@ namespace GK2Coop
                 // A playlist with no picked track still ends in the separator, as in "intro|". The
                 // control type travels as its enum number, so reordering that enum changes what
                 // clients receive.
-                StandIn.HostEffect(8, playlist + "|" + track, duration, 0f, 0f, (int)__instance.controlType);
+                StandIn.HostEffect(StandIn.PlaylistEffect, playlist + "|" + track, duration, 0f, 0f, (int)__instance.controlType);
             }
             catch (Exception e)
             {
@@ -309,7 +309,7 @@ namespace GK2Coop
                 Vector3 at = position != null ? position.value : Vector3.zero;
                 // A missing position input places the effect at the world origin, but a missing
                 // name drops the cue.
-                if (!string.IsNullOrEmpty(fxName)) StandIn.HostEffect(9, fxName, at.x, at.y, at.z, 0);
+                if (!string.IsNullOrEmpty(fxName)) StandIn.HostEffect(StandIn.FxEffect, fxName, at.x, at.y, at.z, 0);
             }
             catch (Exception e)
             {
@@ -333,7 +333,7 @@ namespace GK2Coop
                 ValueInput<bool> enable = EnableField(__instance);
                 // The HUD is reported as shown unless the enable input exists and is false, so a
                 // missing input sends 1.
-                StandIn.HostEffect(10, "", 0f, 0f, 0f, enable != null && !enable.value ? 0 : 1);
+                StandIn.HostEffect(StandIn.HudEffect, "", 0f, 0f, 0f, enable != null && !enable.value ? 0 : 1);
             }
             catch (Exception e)
             {
@@ -357,7 +357,7 @@ namespace GK2Coop
             {
                 // A null locale or icon becomes an empty side of the separator, as in "|icon",
                 // because string concatenation treats null as empty.
-                StandIn.HostEffect(12, LocaleField(__instance)?.value + "|" + IconField(__instance)?.value, 0f, 0f, 0f, 0);
+                StandIn.HostEffect(StandIn.NoticeEffect, LocaleField(__instance)?.value + "|" + IconField(__instance)?.value, 0f, 0f, 0f, 0);
             }
             catch (Exception e)
             {
@@ -379,7 +379,7 @@ namespace GK2Coop
             {
                 // Code 12 covers two kinds of notice; the last argument tells them apart, 0 for a
                 // text notice and 1 for a new body.
-                StandIn.HostEffect(12, BodyField(__instance)?.value ?? "", 0f, 0f, 0f, 1);
+                StandIn.HostEffect(StandIn.NoticeEffect, BodyField(__instance)?.value ?? "", 0f, 0f, 0f, 1);
             }
             catch (Exception e)
             {
@@ -396,7 +396,7 @@ namespace GK2Coop
         {
             // Runs after the arrow is attached, and only when the target has a unique id, which is
             // the key clients use to find it.
-            if (wgo?.UniqueId != null) StandIn.HostEffect(14, wgo.UniqueId.Id, 0f, 0f, 0f, 0);
+            if (wgo?.UniqueId != null) StandIn.HostEffect(StandIn.ArrowEffect, wgo.UniqueId.Id, 0f, 0f, 0f, 0);
         }
     }
 
@@ -404,7 +404,7 @@ namespace GK2Coop
     internal static class MirrorTutorialArrowOff
     {
         [HarmonyPostfix]
-        private static void Postfix() => StandIn.HostEffect(14, "", 0f, 0f, 0f, 0);
+        private static void Postfix() => StandIn.HostEffect(StandIn.ArrowEffect, "", 0f, 0f, 0f, 0);
     }
 
     // A path point opening or closing.
@@ -420,7 +420,7 @@ namespace GK2Coop
             // The point is noted before the cue goes out, with the new state as the setter left
             // it.
             StandIn.NotePathPoint(__instance, value);
-            StandIn.HostEffect(11, __instance.Id, 0f, 0f, 0f, value ? 1 : 0);
+            StandIn.HostEffect(StandIn.GdPointEffect, __instance.Id, 0f, 0f, 0f, value ? 1 : 0);
         }
     }
 }

@@ -188,7 +188,7 @@ internal static class DropSync
 		ulong? best = null;
 		// WorkRange squared: only players within 4 units count. The host is taken first and a
 		// client must be strictly nearer, so a tie goes to the host.
-		var bestDist = 4f * 4f;
+		var bestDist = WorkRange * WorkRange;
 		var hostBody = MainGame.PlayerController?.PhysicalBody;
 		if (hostBody != null && (hostBody.transform.position - position).sqrMagnitude <= bestDist)
 		{

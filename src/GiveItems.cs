@@ -27,7 +27,7 @@ namespace GK2Coop
             {
                 if (item != null && item.ClientId != CoopNetwork.LocalClientId && item.HasState && (CoopSession.Role != CoopRole.Host || hashSet.Contains(item.ClientId)))
                 {
-                    var flag = item.Scene == text && !item.Transitioning && Flat(item.Position - position) <= 8f;
+                    var flag = item.Scene == text && !item.Transitioning && Flat(item.Position - position) <= Reach;
                     list.Add((item.ClientId, item.Label, flag));
                 }
             }
@@ -118,7 +118,7 @@ namespace GK2Coop
                 using (var fastBufferWriter = CoopMessages.NewWriter())
                 {
                     var writer = fastBufferWriter;
-                    var value = (byte)14;
+                    var value = OpGive;
                     writer.WriteValueSafe(in value);
                     writer.WriteValueSafe(in to);
                     CoopMessages.WriteBytes(ref writer, array);
@@ -181,7 +181,7 @@ namespace GK2Coop
             using (var fastBufferWriter = CoopMessages.NewWriter())
             {
                 var writer = fastBufferWriter;
-                var value = (byte)14;
+                var value = OpGive;
                 writer.WriteValueSafe(in value);
                 writer.WriteValueSafe(in from);
                 CoopMessages.WriteString(ref writer, fromName ?? "");

@@ -1413,8 +1413,7 @@ namespace GK2Coop
 				MilitarySync.OnMessage(sender, op, ref reader);
 				return;
 			}
-			// 13 is MoveSync's lifted message.
-			if (op == 13)
+			if (op == MoveSync.OpLifted)
 			{
 				MoveSync.OnLiftedMessage(ref reader);
 				return;
