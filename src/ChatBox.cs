@@ -162,9 +162,9 @@ namespace GK2Coop
 
             // the lines and the field, copied from the game's own HUD text and the bug report window's text box
             var template = hud.GetHudLabel("tech_red");
-            var searchWindow = LazyUI.GetWindow<UIBugReportWindow>();
-            var search = searchWindow != null ? TitleField(searchWindow) : null;
-            if (template == null || search == null)
+            var bugWindow = LazyUI.GetWindow<UIBugReportWindow>();
+            var textBox = bugWindow != null ? TitleField(bugWindow) : null;
+            if (template == null || textBox == null)
             {
                 // A missing template or text box is final for the session, so the failure count is
                 // set straight to the limit.
@@ -186,7 +186,7 @@ namespace GK2Coop
             box.hudCanvas = hudCanvas;
             box.canvas = root.GetComponent<Canvas>();
             box.SetUpCanvas();
-            box.Make(template, search);
+            box.Make(template, textBox);
             Instance = box;
             CoopLog.Info("Made the chat box from the game's HUD text and text box.");
             CoopChat.LogChatKey();
@@ -257,13 +257,13 @@ namespace GK2Coop
         private void Make(TextMeshProUGUI template, TMP_InputField input)
         {
             // the name tags that float above the players, filled in LateUpdate
-            var tags = NewChild("GK2Coop name tags", transform, typeof(CanvasGroup));
-            tagsRoot = (RectTransform)tags.transform;
+            var tagsGo = NewChild("GK2Coop name tags", transform, typeof(CanvasGroup));
+            tagsRoot = (RectTransform)tagsGo.transform;
             Stretch(tagsRoot, 0f);
-            var tagCanvases = tags.GetComponent<CanvasGroup>();
+            var tagsGroup = tagsGo.GetComponent<CanvasGroup>();
             // Name tags never take clicks, so they cannot block the game's UI under them.
-            tagCanvases.blocksRaycasts = false;
-            tagCanvases.interactable = false;
+            tagsGroup.blocksRaycasts = false;
+            tagsGroup.interactable = false;
 
             // the box at the bottom-left of the screen: history on top, the typing line at the bottom
             var boxGo = NewChild("GK2Coop chat box", transform, typeof(CanvasGroup));

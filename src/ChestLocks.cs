@@ -199,7 +199,7 @@ namespace GK2Coop
                         // to the generic label.
                         string what = pendingChest == uid ? (pendingWhat ?? "this chest") : "this chest";
                         pendingHandler = null; pendingInteractor = null; pendingChest = pendingWhat = null;
-                        CoopRunner.Think(locks.TryGetValue(uid, out var who2) ? $"{Name(who2)} is using {what}." : $"Someone else is using {what}.");
+                        CoopRunner.Think(locks.TryGetValue(uid, out var who) ? $"{Name(who)} is using {what}." : $"Someone else is using {what}.");
                     }
                     break;
             }

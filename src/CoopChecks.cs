@@ -63,26 +63,26 @@ namespace GK2Coop
             var result = new List<ModCheck.Mod>();
             foreach (var registration in mods)
             {
-                var node = registration?.GetType();
-                var meta = node?.GetProperty("Metadata")?.GetValue(registration);
-                var instance = node?.GetField("Instance", BindingFlags.Public | BindingFlags.Instance)?.GetValue(registration);
+                var registrationType = registration?.GetType();
+                var meta = registrationType?.GetProperty("Metadata")?.GetValue(registration);
+                var instance = registrationType?.GetField("Instance", BindingFlags.Public | BindingFlags.Instance)?.GetValue(registration);
                 // One registration of an unexpected shape makes the whole read null, so Read falls
                 // back to the log rather than returning a partial list.
                 if (meta == null || instance == null) return null;
 
-                var m = meta.GetType();
-                var id = m.GetProperty("Id")?.GetValue(meta) as string;
+                var metaType = meta.GetType();
+                var id = metaType.GetProperty("Id")?.GetValue(meta) as string;
                 if (string.IsNullOrEmpty(id) || id == FrameworkId || id.StartsWith(ImportedPrefix, StringComparison.Ordinal)) continue;
                 if (Chainloader.PluginInfos.ContainsKey(id) || instance.GetType().Name == "ImportedSettingsMod") continue; // BepInEx already has it, or the other side of an import
                 // A mod whose assembly also holds a BepInEx plugin is already covered by that
                 // plugin's entry.
                 if (plugins.Contains(instance.GetType().Assembly)) continue;
 
-                var name = m.GetProperty("Name")?.GetValue(meta) as string;
+                var name = metaType.GetProperty("Name")?.GetValue(meta) as string;
                 // Assemblies is only ever added to, so it stays filled across calls even after a
                 // mod stops being listed.
                 Assemblies.Add(instance.GetType().Assembly);
-                result.Add(new ModCheck.Mod { Guid = Prefix + id, Name = string.IsNullOrEmpty(name) ? id : name, Version = m.GetProperty("Version")?.GetValue(meta)?.ToString() ?? "" });
+                result.Add(new ModCheck.Mod { Guid = Prefix + id, Name = string.IsNullOrEmpty(name) ? id : name, Version = metaType.GetProperty("Version")?.GetValue(meta)?.ToString() ?? "" });
             }
             return result;
         }

@@ -905,10 +905,10 @@ namespace GK2Coop
             // a fight flag's height, between changes of hands
             if (op == OpSectorProgress && CoopSession.Role == CoopRole.Client)
             {
-                reader.ReadValueSafe(out int l1);
-                reader.ReadValueSafe(out int l2);
+                reader.ReadValueSafe(out int line);
+                reader.ReadValueSafe(out int sector);
                 reader.ReadValueSafe(out float progress);
-                var point = SectorPoint(l1, l2);
+                var point = SectorPoint(line, sector);
                 if (point == null) return;
                 var was = point.CurrentProgress;
                 SetFlagHeight(point, progress);
@@ -919,12 +919,12 @@ namespace GK2Coop
             }
             if (op == OpSector && CoopSession.Role == CoopRole.Client)
             {
-                reader.ReadValueSafe(out int l1);
-                reader.ReadValueSafe(out int l2);
-                reader.ReadValueSafe(out int t);
+                reader.ReadValueSafe(out int line);
+                reader.ReadValueSafe(out int sector);
+                reader.ReadValueSafe(out int team);
                 ApplyingRemote = true;
-                try { ApplySector(l1, l2, t); }
-                catch (Exception e) { CoopLog.Warn($"Applying fight sector {l1}/{l2} failed: {e.Message}"); }
+                try { ApplySector(line, sector, team); }
+                catch (Exception e) { CoopLog.Warn($"Applying fight sector {line}/{sector} failed: {e.Message}"); }
                 finally { ApplyingRemote = false; }
                 return;
             }
@@ -938,8 +938,8 @@ namespace GK2Coop
                 {
                     case OpHit:
                         reader.ReadValueSafe(out byte first);
-                        reader.ReadValueSafe(out int hostHp);
-                        reader.ReadValueSafe(out int hostMax);
+                        reader.ReadValueSafe(out int senderHp);
+                        reader.ReadValueSafe(out int senderMax);
                         // Older messages may end before the definition id; "" then skips the check
                         // against a changed object.
                         var hitId = reader.Position < reader.Length ? CoopMessages.ReadString(ref reader) : "";
@@ -956,7 +956,7 @@ namespace GK2Coop
                             // on the host.
                             if (CoopSession.Role == CoopRole.Host) DropSync.NoteHarvestHit(data, sender);
                             // the sender's HP after the hit
-                            CombatSync.ApplyHitHp(data, hostHp, hostMax);
+                            CombatSync.ApplyHitHp(data, senderHp, senderMax);
                             // the hit's sounds come from another player
                             CoopSounds.BeginFromOthers();
                             // The first-hit flag goes to the game as it is; sounds made in this
@@ -972,15 +972,15 @@ namespace GK2Coop
                             ApplyingRemote = false;
                             // The host's HP after the hit goes to the others; if the host doesn't
                             // have the object, the sender's figures are passed along instead.
-                            var h = data?.HpComponent != null ? data.HpComponent.Hp : hostHp;
-                            var m = data?.HpComponent != null ? data.HpComponent.MaxHpValue : hostMax;
+                            var hp = data?.HpComponent != null ? data.HpComponent.Hp : senderHp;
+                            var max = data?.HpComponent != null ? data.HpComponent.MaxHpValue : senderMax;
                             Send(sender, w =>
                             {
                                 w.WriteValueSafe(OpHit);
                                 CoopMessages.WriteString(ref w, uid);
                                 w.WriteValueSafe(first);
-                                w.WriteValueSafe(h);
-                                w.WriteValueSafe(m);
+                                w.WriteValueSafe(hp);
+                                w.WriteValueSafe(max);
                                 CoopMessages.WriteString(ref w, data?.id ?? hitId);
                             });
                         }

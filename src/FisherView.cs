@@ -27,15 +27,15 @@ namespace GK2Coop
 
         public static bool Hook(Assembly mod)
         {
-            Type host = mod.GetType("ZombieChores.Fishers");
+            Type fishersType = mod.GetType("ZombieChores.Fishers");
             Type row = mod.GetType("ZombieChores.Fisher");
             // Both types must be present; without them the mirroring stays off and Hook reports
             // false.
-            if (host == null || row == null) return false;
+            if (fishersType == null || row == null) return false;
             BindingFlags flags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-            allRows = host.GetProperty("All", flags);
-            addRow = AccessTools.Method(host, "Add");
-            removeRow = AccessTools.Method(host, "Remove");
+            allRows = fishersType.GetProperty("All", flags);
+            addRow = AccessTools.Method(fishersType, "Add");
+            removeRow = AccessTools.Method(fishersType, "Remove");
             zombieField = row.GetField("Zombie", flags);
             spotField = row.GetField("Spot", flags);
             areaField = row.GetField("Area", flags);

@@ -21,14 +21,14 @@ namespace GK2Coop
                 return list;
 
             var position = MainGame.PlayerController.PhysicalBody.transform.position;
-            var text = MainGame.PlayerData?.currentGameSceneId ?? "";
-            var hashSet = new HashSet<ulong>(CoopSession.ReadyClients);
-            foreach (var item in PlayerSync.Remotes)
+            var ourScene = MainGame.PlayerData?.currentGameSceneId ?? "";
+            var ready = new HashSet<ulong>(CoopSession.ReadyClients);
+            foreach (var remote in PlayerSync.Remotes)
             {
-                if (item != null && item.ClientId != CoopNetwork.LocalClientId && item.HasState && (CoopSession.Role != CoopRole.Host || hashSet.Contains(item.ClientId)))
+                if (remote != null && remote.ClientId != CoopNetwork.LocalClientId && remote.HasState && (CoopSession.Role != CoopRole.Host || ready.Contains(remote.ClientId)))
                 {
-                    var flag = item.Scene == text && !item.Transitioning && Flat(item.Position - position) <= Reach;
-                    list.Add((item.ClientId, item.Label, flag));
+                    var near = remote.Scene == ourScene && !remote.Transitioning && Flat(remote.Position - position) <= Reach;
+                    list.Add((remote.ClientId, remote.Label, near));
                 }
             }
             return list;
@@ -79,25 +79,25 @@ namespace GK2Coop
 
         public static void Give(ulong to, string name, Item item, int count)
         {
-            var valueTuple = Others().FirstOrDefault(o => o.id == to);
-            if (valueTuple.label == null)
+            var recipient = Others().FirstOrDefault(o => o.id == to);
+            if (recipient.label == null)
             {
                 CoopRunner.Feed($"{name} isn't in the world now.");
                 return;
             }
-            if (!valueTuple.near)
+            if (!recipient.near)
             {
                 CoopRunner.Feed($"Too far from {name} to give them anything.");
                 return;
             }
-            var item2 = Take(item, count);
-            if (item2 == null)
+            var gift = Take(item, count);
+            if (gift == null)
                 return;
 
-            var text = Describe(item2);
+            var text = Describe(gift);
             var items = new List<Item>
             {
-                item2
+                gift
             };
             if (CoopSession.Role == CoopRole.Host)
             {
@@ -109,19 +109,19 @@ namespace GK2Coop
             }
             else
             {
-                var array = Pack(items);
-                if (array == null)
+                var packed = Pack(items);
+                if (packed == null)
                 {
                     Receive(items, null, back: true);
                     return;
                 }
-                using (var fastBufferWriter = CoopMessages.NewWriter())
+                using (var owned = CoopMessages.NewWriter())
                 {
-                    var writer = fastBufferWriter;
+                    var writer = owned;
                     var value = OpGive;
                     writer.WriteValueSafe(in value);
                     writer.WriteValueSafe(in to);
-                    CoopMessages.WriteBytes(ref writer, array);
+                    CoopMessages.WriteBytes(ref writer, packed);
                     CoopMessages.SendToHost("GK2Coop.Session", writer, NetworkDelivery.ReliableSequenced);
                 }
             }
@@ -136,14 +136,14 @@ namespace GK2Coop
                 return null;
 
             count = Mathf.Clamp(count, 1, item.Count);
-            var item2 = inventory.Data.RemoveItemFromInventoryByUID(item.UniqueId.Guid, count);
-            if (item2 == null || item2.IsEmpty)
+            var taken = inventory.Data.RemoveItemFromInventoryByUID(item.UniqueId.Guid, count);
+            if (taken == null || taken.IsEmpty)
             {
                 CoopLog.Warn($"Couldn't take {item.id} x{count} out of our bag to give it.");
                 return null;
             }
-            inventory.NotifyItemsRemoved(new List<Item> { item2 });
-            return item2;
+            inventory.NotifyItemsRemoved(new List<Item> { taken });
+            return taken;
         }
 
         private static string Describe(Item item)
@@ -174,20 +174,20 @@ namespace GK2Coop
 
         private static bool Send(ulong to, ulong from, string fromName, List<Item> items, bool back)
         {
-            var array = Pack(items);
-            if (array == null)
+            var packed = Pack(items);
+            if (packed == null)
                 return false;
 
-            using (var fastBufferWriter = CoopMessages.NewWriter())
+            using (var owned = CoopMessages.NewWriter())
             {
-                var writer = fastBufferWriter;
+                var writer = owned;
                 var value = OpGive;
                 writer.WriteValueSafe(in value);
                 writer.WriteValueSafe(in from);
                 CoopMessages.WriteString(ref writer, fromName ?? "");
                 value = (byte)(back ? 1 : 0);
                 writer.WriteValueSafe(in value);
-                CoopMessages.WriteBytes(ref writer, array);
+                CoopMessages.WriteBytes(ref writer, packed);
                 CoopMessages.SendTo("GK2Coop.Session", to, writer, NetworkDelivery.ReliableSequenced);
             }
             return true;
@@ -211,8 +211,8 @@ namespace GK2Coop
         {
             if (CoopSession.Role == CoopRole.Host)
             {
-                ulong num;
-                reader.ReadValueSafe(out num);
+                ulong to;
+                reader.ReadValueSafe(out to);
                 var list = SafeOdin.Deserialize<List<Item>>(CoopMessages.ReadBytes(ref reader));
                 if (list == null || list.Count == 0)
                     return;
@@ -224,39 +224,39 @@ namespace GK2Coop
                 if (list.Count == 0 || !CoopSession.ReadyClients.Contains(sender) || !HostGuard.Within(sender, "give", 30, 60f, "gave things"))
                     return;
 
-                var flag = num == 0;
-                var remote = (!flag) ? PlayerSync.Get(num) : null;
-                var flag2 = flag ? (MainGame.PlayerController?.PhysicalBody != null) : (remote != null && remote.HasState && CoopSession.ReadyClients.Contains(num));
-                var destination = (flag ? (flag2 ? MainGame.PlayerController.PhysicalBody.transform.position : Vector3.zero) : ((remote != null) ? remote.Target : Vector3.zero));
-                if (!flag2 || !HostGuard.Near(sender, destination, "a gift", 16f))
+                var toUs = to == 0;
+                var remote = (!toUs) ? PlayerSync.Get(to) : null;
+                var reachable = toUs ? (MainGame.PlayerController?.PhysicalBody != null) : (remote != null && remote.HasState && CoopSession.ReadyClients.Contains(to));
+                var destination = (toUs ? (reachable ? MainGame.PlayerController.PhysicalBody.transform.position : Vector3.zero) : ((remote != null) ? remote.Target : Vector3.zero));
+                if (!reachable || !HostGuard.Near(sender, destination, "a gift", 16f))
                 {
-                    CoopLog.Info(string.Concat(fromName, "'s gift (", DescribeAll(list), ") couldn't reach ", (!flag) ? (remote?.Label ?? num.ToString()) : "us", ": sent back."));
+                    CoopLog.Info(string.Concat(fromName, "'s gift (", DescribeAll(list), ") couldn't reach ", (!toUs) ? (remote?.Label ?? to.ToString()) : "us", ": sent back."));
                     Send(sender, 0uL, "", list, back: true);
                     return;
                 }
-                if (flag)
+                if (toUs)
                 {
                     Receive(list, fromName, back: false);
                     return;
                 }
-                Send(num, sender, fromName, list, back: false);
+                Send(to, sender, fromName, list, back: false);
                 CoopLog.Info("Passed " + fromName + "'s gift (" + DescribeAll(list) + ") on to " + remote.Label + ".");
                 return;
             }
-            ulong value;
-            reader.ReadValueSafe(out value);
-            var text = CoopMessages.ReadString(ref reader);
-            byte value2;
-            reader.ReadValueSafe(out value2);
-            var list2 = SafeOdin.Deserialize<List<Item>>(CoopMessages.ReadBytes(ref reader));
-            if (list2 == null || list2.Count == 0 || !CoopSession.ClientInWorld)
+            ulong giverId;
+            reader.ReadValueSafe(out giverId);
+            var giverName = CoopMessages.ReadString(ref reader);
+            byte back;
+            reader.ReadValueSafe(out back);
+            var gifts = SafeOdin.Deserialize<List<Item>>(CoopMessages.ReadBytes(ref reader));
+            if (gifts == null || gifts.Count == 0 || !CoopSession.ClientInWorld)
                 return;
 
-            if (string.IsNullOrEmpty(text))
-                text = PlayerSync.Get(value)?.Label ?? ((value == 0) ? PartnerProfiles.LobbyHostName : null) ?? $"Player {value}";
-            Receive((from i in list2
+            if (string.IsNullOrEmpty(giverName))
+                giverName = PlayerSync.Get(giverId)?.Label ?? ((giverId == 0) ? PartnerProfiles.LobbyHostName : null) ?? $"Player {giverId}";
+            Receive((from i in gifts
                       where i != null && !i.IsEmpty && i.Definition != null
-                      select i).ToList(), text, value2 != 0);
+                      select i).ToList(), giverName, back != 0);
         }
     }
 }

@@ -442,18 +442,18 @@ internal static class TimeSync
     }
 
     // The client copies the host's lack-of-sleep debuff, except during a shared sleep.
-    private static void ApplyLackOfSleep(bool host)
+    private static void ApplyLackOfSleep(bool hostHasIt)
     {
         if (SleepSync.InSharedSleep)
             return;
         PerkSystemData perks = MainGame.Instance?.GameSave?.perkSystemData;
-        if (perks == null || perks.HasPerk(LackOfSleep) == host)
+        if (perks == null || perks.HasPerk(LackOfSleep) == hostHasIt)
             return;
-        if (host)
+        if (hostHasIt)
             perks.AddPerk(LackOfSleep);
         else
             perks.RemovePerk(LackOfSleep, canOverride: false);
-        CoopLog.Info("Lack of sleep " + (host ? "on" : "off") + ", as for the host.");
+        CoopLog.Info("Lack of sleep " + (hostHasIt ? "on" : "off") + ", as for the host.");
     }
 
     // Only the host, or a client not yet in the world, counts the time awake.

@@ -477,13 +477,13 @@ namespace GK2Coop
             if (level == null || !CoopSession.ReadyClients.Contains(sender))
                 return;
             // at most one answer per sender and level every five seconds
-            string floor = sender + "/" + id;
+            string key = sender + "/" + id;
             float at;
-            if (levelAnsweredAt.TryGetValue(floor, out at) && Time.unscaledTime - at < 5f)
+            if (levelAnsweredAt.TryGetValue(key, out at) && Time.unscaledTime - at < 5f)
                 return;
             // The time is stored before the send, so a failed send still counts toward the five
             // seconds.
-            levelAnsweredAt[floor] = Time.unscaledTime;
+            levelAnsweredAt[key] = Time.unscaledTime;
             WorldSync.SendContentObjects(sender, level.WgoUniqueIds);
         }
 

@@ -1254,8 +1254,8 @@ namespace GK2Coop
 					{
 						continue;
 					}
-					string current2 = dock.OccupiedBy != null && !dock.OccupiedBy.IsEmpty ? dock.OccupiedBy.Id : "";
-					if (current2 == docks[i])
+					string occupant = dock.OccupiedBy != null && !dock.OccupiedBy.IsEmpty ? dock.OccupiedBy.Id : "";
+					if (occupant == docks[i])
 					{
 						continue;
 					}
