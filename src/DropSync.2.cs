@@ -188,7 +188,7 @@ internal static class DropSync
 		ulong? best = null;
 		// WorkRange squared: only players within 4 units count. The host is taken first and a
 		// client must be strictly nearer, so a tie goes to the host.
-		var bestDist = 4f * 4f;
+		var bestDist = WorkRange * WorkRange;
 		var hostBody = MainGame.PlayerController?.PhysicalBody;
 		if (hostBody != null && (hostBody.transform.position - position).sqrMagnitude <= bestDist)
 		{
@@ -600,8 +600,7 @@ internal static class DropSync
 		claims.Remove(drop.UniqueId.Id);
 		// Removals from another machine, or of drops that weren't on the ground, aren't sent.
 		if (WorldSync.ApplyingRemote || !wasOnGround) return;
-		bool sending; sending = (CoopSession.Role == CoopRole.Host && CoopSession.HasWorldClients) || ClientCanForward;
-		if (!sending) return;
+		if (!((CoopSession.Role == CoopRole.Host && CoopSession.HasWorldClients) || ClientCanForward)) return;
 
 		// Every player has their own copy of the intro's drops.
 		if (localCollecting > 0 && forwardedCollector == null && TutorialSync.Active && CoopSession.Role == CoopRole.Client && TutorialSync.SharedInIntro(drop.Item))

@@ -200,7 +200,7 @@ namespace GK2Coop
             if (!HostSends || string.IsNullOrEmpty(trigger)) return;
             Send(null, w =>
             {
-                w.WriteValueSafe((byte)OpPlayerTrigger);
+                w.WriteValueSafe(OpPlayerTrigger);
                 CoopMessages.WriteString(ref w, "");
                 CoopMessages.WriteString(ref w, trigger);
             });
@@ -213,7 +213,7 @@ namespace GK2Coop
             if (!HostSends) return;
             Send(null, w =>
             {
-                w.WriteValueSafe((byte)OpPlayerState);
+                w.WriteValueSafe(OpPlayerState);
                 CoopMessages.WriteString(ref w, "");
                 w.WriteValueSafe((int)state);
             });
@@ -229,7 +229,7 @@ namespace GK2Coop
             var path = PathOf(target.transform);
             Send(null, w =>
             {
-                w.WriteValueSafe((byte)OpObjectTrigger);
+                w.WriteValueSafe(OpObjectTrigger);
                 CoopMessages.WriteString(ref w, path);
                 CoopMessages.WriteString(ref w, trigger);
             });
@@ -301,7 +301,7 @@ namespace GK2Coop
             var events = data.Events?.Where(e => e != null).ToList() ?? new List<InteractionEvent>();
             Send(null, w =>
             {
-                w.WriteValueSafe((byte)OpInteractionEventList);
+                w.WriteValueSafe(OpInteractionEventList);
                 CoopMessages.WriteString(ref w, data.UniqueId.Id);
                 w.WriteValueSafe(events.Count);
                 foreach (var e in events)
@@ -318,7 +318,7 @@ namespace GK2Coop
             if (!HostSends || data?.UniqueId == null) return;
             Send(null, w =>
             {
-                w.WriteValueSafe((byte)OpAnimController);
+                w.WriteValueSafe(OpAnimController);
                 CoopMessages.WriteString(ref w, data.UniqueId.Id);
                 w.WriteValueSafe((byte)(enable ? 1 : 0));
             });
@@ -332,7 +332,7 @@ namespace GK2Coop
             if (!HostSends || data?.UniqueId == null) return;
             Send(null, w =>
             {
-                w.WriteValueSafe((byte)OpDirectorPlay);
+                w.WriteValueSafe(OpDirectorPlay);
                 CoopMessages.WriteString(ref w, data.UniqueId.Id);
             });
             CoopLog.Debug($"Timeline of {data.id} started: sent.");
@@ -346,7 +346,7 @@ namespace GK2Coop
             var ids = (targets ?? new List<WgoData>()).Where(t => t?.UniqueId != null).Select(t => t.UniqueId.Id).ToList();
             Send(null, w =>
             {
-                w.WriteValueSafe((byte)OpAttackEmulation);
+                w.WriteValueSafe(OpAttackEmulation);
                 CoopMessages.WriteString(ref w, attacker.UniqueId.Id);
                 w.WriteValueSafe((byte)(sword ? 1 : 0));
                 w.WriteValueSafe(action);
@@ -905,10 +905,10 @@ namespace GK2Coop
             // a fight flag's height, between changes of hands
             if (op == OpSectorProgress && CoopSession.Role == CoopRole.Client)
             {
-                reader.ReadValueSafe(out int l1);
-                reader.ReadValueSafe(out int l2);
+                reader.ReadValueSafe(out int line);
+                reader.ReadValueSafe(out int sector);
                 reader.ReadValueSafe(out float progress);
-                var point = SectorPoint(l1, l2);
+                var point = SectorPoint(line, sector);
                 if (point == null) return;
                 var was = point.CurrentProgress;
                 SetFlagHeight(point, progress);
@@ -919,12 +919,12 @@ namespace GK2Coop
             }
             if (op == OpSector && CoopSession.Role == CoopRole.Client)
             {
-                reader.ReadValueSafe(out int l1);
-                reader.ReadValueSafe(out int l2);
-                reader.ReadValueSafe(out int t);
+                reader.ReadValueSafe(out int line);
+                reader.ReadValueSafe(out int sector);
+                reader.ReadValueSafe(out int team);
                 ApplyingRemote = true;
-                try { ApplySector(l1, l2, t); }
-                catch (Exception e) { CoopLog.Warn($"Applying fight sector {l1}/{l2} failed: {e.Message}"); }
+                try { ApplySector(line, sector, team); }
+                catch (Exception e) { CoopLog.Warn($"Applying fight sector {line}/{sector} failed: {e.Message}"); }
                 finally { ApplyingRemote = false; }
                 return;
             }
@@ -938,8 +938,8 @@ namespace GK2Coop
                 {
                     case OpHit:
                         reader.ReadValueSafe(out byte first);
-                        reader.ReadValueSafe(out int hostHp);
-                        reader.ReadValueSafe(out int hostMax);
+                        reader.ReadValueSafe(out int senderHp);
+                        reader.ReadValueSafe(out int senderMax);
                         // Older messages may end before the definition id; "" then skips the check
                         // against a changed object.
                         var hitId = reader.Position < reader.Length ? CoopMessages.ReadString(ref reader) : "";
@@ -956,7 +956,7 @@ namespace GK2Coop
                             // on the host.
                             if (CoopSession.Role == CoopRole.Host) DropSync.NoteHarvestHit(data, sender);
                             // the sender's HP after the hit
-                            CombatSync.ApplyHitHp(data, hostHp, hostMax);
+                            CombatSync.ApplyHitHp(data, senderHp, senderMax);
                             // the hit's sounds come from another player
                             CoopSounds.BeginFromOthers();
                             // The first-hit flag goes to the game as it is; sounds made in this
@@ -972,15 +972,15 @@ namespace GK2Coop
                             ApplyingRemote = false;
                             // The host's HP after the hit goes to the others; if the host doesn't
                             // have the object, the sender's figures are passed along instead.
-                            var h = data?.HpComponent != null ? data.HpComponent.Hp : hostHp;
-                            var m = data?.HpComponent != null ? data.HpComponent.MaxHpValue : hostMax;
+                            var hp = data?.HpComponent != null ? data.HpComponent.Hp : senderHp;
+                            var max = data?.HpComponent != null ? data.HpComponent.MaxHpValue : senderMax;
                             Send(sender, w =>
                             {
                                 w.WriteValueSafe(OpHit);
                                 CoopMessages.WriteString(ref w, uid);
                                 w.WriteValueSafe(first);
-                                w.WriteValueSafe(h);
-                                w.WriteValueSafe(m);
+                                w.WriteValueSafe(hp);
+                                w.WriteValueSafe(max);
                                 CoopMessages.WriteString(ref w, data?.id ?? hitId);
                             });
                         }
